@@ -1,0 +1,5 @@
+namespace SelvoMex.Domain.Contracts.Prescriptions;
+
+public sealed record PrescriptionSaveResultDto(
+    PrescriptionDto Prescription,
+    IReadOnlyList<PrescriptionAlertDto> Warnings);

@@ -1,0 +1,7 @@
+namespace SelvoMex.Domain.Contracts.Prescriptions;
+
+public sealed record PrescriptionTemplateApplicationDto(
+    int PrescriptionTemplateId,
+    string Name,
+    IReadOnlyList<PrescriptionTemplateLineDto> Lines,
+    PrescriptionAlertsDto Alerts);

@@ -1,0 +1,8 @@
+namespace SelvoMex.Domain.Contracts.Prescriptions;
+
+public sealed record PrescriptionTemplateDto(
+    int Id,
+    string Name,
+    IReadOnlyList<PrescriptionTemplateLineDto> Lines,
+    DateTime CreatedAtUtc,
+    DateTime? UpdatedAtUtc);

@@ -1,0 +1,3 @@
+namespace SelvoMex.Domain.Contracts.WaitingQueue;
+
+public sealed record ChangeWaitingEmergencyRequest(bool IsEmergency);

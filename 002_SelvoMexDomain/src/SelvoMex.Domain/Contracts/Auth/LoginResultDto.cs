@@ -1,0 +1,6 @@
+namespace SelvoMex.Domain.Contracts.Auth;
+
+public sealed record LoginResultDto(
+    string Token,
+    LoggedInUserDto User,
+    IReadOnlyList<PermissionDto> Permissions);

@@ -1,0 +1,5 @@
+namespace SelvoMex.Domain.Contracts.Expenses;
+
+public sealed record CreateFixedAssetRequest(
+  int ExpenseId,
+  int DurationYears);

@@ -1,0 +1,19 @@
+using SelvoMex.Domain.Abstractions;
+
+namespace SelvoMex.Domain.Contracts.Fiscal;
+
+/// <summary>
+/// Why the fiscal year cannot be closed right now (US02 C2). One reason can be missing
+/// while others hold.
+/// </summary>
+public enum AnnualBlocker
+{
+    /// <summary>The practice carries no forecast amount (R-M10-103).</summary>
+    ForecastMissing = 3,
+
+    /// <summary>The year carries no annual tax figure to declare (US02 §B14).</summary>
+    NothingToDeclare = 2,
+
+    /// <summary>The year is already closed (R-M10-108).</summary>
+    YearNotClosed = 1
+}

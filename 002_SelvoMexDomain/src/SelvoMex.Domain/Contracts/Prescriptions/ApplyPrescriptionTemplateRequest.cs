@@ -1,0 +1,3 @@
+namespace SelvoMex.Domain.Contracts.Prescriptions;
+
+public sealed record ApplyPrescriptionTemplateRequest(int PatientId);

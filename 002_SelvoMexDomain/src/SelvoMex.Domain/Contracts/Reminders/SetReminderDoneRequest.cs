@@ -1,0 +1,3 @@
+namespace SelvoMex.Domain.Contracts.Reminders;
+
+public sealed record SetReminderDoneRequest(bool IsDone);

@@ -1,0 +1,6 @@
+namespace SelvoMex.Domain.Contracts.Reports;
+
+public sealed record ProfitReportDto(
+    IReadOnlyList<ProfitBucketDto> Buckets,
+    long RevenueCts,
+    long ExpenseCts);

@@ -1,0 +1,5 @@
+using SelvoMex.Domain.Enums;
+
+namespace SelvoMex.Domain.Contracts.WaitingQueue;
+
+public sealed record ChangeWaitingStatusRequest(WaitingStatus NewStatus);

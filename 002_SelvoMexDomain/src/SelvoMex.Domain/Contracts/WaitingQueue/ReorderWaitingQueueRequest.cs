@@ -1,0 +1,4 @@
+namespace SelvoMex.Domain.Contracts.WaitingQueue;
+
+public sealed record ReorderWaitingQueueRequest(
+    IReadOnlyList<int> OrderedEntryIds);

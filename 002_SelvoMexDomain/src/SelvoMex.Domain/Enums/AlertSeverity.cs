@@ -1,0 +1,11 @@
+namespace SelvoMex.Domain.Enums;
+
+/// <summary>Severity of an alert.</summary>
+public enum AlertSeverity
+{
+    /// <summary>Calls for attention.</summary>
+    Warning = 1,
+
+    /// <summary>Calls for immediate action.</summary>
+    Danger = 2
+}

@@ -1,0 +1,17 @@
+namespace SelvoMex.Domain.Enums;
+
+/// <summary>State of an amount owed by a patient.</summary>
+public enum ReceivableStatus
+{
+    /// <summary>Nothing paid yet.</summary>
+    Open = 1,
+
+    /// <summary>Partly paid.</summary>
+    PartiallyPaid = 2,
+
+    /// <summary>Paid in full.</summary>
+    Settled = 3,
+
+    /// <summary>Written off.</summary>
+    WrittenOff = 4
+}

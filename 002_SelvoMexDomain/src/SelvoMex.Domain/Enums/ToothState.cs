@@ -1,0 +1,41 @@
+namespace SelvoMex.Domain.Enums;
+
+/// <summary>Recorded state of a tooth.</summary>
+public enum ToothState
+{
+    /// <summary>Healthy.</summary>
+    Healthy = 1,
+
+    /// <summary>Decayed.</summary>
+    Decayed = 2,
+
+    /// <summary>Filled.</summary>
+    Filled = 3,
+
+    /// <summary>Root-canal treated.</summary>
+    RootTreated = 4,
+
+    /// <summary>Crowned.</summary>
+    Crowned = 5,
+
+    /// <summary>Prosthetic element.</summary>
+    ProstheticElement = 6,
+
+    /// <summary>Implant placed.</summary>
+    ImplantPlaced = 7,
+
+    /// <summary>To be extracted.</summary>
+    ToExtract = 8,
+
+    /// <summary>Extracted.</summary>
+    Extracted = 9,
+
+    /// <summary>Missing.</summary>
+    Missing = 10,
+
+    /// <summary>Mobile.</summary>
+    Mobile = 11,
+
+    /// <summary>Fractured.</summary>
+    Fractured = 12
+}

@@ -1,0 +1,23 @@
+namespace SelvoMex.Domain.Enums;
+
+/// <summary>State of a laboratory work order.</summary>
+public enum WorkOrderStatus
+{
+    /// <summary>Being prepared.</summary>
+    Draft = 1,
+
+    /// <summary>Sent to the laboratory.</summary>
+    Sent = 2,
+
+    /// <summary>Received from the laboratory.</summary>
+    Received = 3,
+
+    /// <summary>At the try-in stage.</summary>
+    TryIn = 4,
+
+    /// <summary>Placed in the patient's mouth.</summary>
+    Placed = 5,
+
+    /// <summary>Cancelled.</summary>
+    Cancelled = 6
+}

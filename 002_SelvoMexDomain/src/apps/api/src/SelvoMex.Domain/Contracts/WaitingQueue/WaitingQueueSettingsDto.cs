@@ -1,0 +1,6 @@
+namespace SelvoMex.Domain.Contracts.WaitingQueue;
+
+public sealed record WaitingQueueSettingsDto(
+    int WarningThresholdMinutes,
+    int DangerThresholdMinutes
+);

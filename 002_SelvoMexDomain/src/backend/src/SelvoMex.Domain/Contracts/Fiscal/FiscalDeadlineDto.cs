@@ -1,0 +1,17 @@
+using System;
+using SelvoMex.Domain.Enums;
+
+namespace SelvoMex.Domain.Contracts.Fiscal;
+
+/// <summary>
+/// Une échéance fiscale projetée pour l'écran <c>/obligations</c> .
+/// Statut <see cref="FiscalEventStatus"/> calculé côté backend à l'instant
+/// de la requête (pas dernier CRON) cf. Backlog §8.1.
+/// </summary>
+public sealed record FiscalDeadlineDto(
+    int Id,
+    string LabelFr,
+    string LabelAr,
+    DateOnly DueDate,
+    FiscalEventStatus Status,
+    int DaysUntilDue);

@@ -1,0 +1,3 @@
+namespace SelvoMex.App.Controls.Agenda;
+
+public sealed record AgendaResizeRequest(object? Item, TimeSpan EndTime);

@@ -1,0 +1,6 @@
+namespace SelvoMex.App.ViewModels.Patients;
+
+public sealed record WilayaOption(
+    int Id,
+    string Name,
+    string Label);

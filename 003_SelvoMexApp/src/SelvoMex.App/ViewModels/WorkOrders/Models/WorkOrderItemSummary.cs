@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace SelvoMex.App.ViewModels.WorkOrders;
+
+public sealed partial class WorkOrderItemSummary : ObservableObject
+{
+}

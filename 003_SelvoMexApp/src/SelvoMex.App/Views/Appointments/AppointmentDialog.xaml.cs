@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SelvoMex.App.Views.Appointments;
+
+public partial class AppointmentDialog : UserControl
+{
+    public AppointmentDialog()
+    {
+        InitializeComponent();
+    }
+}

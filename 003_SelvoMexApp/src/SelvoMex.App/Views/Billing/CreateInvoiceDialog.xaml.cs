@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SelvoMex.App.Views.Billing;
+
+public partial class CreateInvoiceDialog : UserControl
+{
+    public CreateInvoiceDialog()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SelvoMex.App.Views.Prescriptions;
+
+public partial class PrescriptionTemplateDialog : UserControl
+{
+    public PrescriptionTemplateDialog() => InitializeComponent();
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SelvoMex.App.Views.Expenses
+{
+    public partial class ExpenseDialog : UserControl
+    {
+        public ExpenseDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}

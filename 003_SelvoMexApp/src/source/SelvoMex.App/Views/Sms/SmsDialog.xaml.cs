@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SelvoMex.App.Views.Sms;
+
+public partial class SmsDialog : UserControl
+{
+    public SmsDialog()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+using SelvoMex.Data.Interfaces.Cursors;
+using SelvoMex.Domain.Contracts.Reports;
+using SelvoMex.Domain.Enums;
+
+namespace SelvoMex.Services.Reports
+{
+    public sealed record DailyTotal(DateOnly Day, long AmountCts);
+}

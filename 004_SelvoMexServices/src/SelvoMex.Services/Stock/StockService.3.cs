@@ -1,0 +1,171 @@
+using SelvoMex.Data;
+using SelvoMex.Domain.Contracts.Stock;
+using SelvoMex.Domain.Entities;
+using SelvoMex.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+
+namespace SelvoMex.Services.Stock;
+
+/// <summary>
+/// Stock item catalogue (spec-stock).
+/// </summary>
+public sealed partial class StockService : IStockService
+{
+    /// <summary>The only reminder link type Stock defines — the rule's LinkedEntityType is this string (§8).</summary>
+    public const string StockItemLinkType = "StockItem";
+
+    /// <summary>
+    /// Recomputes the stock-expiry rule's Reminder rows (§8): upsert one per active item with an expiry date;
+    /// soft-retire (IsDone) rows whose item no longer qualifies. Touches no other link type's
+    /// rows. Idempotent. Returns the number of qualifying items.
+    /// </summary>
+    public async Task<int> ReconcileExpiryRemindersAsync(CancellationToken cancellationToken = default)
+    {
+        var leadDays = await GetExpiryLeadDaysAsync(cancellationToken);
+
+        var candidates = await _db.StockItems.AsNoTracking()
+            .Where(i => i.IsActive && i.ExpiryDate != null)
+            .Select(i => new { i.Id, i.Name, ExpiryDate = i.ExpiryDate!.Value })
+            .ToListAsync(cancellationToken);
+
+        var candidateIds = candidates.ConvertAll(c => c.Id);
+
+        // Every open stock-item Reminder, plus any (done or not) watching a current candidate, so a
+        // retired row is revived by the upsert instead of being duplicated (§8).
+        var stockReminders = await _db.Reminders
+            .Where(r => r.LinkedEntityType == StockItemLinkType
+                        && r.LinkedEntityId != null
+                        && (!r.IsDone || candidateIds.Contains(r.LinkedEntityId!.Value)))
+            .ToListAsync(cancellationToken);
+
+        var stockRemindersByItemId = new Dictionary<int, Reminder>();
+        foreach (var r in stockReminders)
+        {
+            stockRemindersByItemId.TryAdd(r.LinkedEntityId!.Value, r);
+        }
+
+        foreach (var c in candidates)
+        {
+            if (stockRemindersByItemId.TryGetValue(c.Id, out var reminder))
+            {
+                reminder.Title = c.Name;
+                reminder.DueDate = c.ExpiryDate;
+                reminder.LeadDays = leadDays;
+                reminder.IsDone = false;
+                reminder.IsActive = true;
+                reminder.UpdatedAtUtc = _clock.UtcNow;
+            }
+            else
+            {
+                _db.Reminders.Add(new Reminder
+                {
+                    Category = ReminderCategory.StockExpiry,
+                    Title = c.Name,
+                    DueDate = c.ExpiryDate,
+                    LeadDays = leadDays,
+                    LinkedEntityType = StockItemLinkType,
+                    LinkedEntityId = c.Id,
+                    CreatedAtUtc = _clock.UtcNow,
+                });
+            }
+        }
+
+        var stillWatched = candidateIds.ToHashSet();
+        foreach (var staleReminder in stockReminders.Where(r => !stillWatched.Contains(r.LinkedEntityId!.Value)))
+        {
+            staleReminder.IsDone = true;
+            staleReminder.UpdatedAtUtc = _clock.UtcNow;
+        }
+
+        await _db.SaveChangesAsync(cancellationToken);
+        if (candidates.Count > 0) LogExpiryWatched(candidates.Count, leadDays);
+        return candidates.Count;
+    }
+
+    /// <summary>
+    /// Lists stock items with their alert flags (spec §6.2). Rows are sorted in memory: critical first,
+    /// then soonest expiry for CriticalFirst (spec §5.4), otherwise by name. The valuation comes from the
+    /// valuation service.
+    /// </summary>
+    public async Task<StockListDto> ListAlertsAsync(
+        bool includeInactive,
+        StockItemCategory? category,
+        string? query,
+        StockAlertFilter filter,
+        CancellationToken cancellationToken = default)
+    {
+        var leadDays = await GetExpiryLeadDaysAsync(cancellationToken);
+
+        // Materialised from AsNoTracking entities; the alert rules below are ordinary C# statics that
+        // EF's query translation cannot translate.
+        var items = await _db.StockItems.AsNoTracking()
+            .Where(i => (includeInactive || i.IsActive)
+                        && (category == null || i.Category == category)
+                        && (query == null || i.Name.Contains(query)))
+            .Select(i => new StockItemProjection
+            {
+                Id = i.Id,
+                Name = i.Name,
+                Category = i.Category,
+                Unit = i.Unit,
+                StockQuantity = i.StockQuantity,
+                MinimumStockQuantity = i.MinimumStockQuantity,
+                ReorderQuantity = i.ReorderQuantity,
+                ExpiryDate = i.ExpiryDate,
+                MaterialSizeCode = i.MaterialSizeCode,
+                MaterialShapeLength = i.MaterialShapeLength,
+                MaterialGrade = i.MaterialGrade,
+                MaterialFinish = i.MaterialFinish,
+                MaterialWeightInGrams = i.MaterialWeightInGrams,
+                RowsVersion = i.RowsVersion,
+            })
+            .ToListAsync(cancellationToken);
+
+        var today = DateOnly.FromDateTime(_clock.UtcNow);
+
+        if (filter != StockAlertFilter.None)
+        {
+            items = items.Where(
+                    p => GramValue.IsAlert(
+                        new GramValue(p.StockQuantity, p.MinimumStockQuantity, p.ReorderQuantity),
+                        p.ExpiryDate, leadDays, expired: p.ExpiryDate is { } exp && exp < today))
+                .ToList();
+        }
+
+        // CriticalFirst: critical rows first, then soonest expiry (spec §5.4).
+        var rows = (filter == StockAlertFilter.CriticalFirst
+                ? items.OrderBy(r => CriticalBlocksOf(new GramValue(r.StockQuantity, r.MinimumStockQuantity, r.ReorderQuantity)),
+                        Comparer<int?>.Default)
+                    .ThenBy(r => r.ExpiryDate)
+                : (IEnumerable<StockItemProjection>)items.OrderBy(r => r.Name))
+            .Select(r =>
+            {
+                var gramValue = new GramValue(r.StockQuantity, r.MinimumStockQuantity, r.ReorderQuantity);
+                var expired = r.ExpiryDate is { } exp && exp < today;
+                return new StockRowDto
+                {
+                    Id = r.Id,
+                    Name = r.Name,
+                    Category = r.Category,
+                    Unit = r.Unit,
+                    StockQuantity = r.StockQuantity,
+                    MinimumStockQuantity = r.MinimumStockQuantity,
+                    ReorderQuantity = r.ReorderQuantity,
+                    ExpiryDate = r.ExpiryDate,
+                    IsLowStock = GramValue.IsLessThanOrEqual(
+                        r.StockQuantity, r.MinimumStockQuantity?.WithUnit(UnitOfMeasure.Gram)),
+                    IsNearExpiry = r.ExpiryDate is { } exp2
+                        && exp2.DayNumber - today.DayNumber <= leadDays
+                        && !expired,
+                    IsExpired = expired,
+                    CriticalBlocks = CriticalBlocksOf(gramValue),
+                    RowsVersion = r.RowsVersion,
+                };
+            })
+            .ToList();
+
+        var valuation = await _valuationService.ComputeAsync(cancellationToken);
+
+        return new StockListDto { Rows = rows, HasInactive = includeInactive, Valuation = valuation };
+    }
+}

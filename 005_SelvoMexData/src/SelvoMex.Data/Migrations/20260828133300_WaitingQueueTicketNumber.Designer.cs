@@ -1,0 +1,15 @@
+using SelvoMex.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace SelvoMex.Data.Migrations
+{
+    public partial class WaitingQueueTicketNumber : Migration
+    {
+    }
+}
