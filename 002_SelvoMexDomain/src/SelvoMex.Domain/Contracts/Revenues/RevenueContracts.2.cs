@@ -1,5 +1,3 @@
-using SelvoMex.Domain.Revenues;
-
 namespace SelvoMex.Domain.Contracts.Revenues;
 
 /// <summary>
