@@ -145,7 +145,7 @@ public static class AmountInWords
         }
 
         // Never linked with a conjunction, including after "cent" itself.
-        return hundred + " " + Spell(rest);
+        return hundred + " " + Spell(rest, asMultiplier);
     }
 
     private static string SpellLarge(long value)
