@@ -8,8 +8,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace SelvoMex.Data.Migrations
 {
-    [DbContext(typeof(SelvoMexDbContext))]
-    [Migration("20260818121651_DocumentIndexes")]
     public partial class DocumentIndexes : Migration
     {
     }

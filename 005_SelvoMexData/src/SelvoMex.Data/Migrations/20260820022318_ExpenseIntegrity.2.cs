@@ -7,8 +7,6 @@ using SelvoMex.Data;
 namespace SelvoMex.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SelvoMexDbContext))]
-    [Migration("20260820022318_ExpenseIntegrity")]
     public partial class ExpenseIntegrity : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace SelvoMex.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SelvoMexDbContext))]
-    [Migration("20260821231010_StockIntegrity")]
     public partial class StockIntegrity : Migration
     {
     }

@@ -9,6 +9,8 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace SelvoMex.Data.Migrations
 {
+    [DbContext(typeof(SelvoMexDbContext))]
+    [Migration("20260828133300_WaitingQueueTicketNumber")]
     public partial class WaitingQueueTicketNumber : Migration
     {
     }

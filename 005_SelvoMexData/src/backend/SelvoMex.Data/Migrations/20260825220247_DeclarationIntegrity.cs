@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace SelvoMex.Data.Migrations
 {
     /// <inheritdoc />
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(SelvoMexDbContext))]
-    [Migration("20260825220247_DeclarationIntegrity")]
     public partial class DeclarationIntegrity : Migration
     {
     }

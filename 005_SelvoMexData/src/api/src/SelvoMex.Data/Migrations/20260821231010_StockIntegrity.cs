@@ -15,7 +15,7 @@ namespace SelvoMex.Data.Migrations;
 /// </summary>
 [DbContext(typeof(SelvoMexDbContext))]
 [Migration("20260821231010_StockIntegrity")]
-public class StockIntegrity : Migration
+public partial class StockIntegrity : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
