@@ -129,6 +129,14 @@ public partial class SelvoMexDbContext(DbContextOptions<SelvoMexDbContext> optio
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {
             entityType.SetTableName(entityType.ClrType.Name);
+
+            // Les heures du cabinet (rendez-vous, arrivées, paiements...) sont locales ; seules les *Utc portent un fuseau.
+            foreach (var property in entityType.GetProperties()
+                         .Where(p => (Nullable.GetUnderlyingType(p.ClrType) ?? p.ClrType) == typeof(DateTime) && !p.Name.EndsWith("Utc", StringComparison.Ordinal)))
+            {
+                property.SetColumnType("timestamp without time zone");
+            }
+
             foreach (var property in entityType.GetProperties()
                          .Where(p => (Nullable.GetUnderlyingType(p.ClrType) ?? p.ClrType) == typeof(decimal)))
             {

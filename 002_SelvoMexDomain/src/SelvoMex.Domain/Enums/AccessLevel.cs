@@ -10,5 +10,26 @@ public enum AccessLevel
     Read = 1,
 
     /// <summary>Read and write access.</summary>
-    Write = 2
+    Write = 2,
+
+    /// <summary>Read-only access (other name of <see cref="Read"/>).</summary>
+    ReadOnly = Read,
+
+    /// <summary>Read and write access (other name of <see cref="Write"/>).</summary>
+    ReadWrite = Write,
+
+    /// <summary>Read, write and delete access.</summary>
+    ReadWriteDelete = 3,
+
+    /// <summary>Consultation (other name of <see cref="Read"/>).</summary>
+    Query = Read,
+
+    /// <summary>Consultation (other name of <see cref="Read"/>).</summary>
+    Inquiry = Read,
+
+    /// <summary>Saisie (other name of <see cref="Write"/>).</summary>
+    Create = Write,
+
+    /// <summary>Saisie (other name of <see cref="Write"/>).</summary>
+    Entry = Write
 }

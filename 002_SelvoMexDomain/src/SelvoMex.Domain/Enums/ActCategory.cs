@@ -19,5 +19,23 @@ public enum ActCategory
     Prosthesis = 5,
 
     /// <summary>Implantology.</summary>
-    Implant = 6
+    Implant = 6,
+
+    /// <summary>Conservative dentistry (other name of <see cref="DC"/>).</summary>
+    Conservative = DC,
+
+    /// <summary>Orthodontics (other name of <see cref="ODF"/>).</summary>
+    Orthodontics = ODF,
+
+    /// <summary>Periodontics (other name of <see cref="PARO"/>).</summary>
+    Periodontics = PARO,
+
+    /// <summary>Oral surgery (other name of <see cref="PATHO"/>).</summary>
+    OralSurgery = PATHO,
+
+    /// <summary>Prosthodontics (other name of <see cref="Prosthesis"/>).</summary>
+    Prosthodontics = Prosthesis,
+
+    /// <summary>Implantology (other name of <see cref="Implant"/>).</summary>
+    Implantology = Implant
 }

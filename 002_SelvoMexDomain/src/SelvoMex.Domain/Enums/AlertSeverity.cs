@@ -7,5 +7,8 @@ public enum AlertSeverity
     Warning = 1,
 
     /// <summary>Calls for immediate action.</summary>
-    Danger = 2
+    Danger = 2,
+
+    /// <summary>Critical (other name of <see cref="Danger"/>).</summary>
+    Critical = Danger
 }

@@ -16,5 +16,14 @@ public enum AppointmentStatus
     NoShow = 4,
 
     /// <summary>Cancelled.</summary>
-    Cancelled = 5
+    Cancelled = 5,
+
+    /// <summary>Booked (other name of <see cref="Planned"/>).</summary>
+    Scheduled = Planned,
+
+    /// <summary>The patient came (other name of <see cref="Honored"/>).</summary>
+    Completed = Honored,
+
+    /// <summary>The patient arrived (other name of <see cref="Honored"/>).</summary>
+    Arrived = Honored
 }

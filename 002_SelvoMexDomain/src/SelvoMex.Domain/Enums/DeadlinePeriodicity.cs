@@ -10,5 +10,8 @@ public enum DeadlinePeriodicity
     Quarterly = 2,
 
     /// <summary>Every year.</summary>
-    Annual = 3
+    Annual = 3,
+
+    /// <summary>Every year (other name of <see cref="Annual"/>).</summary>
+    Yearly = Annual
 }

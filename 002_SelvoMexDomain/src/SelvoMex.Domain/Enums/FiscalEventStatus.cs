@@ -10,5 +10,17 @@ public enum FiscalEventStatus
     Done = 2,
 
     /// <summary>Past due and not done.</summary>
-    Overdue = 3
+    Overdue = 3,
+
+    /// <summary>Not yet done (other name of <see cref="Upcoming"/>).</summary>
+    Open = Upcoming,
+
+    /// <summary>Done (other name of <see cref="Done"/>).</summary>
+    Validated = Done,
+
+    /// <summary>Not yet due (other name of <see cref="Upcoming"/>).</summary>
+    Unacknowledged = Upcoming,
+
+    /// <summary>Past due and not done (other name of <see cref="Overdue"/>).</summary>
+    Acknowledged = Overdue
 }

@@ -31,5 +31,17 @@ public enum MedicalHistoryType
     Renal = 9,
 
     /// <summary>Any other history.</summary>
-    Other = 10
+    Other = 10,
+
+    /// <summary>Heart disease (other name of <see cref="Cardiac"/>).</summary>
+    HeartDisease = Cardiac,
+
+    /// <summary>Renal insufficiency (other name of <see cref="Renal"/>).</summary>
+    RenalInsufficiency = Renal,
+
+    /// <summary>Cardiac disease (other name of <see cref="Cardiac"/>).</summary>
+    CardiacDisease = Cardiac,
+
+    /// <summary>Epilepsy.</summary>
+    Epilepsy = 11
 }

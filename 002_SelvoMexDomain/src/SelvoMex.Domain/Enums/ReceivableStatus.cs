@@ -13,5 +13,8 @@ public enum ReceivableStatus
     Settled = 3,
 
     /// <summary>Written off.</summary>
-    WrittenOff = 4
+    WrittenOff = 4,
+
+    /// <summary>Past due.</summary>
+    Overdue = 5
 }

@@ -16,5 +16,23 @@ public enum ReminderCategory
     Laboratory = 4,
 
     /// <summary>Anything else.</summary>
-    Other = 5
+    Other = 5,
+
+    /// <summary>Tax (other name of <see cref="Tax"/>).</summary>
+    Fiscal = Tax,
+
+    /// <summary>Administrative formality.</summary>
+    Administrative = 6,
+
+    /// <summary>Appointment (other name of <see cref="Appointment"/>).</summary>
+    RendezVous = Appointment,
+
+    /// <summary>Manual task (other name of <see cref="Other"/>).</summary>
+    TacheManuelle = Other,
+
+    /// <summary>Upcoming tax deadline (other name of <see cref="Tax"/>).</summary>
+    EcheanceAVenir = Tax,
+
+    /// <summary>Private reminder, seen by the administrator and the accountant only.</summary>
+    Private = 7
 }

@@ -10,5 +10,8 @@ public enum StockItemCategory
     Material = 2,
 
     /// <summary>Anything else.</summary>
-    Other = 3
+    Other = 3,
+
+    /// <summary>Dental material (other name of <see cref="Material"/>).</summary>
+    DentalMaterial = Material
 }

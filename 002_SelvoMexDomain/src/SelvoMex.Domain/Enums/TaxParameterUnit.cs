@@ -10,5 +10,11 @@ public enum TaxParameterUnit
     AmountDa = 2,
 
     /// <summary>Plain count.</summary>
-    Count = 3
+    Count = 3,
+
+    /// <summary>Amount in dinars (other name of <see cref="AmountDa"/>).</summary>
+    Amount = AmountDa,
+
+    /// <summary>Coded value (an option number, not a quantity).</summary>
+    Code = 4
 }

@@ -7,5 +7,17 @@ public enum TaxRegime
     Ifu = 1,
 
     /// <summary>Simplified real regime.</summary>
-    SimplifiedReal = 2
+    SimplifiedReal = 2,
+
+    /// <summary>Real regime (other name of <see cref="SimplifiedReal"/>).</summary>
+    Real = SimplifiedReal,
+
+    /// <summary>Micro-enterprise regime.</summary>
+    MicroEntreprise = 3,
+
+    /// <summary>IFU regime (other name of <see cref="Ifu"/>).</summary>
+    Ir = Ifu,
+
+    /// <summary>Declarative IFU regime (other name of <see cref="Ifu"/>).</summary>
+    Declaratif = Ifu
 }

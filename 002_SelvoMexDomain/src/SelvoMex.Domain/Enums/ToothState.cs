@@ -37,5 +37,17 @@ public enum ToothState
     Mobile = 11,
 
     /// <summary>Fractured.</summary>
-    Fractured = 12
+    Fractured = 12,
+
+    /// <summary>Root-canal treated (other name of <see cref="RootTreated"/>).</summary>
+    RootCanalTreated = RootTreated,
+
+    /// <summary>Implant placed (other name of <see cref="ImplantPlaced"/>).</summary>
+    Implant = ImplantPlaced,
+
+    /// <summary>Replaced by a removable prosthesis.</summary>
+    RemovableProsthesis = 13,
+
+    /// <summary>Pits and fissures sealed.</summary>
+    Sealed = 14
 }

@@ -16,5 +16,11 @@ public enum WaitingStatus
     Done = 4,
 
     /// <summary>Removed from the list.</summary>
-    Removed = 5
+    Removed = 5,
+
+    /// <summary>In the chair (other name of <see cref="InConsultation"/>).</summary>
+    InTreatment = InConsultation,
+
+    /// <summary>Left without being seen (other name of <see cref="Removed"/>).</summary>
+    Left = Removed
 }

@@ -19,5 +19,11 @@ public enum WorkOrderStatus
     Placed = 5,
 
     /// <summary>Cancelled.</summary>
-    Cancelled = 6
+    Cancelled = 6,
+
+    /// <summary>Placed and closed (other name of <see cref="Placed"/>).</summary>
+    Closed = Placed,
+
+    /// <summary>Delivered by the laboratory (other name of <see cref="Received"/>).</summary>
+    Delivered = Received
 }

@@ -35,6 +35,143 @@ namespace SelvoMex.Data.Seeding;
 /// </remarks>
 public sealed partial class DbSeeder
 {
+    /// <summary>Tables peuplées par le jeu de démonstration, dans l'ordre où une purge doit les vider (dépendants d'abord).</summary>
+    public static IReadOnlyList<string> DemoTablesInDeletionOrder { get; }
+
+    /// <summary>Les 58 wilayas : code (clé primaire), nom français, nom arabe.</summary>
+    private static readonly (int Code, string NameFr, string NameAr)[] WilayaRows;
+
+    /// <summary>Référentiel tarifaire des actes dentaires, prix en DA.</summary>
+    private static readonly (string Code, string LabelFr, string LabelAr, ActCategory Category, decimal Price)[] DentalActRows;
+
+    /// <summary>Date d'effet des paramètres fiscaux et du barème IRG seedés.</summary>
+    private static readonly DateOnly FiscalSeedStartDate;
+
+    /// <summary>Paramètres fiscaux de l'annexe 06 §6.4.</summary>
+    private static readonly (string Code, decimal Value, TaxParameterUnit Unit)[] TaxParameterRows;
+
+    /// <summary>Barème IRG annuel : borne basse, borne haute (ouverte si <c>null</c>), taux en %.</summary>
+    private static readonly (decimal LowerBound, decimal? UpperBound, double Rate)[] IrgBracketRows;
+
+    /// <summary>Gabarits d'échéances fiscales et sociales.</summary>
+    private static readonly (string Code, string LabelFr, string LabelAr, DeadlinePeriodicity Periodicity, int Day, int? Month, TaxRegime? Regime)[] DeadlineRuleRows;
+
+    /// <summary>Catégories de charges système, dans l'ordre d'affichage.</summary>
+    private static readonly (string LabelFr, string LabelAr, bool IsDeductibleByDefault)[] ExpenseCategoryRows;
+
+    /// <summary>Codes des séquences remises à 1 chaque année.</summary>
+    private static readonly string[] YearlySequenceCodes;
+
+    /// <summary>Réglages clé/valeur par défaut.</summary>
+    private static readonly (string Key, string Value)[] SettingRows;
+
+    /// <summary>Coordonnées du cabinet de démonstration.</summary>
+    private static readonly (string Key, string Value)[] DemoCabinetRows;
+
+    /// <summary>Modèles SMS (M13) : code stable, nom, corps français, corps arabe.</summary>
+    private static readonly (string Code, string Name, string BodyFr, string BodyAr)[] SmsTemplateRows;
+
+    /// <summary>Corps d'origine des modèles SMS, remplacés tant que l'utilisateur ne les a pas modifiés.</summary>
+    private static readonly (string Code, string BodyFr, string BodyAr)[] SupersededSmsTemplateRows;
+
+    /// <summary>Accès du rôle médecin aux modules M01 à M18.</summary>
+    private static readonly AccessLevel[] DoctorAccessByModule;
+
+    /// <summary>Accès du rôle secrétaire aux modules M01 à M18.</summary>
+    private static readonly AccessLevel[] SecretaryAccessByModule;
+
+    /// <summary>Règles d'alerte médicamenteuse : interaction (INN cible) ou antécédent (type cible).</summary>
+    private static readonly (string Inn, string? TargetInn, MedicalHistoryType? TargetHistoryType, AlertSeverity Severity, string MessageFr, string MessageAr)[] MedicationAlertRuleRows;
+
+    /// <summary>Règles du calculateur de doses pédiatriques (RG-M04-011).</summary>
+    private static readonly (string Inn, AdministrationRoute Route, string ConcentrationLabel, double ConcentrationMgPerMl, double MinWeightKg, double MaxWeightKg, double MgPerKgPerDayMin, double MgPerKgPerDayMax, int DosesPerDay, double MaxMgPerDay)[] DoseCalculatorRuleRows;
+
+    /// <summary>Mot-clé de substance → famille d'allergie.</summary>
+    private static readonly (string Keyword, string Family)[] AllergyFamilyRows;
+
+    /// <summary><see cref="AllergyFamilyRows"/> aux mots-clés normalisés (minuscules, sans accents).</summary>
+    private static readonly (string NormalizedKeyword, string Family)[] NormalizedAllergyFamilyRows;
+
+    /// <summary>Patients de démonstration.</summary>
+    private static readonly (string LastName, string FirstName, Gender Gender, int AgeYears, int BirthMonth, int BirthDay, string Phone, int WilayaId, string? BloodType, string? Notes)[] DemoPatientRows;
+
+    /// <summary>Antécédents des patients de démonstration.</summary>
+    private static readonly (int PatientIndex, MedicalHistoryType Type, string Label, bool IsCritical, string? Notes)[] DemoMedicalHistoryRows;
+
+    /// <summary>Consultations de démonstration, datées en jours avant aujourd'hui.</summary>
+    private static readonly (int PatientIndex, int DaysAgo, string Reason, int? CausalToothNumber, string? Observation)[] DemoConsultationRows;
+
+    /// <summary>Actes réalisés de démonstration, par consultation.</summary>
+    private static readonly (int ConsultationIndex, string ActCode, int? ToothNumber, decimal Fee, decimal Discount)[] DemoPerformedActRows;
+
+    /// <summary>États dentaires relevés pendant une consultation de démonstration.</summary>
+    private static readonly (int ConsultationIndex, int ToothNumber, ToothState State, TimeOnly At)[] DemoToothRecordRows;
+
+    /// <summary>États dentaires relevés hors consultation (note rapide).</summary>
+    private static readonly (int PatientIndex, int ToothNumber, ToothState State, int DaysAgo, TimeOnly At)[] DemoStandaloneToothRecordRows;
+
+    /// <summary>Lignes du plan de traitement en brouillon.</summary>
+    private static readonly (string ActCode, int? ToothNumber)[] DemoDraftPlanItemRows;
+
+    /// <summary>Séances du plan de traitement en cours.</summary>
+    private static readonly (int SequenceNumber, string Label, bool IsDone)[] DemoInProgressSessionRows;
+
+    /// <summary>Lignes du plan en cours : séance, et ligne d'acte réalisé (<see cref="DemoPerformedActRows"/>) le cas échéant.</summary>
+    private static readonly (string ActCode, int? ToothNumber, int SessionSequenceNumber, int? PerformedActRow)[] DemoInProgressPlanItemRows;
+
+    /// <summary>Jours ouvrés du cabinet (dimanche à jeudi).</summary>
+    private static readonly DayOfWeek[] DemoWorkingDays;
+
+    /// <summary>Rendez-vous de démonstration, décalés en jours ouvrés.</summary>
+    private static readonly (int DaysOffset, TimeOnly At, int Minutes, int PatientIndex, AppointmentStatus Status, string Reason, bool ReminderOptIn)[] DemoAppointmentRows;
+
+    /// <summary>Salle d'attente du jour, minutes mises à l'échelle de l'heure courante.</summary>
+    private static readonly (int PatientIndex, int ArrivalMinuteOffset, int? CalledMinuteOffset, int? StartedMinuteOffset, int? DoneMinuteOffset, WaitingStatus Status, bool IsEmergency, bool LinkedToToday)[] DemoWaitingQueueRows;
+
+    /// <summary>Index des patients de démonstration porteurs d'au moins un acte facturé.</summary>
+    private static readonly int[] DemoBilledPatientIndexes;
+
+    /// <summary>Versements de l'échéancier de démonstration.</summary>
+    private static readonly (int DayOffset, decimal Amount)[] DemoInstallmentRows;
+
+    /// <summary>Heure des paiements de démonstration.</summary>
+    private static readonly TimeOnly DemoPaymentTime;
+
+    /// <summary>Paiements de démonstration (versement de l'échéancier le cas échéant).</summary>
+    private static readonly (int PatientIndex, int DaysAgo, decimal Amount, PaymentMethod Method, int? InstallmentIndex)[] DemoPaymentRows;
+
+    /// <summary>Heure des mouvements de stock initiaux.</summary>
+    private static readonly TimeOnly DemoStockTime;
+
+    /// <summary>Articles de stock de démonstration.</summary>
+    private static readonly (string Name, StockItemCategory Category, string Unit, double Quantity, double AlertThreshold, int? ExpiryDaysFromToday, decimal? UnitCost, bool IsActive)[] DemoStockRows;
+
+    /// <summary>Rappels manuels de démonstration (M12).</summary>
+    private static readonly (int DueDateOffset, int LeadDays, ReminderCategory Category, string Title, bool IsDone)[] DemoReminderRows;
+
+    /// <summary>Fournisseurs de démonstration.</summary>
+    private static readonly (string Name, string? Phone, bool IsActive)[] DemoSupplierRows;
+
+    /// <summary>Dépenses de démonstration (M08).</summary>
+    private static readonly (int DaysAgo, string CategoryLabel, string Label, decimal AmountTtc, string? SupplierName, string? PieceRef, bool IsDeductible)[] DemoExpenseRows;
+
+    /// <summary>Dépenses récurrentes de démonstration.</summary>
+    private static readonly (string Label, decimal AmountTtc, int DayOfMonth, string CategoryLabel)[] DemoRecurringRows;
+
+    /// <summary>Laboratoires de prothèse de démonstration.</summary>
+    private static readonly (string Name, string? Phone, bool IsActive)[] DemoLaboratoryRows;
+
+    /// <summary>Bons de travaux de démonstration (M09), dates en jours avant aujourd'hui.</summary>
+    private static readonly (int PatientIndex, string LaboratoryName, string Type, string? Material, string? Shade, string? Teeth, decimal Cost,
+        WorkOrderStatus Status, int CreatedDaysAgo, int? ImpressionDaysAgo, int PromisedDaysAgo, int? SentDaysAgo, int? ReceivedDaysAgo, int? PlacedDaysAgo,
+        bool IsLinked, int ExpenseDaysAgo, string? CancelReason)[] DemoWorkOrderRows;
+
+    /// <summary>Historique SMS de démonstration (M13).</summary>
+    private static readonly (int PatientIndex, string TemplateCode, string Body, SmsStatus Status, int RetryCount, string? FailureReason, int DaysAgo)[] DemoSmsRows;
+
+    /// <summary>Centimes par dinar.</summary>
+    private static readonly decimal CentimesPerDinar;
+
     static DbSeeder()
     {
         DemoTablesInDeletionOrder =

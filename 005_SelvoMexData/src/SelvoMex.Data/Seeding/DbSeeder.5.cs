@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SelvoMex.Data.Persistence;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -56,9 +55,9 @@ public sealed partial class DbSeeder
         {
             var moduleCode = $"M{i:00}";
 
-            AddPermissionIfMissing(UserRole.SuperAdmin, moduleCode, AccessLevel.ReadWriteDelete, ref existing);
-            AddPermissionIfMissing(UserRole.Doctor, moduleCode, DoctorAccessByModule[i - 1], ref existing);
-            AddPermissionIfMissing(UserRole.Secretary, moduleCode, SecretaryAccessByModule[i - 1], ref existing);
+            AddPermissionIfMissing(UserRole.SuperAdmin, moduleCode, AccessLevel.ReadWriteDelete, existing);
+            AddPermissionIfMissing(UserRole.Doctor, moduleCode, DoctorAccessByModule[i - 1], existing);
+            AddPermissionIfMissing(UserRole.Secretary, moduleCode, SecretaryAccessByModule[i - 1], existing);
         }
     }
 

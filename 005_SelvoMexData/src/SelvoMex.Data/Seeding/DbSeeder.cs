@@ -1,8 +1,9 @@
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using SelvoMex.Domain.Abstractions;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Domain.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -10,6 +11,239 @@ namespace SelvoMex.Data.Seeding;
 
 public sealed partial class DbSeeder
 {
+    /// <summary>Identifiant du compte administrateur intégré (affiché par <c>GET /api/system/demo-access</c>).</summary>
+    public const string AdminUsername = "admin";
+
+    /// <summary>Mot de passe initial du compte administrateur intégré.</summary>
+    public const string AdminPassword = "admin1234";
+
+    /// <summary>Mot de passe commun des comptes de démonstration.</summary>
+    public const string DemoPassword = "demo1234";
+
+    /// <summary>Clé de réglage du manifeste du jeu de démonstration (dernier Id par table à sa création).</summary>
+    public const string DemoManifestKey = "Demo.Manifest";
+
+    /// <summary>Entrée du manifeste qui porte la version de son format.</summary>
+    public const string DemoManifestVersionKey = "$version";
+
+    /// <summary>Code de la séquence des codes-barres patients (unique, année 0).</summary>
+    private const string PatientSequenceCode = "PAT";
+
+    /// <summary>Code de la séquence annuelle des bons de travaux de laboratoire.</summary>
+    private const string WorkOrderSequenceCode = "BT";
+
+    /// <summary>Préfixe des codes-barres patients (P-000001).</summary>
+    private const string BarcodePrefix = "P-";
+
+    /// <summary>Format numérique des codes-barres patients.</summary>
+    private const string BarcodeNumberFormat = "D6";
+
+    /// <summary>Catégorie de charges des consommables.</summary>
+    private const string ConsumablesCategoryLabel = "Consommables & fournitures";
+
+    /// <summary>Catégorie de charges du laboratoire de prothèse (RG-M08-016).</summary>
+    private const string LabCategoryLabel = "Laboratoire (prothèses)";
+
+    /// <summary>Fournisseur de démonstration désactivé, porteur de la paire commande/annulation.</summary>
+    private const string InactiveSupplierName = "Fournitures Dentaires Bab Ezzouar";
+
+    /// <summary>Ancienneté, en jours, du consentement au plan de traitement en cours de démonstration.</summary>
+    private const int InProgressPlanConsentDaysAgo = 152;
+
+    /// <summary>Nom de la ressource embarquée du catalogue des médicaments (M07).</summary>
+    private const string MedicationsResourceName = "SelvoMex.Data.Seed.medications.csv";
+
+    /// <summary>Séparateur des familles d'allergie d'une même molécule.</summary>
+    private const string AllergyFamilySeparator = "; ";
+
+    /// <summary>Notes de l'échéancier de démonstration.</summary>
+    private const string DemoScheduleNotes = "Échéancier de démonstration : solde réglé en trois versements.";
+
+    /// <summary>Action d'audit de l'abandon de créance.</summary>
+    private const string WriteOffAuditAction = "WriteOff";
+
+    /// <summary>Notes des mouvements de stock initiaux du jeu de démonstration.</summary>
+    private const string StockInitialNotes = "Stock initial (jeu de démonstration)";
+
+    /// <summary>Libellé du plan de traitement en brouillon de démonstration.</summary>
+    private const string DraftPlanLabel = "Assainissement parodontal et bridge";
+
+    /// <summary>Libellé du plan de traitement en cours de démonstration.</summary>
+    private const string InProgressPlanLabel = "Réhabilitation de la 26";
+
+    /// <summary>Motif des rendez-vous annulés de démonstration.</summary>
+    private const string DemoCancelReason = "Annulé à la demande du patient.";
+
+    private readonly SelvoMexDbContext _db;
+    private readonly IClock _clock;
+    private readonly IPasswordHasher _passwordHasher;
+    private readonly ILogger<DbSeeder> _logger;
+
+    /// <summary>
+    /// Recalcul d'une créance patient (<c>ReceivableLedger.RecomputeAsync</c> côté Services) ;
+    /// <c>null</c> : les créances de démonstration ne sont pas posées.
+    /// </summary>
+    private readonly Func<SelvoMexDbContext, IClock, int, CancellationToken, Task<Receivable?>>? _recomputeReceivable;
+
+    private readonly bool _includeDemoData;
+
+    /// <summary>Graphe clinique du jeu de démonstration, posé par <see cref="SeedDemoPatientsAsync"/> dans cette exécution.</summary>
+    private DemoClinicalGraph? _demoGraph;
+
+    /// <summary>
+    /// Crée le seeder ; <paramref name="recomputeReceivable"/> est fourni par Services, que Data ne référence pas.
+    /// </summary>
+    public DbSeeder(
+        SelvoMexDbContext db,
+        IClock clock,
+        IPasswordHasher passwordHasher,
+        ILogger<DbSeeder> logger,
+        Func<SelvoMexDbContext, IClock, int, CancellationToken, Task<Receivable?>>? recomputeReceivable,
+        bool includeDemoData)
+    {
+        ArgumentNullException.ThrowIfNull(db);
+        ArgumentNullException.ThrowIfNull(clock);
+        ArgumentNullException.ThrowIfNull(passwordHasher);
+        ArgumentNullException.ThrowIfNull(logger);
+
+        _db = db;
+        _clock = clock;
+        _passwordHasher = passwordHasher;
+        _logger = logger;
+        _recomputeReceivable = recomputeReceivable;
+        _includeDemoData = includeDemoData;
+    }
+
+    /// <summary>
+    /// Seed complet et idempotent : référentiels, compte admin, puis — si demandé et jamais fait —
+    /// le jeu de démonstration, dans une transaction, clos par son manifeste.
+    /// </summary>
+    public async Task SeedAsync(CancellationToken cancellationToken = default)
+    {
+        // ---- Référentiels : chaque étape n'ajoute que ce qui manque.
+        await SeedWilayasAsync(cancellationToken);
+        await SeedDentalActsAsync(cancellationToken);
+        await SeedTaxParametersAsync(cancellationToken);
+        await SeedIrgBracketsAsync(cancellationToken);
+        await SeedDeadlineRulesAsync(cancellationToken);
+        await SeedExpenseCategoriesAsync(cancellationToken);
+        await SeedSettingsAsync(cancellationToken);
+        await SeedSmsTemplatesAsync(cancellationToken);
+        await SeedSequencesAsync(cancellationToken);
+        await SeedPermissionsAsync(cancellationToken);
+        await SeedMedicationAlertRulesAsync(cancellationToken);
+        await MergeDoseCalculatorRulesAsync(cancellationToken);
+        await SeedMedicationsFromCsvAsync(cancellationToken);
+        await DeriveMedicationAllergyFamiliesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
+
+        // ---- Compte admin (et praticien par défaut), enregistré avant le jeu de démonstration
+        // qui en lit l'Id.
+        await SeedAdminUserAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
+
+        // ---- Jeu de démonstration : une seule fois (manifeste absent) et seulement sur une base
+        // sans patient (SeedDemoPatientsAsync pose alors _demoGraph).
+        var demoSeeded = false;
+        if (_includeDemoData
+            && !await _db.Settings.AnyAsync(s => s.Key == DemoManifestKey, cancellationToken))
+        {
+            await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
+
+            await SeedDemoPatientsAsync(cancellationToken);
+            if (_demoGraph is not null)
+            {
+                await SeedDemoCabinetIdentityAsync(cancellationToken);
+                await SeedDemoUsersAsync(cancellationToken);
+                await SeedDemoToothRecordsAsync(cancellationToken);
+                await SeedDemoTreatmentPlansAsync(cancellationToken);
+                await SeedDemoAppointmentsAsync(cancellationToken);
+                await SeedDemoWaitingQueueAsync(cancellationToken);
+                await SeedDemoReceivablesAsync(cancellationToken);
+                await SeedDemoStockAsync(cancellationToken);
+                await SeedDemoFiscalProfileAsync(cancellationToken);
+                await SeedDemoFixedAssetsAsync(cancellationToken);
+                await SeedDemoRemindersAsync(cancellationToken);
+                await SeedDemoExpensesAsync(cancellationToken);
+                await SeedDemoWorkOrdersAsync(cancellationToken);
+                await SeedDemoSmsAsync(cancellationToken);
+                await _db.SaveChangesAsync(cancellationToken);
+
+                // Le manifeste lit MAX("Id") en SQL : il suit l'enregistrement des lignes.
+                await AddDemoManifestAsync(cancellationToken);
+                await _db.SaveChangesAsync(cancellationToken);
+                demoSeeded = true;
+            }
+
+            await transaction.CommitAsync(cancellationToken);
+        }
+
+        LogSeedCompleted(demoSeeded);
+    }
+
+    /// <summary>Clé (code, année) d'une séquence, en culture invariante.</summary>
+    private static string SequenceKey(string code, int year) =>
+        code + "|" + year.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>Clé naturelle d'une règle d'alerte médicamenteuse (INN, INN cible, antécédent cible).</summary>
+    private static string MedicationAlertRuleKey(string inn, string? targetInn, MedicalHistoryType? historyType) =>
+        InteractionRuleKey(inn, targetInn ?? string.Empty, historyType);
+
+    /// <summary>
+    /// Corps d'un modèle SMS déjà en base : remplacés seulement s'ils sont encore ceux d'origine
+    /// (<see cref="UpgradeSupersededSmsTemplate"/>) — une saisie de l'utilisateur n'est jamais écrasée.
+    /// </summary>
+    private static void ApplySmsTemplateBodies(SmsTemplate existing, string bodyFr, string bodyAr) =>
+        UpgradeSupersededSmsTemplate(existing, bodyFr, bodyAr);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Seed termine (jeu de demonstration pose : {DemoSeeded})")]
+    private partial void LogSeedCompleted(bool demoSeeded);
+
+    [LoggerMessage(Level = LogLevel.Warning, Message = "medications.csv : ligne ignoree, {ColumnCount} colonne(s) au lieu de 5")]
+    private partial void LogCsvLineSkipped(int columnCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Catalogue M07 : {MedicationCount} medicament(s) importe(s) depuis medications.csv")]
+    private partial void LogMedicationsImported(int medicationCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Catalogue M07 : famille d'allergie derivee pour {MedicationCount} medicament(s)")]
+    private partial void LogMedicationAllergyFamiliesDerived(int medicationCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : manifeste ecrit ({EntryCount} entree(s))")]
+    private partial void LogDemoManifestWritten(int entryCount);
+
+    [LoggerMessage(Level = LogLevel.Debug, Message = "Jeu de demonstration patients ignore : la base porte deja un patient")]
+    private partial void LogDemoPatientsSkipped();
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {PatientCount} patient(s), {ConsultationCount} consultation(s), {ActCount} acte(s)")]
+    private partial void LogDemoPatientsSeeded(int patientCount, int consultationCount, int actCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {RecordCount} etat(s) dentaire(s) sur {PatientCount} patient(s)")]
+    private partial void LogDemoToothRecordsSeeded(int recordCount, int patientCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {PlanCount} plan(s) de traitement, {ItemCount} ligne(s), {SessionCount} seance(s)")]
+    private partial void LogDemoTreatmentPlansSeeded(int planCount, int itemCount, int sessionCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {AppointmentCount} rendez-vous sur {PractitionerCount} praticien(s), {LinkedSessionCount} seance(s) liee(s)")]
+    private partial void LogDemoAppointmentsSeeded(int appointmentCount, int practitionerCount, int linkedSessionCount);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {EntryCount} entree(s) en salle d'attente dont {WaitingCount} en attente")]
+    private partial void LogDemoWaitingQueueSeeded(int entryCount, int waitingCount);
+
+    [LoggerMessage(Level = LogLevel.Debug, Message = "Jeu de demonstration creances ignore : pas de graphe, pas de recalcul ou creance deja presente")]
+    private partial void LogDemoReceivablesSkipped();
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {ReceivableCount} creance(s), {PaymentCount} paiement(s), {OpenCount} ouverte(s) pour {OutstandingDa} DA")]
+    private partial void LogDemoReceivablesSeeded(int receivableCount, int paymentCount, int openCount, decimal outstandingDa);
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : {ItemCount} article(s) de stock, {MovementCount} mouvement(s) initial(aux)")]
+    private partial void LogDemoStockSeeded(int itemCount, int movementCount);
+
+    [LoggerMessage(Level = LogLevel.Debug, Message = "Jeu de demonstration : profil fiscal ignore, un profil existe deja")]
+    private partial void LogDemoFiscalProfileSkipped();
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : profil fiscal en vigueur au {EffectiveFrom}")]
+    private partial void LogDemoFiscalProfileSeeded(DateOnly effectiveFrom);
+
     [LoggerMessage(Level = LogLevel.Debug, Message = "Jeu de demonstration : immobilisations ignorees, le registre n'est pas vide")]
     private partial void LogDemoFixedAssetsSkipped();
     [LoggerMessage(Level = LogLevel.Information, Message = "Jeu de demonstration : 3 immobilisations au registre")]

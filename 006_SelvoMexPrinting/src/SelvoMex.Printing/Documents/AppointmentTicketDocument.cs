@@ -28,8 +28,8 @@ internal static class AppointmentTicketDocument
             language,
             payload.IsDuplicate,
             payload.IsTrial,
-            repeatInFooter: false,
-            mirrored: false,
+            showFiscalLine: false,
+            showPageNumbers: false,
             body: column =>
             {
                 column.Spacing(3, Unit.Millimetre);

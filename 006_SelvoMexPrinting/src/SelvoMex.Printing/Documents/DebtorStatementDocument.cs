@@ -21,12 +21,12 @@ internal static class DebtorStatementDocument
         var culture = DocumentTheme.CultureFor(language);
 
         DocumentScaffold.ComposePage(
-            container, PageSizes.A4, mmPageMargin: 15f,
+            container, PageSizes.A4, marginMm: 15f,
             header: header, logo: logo,
             language: language,
             isDuplicate: payload.IsDuplicate, isTrial: payload.IsTrial,
-            showHeader: false, exemptFooter: true,
-            content: column =>
+            showFiscalLine: false, showPageNumbers: true,
+            body: column =>
             {
                 column.Spacing(3f, Unit.Millimetre);
                 column.Item().AlignCenter()

@@ -33,7 +33,7 @@ internal static class DocumentScaffold
             page.Size(size);
             page.Margin(marginMm, Unit.Millimetre);
             page.PageColor(Colors.White);
-            if (language == Language.Arabic)
+            if (language == Language.Ar)
             {
                 page.ContentFromRightToLeft();
             }
@@ -66,12 +66,12 @@ internal static class DocumentScaffold
                     if (showAdvisoryFooter)
                     {
                         footer.Item().AlignCenter()
-                            .Text(DocumentStrings.Get("Doc_Fiscal_Advisory", Language.French))
-                            .FontFamily(PrintingFonts.FamilyFor(Language.French)).FontSize(DocumentTheme.CaptionSize)
+                            .Text(DocumentStrings.Get("Doc_Fiscal_Advisory", Language.Fr))
+                            .FontFamily(PrintingFonts.FamilyFor(Language.Fr)).FontSize(DocumentTheme.CaptionSize)
                             .FontColor(DocumentTheme.TextSecondary);
                         footer.Item().AlignCenter()
-                            .Text(DocumentStrings.Get("Doc_Fiscal_Advisory", Language.Arabic))
-                            .FontFamily(PrintingFonts.FamilyFor(Language.Arabic)).FontSize(DocumentTheme.CaptionSize)
+                            .Text(DocumentStrings.Get("Doc_Fiscal_Advisory", Language.Ar))
+                            .FontFamily(PrintingFonts.FamilyFor(Language.Ar)).FontSize(DocumentTheme.CaptionSize)
                             .FontColor(DocumentTheme.TextSecondary);
                     }
 
@@ -97,17 +97,17 @@ internal static class DocumentScaffold
     {
         container.AlignCenter().AlignMiddle().Rotate(TrialWatermarkAngle).Column(column =>
         {
-            column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_TrialWatermark", Language.French))
-                .FontFamily(PrintingFonts.FamilyFor(Language.French))
+            column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_TrialWatermark", Language.Fr))
+                .FontFamily(PrintingFonts.FamilyFor(Language.Fr))
                 .FontSize(DocumentTheme.TrialWatermarkSize).Bold()
                 .FontColor(DocumentTheme.TrialWatermark);
-            column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_TrialWatermark", Language.Arabic))
-                .FontFamily(PrintingFonts.FamilyFor(Language.Arabic))
+            column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_TrialWatermark", Language.Ar))
+                .FontFamily(PrintingFonts.FamilyFor(Language.Ar))
                 .FontSize(DocumentTheme.TrialWatermarkSize).Bold()
                 .FontColor(DocumentTheme.TrialWatermark);
             column.Item().PaddingTop(1, Unit.Millimetre).AlignCenter()
-                .Text(DocumentStrings.Get("Doc_TrialWatermarkProduct", Language.French))
-                .FontFamily(PrintingFonts.FamilyFor(Language.French))
+                .Text(DocumentStrings.Get("Doc_TrialWatermarkProduct", Language.Fr))
+                .FontFamily(PrintingFonts.FamilyFor(Language.Fr))
                 .FontSize(DocumentTheme.BodySize).FontColor(DocumentTheme.TrialWatermark);
         });
     }

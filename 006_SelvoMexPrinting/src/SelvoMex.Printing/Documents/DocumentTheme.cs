@@ -63,10 +63,10 @@ public static class DocumentTheme
     private const string PopDirectionalIsolate = "\u2069"; // U+2069 POP DIRECTIONAL ISOLATE
 
     public static ContentDirection DirectionFor(Language language)
-        => language == Language.Arabic ? ContentDirection.RightToLeft : ContentDirection.LeftToRight;
+        => language == Language.Ar ? ContentDirection.RightToLeft : ContentDirection.LeftToRight;
 
     public static System.Globalization.CultureInfo CultureFor(Language language)
-        => System.Globalization.CultureInfo.GetCultureInfo(language == Language.Arabic ? "ar-DZ" : "fr-FR");
+        => System.Globalization.CultureInfo.GetCultureInfo(language == Language.Ar ? "ar-DZ" : "fr-FR");
 
     /// <summary>The standard body text style for <paramref name="language"/>: the script's
     /// font family, the body size, black ink and the matching reading direction.</summary>
@@ -76,7 +76,7 @@ public static class DocumentTheme
             .FontFamily(PrintingFonts.FamilyFor(language))
             .FontSize(BodySize)
             .FontColor(Colors.Black);
-        return language == Language.Arabic
+        return language == Language.Ar
             ? style.DirectionFromRightToLeft()
             : style.DirectionFromLeftToRight();
     }
@@ -99,7 +99,7 @@ public static class DocumentTheme
     {
         if (string.IsNullOrEmpty(value))
         {
-            return documentLanguage == Language.Arabic;
+            return documentLanguage == Language.Ar;
         }
 
         foreach (char ch in value)
@@ -116,7 +116,7 @@ public static class DocumentTheme
             }
         }
 
-        return documentLanguage == Language.Arabic;
+        return documentLanguage == Language.Ar;
 
         static bool IsStrongRightToLeft(char ch)
             => (ch >= 0x0590 && ch <= 0x08FF) || (ch >= 0xFB1D && ch <= 0xFDFF) || (ch >= 0xFE70 && ch <= 0xFEFF);
@@ -134,7 +134,7 @@ public static class DocumentTheme
     public static TextStyle HeaderBlock(Language blockLanguage)
     {
         TextStyle style = TextStyle.Default.FontFamily(PrintingFonts.FamilyFor(blockLanguage));
-        return blockLanguage == Language.Arabic
+        return blockLanguage == Language.Ar
             ? style.DirectionFromRightToLeft()
             : style.DirectionFromLeftToRight();
     }

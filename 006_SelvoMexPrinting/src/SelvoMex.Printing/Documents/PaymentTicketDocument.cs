@@ -29,8 +29,8 @@ internal static class PaymentTicketDocument
 
         DocumentScaffold.ComposePage(container, PageSizes.A5, 10f, header, logo, language,
             payload.IsDuplicate, payload.IsTrial,
-            showSignature: false, showQr: false,
-            compose: column =>
+            showFiscalLine: false, showPageNumbers: false,
+            body: column =>
             {
                 column.Spacing(3f, Unit.Millimetre);
 

@@ -29,8 +29,8 @@ internal static class PayslipDocument
 
         DocumentScaffold.ComposePage(container, PageSizes.A5, 10f, header, logo, language,
             payload.IsDuplicate, payload.IsTrial,
-            showSignature: true, showQr: false,
-            compose: column =>
+            showFiscalLine: true, showPageNumbers: false,
+            body: column =>
             {
                 column.Spacing(2f, Unit.Millimetre);
 

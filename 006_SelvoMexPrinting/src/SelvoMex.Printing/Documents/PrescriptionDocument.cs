@@ -26,8 +26,8 @@ internal static class PrescriptionDocument
 
         DocumentScaffold.ComposePage(container, PageSizes.A5, 10f, header, logo, language,
             payload.IsDuplicate, payload.IsTrial,
-            showSignature: false, showQr: false,
-            compose: column =>
+            showFiscalLine: false, showPageNumbers: false,
+            body: column =>
             {
                 column.Spacing(2f, Unit.Millimetre);
 

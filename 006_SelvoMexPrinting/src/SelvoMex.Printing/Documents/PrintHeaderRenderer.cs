@@ -30,7 +30,7 @@ public static class PrintHeaderRenderer
         {
             column.Item().ContentFromLeftToRight().Row(row =>
             {
-                row.RelativeItem().DefaultTextStyle(DocumentTheme.HeaderBlock(Language.French)).Column(block =>
+                row.RelativeItem().DefaultTextStyle(DocumentTheme.HeaderBlock(Language.Fr)).Column(block =>
                     ComposeBlock(block, model.French, alignEnd: false));
 
                 row.ConstantItem(18f, Unit.Millimetre)
@@ -38,7 +38,7 @@ public static class PrintHeaderRenderer
                     .AlignMiddle()
                     .Element(logoCell => ComposeLogo(logoCell, model, logo));
 
-                row.RelativeItem().DefaultTextStyle(DocumentTheme.HeaderBlock(Language.Arabic)).Column(block =>
+                row.RelativeItem().DefaultTextStyle(DocumentTheme.HeaderBlock(Language.Ar)).Column(block =>
                     ComposeBlock(block, model.Arabic, alignEnd: true));
             });
 

@@ -35,15 +35,15 @@ internal static class ReportDocumentPdf
         DocumentScaffold.ComposePage(
             container,
             model.IsLandscape ? PageSizes.A4.Landscape() : PageSizes.A4,
-            pageMarginMm: 15f,
+            marginMm: 15f,
             header,
             logo,
             language,
             payload.IsDuplicate,
             payload.IsTrial,
             showFiscalLine: false,
-            showTrialHeader: true,
-            content: column =>
+            showPageNumbers: true,
+            body: column =>
             {
                 column.Spacing(3f, Unit.Millimetre);
 

@@ -40,7 +40,7 @@ internal static class StockTakeReportDocument
                 column.Item().AlignCenter().Text(DocumentStrings.Format(
                         "Doc_StockTake_Title", language, model.TakeDate.ToString("dd'/'MM'/'yyyy", culture)))
                     .FontSize(14f).Bold();
-                if (model.Status != StockTakeStatus.Completed)
+                if (model.Status != StockTakeStatus.Validated)
                 {
                     column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_StockTake_Draft", language))
                         .FontSize(8f).FontColor(DocumentTheme.TextSecondary);

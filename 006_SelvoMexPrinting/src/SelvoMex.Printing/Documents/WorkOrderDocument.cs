@@ -95,8 +95,11 @@ internal static class WorkOrderDocument
                         });
                 });
 
-                column.Item().PaddingTop(3, Unit.Millimetre)
-                    .Column(patient => DocumentScaffold.ComposePatientLine(patient, model.Patient, language));
+                if (model.Patient is not null)
+                {
+                    column.Item().PaddingTop(3, Unit.Millimetre)
+                        .Column(patient => DocumentScaffold.ComposePatientLine(patient, model.Patient, language));
+                }
 
                 column.Item().PaddingTop(3, Unit.Millimetre)
                     .Text(DocumentStrings.Get("Doc_WorkOrder_Work", language))

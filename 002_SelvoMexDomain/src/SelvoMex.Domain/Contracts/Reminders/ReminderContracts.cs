@@ -35,5 +35,8 @@ public enum SnoozeDuration
     OneDay = 3,
 
     /// <summary>"7 d".</summary>
-    SevenDays = 4
+    SevenDays = 4,
+
+    /// <summary>"7 d" (other name of <see cref="SevenDays"/>).</summary>
+    OneWeek = SevenDays
 }

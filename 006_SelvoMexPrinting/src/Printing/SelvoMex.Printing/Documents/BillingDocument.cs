@@ -199,7 +199,7 @@ internal static class BillingDocument
                     .FontSize(8)
                     .FontColor(DocumentTheme.TextSecondary);
             },
-            composeBody: false);
+            showAdvisoryFooter: false);
     }
 
     private static void CartoucheLine(ColumnDescriptor column, string labelKey, string value, Language language, bool latin)

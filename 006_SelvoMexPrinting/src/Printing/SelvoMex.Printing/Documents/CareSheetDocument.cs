@@ -42,7 +42,7 @@ internal static class CareSheetDocument
             payload.IsDuplicate,
             payload.IsTrial,
             showFiscalLine: false,
-            addressBlock: true,
+            showPageNumbers: true,
             column =>
             {
                 column.Spacing(3, Unit.Millimetre);
@@ -109,7 +109,7 @@ internal static class CareSheetDocument
                     .FontSize(8)
                     .FontColor(DocumentTheme.TextSecondary);
             },
-            composeBody: false);
+            showAdvisoryFooter: false);
     }
 
     private static void HeaderCell(TableCellDescriptor row, string key, Language language)

@@ -11,14 +11,14 @@ namespace SelvoMex.Printing.Documents;
 
 internal static class G50MirrorDocument
 {
-    private const Language FormLanguage = Language.Hebrew;
+    private const Language FormLanguage = Language.Fr;
 
     public static void Compose(IDocumentContainer container, DocumentPayloadDto payload, G50MirrorDocumentDto model, PrintHeaderModel header, byte[] logo)
     {
         var culture = DocumentTheme.CultureFor(FormLanguage);
 
         DocumentScaffold.ComposePage(container, PageSizes.A4, 15f, header, logo, FormLanguage,
-            payload.IsDuplicate, payload.IsTrial, drawBalanceSummary: true, drawDisclaimer: true, column =>
+            payload.IsDuplicate, payload.IsTrial, showFiscalLine: true, showPageNumbers: true, column =>
             {
                 column.Spacing(3f, Unit.Millimetre);
 
@@ -57,11 +57,11 @@ internal static class G50MirrorDocument
         {
             table.ColumnsDefinition(columns =>
             {
-                columns.ConstantColumn(28f, Unit.Millimetre); // קוד
-                columns.RelativeColumn(3f);                   // רובריקה
-                columns.ConstantColumn(32f, Unit.Millimetre); // בסיס
-                columns.ConstantColumn(16f, Unit.Millimetre); // שיעור
-                columns.ConstantColumn(32f, Unit.Millimetre); // סכום
+                columns.ConstantColumn(28f, Unit.Millimetre); // code
+                columns.RelativeColumn(3f);                   // rubrique
+                columns.ConstantColumn(32f, Unit.Millimetre); // base
+                columns.ConstantColumn(16f, Unit.Millimetre); // taux
+                columns.ConstantColumn(32f, Unit.Millimetre); // montant
             });
 
             table.Header(headerRow =>

@@ -306,7 +306,7 @@ public sealed partial class DbSeeder
     /// </summary>
     private async Task SeedDemoRemindersAsync(CancellationToken cancellationToken)
     {
-        if (_demoGraph is null || await _db.Reminders.AnyAsync(r => r.LinkedEntityType is null, cancellationToken))
+        if (_demoGraph is null || await _db.Reminders.AnyAsync(r => r.LinkedEntityType == null, cancellationToken))
         {
             LogDemoRemindersSkipped();
             return;
@@ -516,21 +516,21 @@ public sealed partial class DbSeeder
                 Material = spec.Material,
                 Shade = spec.Shade,
                 TeethFdi = spec.Teeth,
-                ImpressionDate = spec.Rest.ImpressionDaysAgo is { } impressionCreatedAgoDays
+                ImpressionDate = spec.ImpressionDaysAgo is { } impressionCreatedAgoDays
                     ? today.AddDays(-impressionCreatedAgoDays)
                     : null,
                 Cost = spec.Cost,
-                PromisedDate = today.AddDays(-spec.Rest.PromisedDaysAgo),
-                Status = spec.Rest.Status,
-                SentAt = spec.Rest.SentDaysAgo is { } sentDaysAgo ? today.AddDays(-sentDaysAgo) : null,
-                ReceivedAt = spec.Rest.ReceivedDaysAgo is { } receivedDaysAgo ? today.AddDays(-receivedDaysAgo) : null,
-                PlacedAt = spec.Rest.PlacedDaysAgo is { } placedDaysAgo ? today.AddDays(-placedDaysAgo) : null,
-                CancelReason = spec.Rest.Linkage.CancelReason,
-                CreatedAtUtc = today.AddDays(-spec.Rest.CreatedDaysAgo).ToDateTime(new TimeOnly(9, 30)).ToUniversalTime()
+                PromisedDate = today.AddDays(-spec.PromisedDaysAgo),
+                Status = spec.Status,
+                SentAt = spec.SentDaysAgo is { } sentDaysAgo ? today.AddDays(-sentDaysAgo) : null,
+                ReceivedAt = spec.ReceivedDaysAgo is { } receivedDaysAgo ? today.AddDays(-receivedDaysAgo) : null,
+                PlacedAt = spec.PlacedDaysAgo is { } placedDaysAgo ? today.AddDays(-placedDaysAgo) : null,
+                CancelReason = spec.CancelReason,
+                CreatedAtUtc = today.AddDays(-spec.CreatedDaysAgo).ToDateTime(new TimeOnly(9, 30)).ToUniversalTime()
             };
 
             // A linked order gets a paired lab expense.
-            if (spec.Rest.Linkage.IsLinked)
+            if (spec.IsLinked)
             {
                 if (!supplierMirrors.TryGetValue(spec.LaboratoryName, out var supplierMirror))
                 {
@@ -546,7 +546,7 @@ public sealed partial class DbSeeder
 
                 var expense = new ExpenseEntry
                 {
-                    EntryDate = today.AddDays(-spec.Rest.Linkage.ExpenseDaysAgo),
+                    EntryDate = today.AddDays(-spec.ExpenseDaysAgo),
                     Label = workOrder.Number,
                     AmountTtc = spec.Cost,
                     VatDeductible = 0m,

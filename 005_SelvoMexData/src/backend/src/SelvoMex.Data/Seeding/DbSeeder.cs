@@ -1,8 +1,6 @@
-using SelvoMex.Data.Catalog;
 using SelvoMex.Domain.Abstractions;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Domain.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace SelvoMex.Data.Seeding;
@@ -69,10 +67,10 @@ public sealed partial class DbSeeder
                 BirthDate = new DateOnly(today.Year - row.AgeYears, row.BirthMonth, row.BirthDay),
                 Phone = row.Phone,
                 // GetValueOrDefault maps the wilaya id to the seeded row by primary key.
-                Wilaya = wilayaById.GetValueOrDefault(row.Extra.WilayaId),
+                Wilaya = wilayaById.GetValueOrDefault(row.WilayaId),
                 Practitioner = anyPractitioner,
-                BloodType = row.Extra.BloodType,
-                Notes = row.Extra.Notes,
+                BloodType = row.BloodType,
+                Notes = row.Notes,
                 Barcode = barcode,
                 CreatedAtUtc = now,
             };
@@ -192,10 +190,9 @@ public sealed partial class DbSeeder
             patient.ToothRecords.Add(new ToothRecord
             {
                 Consultation = consultation,
-                ToothNumber = rawToothNumber,
+                FdiNumber = rawToothNumber,
                 State = state,
-                IsStandalone = isStandalone,
-                At = at,
+                RecordedAt = consultation.Date.ToDateTime(at),
                 CreatedAtUtc = now,
             });
             recordCount++;

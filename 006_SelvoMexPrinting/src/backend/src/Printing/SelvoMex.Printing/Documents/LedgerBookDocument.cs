@@ -26,7 +26,7 @@ internal static class LedgerBookDocument
 
         DocumentScaffold.ComposePage(
             container, PageSizes.A4, 15f, header, logo, language,
-            payload.IsDuplicate, payload.IsTrial, fiscalColumn: true, decimationColumn: true,
+            payload.IsDuplicate, payload.IsTrial, showFiscalLine: true, showPageNumbers: true,
             column =>
             {
                 // Pleine largeur, sans bordure : les règles des tableaux de section
@@ -55,11 +55,11 @@ internal static class LedgerBookDocument
                     {
                         table.ColumnsDefinition(columns =>
                         {
-                            columns.ConstantColumn(12);   // numéro d'ordre
-                            columns.ConstantColumn(20);   // date
+                            columns.ConstantColumn(12, Unit.Millimetre); // numéro d'ordre
+                            columns.ConstantColumn(20, Unit.Millimetre); // date
                             columns.RelativeColumn(3);    // libellé
                             columns.RelativeColumn(1.4f); // mode de paiement / catégorie
-                            columns.ConstantColumn(32);   // montant (colonne collée à droite)
+                            columns.ConstantColumn(32, Unit.Millimetre); // montant (colonne collée à droite)
                         });
 
                         static IContainer HeaderCell(TableCellDescriptor header) =>
@@ -137,13 +137,13 @@ internal static class LedgerBookDocument
                 column.Item().PaddingTop(8).AlignRight().Text(DocumentStrings.Format(
                         "Doc_Ledger_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
                     .FontSize(8).FontColor(DocumentTheme.TextSecondary);
-            }, repeatHeader: true);
+            }, showAdvisoryFooter: true);
     }
 
     private static string MethodKey(PaymentMethod method) => method switch
     {
         PaymentMethod.Card => "Doc_PaymentMethod_Card",
-        PaymentMethod.Check => "Doc_PaymentMethod_Cheque",
+        PaymentMethod.Cheque => "Doc_PaymentMethod_Cheque",
         PaymentMethod.BankTransfer => "Doc_PaymentMethod_BankTransfer",
         _ => "Doc_PaymentMethod_Cash",
     };

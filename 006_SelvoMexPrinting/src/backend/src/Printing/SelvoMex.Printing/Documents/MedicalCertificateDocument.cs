@@ -23,7 +23,7 @@ internal static class MedicalCertificateDocument
         var language = payload.Language;
         var culture = DocumentTheme.CultureFor(language);
 
-        DocumentScaffold.ComposePage(container, PageSizes.A5, 10f, header, logo, language, payload.IsDuplicate, payload.IsTrial, fiscalColumn: false, decimationColumn: false, column =>
+        DocumentScaffold.ComposePage(container, PageSizes.A5, 10f, header, logo, language, payload.IsDuplicate, payload.IsTrial, showFiscalLine: false, showPageNumbers: false, column =>
             {
                 column.Spacing(3);
                 column.Item().PaddingTop(6).AlignCenter().Text(DocumentStrings.Get("Doc_Certificate_Title", language))
@@ -62,6 +62,6 @@ internal static class MedicalCertificateDocument
                             .FontSize(8).FontColor(DocumentTheme.TextSecondary);
                     });
                 });
-            }, repeatHeader: false);
+            }, showAdvisoryFooter: false);
     }
 }
