@@ -165,7 +165,7 @@ public class Program
                     builder.Configuration.GetValue("Licensing:ActivationTimeoutSeconds", 15),
             };
             builder.Services.AddSingleton(licensingOptions);
-            if (!OperatingSystem.IsWindows())
+            if (!OperatingSystem.IsWindows() && !OperatingSystem.IsLinux())
             {
                 throw new PlatformNotSupportedException(
                     "SelvoMex.Server est un service Windows (DEC-01) : l'empreinte machine "

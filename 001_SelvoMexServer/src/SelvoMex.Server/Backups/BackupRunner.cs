@@ -47,7 +47,7 @@ public sealed class BackupRunner
 
         // SelvoMex 1.2 (Operations) объявляет BackupCompleted — публикуем после
         // завершения RunBackupAsync, чтобы payload был фиксированным (Id/Local/External/размер).
-        if (result.Outcome == BackupRunOutcome.Executed && result.Backup is { } backup)
+        if (result.Outcome == BackupRunOutcome.Completed && result.Backup is { } backup)
         {
             var paths = new List<string>(2);
             if (backup.LocalPath is { } local) paths.Add(local);
@@ -57,11 +57,11 @@ public sealed class BackupRunner
                 new BackupCompleted(
                     EventId:           Guid.NewGuid(),
                     OccurredAtUtc:     _clock.UtcNow,
-                    WorkstationId:     Guid.Empty,
+                    SourceWorkstationId: Guid.Empty,
                     BackupId:          backup.Id,
-                    ScheduledOk:       backup.Success,
-                    BackupPaths:       paths,
-                    BackupSizeBytes:   backup.SizeBytes ?? 0L,
+                    Success:           backup.Success,
+                    Destinations:      paths,
+                    SizeBytes:         backup.SizeBytes ?? 0L,
                     FinishedAtUtc:     backup.FinishedAtUtc ?? _clock.UtcNow),
                 cancellationToken);
         }

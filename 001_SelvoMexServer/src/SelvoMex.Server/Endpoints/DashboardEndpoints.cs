@@ -60,8 +60,8 @@ public static class DashboardEndpoints
         int queueWaiting = await db.WaitingQueueEntries
             .CountAsync(
                 e => e.EntryDate == today
-                     && (e.Status == WaitingQueueStatus.Waiting
-                         || e.Status == WaitingQueueStatus.CalledToRoom),
+                     && (e.Status == WaitingStatus.Waiting
+                         || e.Status == WaitingStatus.Called),
                 cancellationToken);
 
         var dayStart = today.ToDateTime(TimeOnly.MinValue);
@@ -74,7 +74,7 @@ public static class DashboardEndpoints
                 cancellationToken);
 
         var outstandingBalances = await db.Receivables
-            .Where(r => r.Status == ReceivableStatus.Pending
+            .Where(r => r.Status == ReceivableStatus.Open
                      || r.Status == ReceivableStatus.Partial)
             .Select(r => r.OutstandingBalance)
             .ToListAsync(cancellationToken);
@@ -152,7 +152,7 @@ public static class DashboardEndpoints
         };
 
         var fiscalDeadlineItems = await db.FiscalEvents
-            .Where(e => e.Status != FiscalEventStatus.Completed
+            .Where(e => e.Status != FiscalEventStatus.Done
                      && e.DueDate >= today)
             .OrderBy(e => e.DueDate)
             .Take(FiscalDeadlinesCount)

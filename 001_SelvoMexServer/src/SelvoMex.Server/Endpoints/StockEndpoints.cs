@@ -122,7 +122,7 @@ public static class StockEndpoints
 
     private static IResult ToResult<TValue>(StockOperationResult<TValue> result)
     {
-        if (result.Status != StockOperationStatus.Succeeded)
+        if (result.Status != StockOperationStatus.Success)
         {
             return StockProblemResults.ToProblem(result);
         }

@@ -14,7 +14,7 @@ public static class DocumentProblemResults
         {
             DocumentOperationStatus.NotFound => TypedResults.NotFound(),
             DocumentOperationStatus.Forbidden => ProblemResults.AccessDenied(),
-            DocumentOperationStatus.Validation => result.ErrorCode is not null
+            DocumentOperationStatus.Invalid => result.ErrorCode is not null
                 ? ProblemResults.Create(400, result.ErrorCode)
                 : TypedResults.BadRequest(),
             _ => TypedResults.StatusCode(StatusCodes.Status500InternalServerError)

@@ -17,15 +17,15 @@ public static class PrescriptionProblemResults
         {
             PrescriptionOperationStatus.NotFound => TypedResults.NotFound(),
             PrescriptionOperationStatus.Forbidden => ProblemResults.AccessDenied(),
-            PrescriptionOperationStatus.RequiresAcknowledgement => ProblemResults.Create(
+            PrescriptionOperationStatus.AllergyBlocked => ProblemResults.Create(
                 409,
                 result.ErrorCode ?? "ERR-M04-10",
                 new Dictionary<string, object>(StringComparer.Ordinal)
                 {
                     [AlertsExtensionKey] = result.Alerts
                 }),
-            PrescriptionOperationStatus.Conflict => ProblemResults.Create(409, result.ErrorCode ?? "ERR-M04-09"),
-            PrescriptionOperationStatus.Validation => result.ErrorCode is not null
+            PrescriptionOperationStatus.Locked => ProblemResults.Create(409, result.ErrorCode ?? "ERR-M04-09"),
+            PrescriptionOperationStatus.Invalid => result.ErrorCode is not null
                 ? ProblemResults.Create(400, result.ErrorCode)
                 : TypedResults.BadRequest(),
             _ => TypedResults.StatusCode(StatusCodes.Status500InternalServerError)

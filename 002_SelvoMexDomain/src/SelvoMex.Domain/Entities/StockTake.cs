@@ -11,4 +11,6 @@ public class StockTake
     public DateOnly TakeDate { get; set; }
     public StockTakeStatus Status { get; set; }
     public string? Notes { get; set; }
+    public DateTime? UpdatedAtUtc { get; set; }
+    public int? UpdatedByUserId { get; set; }
 }

@@ -31,5 +31,20 @@ public enum AccessLevel
     Create = Write,
 
     /// <summary>Saisie (other name of <see cref="Write"/>).</summary>
-    Entry = Write
+    Entry = Write,
+
+    /// <summary>Consultation (other name of <see cref="Read"/>).</summary>
+    View = Read,
+
+    /// <summary>Modification (other name of <see cref="Write"/>).</summary>
+    Edit = Write,
+
+    /// <summary>Enregistrement (other name of <see cref="Write"/>).</summary>
+    Save = Write,
+
+    /// <summary>Gestion des référentiels (other name of <see cref="Write"/>).</summary>
+    Maintenance = Write,
+
+    /// <summary>Gestion des dossiers (other name of <see cref="Write"/>).</summary>
+    RecordManagement = Write
 }

@@ -13,5 +13,11 @@ public enum BackupTrigger
     AfterCashClosure = 3,
 
     /// <summary>Started when the service shut down.</summary>
-    ServiceShutdown = 4
+    ServiceShutdown = 4,
+
+    /// <summary>Started when a user logged in (skipped once a backup succeeded that day).</summary>
+    Login = 5,
+
+    /// <summary>Started when the application closed (skipped once a backup succeeded that day).</summary>
+    Exit = 6
 }

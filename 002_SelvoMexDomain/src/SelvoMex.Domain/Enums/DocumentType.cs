@@ -64,5 +64,8 @@ public enum DocumentType
     StockPeriodReport = 20,
 
     /// <summary>Report.</summary>
-    Report = 21
+    Report = 21,
+
+    /// <summary>Laboratory work order (other name of <see cref="WorkOrderDoc"/>).</summary>
+    WorkOrder = WorkOrderDoc
 }

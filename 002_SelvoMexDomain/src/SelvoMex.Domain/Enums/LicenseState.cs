@@ -25,5 +25,20 @@ public enum LicenseState
     TrialExpired = 7,
 
     /// <summary>Disabled.</summary>
-    Disabled = 8
+    Disabled = 8,
+
+    /// <summary>Suspended.</summary>
+    Suspended = 9,
+
+    /// <summary>Revoked.</summary>
+    Revoked = 10,
+
+    /// <summary>Demonstration installation.</summary>
+    Demo = 11,
+
+    /// <summary>Licence check turned off for development.</summary>
+    DevelopmentBypass = 12,
+
+    /// <summary>Free tier over.</summary>
+    FreeTierExpired = 13
 }

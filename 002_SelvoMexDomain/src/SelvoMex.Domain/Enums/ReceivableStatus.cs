@@ -16,5 +16,14 @@ public enum ReceivableStatus
     WrittenOff = 4,
 
     /// <summary>Past due.</summary>
-    Overdue = 5
+    Overdue = 5,
+
+    /// <summary>Nothing paid yet (other name of <see cref="Open"/>).</summary>
+    Unpaid = Open,
+
+    /// <summary>Partly paid (other name of <see cref="PartiallyPaid"/>).</summary>
+    Partial = PartiallyPaid,
+
+    /// <summary>Paid in full (other name of <see cref="Settled"/>).</summary>
+    Paid = Settled
 }

@@ -34,5 +34,8 @@ public enum ReminderCategory
     EcheanceAVenir = Tax,
 
     /// <summary>Private reminder, seen by the administrator and the accountant only.</summary>
-    Private = 7
+    Private = 7,
+
+    /// <summary>Stock lot reaching its expiry date.</summary>
+    StockExpiry = 8
 }

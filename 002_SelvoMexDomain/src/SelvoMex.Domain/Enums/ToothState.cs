@@ -49,5 +49,8 @@ public enum ToothState
     RemovableProsthesis = 13,
 
     /// <summary>Pits and fissures sealed.</summary>
-    Sealed = 14
+    Sealed = 14,
+
+    /// <summary>Carries an orthodontic appliance.</summary>
+    Orthodontics = 15
 }

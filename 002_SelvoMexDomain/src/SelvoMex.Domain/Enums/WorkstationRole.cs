@@ -10,5 +10,8 @@ public enum WorkstationRole
     Doctor = 2,
 
     /// <summary>Any other station.</summary>
-    Other = 3
+    Other = 3,
+
+    /// <summary>Reception desk (other name of <see cref="Reception"/>).</summary>
+    Receptionniste = Reception
 }

@@ -31,5 +31,35 @@ public enum ReportCode
     Rpt09 = 9,
 
     /// <summary>Report 10.</summary>
-    Rpt10 = 10
+    Rpt10 = 10,
+
+    /// <summary>Chiffre d'affaires (other name of <see cref="Rpt01"/>).</summary>
+    Revenue = Rpt01,
+
+    /// <summary>Dépenses (other name of <see cref="Rpt02"/>).</summary>
+    Expenses = Rpt02,
+
+    /// <summary>Bénéfice (other name of <see cref="Rpt03"/>).</summary>
+    Profit = Rpt03,
+
+    /// <summary>Nouveaux patients (other name of <see cref="Rpt04"/>).</summary>
+    NewPatients = Rpt04,
+
+    /// <summary>Répartition des actes (other name of <see cref="Rpt05"/>).</summary>
+    ActMix = Rpt05,
+
+    /// <summary>Rendez-vous manqués (other name of <see cref="Rpt06"/>).</summary>
+    NoShows = Rpt06,
+
+    /// <summary>Actes les plus pratiqués (other name of <see cref="Rpt07"/>).</summary>
+    TopActs = Rpt07,
+
+    /// <summary>Impayés (other name of <see cref="Rpt08"/>).</summary>
+    Receivables = Rpt08,
+
+    /// <summary>Activité laboratoire (other name of <see cref="Rpt09"/>).</summary>
+    LabActivity = Rpt09,
+
+    /// <summary>Consommation du stock (other name of <see cref="Rpt10"/>).</summary>
+    StockUsage = Rpt10
 }

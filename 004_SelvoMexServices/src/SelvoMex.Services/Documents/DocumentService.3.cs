@@ -23,8 +23,8 @@ public sealed partial class DocumentService : IDocumentService
     {
         return type switch
         {
-            DocumentType.CareReceipt or DocumentType.OdontogramDiagram => sourceId,
-            DocumentType.PrivateReceipt
+            DocumentType.CareSheet or DocumentType.DebtorStatement => sourceId,
+            DocumentType.PaymentTicket
                 => await _db.Payments.AsNoTracking()
                     .Where(p => p.Id == sourceId)
                     .Select(p => (int?)p.PatientId)
@@ -34,12 +34,12 @@ public sealed partial class DocumentService : IDocumentService
                     .Where(p => p.Id == sourceId)
                     .Select(p => (int?)p.PatientId)
                     .FirstOrDefaultAsync(cancellationToken),
-            DocumentType.AppointmentNotice
+            DocumentType.AppointmentTicket
                 => await _db.Appointments.AsNoTracking()
                     .Where(a => a.Id == sourceId)
                     .Select(a => (int?)a.PatientId)
                     .FirstOrDefaultAsync(cancellationToken),
-            DocumentType.CareSheet
+            DocumentType.MedicalCertificate
                 => await _db.Consultations.AsNoTracking()
                     .Where(c => c.Id == sourceId)
                     .Select(c => (int?)c.PatientId)
@@ -49,7 +49,7 @@ public sealed partial class DocumentService : IDocumentService
                     .Where(q => q.Id == sourceId)
                     .Select(q => (int?)q.PatientId)
                     .FirstOrDefaultAsync(cancellationToken),
-            DocumentType.ProtheticInvoice
+            DocumentType.Invoice
                 => await _db.Invoices.AsNoTracking()
                     .Where(i => i.Id == sourceId)
                     .Select(i => (int?)i.PatientId)
@@ -69,7 +69,7 @@ public sealed partial class DocumentService : IDocumentService
     /// Destinataire du document : nom complet, code-barres et âge à la date donnée
     /// (en années, complété des mois avant le premier anniversaire).
     /// </summary>
-    private static DocumentPatientDto BuildPatientCore(Patient patient, DateOnly today)
+    internal static DocumentPatientDto BuildPatientCore(Patient patient, DateOnly today)
     {
         int? ageYears = null;
         int? ageMonths = null;

@@ -1,5 +1,4 @@
 using SelvoMex.Data;
-using SelvoMex.Domain.Constants;
 using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Settings;
 using SelvoMex.Domain.Entities;
@@ -47,14 +46,14 @@ public sealed partial class DocumentService : IDocumentService
             .ToListAsync(cancellationToken))
             .Where(c => c.Acts.Count > 0)
             .ToList();
-        if (rows.Count == 0) return new DocumentOperationResult<DocumentPayloadDto>(DocumentOperationStatus.Invalid, errorCode: "ERR-M05-02");
+        if (rows.Count == 0) return new DocumentOperationResult<DocumentPayloadDto>(DocumentOperationStatus.Invalid, ErrorCode: "ERR-M05-02");
 
         var dto = new CareSheetDocumentDto(
             patient.Id,
             BuildPatient(patient),
             from,
             to,
-            rows.Select(c => new CareSheetConsultationDto(c.Date, c.Acts.Select(a => new CareSheetActDto(a.LabelFr, a.LabelAr, a.ToothNumber)).ToList())).ToList(),
+            rows.Select(c => new CareSheetConsultationDto(c.Date, c.Acts.Select(a => new CareSheetActDto(new LocalizedLabel(a.LabelFr, a.LabelAr), a.ToothNumber, null)).ToList())).ToList(),
             _clock.Today);
         return Ok(new DocumentPayloadDto(
             DocumentType.CareSheet,

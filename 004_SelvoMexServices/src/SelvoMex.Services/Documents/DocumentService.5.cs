@@ -1,14 +1,12 @@
-using SelvoMex.Domain.Contracts.Catalog;
 using SelvoMex.Domain.Enums;
 using SelvoMex.Services.Expenses;
 using SelvoMex.Services.Fiscal;
+using SelvoMex.Services.Payments;
 using Microsoft.EntityFrameworkCore;
 using s = SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Fiscal;
-using SelvoMex.Domain.Contracts.Identity;
 using SelvoMex.Domain.Contracts.Imaging;
-using SelvoMex.Domain.Contracts.LabTests;
 using SelvoMex.Domain.Contracts.Patients;
 using SelvoMex.Domain.Contracts.Reports;
 using SelvoMex.Domain.Contracts.Settings;
@@ -49,7 +47,7 @@ public sealed partial class DocumentService : IDocumentService
             _clock.Today);
 
         return Ok(new DocumentPayloadDto(
-            DocumentType.CasnosSheet, language,
+            DocumentType.CasnosSheet, language, null,
             IsDuplicate: isDuplicate, DocumentId: documentId, Cabinet: cabinet,
             CasnosSheet: model));
     }

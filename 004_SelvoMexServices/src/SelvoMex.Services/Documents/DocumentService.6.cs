@@ -41,7 +41,7 @@ public sealed partial class DocumentService : IDocumentService
         long settled = await ReceivableLedger.SumPaidCtsAsync(this._db, patientId, cancellationToken)
             + ReceivableLedger.ToCts(receivable.WrittenOffAmount);
         IReadOnlyList<ReceivableMath.ActCoverage> coverage = ReceivableMath.ImputeFifo(
-            acts.Select(a => new ReceivableMath.BillableAct(a.Id, a.Date, ReceivableLedger.ToCts(a.Fee))),
+            acts.Select(a => new ReceivableMath.BillableAct(a.Id, a.Date, ReceivableLedger.ToCts(a.Fee), null)),
             settled);
         IReadOnlyDictionary<int, LocalizedLabel>? labels = acts.ToDictionary(
             a => a.Id, a => new LocalizedLabel(a.FrLabel, a.ArLabel));
@@ -49,13 +49,9 @@ public sealed partial class DocumentService : IDocumentService
         IReadOnlyList<DebtorStatementActDto> outstandingActs = [.. coverage
             .Where(c => !c.IsSettled)
             .Select(c => new DebtorStatementActDto(
-                c.ActId,
-                c.Date.ToDateTime(TimeOnly.MinValue),
-                c.FeeCts / 100m,
-                c.UncoveredCts / 100m,
-                c.AgeDays,
-                c.AgeBucket,
-                labels is not null && labels.TryGetValue(c.ActId, out LocalizedLabel? label) ? label : null))];
+                c.Act.Date,
+                labels is not null && labels.TryGetValue(c.Act.ActId, out LocalizedLabel? label) ? label : null,
+                c.RemainingCts))];
 
         DateTime? lastPaymentAt = await this._db.Payments.AsNoTracking()
             .Where(p => p.PatientId == patientId && p.ReversalOfPaymentId == null)
@@ -66,13 +62,13 @@ public sealed partial class DocumentService : IDocumentService
         var document = new DebtorStatementDocumentDto(
             PatientId: patient.Id,
             Patient: this.BuildPatient(patient),
-            OutstandingActs: outstandingActs,
-            OutstandingBalanceCts: outstanding,
+            UnsettledActs: outstandingActs,
+            TotalDueCts: outstanding,
             LastPaymentAt: lastPaymentAt,
             Installments: await this.LoadStatementInstallmentsAsync(receivable.Id, cancellationToken),
-            Today: this._clock.Today);
+            IssuedOn: this._clock.Today);
 
         return Ok(new DocumentPayloadDto(
-            DocumentType.DebtorStatement, language, number, isDuplicate, documentId, cabinet, Debtors: document));
+            DocumentType.DebtorStatement, language, number, isDuplicate, documentId, cabinet, DebtorStatement: document));
     }
 }

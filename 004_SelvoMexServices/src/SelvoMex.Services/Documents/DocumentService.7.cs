@@ -3,7 +3,6 @@ using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Settings;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Domain.Errors;
 using SelvoMex.Services.Expenses;
 using Microsoft.EntityFrameworkCore;
 
@@ -60,7 +59,7 @@ public sealed partial class DocumentService : IDocumentService
 
         var recetteLines = recettes
             .Select((r, index) => new LedgerLineDto(
-                index + 1, r.EntryDate, r.Label, r.Method, AmountCts: ExpenseLedger.ToCts(r.Amount)))
+                index + 1, r.EntryDate, r.Label, r.Method, null, AmountCts: ExpenseLedger.ToCts(r.Amount)))
             .ToList();
 
         var depenseLines = dépenses
@@ -76,13 +75,13 @@ public sealed partial class DocumentService : IDocumentService
         var data = new LedgerBookDocumentDto(
             year, month, isPeriodClosed,
             recetteLines,
-            RecettesTotalCts: recetteLines.Sum(l => l.AmountCts),
+            RevenueTotalCts: recetteLines.Sum(l => l.AmountCts),
             depenseLines,
-            DepensesTotalCts: depenseLines.Sum(l => l.AmountCts),
-            GeneratedOn: _clock.Today);
+            ExpenseTotalCts: depenseLines.Sum(l => l.AmountCts),
+            IssuedOn: _clock.Today);
 
         return Ok(new DocumentPayloadDto(
-            DocumentType.LedgerBook, language, ModeLibelle: null, isDuplicate, documentId,
+            DocumentType.LedgerBook, language, Number: null, isDuplicate, documentId,
             cabinet, LedgerBook: data));
     }
 }

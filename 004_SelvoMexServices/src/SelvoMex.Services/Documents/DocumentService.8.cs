@@ -9,7 +9,7 @@ namespace SelvoMex.Services.Documents;
 
 public sealed partial class DocumentService : IDocumentService
 {
-    public async Task<DocumentOperationResult> StoreArchiveCopyAsync(
+    public async Task<DocumentOperationResult> SaveArchiveAsync(
         int documentId,
         Stream content,
         DocumentActionContext context,

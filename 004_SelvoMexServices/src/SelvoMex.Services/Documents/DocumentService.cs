@@ -13,28 +13,14 @@ using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
 using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Appointments;
-using SelvoMex.Domain.Contracts.Practitioners;
-using SelvoMex.Domain.Contracts.Catalog;
 using SelvoMex.Domain.Contracts.Payments;
 using SelvoMex.Domain.Contracts.Patients;
-using SelvoMex.Domain.Contracts.Finance;
-using SelvoMex.Domain.Contracts.Inventory;
-using SelvoMex.Domain.Contracts.Payroll;
-using SelvoMex.Domain.Contracts.Casnos;
 using SelvoMex.Domain.Contracts.Settings;
 using SelvoMex.Services.Settings;
 using SelvoMex.Services.Licensing;
 using SelvoMex.Services.Appointments;
-using SelvoMex.Services.Practitioners;
-using SelvoMex.Services.Catalog;
 using SelvoMex.Services.Payments;
 using SelvoMex.Services.Patients;
-using SelvoMex.Services.Debtors;
-using SelvoMex.Services.Finance;
-using SelvoMex.Services.Inventory;
-using SelvoMex.Services.Payroll;
-using SelvoMex.Services.Casnos;
-using SelvoMex.Services.Dashboard;
 using Microsoft.Extensions.Logging;
 
 namespace SelvoMex.Services.Documents;
@@ -73,12 +59,24 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
 
     private static readonly DeclarationType[] MirrorableDeclarationTypes;
 
+    /// <summary>Aperçu sans effet de bord : aucun numéro consommé, aucune ligne enregistrée.</summary>
+    public async Task<DocumentOperationResult<DocumentPayloadDto>> BuildPreviewAsync(
+        DocumentPreviewRequest request, CancellationToken cancellationToken, DocumentActionContext? context = null)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (IsFiscalType(request.Type) && context?.Role != UserRole.Doctor)
+            return new DocumentOperationResult<DocumentPayloadDto>(DocumentOperationStatus.Forbidden, null, null, null);
+
+        return await BuildAsync(request.Type, request.SourceId, request.Language, request.Parameters,
+            null, null, false, cancellationToken);
+    }
+
     public async Task<DocumentOperationResult<DocumentEmissionResultDto>> EmitAsync(
         DocumentEmissionRequest request, DocumentActionContext context, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(context);
-        if (IsFiscalType(request.Type) && context.Role != UserRole.Practitioner)
+        if (IsFiscalType(request.Type) && context.Role != UserRole.Doctor)
             return new DocumentOperationResult<DocumentEmissionResultDto>(DocumentOperationStatus.Forbidden, null, null, null);
 
         var preview = await BuildAsync(request.Type, request.SourceId, request.Language, request.Parameters,
@@ -206,11 +204,11 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
             case DocumentType.MedicalCertificate:
                 return await BuildCertificateAsync(sourceId, language, parameters, number, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.CareSheet:
-                return await BuildCareSheetAsync(sourceId, language, parameters, number, documentId, isDuplicate, cabinet, cancellationToken);
+                return await BuildCareSheetAsync(sourceId, parameters, language, number, isDuplicate, documentId, cabinet, cancellationToken);
             case DocumentType.PaymentTicket:
                 return await BuildPaymentTicketAsync(sourceId, language, number, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.DebtorStatement:
-                return await BuildDebtorStatementAsync(sourceId, language, number, documentId, isDuplicate, cabinet, cancellationToken);
+                return await CreateStatementAsync(sourceId, language, number, isDuplicate, documentId, cabinet, cancellationToken);
             case DocumentType.Quote:
                 return await BuildQuoteAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.Invoice:
@@ -218,17 +216,17 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
             case DocumentType.WorkOrder:
                 return await BuildWorkOrderAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.StockTakeReport:
-                return await BuildStockTakeReportAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
+                return await GenerateSkspStockTakeReportAsync(sourceId, language, isDuplicate, documentId, cabinet, cancellationToken);
             case DocumentType.StockPeriodReport:
                 return await BuildStockPeriodReportAsync(language, parameters, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.LedgerBook:
-                return await BuildLedgerBookAsync(language, parameters, documentId, isDuplicate, cabinet, cancellationToken);
+                return await BuildLedgerBook(parameters, language, isDuplicate, documentId, cabinet, cancellationToken);
             case DocumentType.G50Mirror:
                 return await BuildG50MirrorAsync(sourceId, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.Payslip:
                 return await BuildPayslipAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.CasnosSheet:
-                return await BuildCasnosSheetAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
+                return await BuildCasnosSheetAsync(sourceId, language, cancellationToken, isDuplicate, documentId, cabinet);
             default:
                 return new DocumentOperationResult<DocumentPayloadDto>(DocumentOperationStatus.NotFound, null, null, null);
         }
@@ -279,16 +277,4 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
             cabinet, null, body, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
             false));
     }
-
-    [LoggerMessage(EventId = 9101, Level = LogLevel.Information,
-        Message = "Document {Type} emis ({DocumentId}, nr {Number}).")]
-    private partial void LogDocumentEmitted(DocumentType type, int documentId, string number);
-
-    [LoggerMessage(EventId = 9103, Level = LogLevel.Information,
-        Message = "Arhiva {DocumentId} stocată.")]
-    private partial void LogArchiveStored(int documentId);
-
-    [LoggerMessage(EventId = 9104, Level = LogLevel.Warning,
-        Message = "Arhiva {DocumentId} indisponibilă: refăcută la cerere.")]
-    private partial void LogArchiveUnavailable(int documentId);
 }

@@ -11,7 +11,7 @@ namespace SelvoMex.Services.Expenses;
 /// </summary>
 public sealed partial class ExpenseService : IExpenseService
 {
-    public async Task<IReadOnlyList<PendingRecurrenceDto>> ListPendingRecurrencesAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<PendingRecurrenceDto>> GetPendingRecurrencesAsync(CancellationToken cancellationToken = default)
     {
         var today = _clock.Today;
 
@@ -42,63 +42,5 @@ public sealed partial class ExpenseService : IExpenseService
             .OrderBy(p => p.DueDate)
             .ThenBy(p => p.ReminderId));
         return result;
-    }
-
-    public async Task<IReadOnlyList<SupplierDto>> ListSuppliersAsync(bool includeInactive = false, CancellationToken cancellationToken = default)
-    {
-        var suppliers = await _db.Suppliers.AsNoTracking()
-            .Where(s => includeInactive || s.IsActive)
-            .OrderBy(s => s.Name)
-            .ToListAsync(cancellationToken);
-
-        var counts = await _db.ExpenseEntries
-            .Where(e => e.SupplierId != null)
-            .GroupBy(e => e.SupplierId!.Value)
-            .Select(g => new { SupplierId = g.Key, LineCount = g.Count() })
-            .ToDictionaryAsync(g => g.SupplierId, g => g.LineCount, cancellationToken);
-
-        var result = new List<SupplierDto>();
-        result.AddRange(suppliers.Select(s => new SupplierDto(
-            s.Id,
-            s.Name,
-            s.Siret,
-            s.Website,
-            s.ContactEmail,
-            s.ContactPhone,
-            s.AddressLine1,
-            s.AddressLine2,
-            s.PostalCode,
-            s.City,
-            s.CountryCode,
-            s.PaymentIban,
-            s.PaymentBic,
-            s.DefaultVatRateId,
-            s.IsActive,
-            counts.GetValueOrDefault(s.Id))));
-        return result;
-    }
-
-    public async Task<ExpenseDetailDto?> GetDetailAsync(int expenseId, CancellationToken cancellationToken = default)
-    {
-        var rows = await ListAsync(new ExpenseListQueryDto { ExpenseId = expenseId }, cancellationToken);
-        var row = rows.Count == 0 ? null : rows[0];
-        if (row is null)
-        {
-            return null;
-        }
-
-        var attachments = await _db.ExpenseAttachments.AsNoTracking()
-            .Where(a => a.ExpenseEntryId == expenseId)
-            .OrderBy(a => a.Id)
-            .Select(a => new ExpenseAttachmentDto(
-                a.Id,
-                a.FileName,
-                a.MimeType,
-                a.SizeBytes,
-                a.Sha256,
-                _storage.IsPresent(a)))
-            .ToListAsync(cancellationToken);
-
-        return new ExpenseDetailDto(row, attachments);
     }
 }

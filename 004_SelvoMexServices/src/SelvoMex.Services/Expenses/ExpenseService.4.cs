@@ -41,10 +41,10 @@ public sealed partial class ExpenseService : IExpenseService
             .Select(r => new ExpenseRowDto(
                 r.Id,
                 r.EntryDate,
-                r.Label,
-                r.PieceRef,
-                r.AmountTtc,
-                r.VatDeductible,
+                r.Label ?? string.Empty,
+                r.PieceRef ?? string.Empty,
+                ExpenseLedger.ToCts(r.AmountTtc),
+                ExpenseLedger.ToCts(r.VatDeductible),
                 r.ExpenseCategoryId,
                 r.CategoryLabel,
                 r.SupplierId,
@@ -52,9 +52,8 @@ public sealed partial class ExpenseService : IExpenseService
                 r.IsDeductible,
                 r.IsLocked,
                 r.IsReversal,
-                Editable: false,
-                AttachmentCount: Documents.DocumentAttachmentService.CountOrZero(attachmentCounts, r.Id),
-                HasLabPayment: labIds.Contains(r.Id)))
+                IsFromLab: labIds.Contains(r.Id),
+                AttachmentCount: attachmentCounts.GetValueOrDefault(r.Id)))
             .OrderByDescending(r => r.EntryDate)
             .ThenByDescending(r => r.Id)
             .ToList();

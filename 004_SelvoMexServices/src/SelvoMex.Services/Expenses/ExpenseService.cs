@@ -22,6 +22,35 @@ public sealed partial class ExpenseService : IExpenseService
 
     private static readonly JsonSerializerOptions AuditJsonOptions = new(JsonSerializerDefaults.Web);
 
+    /// <summary>Type propriétaire des pièces jointes d'une dépense (cf. <see cref="ExpenseAttachmentService"/>).</summary>
+    private const string ExpenseOwnerType = "ExpenseEntry";
+
+    /// <summary>Catégorie système des dotations aux amortissements.</summary>
+    private const string DepreciationCategoryLabel = "Amortissements";
+
+    /// <summary>Catégorie système des bons de laboratoire (RG-M08-016).</summary>
+    private const string LabCategoryLabel = "Laboratoire (prothèses)";
+
+    /// <summary>Catégorie d'attente « À reclasser » comptée par le journal.</summary>
+    private const string ReclassifyCategoryLabel = "À reclasser";
+
+    /// <summary><see cref="Reminder.LinkedEntityType"/> des rappels de récurrence.</summary>
+    private const string RecurrenceLinkType = "RecurringExpenseTemplate";
+
+    /// <summary>Code M02 du seuil d'immobilisation, en dinars.</summary>
+    private const string FixedAssetThresholdCode = "IMMO_SEUIL";
+
+    private readonly SelvoMexDbContext _db;
+    private readonly IClock _clock;
+    private readonly ILogger<ExpenseService> _logger;
+
+    public ExpenseService(SelvoMexDbContext db, IClock clock, ILogger<ExpenseService> logger)
+    {
+        _db = db;
+        _clock = clock;
+        _logger = logger;
+    }
+
     /// <summary>Catégories que l'on ne peut pas désactiver : la ligne du laboratoire (RG-M08-016),
     /// la catégorie des dotations aux amortissements et la file « À reclasser » du rapport P&amp;L.</summary>
     private static readonly string[] UndeactivatableCategories =

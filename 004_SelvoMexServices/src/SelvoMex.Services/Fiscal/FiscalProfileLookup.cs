@@ -26,6 +26,6 @@ public static class FiscalProfileLookup
     /// <summary>True only when the selected fiscal profile is RETA and explicitly VAT-liable.</summary>
     public static Task<bool> IsVatLiableAsync(SelvoMexDbContext db, DateOnly date, CancellationToken cancellationToken = default) =>
         EffectiveAt(db, date).AsNoTracking()
-            .Select(p => p.Regime == FiscalRegime.Reta && p.IsVatLiable)
+            .Select(p => p.Regime == TaxRegime.Real && p.IsVatLiable)
             .FirstOrDefaultAsync(cancellationToken);
 }

@@ -7,5 +7,6 @@ public enum ImagingOperationStatus
 	Invalid = 2,
 	NotFound = 3,
 	Forbidden = 4,
-	Conflict = 5
+	Conflict = 5,
+	Validation = Invalid
 }

@@ -12,5 +12,14 @@ public enum PatientOperationStatus
 	Forbidden = 5,
 
 	/// <summary>The entity changed since it was read - reload and retry.</summary>
-	Conflict = 6
+	Conflict = 6,
+
+	/// <summary>Other name of <see cref="Success"/>.</summary>
+	Ok = Success,
+
+	/// <summary>Other name of <see cref="Invalid"/>.</summary>
+	Validation = Invalid,
+
+	/// <summary>Other name of <see cref="DuplicateDetected"/>.</summary>
+	Duplicate = DuplicateDetected
 }

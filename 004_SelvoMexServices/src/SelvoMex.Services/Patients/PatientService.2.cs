@@ -1,6 +1,4 @@
 using SelvoMex.Data;
-using SelvoMex.Data.Caching;
-using SelvoMex.Domain.Administration;
 using SelvoMex.Domain.Clinical;
 using SelvoMex.Domain.Contracts.Patients;
 using SelvoMex.Domain.Entities;
@@ -40,9 +38,9 @@ public sealed partial class PatientService : IPatientService
             var current = currentByFdi.GetValueOrDefault(fdi);
             teeth.Add(new ToothStateDto(
                 FdiNumber: fdi,
-                CurrentState: current?.State ?? ToothState.Healthy,
-                LastRecordedAt: current?.RecordedAt,
-                LastActLabelFr: labels.GetValueOrDefault(fdi)));
+                State: current?.State ?? ToothState.Healthy,
+                RecordedAt: current?.RecordedAt,
+                LastActLabel: labels.GetValueOrDefault(fdi)));
         }
 
         return new OdontogramDto(patientId, teeth);

@@ -41,18 +41,20 @@ public sealed partial class PatientService : IPatientService
                 r.Id,
                 r.LastName,
                 r.FirstName,
-                BuildDemographicsLine(r.Gender, r.BirthDate, r.IsBirthDateEstimated, today),
+                r.Gender,
+                ComputeAgeYears(r.BirthDate, today),
+                r.IsBirthDateEstimated,
                 r.Phone,
                 r.Barcode,
                 ToCts(r.OutstandingBalance),
                 r.CreatedAtUtc,
-                r.HasCriticalAlert))
+                r.HasCriticalHistory))
             .ToList();
 
         return new PagedResult<PatientListItemDto>(items, total);
     }
 
-    public async Task<IReadOnlyList<DentalActDto>> ListActiveDentalActsAsync(
+    public async Task<IReadOnlyList<DentalActDto>> SearchDentalActsAsync(
         string? query, CancellationToken cancellationToken = default)
     {
         var q = _db.DentalActs.AsNoTracking().Where(a => a.IsActive);

@@ -4,14 +4,6 @@ namespace SelvoMex.Services.Patients;
 
 public sealed partial class PatientService
 {
-    private sealed partial record DentalActRow
-    {
-        public string? LabelFr { get; init; }
-        public string? LabelAr { get; init; }
-        public ActCategory Category { get; init; }
-        public decimal Price { get; init; }
-    }
-
     private sealed record ConsultationValidation(string? ErrorCode, Dictionary<int, long> CatalogPricesCts);
 
     private sealed record ConsultationSnapshot(DateOnly Date, int PractitionerId, string Reason, int? CausalToothNumber, string Observation);

@@ -2,10 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using SelvoMex.Data;
 using SelvoMex.Domain.Abstractions;
-using SelvoMex.Domain.Account;
-using SelvoMex.Domain.Audit;
 using SelvoMex.Domain.Contracts.Patients;
-using SelvoMex.Domain.Catalog;
 using SelvoMex.Domain.Clinical;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
@@ -89,60 +86,6 @@ namespace SelvoMex.Services.Patients
             var dto = new ToothStateDto(fdiNumber, request.State, recordedAt,
                 lastActs.GetValueOrDefault(fdiNumber));
             return new PatientOperationResult<ToothStateDto>(PatientOperationStatus.Success, dto);
-        }
-
-        /// <summary>Search configured dental acts by name or abbreviation.</summary>
-        public async Task<IReadOnlyList<DentalActDto>> SearchDentalActsAsync(
-            string? query,
-            CancellationToken cancellationToken = default)
-        {
-            var actsQuery = _db.DentalActs.Where(c => !c.IsArchived);
-
-            var term = query?.Trim();
-            if (string.IsNullOrEmpty(term))
-            {
-                actsQuery = actsQuery.Where(c => c.IsActive);
-            }
-            else
-            {
-                var escaped = EscapeLikePattern(term);
-                var contains = $"%{escaped}%";
-                actsQuery = actsQuery.Where(c =>
-                    EF.Functions.ILike(c.Name, contains) ||
-                    EF.Functions.ILike(c.Abbreviation, contains));
-            }
-
-            var acts = await actsQuery
-                .OrderByDescending(c => c.UsageCount)
-                .ThenBy(c => c.Name)
-                .Take(50)
-                .AsNoTracking()
-                .Select(c => new DentalActRow(c.Id, c.Name, c.Abbreviation, c.DefaultFee, c.VatRateId, c.UsageCount))
-                .ToListAsync(cancellationToken);
-
-            return acts
-                .Select(c => ToDentalActDto(c, idleOverride: null))
-                .OrderByDescending(d => d.IsOften)
-                .ThenByDescending(d => d.UsageCount)
-                .ThenBy(d => d.Name)
-                .Take(50)
-                .ToList();
-        }
-
-        /// <summary>List practitioners shown when recording a consultation.</summary>
-        public async Task<IReadOnlyList<PractitionerDto>> GetPractitionersAsync(CancellationToken cancellationToken = default)
-        {
-            var users = await _db.Users
-                .Where(u => u.IsActive &&
-                            (u.Role == UserRole.Practitioner ||
-                             u.Role == UserRole.AespPractitioner ||
-                             u.Role == UserRole.PartnerPractitioner))
-                .OrderBy(u => u.DisplayName)
-                .AsNoTracking()
-                .Select(u => new UserSummaryRow(u.Id, u.DisplayName))
-                .ToListAsync(cancellationToken);
-
-            return users.Select(u => new PractitionerDto(u.Id, u.DisplayName)).ToList();
         }
 
         /// <summary>Compute age in whole years between birth date and today.</summary>
@@ -274,57 +217,6 @@ namespace SelvoMex.Services.Patients
                 (p.Notes != null && EF.Functions.ILike(SelvoMexDbFunctions.Unaccent(p.Notes), SelvoMexDbFunctions.Unaccent(contains))));
         }
 
-        private async Task<IReadOnlyList<DuplicateWarningDto>> FindDuplicatesAsync(
-            string lastName, string firstName, string? phone, int? excludedPatientId, CancellationToken cancellationToken)
-        {
-            var normalizedPhone = phone?.Trim();
-            var lastInitial = SoundexEncoder.Normalize(lastName)[..1];
-
-            var patients = await _db.Patients
-                .Where(p =>
-                    // Pre-filter on a shared initial of either value.
-                    EF.Functions.ILike(EF.Functions.Unaccent(p.LastName), $"{lastInitial}%") ||
-                    EF.Functions.ILike(EF.Functions.Unaccent(p.FirstName), $"{lastInitial}%") ||
-                    EF.Functions.ILike(p.LastName, $"%{lastName}%") ||
-                    EF.Functions.ILike(p.FirstName, $"%{firstName}%") ||
-                    (normalizedPhone != null && normalizedPhone.Length >= 8 &&
-                        (p.Phone == normalizedPhone || p.Phone.EndsWith(normalizedPhone))))
-                .AsNoTracking()
-                .Select(p => new PatientRow(p.Id, p.LastName, p.FirstName, p.Phone, p.BirthDate, p.IsArchived))
-                .ToListAsync(cancellationToken);
-
-            // Soundex is not translatable, so encode the accent-insensitive overlaps in memory.
-            var warnings = new Dictionary<int, PatientDuplicateMatch>();
-            foreach (var p in patients.Where(p => p.Id != excludedPatientId))
-            {
-                if (PatientDuplicateRule.Match(lastName, firstName, normalizedPhone, p.BirthDate, p) is { } match)
-                {
-                    warnings[p.Id] = match;
-                }
-            }
-
-            // One query regardless of how many duplicates matched.
-            var matchedIds = warnings.Keys.ToArray();
-            var verificationCounts = matchedIds.Length == 0
-                ? new Dictionary<int, int>()
-                : await _db.Consultations
-                    .Where(c => !c.PatientIsArchived && matchedIds.Contains(c.PatientId))
-                    .GroupBy(c => c.PatientId)
-                    .Select(g => new { g.Key, Count = g.Count() })
-                    .ToDictionaryAsync(g => g.Key, g => g.Count, cancellationToken);
-
-            return warnings
-                .Select(w => new DuplicateWarningDto(
-                    w.Key,
-                    w.Value.Reasons,
-                    w.Value.Level,
-                    verificationCounts.GetValueOrDefault(w.Key)))
-                .OrderByDescending(d => d.Level)
-                .ThenBy(d => d.PatientId)
-                .Take(50)
-                .ToList();
-        }
-
         /// <summary>Allocate the next sequential client barcode P-000001, P-000002...</summary>
         private async Task<string> AllocateBarcodeAsync(CancellationToken cancellationToken)
         {
@@ -399,72 +291,19 @@ namespace SelvoMex.Services.Patients
             }
         }
 
-        private void AddAuditLog(string entityType, int entityId, string action, PatientActionContext context, string beforeJson, string afterJson)
+        private void AddAuditLog(string entity, int entityId, string action, PatientActionContext context, string? oldValue, string? newValue)
         {
             _db.AuditLogs.Add(new AuditLog
             {
-                EntityType = entityType,
+                EntityType = entity,
                 EntityId = entityId.ToString(CultureInfo.InvariantCulture),
                 Action = action,
-                BeforeJson = beforeJson,
-                AfterJson = afterJson,
+                BeforeJson = oldValue,
+                AfterJson = newValue,
                 UserId = context.UserId,
                 WorkstationId = context.WorkstationId.ToString(),
                 OccurredAtUtc = _clock.UtcNow,
             });
-        }
-
-        private async Task<Dictionary<int, string>> LoadLastActLabelsAsync(
-            int patientId,
-            CancellationToken cancellationToken)
-        {
-            var consultations = await _db.Consultations
-                .Where(c => c.PatientId == patientId)
-                .OrderByDescending(c => c.OccurredAt)
-                .ThenByDescending(c => c.Id)
-                .AsNoTracking()
-                .Select(c => new ConsultationRow(
-                    c.Id,
-                    c.PatientId,
-                    c.PractitionerId,
-                    c.Practitioner!.DisplayName,
-                    c.OccurredAt,
-                    c.Notes,
-                    c.PerformedActs.Sum(a => a.Fee - a.DiscountAmount),
-                    c.PerformedActs
-                        .OrderBy(a => a.Id)
-                        .Select(a => new ActRow(
-                            a.Id,
-                            a.DentalActId,
-                            a.DentalAct!.Name,
-                            a.DentalAct.Abbreviation,
-                            a.Fee,
-                            a.DiscountAmount,
-                            a.Fee - a.DiscountAmount,
-                            a.ToothNumber,
-                            a.CreatedByUserId)),
-                    c.Invoice == null ? null : new InvoiceRow(
-                        c.Invoice.Id,
-                        c.Invoice.FiscalNumber,
-                        c.Invoice.Total,
-                        c.Invoice.Payments.Sum(p => p.Amount),
-                        c.Invoice.Total - c.Invoice.Payments.Sum(p => p.Amount),
-                        c.Invoice.InsuranceGroupId != null,
-                        c.Invoice.InsuranceGroup!.Name,
-                        c.Invoice.OrgQuoteNumber,
-                        c.Invoice.IssuedAt,
-                        c.Invoice.CreatedByUserId,
-                        c.Invoice.IsVoided,
-                        c.Invoice.VoidedAt,
-                        c.Invoice.VoidedByUserId,
-                        c.Invoice.VoidReason)))
-                .ToListAsync(cancellationToken);
-
-            return consultations
-                .SelectMany(c => c.Acts)
-                .Where(a => a.ToothNumber is > 0)
-                .GroupBy(a => a.ToothNumber!.Value)
-                .ToDictionary(g => g.Key, g => g.Last().Name);
         }
 
         private async Task<ToothState> ReadCurrentToothStateAsync(

@@ -7,5 +7,8 @@ public enum PaymentOperationStatus
 	Invalid = 2,
 	NotFound = 3,
 	Forbidden = 4,
-	Conflict = 5
+	Conflict = 5,
+
+	/// <summary>Autre nom de <see cref="Invalid"/>.</summary>
+	Validation = Invalid
 }

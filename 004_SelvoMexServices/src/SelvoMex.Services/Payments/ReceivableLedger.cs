@@ -154,9 +154,9 @@ public static class ReceivableLedger
     /// <c>MidpointRounding.AwayFromZero</c> so a half-cent always rounds away from
     /// zero.
     /// </summary>
-    public static long ToCts(decimal amount) =>
+    public static long ToCts(this decimal amount) =>
         (long)Math.Round(amount * CentimesPerDinar, MidpointRounding.AwayFromZero);
 
     /// <summary>The exact dinar value of an integer-cents amount.</summary>
-    public static decimal FromCts(long centimes) => centimes / CentimesPerDinar;
+    public static decimal FromCts(this long centimes) => centimes / CentimesPerDinar;
 }

@@ -85,10 +85,10 @@ public static class ReceivableMath
     /// </summary>
     public static DebtAgeBucket BucketFor(int ageDays) => ageDays switch
     {
-        <= 30 => DebtAgeBucket.Days0To30,
-        <= 60 => DebtAgeBucket.Days31To60,
-        <= 90 => DebtAgeBucket.Days61To90,
-        _ => DebtAgeBucket.Days91Plus,
+        <= 30 => DebtAgeBucket.UpTo30,
+        <= 60 => DebtAgeBucket.From31To60,
+        <= 90 => DebtAgeBucket.From61To90,
+        _ => DebtAgeBucket.Over90,
     };
 
     /// <summary>

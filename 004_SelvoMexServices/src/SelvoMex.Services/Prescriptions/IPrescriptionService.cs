@@ -112,7 +112,7 @@ public interface IPrescriptionService
 		CancellationToken cancellationToken = default);
 
 	/// <summary>The prescription with its ordered lines, or <c>null</c> if out of visible tenant.</summary>
-	Task<PrescriptionDto> GetPrescriptionAsync(
+	Task<PrescriptionDto?> GetPrescriptionAsync(
 		int prescriptionId,
 		CancellationToken cancellationToken = default);
 
@@ -149,7 +149,7 @@ public interface IPrescriptionService
 		CancellationToken cancellationToken = default);
 
 	/// <summary>The template with its ordered lines, or <c>null</c> if out of visible tenant.</summary>
-	Task<PrescriptionTemplateDto> GetTemplateAsync(
+	Task<PrescriptionTemplateDto?> GetTemplateAsync(
 		int templateId,
 		CancellationToken cancellationToken = default);
 

@@ -17,7 +17,7 @@ namespace SelvoMex.Services.Prescriptions;
 /// </summary>
 public sealed partial class PrescriptionService : IPrescriptionService
 {
-    public async Task<PrescriptionDto?> GetAsync(int prescriptionId, CancellationToken cancellationToken = default)
+    public async Task<PrescriptionDto?> GetPrescriptionAsync(int prescriptionId, CancellationToken cancellationToken = default)
     {
         // The printed flag comes from a correlated PrintableDocuments
         // subquery; the flat row is post-processed in C#.
@@ -39,7 +39,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
                 p.Language,
                 p.Notes,
                 _db.PrintableDocuments.Any(d =>
-                    (int)d.Type == (int)PrintableDocumentType.Prescription
+                    (int)d.Type == (int)DocumentType.Prescription
                     && d.SourceEntityId == p.Id),
                 p.CreatedAtUtc,
                 p.UpdatedAtUtc,
@@ -65,36 +65,5 @@ public sealed partial class PrescriptionService : IPrescriptionService
             row.PatientWeightKg == null ? null : (decimal?)row.PatientWeightKg,
             row.Language, row.Notes, row.IsPrinted, row.Lines,
             row.CreatedAtUtc, row.UpdatedAtUtc);
-    }
-
-    public async Task<PrescriptionTemplateDto?> GetTemplateAsync(int templateId, CancellationToken cancellationToken = default)
-    {
-        var clinicId = _tenant.ClinicId;
-        var row = await _db.PrescriptionTemplates
-            .AsNoTracking()
-            .IgnoreQueryFilters()
-            .Where(t => t.Id == templateId && t.ClinicId == clinicId)
-            .Select(t => new TemplateRow(
-                t.Id,
-                t.Name,
-                t.Notes,
-                t.Lines.OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id)
-                    .Select(l => new PrescriptionLineDto(
-                        l.Id,
-                        0,
-                        l.Medication != null ? l.Medication.CommercialName : null,
-                        l.Medication != null ? l.Medication.Inn : null,
-                        l.Medication != null ? l.Medication.Form : null,
-                        l.Medication != null ? l.Medication.Strength : null,
-                        l.FreeText,
-                        l.DefaultDosage,
-                        l.DefaultDurationDays,
-                        l.DisplayOrder))
-                    .ToList(),
-                t.CreatedAtUtc,
-                t.UpdatedAtUtc))
-            .FirstOrDefaultAsync(cancellationToken);
-        return row == null ? null : new PrescriptionTemplateDto(
-            row.Id, row.Name, row.Notes, row.Lines, row.CreatedAtUtc, row.UpdatedAtUtc);
     }
 }

@@ -10,7 +10,7 @@ namespace SelvoMex.Services.Prescriptions;
 
 public sealed partial class PrescriptionService : IPrescriptionService
 {
-    public async Task<PagedResult<PrescriptionListItemDto>> FindAsync(
+    public async Task<PagedResult<PrescriptionListItemDto>> SearchPrescriptionsAsync(
         int? patientId,
         string? query,
         int page,
@@ -62,7 +62,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
                 p.Language,
                 p.Lines.Count,
                 _db.PrintableDocuments.Any(d =>
-                    d.Type == DocumentTypes.PRESCRIPTION &&
+                    d.Type == DocumentType.Prescription &&
                     d.SourceEntityId == p.Id)))
             .ToListAsync(cancellationToken);
 

@@ -13,5 +13,11 @@ public enum ReminderOperationStatus
 	NotFound = 3,
 
 	/// <summary>The caller is not allowed to perform the action (role gate or ownership, REM-03 / REM-05).</summary>
-	Forbidden = 4
+	Forbidden = 4,
+
+	/// <summary>Operation succeeded (other name of <see cref="Success"/>).</summary>
+	Succeeded = Success,
+
+	/// <summary>Validation error (other name of <see cref="Invalid"/>).</summary>
+	Validation = Invalid
 }

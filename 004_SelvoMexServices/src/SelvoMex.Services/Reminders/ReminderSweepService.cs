@@ -151,7 +151,7 @@ public sealed partial class ReminderSweepService
         var active = await _db.Appointments
             .AsNoTracking()
             .Where(a => a.ReminderOptIn
-                        && (a.Status == AppointmentStatus.Scheduled || a.Status == AppointmentStatus.Arrived)
+                        && (a.Status == AppointmentStatus.Scheduled || a.Status == AppointmentStatus.Confirmed || a.Status == AppointmentStatus.Arrived)
                         && a.StartAt >= startOfToday && a.StartAt < endOfHorizon)
             .Select(a => new { a.Id, a.StartAt })
             .ToListAsync(cancellationToken);
@@ -211,7 +211,7 @@ public sealed partial class ReminderSweepService
         var stillAlive = await _db.Appointments
             .AsNoTracking()
             .Where(a => ids.Contains(a.Id) && a.ReminderOptIn &&
-                        (a.Status == AppointmentStatus.Scheduled || a.Status == AppointmentStatus.Arrived)
+                        (a.Status == AppointmentStatus.Scheduled || a.Status == AppointmentStatus.Confirmed || a.Status == AppointmentStatus.Arrived)
                         && a.StartAt >= today.ToDateTime(TimeOnly.MinValue))
             .Select(a => a.Id)
             .ToListAsync(cancellationToken);

@@ -1,5 +1,4 @@
 using System;
-using SelvoMex.Data.Interfaces.Cursors;
 using SelvoMex.Domain.Contracts.Reports;
 using SelvoMex.Domain.Enums;
 

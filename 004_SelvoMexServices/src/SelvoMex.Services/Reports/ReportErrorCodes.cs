@@ -6,5 +6,7 @@ public enum ReportOperationStatus
 	Success = 1,
 	Invalid = 2,
 	NotFound = 3,
-	Forbidden = 4
+	Forbidden = 4,
+	Succeeded = Success,
+	Validation = Invalid
 }

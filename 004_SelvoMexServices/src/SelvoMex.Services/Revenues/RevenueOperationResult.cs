@@ -7,5 +7,14 @@ public enum RevenueOperationStatus
 	Invalid = 2,
 	NotFound = 3,
 	Forbidden = 4,
-	Conflict = 5
+	Conflict = 5,
+
+	/// <summary>Autre nom de <see cref="Success"/>.</summary>
+	Succeeded = Success,
+
+	/// <summary>Autre nom de <see cref="Invalid"/>.</summary>
+	ValidationError = Invalid,
+
+	/// <summary>Autre nom de <see cref="Invalid"/>.</summary>
+	InvalidInput = Invalid
 }

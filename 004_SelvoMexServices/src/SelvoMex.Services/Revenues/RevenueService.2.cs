@@ -1,10 +1,8 @@
 using SelvoMex.Data;
-using SelvoMex.Domain.Contracts.Commissions;
 using SelvoMex.Domain.Contracts.Reports;
 using SelvoMex.Domain.Contracts.Revenues;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Services.DailyRollups;
 using SelvoMex.Services.Payments;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
@@ -21,7 +19,7 @@ public sealed partial class RevenueService : IRevenueService
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        if (context.Role != UserRole.Director)
+        if (context.Role != UserRole.Admin)
             return new RevenueOperationResult<RevenueEntryDto>(
                 RevenueOperationStatus.Forbidden, null);
 

@@ -35,7 +35,7 @@ public sealed partial class RevenueService : IRevenueService
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        if (context.Role != SelvoMex.Domain.Enums.UserRole.ReceptionistPayment)
+        if (context.Role != SelvoMex.Domain.Enums.UserRole.Admin)
         {
             return new RevenueOperationResult<RevenueEntryDto>(
                 RevenueOperationStatus.Forbidden, null, "ERR-M07-05");

@@ -28,7 +28,7 @@ public interface IAuditQueryService
 	/// <exception cref="KeyNotFoundException">
 	/// The entry does not exist, or belongs to another tenant.
 	/// </exception>
-	Task<AuditEntryDetailDto> GetAsync(
+	Task<AuditEntryDetailDto?> GetAsync(
 		int entryId,
 		UserActionContext context,
 		CancellationToken cancellationToken = default);

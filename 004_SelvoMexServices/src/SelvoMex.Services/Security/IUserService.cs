@@ -47,6 +47,7 @@ public enum UserOperationStatus
     Invalid = 2,
     NotFound = 3,
     Forbidden = 4,
+    ValidationError = Invalid,
 }
 
 public static class UserErrorCodes

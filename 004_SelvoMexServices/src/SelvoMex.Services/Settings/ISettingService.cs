@@ -40,6 +40,8 @@ public enum SettingOperationStatus
     Invalid = 2,
     NotFound = 3,
     Forbidden = 4,
+    Succeeded = Success,
+    ValidationError = Invalid,
 }
 
 public static class SettingErrorCodes

@@ -152,7 +152,7 @@ namespace SelvoMex.Services.Sms
                 CountOf(SmsStatus.Queued),
                 CountOf(SmsStatus.Sent),
                 CountOf(SmsStatus.Failed),
-                CountOf(SmsStatus.Nonconforming),
+                CountOf(SmsStatus.Cancelled),
                 _providers.IsAvailable);
         }
 
@@ -176,7 +176,7 @@ namespace SelvoMex.Services.Sms
             if (prepared.Status != SmsOperationStatus.Success)
             {
                 return new SmsOperationResult<SmsMessageRowDto>(
-                    prepared.Status, Message: null, prepared.ErrorCode, prepared.ErrorArgument);
+                    prepared.Status, Value: null, prepared.ErrorCode, prepared.ErrorArgument);
             }
 
             SmsMessage message = Enqueue(prepared, context);
@@ -216,7 +216,7 @@ namespace SelvoMex.Services.Sms
                 if (prepared.Status != SmsOperationStatus.Success)
                 {
                     resultats.Add(new SmsOperationResult<SmsMessageRowDto>(
-                        prepared.Status, Message: null, prepared.ErrorCode, prepared.ErrorArgument));
+                        prepared.Status, Value: null, prepared.ErrorCode, prepared.ErrorArgument));
                     continue;
                 }
 
@@ -323,8 +323,8 @@ namespace SelvoMex.Services.Sms
                 t.BodyAr,
                 t.IsActive,
                 IsSeeded: SeededTemplateCodes.Contains(t.Code, StringComparer.Ordinal),
-                FrenchSegments: SmsRules.CountSegments(SmsRules.Resolve(t.BodyFr, exemple)),
-                ArabicSegments: SmsRules.CountSegments(SmsRules.Resolve(t.BodyAr, exemple)))).ToList();
+                SegmentCountFr: SmsRules.CountSegments(SmsRules.Resolve(t.BodyFr, exemple)),
+                SegmentCountAr: SmsRules.CountSegments(SmsRules.Resolve(t.BodyAr, exemple)))).ToList();
 
             return items;
         }
@@ -419,8 +419,8 @@ namespace SelvoMex.Services.Sms
                     template.BodyAr,
                     template.IsActive,
                     IsSeeded: SeededTemplateCodes.Contains(template.Code, StringComparer.Ordinal),
-                    FrenchSegments: SmsRules.CountSegments(SmsRules.Resolve(template.BodyFr, exemple)),
-                    ArabicSegments: SmsRules.CountSegments(SmsRules.Resolve(template.BodyAr, exemple))));
+                    SegmentCountFr: SmsRules.CountSegments(SmsRules.Resolve(template.BodyFr, exemple)),
+                    SegmentCountAr: SmsRules.CountSegments(SmsRules.Resolve(template.BodyAr, exemple))));
         }
 
         public async Task<SmsProviderStatusDto> GetProviderStatusAsync(
@@ -627,7 +627,7 @@ namespace SelvoMex.Services.Sms
         };
 
         private static bool CanWrite(SmsActionContext context) =>
-            context.IsSystem || context.Role is UserRole.Admin or UserRole.Director;
+            context.IsSystem || context.Role is UserRole.Admin;
 
         private static SmsOperationResult<SmsMessageRowDto> Failed(SmsOperationStatus status) =>
             new(status);

@@ -76,6 +76,8 @@ public interface IStockService
         CancellationToken cancellationToken = default);
 
     Task<int> FlagExpiringAsync(CancellationToken cancellationToken = default);
+
+    Task<int> ReconcileExpiryRemindersAsync(CancellationToken cancellationToken = default);
 }
 
 public enum StockOperationStatus
@@ -85,6 +87,7 @@ public enum StockOperationStatus
     NotFound = 3,
     Forbidden = 4,
     Conflict = 5,
+    ValidationError = Invalid,
 }
 
 public static class StockErrorCodes

@@ -1,21 +1,9 @@
 namespace SelvoMex.Services.Stock;
 
-/// <summary>
-/// Statusy operacji magazynu.
-/// </summary>
-public enum StockOperationStatus
-{
-    Succeeded,
-    AlreadyExecuted,
-    StaleFormError,
-    Rejected,
-    NotFound,
-}
-
 /// <summary>Wynik operacji bez wartości zwracanej (np. Issue, Disposal).</summary>
 /// <param name="ErrorCode">
 /// Stabilny ASCII-kod błędu biznesowego dla UI, null dla
-/// <see cref="StockOperationStatus.Succeeded"/>.
+/// <see cref="StockOperationStatus.Success"/>.
 /// </param>
 public record StockOperationResult(StockOperationStatus Status, string? ErrorCode = null);
 

@@ -16,8 +16,8 @@ public static class StockRules
     /// </summary>
     public static double Delta(StockMovementType type, double quantity) => type switch
     {
-        StockMovementType.Receipt => quantity,
-        StockMovementType.Issue => -quantity,
+        StockMovementType.In => quantity,
+        StockMovementType.Out => -quantity,
         _ => quantity,
     };
 
@@ -26,7 +26,7 @@ public static class StockRules
     /// </summary>
     public static bool IsQuantityAcceptable(StockMovementType type, double quantity)
     {
-        if (type == StockMovementType.Count) return Math.Abs(quantity) > Epsilon;
+        if (type == StockMovementType.Adjustment) return Math.Abs(quantity) > Epsilon;
         return quantity > Epsilon;
     }
 

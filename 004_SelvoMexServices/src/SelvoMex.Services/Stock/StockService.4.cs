@@ -1,9 +1,7 @@
 using SelvoMex.Data;
-using SelvoMex.Data.Extensions;
 using SelvoMex.Domain.Contracts.Stock;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Services.Configuration;
 using Microsoft.EntityFrameworkCore;
 
 namespace SelvoMex.Services.Stock;
@@ -13,7 +11,7 @@ public sealed partial class StockService : IStockService
     #region List
 
     /// <inheritdoc />
-    public async Task<StockListDto> ListAsync(bool includeInactive, StockItemCategory? category, string? query, StockAlertFilter filter, CancellationToken cancellationToken)
+    public async Task<StockListDto> GetListAsync(string? query = null, StockItemCategory? category = null, StockAlertFilter filter = StockAlertFilter.All, bool includeInactive = false, CancellationToken cancellationToken = default)
     {
         var today = _clock.Today;
         var leadDays = await GetExpiryLeadDaysAsync(cancellationToken);
@@ -43,7 +41,7 @@ public sealed partial class StockService : IStockService
 
         var filtered = filter switch
         {
-            StockAlertFilter.LowStock => baseQuery.Where(i => i.AlertThreshold > epsilon && i.Quantity <= i.AlertThreshold + epsilon),
+            StockAlertFilter.Low => baseQuery.Where(i => i.AlertThreshold > epsilon && i.Quantity <= i.AlertThreshold + epsilon),
             StockAlertFilter.OutOfStock => baseQuery.Where(i => i.Quantity <= epsilon),
             StockAlertFilter.Expired => baseQuery.Where(i => i.ExpiryDate != null && i.ExpiryDate <= today),
             StockAlertFilter.ExpiringSoon => baseQuery.Where(i => i.ExpiryDate != null && i.ExpiryDate > today && i.ExpiryDate <= horizon),
@@ -66,21 +64,7 @@ public sealed partial class StockService : IStockService
 
         var valuation = await StockLedger.SumValuationAsync(_db, cancellationToken);
 
-        var items = rawItems.ConvertAll(p => new StockItemRowDto(
-            p.Id,
-            p.Name,
-            p.Category,
-            p.Unit,
-            p.Quantity,
-            p.AlertThreshold,
-            p.ExpiryDate,
-            p.UnitCost,
-            p.IsActive,
-            LedgerCategory: ClassifyLedgerRow(Band(p.Quantity, p.AlertThreshold, p.ExpiryDate, today, leadDays, epsilon)),
-            IsLow: p.AlertThreshold > epsilon && p.Quantity <= p.AlertThreshold + epsilon,
-            IsOutOfStock: p.Quantity <= epsilon,
-            IsExpired: p.ExpiryDate is { } expiry && expiry <= today,
-            IsExpiringSoon: p.ExpiryDate is { } soon && soon > today && soon <= horizon));
+        var items = rawItems.ConvertAll(p => ToRow(p, today, leadDays));
 
         int alertCount = items.Count(r => r.IsLow || r.IsOutOfStock || r.IsExpired || r.IsExpiringSoon);
 

@@ -36,17 +36,17 @@ public sealed partial class StockService : IStockService
         var report = new StockPeriodReportDto(
             fromDate, toDate,
             RevenueCts: revenueCts,
-            ExpensesTtcCts: expenses.TotalTtcCts,
+            ExpenseCts: expenses.TotalTtcCts,
             NetCts: revenueCts - expenses.TotalTtcCts,
-            ExpenseByCategory: [.. byCategory.Select(g => new ExpenseBreakdownDto(g.Id, g.Label, g.AmountCts, g.LineCount))],
-            RevenueByMethod: [.. byMethod.Select(m => new MethodTotalDto((PaymentMethod)m.Method, m.AmountCts, m.LineCount))]);
+            ExpensesByCategory: [.. byCategory.Select(g => new ExpenseBreakdownDto(g.Id, g.Label, g.AmountCts, g.LineCount))],
+            RevenuesByMethod: [.. byMethod.Select(m => new MethodTotalDto((PaymentMethod)m.Method, m.AmountCts, m.LineCount))]);
         return new StockOperationResult<StockPeriodReportDto>(StockOperationStatus.Success, report);
     }
 
     /// <inheritdoc />
     public async Task<int> FlagExpiringAsync(CancellationToken cancellationToken = default)
     {
-        var today = DateOnly.FromDateTime(_clock.UtcNow.UtcDateTime);
+        var today = DateOnly.FromDateTime(_clock.UtcNow);
         var leadDays = await GetExpiryLeadDaysAsync(cancellationToken);
         // Périmés ET « bientôt » sont sous surveillance ; la cloche M12 (FR20) vit côté Gateway.
         var flagged = await _db.StockItems.AsNoTracking()
@@ -129,7 +129,7 @@ public sealed partial class StockService : IStockService
             ExpiryDate: item.ExpiryDate,
             UnitCostCts: unitCostCts,
             ValueCts: StockRules.LineValueCts(item.Quantity, unitCostCts),
-            HasCost: unitCostCts != null,
+            IsValued: unitCostCts != null,
             IsLow: StockRules.IsLow(item.Quantity, item.AlertThreshold),
             IsOutOfStock: StockRules.IsOutOfStock(item.Quantity),
             IsExpired: StockRules.IsExpired(item.ExpiryDate, today),
@@ -140,14 +140,14 @@ public sealed partial class StockService : IStockService
     /// <summary>Détail top-level (Source of Truth §4.2 — les sous-listes <c>Movements</c>/<c>Lines</c> sont exclues). Mutations re-fetchent via ce chemin.</summary>
     private async Task<StockItemDetailDto?> LoadDetailAsync(int stockItemId, CancellationToken cancellationToken)
     {
-        var today = DateOnly.FromDateTime(_clock.UtcNow.UtcDateTime);
+        var today = DateOnly.FromDateTime(_clock.UtcNow);
         var leadDays = await GetExpiryLeadDaysAsync(cancellationToken);
         var item = await _db.StockItems.AsNoTracking()
             .Where(i => i.Id == stockItemId)
             .Select(i => new StockItemProjection(i.Id, i.Name, i.Category, i.Unit, i.Quantity, i.AlertThreshold,
                 i.ExpiryDate, i.UnitCost, i.IsActive))
             .FirstOrDefaultAsync(cancellationToken);
-        return item == null ? null : ToRow(item, today, leadDays);
+        return item == null ? null : new StockItemDetailDto(ToRow(item, today, leadDays), []);
     }
 
     private sealed partial record StockItemProjection(int Id, string Name, StockItemCategory Category, string Unit, double Quantity,

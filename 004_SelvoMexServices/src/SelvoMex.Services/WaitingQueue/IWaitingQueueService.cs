@@ -55,6 +55,7 @@ public enum WaitingQueueOperationStatus
     NotFound = 3,
     Forbidden = 4,
     Conflict = 5,
+    ValidationError = Invalid,
 }
 
 public static class WaitingQueueErrorCodes

@@ -74,6 +74,7 @@ public enum WorkOrderOperationStatus
     NotFound = 3,
     Forbidden = 4,
     Conflict = 5,
+    ValidationError = Invalid,
 }
 
 public static class WorkOrderErrorCodes

@@ -22,23 +22,23 @@ public static class WorkOrderRules
     /// </summary>
     public static IReadOnlyList<ToothState> PlacementStates { get; } =
     [
-        ToothState.Prosthesis, ToothState.Implant, ToothState.Orthodontics,
+        ToothState.ProstheticElement, ToothState.Implant, ToothState.Orthodontics,
     ];
 
     /// <summary>
     /// Transições permitidas da máquina de estados. Todo estado não-terminal pode cair
-    /// em <see cref="WorkOrderStatus.Canceled"/>; os terminais não têm mais saídas.
-    /// O regressivo <see cref="WorkOrderStatus.InTransit"/> → <see cref="WorkOrderStatus.Completed"/>
+    /// em <see cref="WorkOrderStatus.Cancelled"/>; os terminais não têm mais saídas.
+    /// O regressivo <see cref="WorkOrderStatus.TryIn"/> → <see cref="WorkOrderStatus.Received"/>
     /// desfaz a entrega confirmada em erro.
     /// </summary>
     private static readonly Dictionary<WorkOrderStatus, WorkOrderStatus[]> TransitionTable = new()
     {
-        [WorkOrderStatus.Agendado] = [WorkOrderStatus.EmProducao, WorkOrderStatus.Canceled],
-        [WorkOrderStatus.EmProducao] = [WorkOrderStatus.Completed, WorkOrderStatus.Canceled],
-        [WorkOrderStatus.Completed] = [WorkOrderStatus.InTransit, WorkOrderStatus.Canceled],
-        [WorkOrderStatus.InTransit] = [WorkOrderStatus.Delivered, WorkOrderStatus.Completed, WorkOrderStatus.Canceled],
-        [WorkOrderStatus.Delivered] = [],
-        [WorkOrderStatus.Canceled] = [],
+        [WorkOrderStatus.Draft] = [WorkOrderStatus.Sent, WorkOrderStatus.Cancelled],
+        [WorkOrderStatus.Sent] = [WorkOrderStatus.Received, WorkOrderStatus.Cancelled],
+        [WorkOrderStatus.Received] = [WorkOrderStatus.TryIn, WorkOrderStatus.Cancelled],
+        [WorkOrderStatus.TryIn] = [WorkOrderStatus.Placed, WorkOrderStatus.Received, WorkOrderStatus.Cancelled],
+        [WorkOrderStatus.Placed] = [],
+        [WorkOrderStatus.Cancelled] = [],
     };
 
     /// <summary>Estados alcançáveis a partir de <paramref name="currentStatus"/>.</summary>
@@ -55,28 +55,28 @@ public static class WorkOrderRules
     /// odontograma — fora do escopo do MVP.
     /// </summary>
     public static bool AreDescriptiveFieldsLocked(WorkOrderStatus status) =>
-        status is not WorkOrderStatus.Agendado;
+        status is not WorkOrderStatus.Draft;
 
     /// <summary>
-    /// Somente <see cref="WorkOrderStatus.Agendado"/> pode ser excluída; uma vez em
+    /// Somente <see cref="WorkOrderStatus.Draft"/> pode ser excluída; uma vez em
     /// produção a trilha de negócio (financeiro, custo em laboratório) exige preservação.
     /// </summary>
     public static bool CanDelete(WorkOrderStatus status) =>
-        status is WorkOrderStatus.Agendado;
+        status is WorkOrderStatus.Draft;
 
     /// <summary>
     /// Indica se a OS está num estado que admite acerto financeiro com o paciente:
     /// concluída, em trânsito ou entregue.
     /// </summary>
     public static bool CanSettle(WorkOrderStatus status) => status is
-        WorkOrderStatus.Completed or WorkOrderStatus.InTransit or WorkOrderStatus.Delivered;
+        WorkOrderStatus.Received or WorkOrderStatus.TryIn or WorkOrderStatus.Placed;
 
     /// <summary>
-    /// Dias corridos que a OS está vencida: positivo apenas quando <see cref="WorkOrderStatus.EmProducao"/>
+    /// Dias corridos que a OS está vencida: positivo apenas quando <see cref="WorkOrderStatus.Sent"/>
     /// (o trabalho ainda não foi concluído) e a data prometida já passou.
     /// </summary>
     public static int DaysOverdue(WorkOrderStatus status, DateOnly promisedDate, DateOnly today) =>
-        status is WorkOrderStatus.EmProducao && promisedDate < today
+        status is WorkOrderStatus.Sent && promisedDate < today
             ? today.DayNumber - promisedDate.DayNumber
             : 0;
 

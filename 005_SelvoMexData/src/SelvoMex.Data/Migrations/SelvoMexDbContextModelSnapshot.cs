@@ -2291,6 +2291,12 @@ namespace SelvoMex.Data.Migrations
                     b.Property<DateOnly>("TakeDate")
                         .HasColumnType("date");
 
+                    b.Property<DateTime?>("UpdatedAtUtc")
+                        .HasColumnType("timestamp with time zone");
+
+                    b.Property<int?>("UpdatedByUserId")
+                        .HasColumnType("integer");
+
                     b.HasKey("Id");
 
                     b.HasIndex("Status")

@@ -89,7 +89,7 @@ public static class SmsEndpoints
             cancellationToken);
 
         if (result.Count == 1
-            && result[0].Status == SmsOperationStatus.InvalidRequest)
+            && result[0].Status == SmsOperationStatus.Invalid)
         {
             return SmsProblemResults.ToProblem(result[0]);
         }

@@ -26,7 +26,7 @@ public static class SmsProblemResults
             SmsOperationStatus.Conflict => result.ErrorCode is not null
                 ? Create(StatusCodes.Status409Conflict, result.ErrorCode, result.ErrorArgument)
                 : Create(StatusCodes.Status409Conflict, "ERR-CON-01", null),
-            SmsOperationStatus.ValidationError => result.ErrorCode is not null
+            SmsOperationStatus.Invalid => result.ErrorCode is not null
                 ? Create(StatusCodes.Status400BadRequest, result.ErrorCode, result.ErrorArgument)
                 : Results.BadRequest(),
             _ => Results.StatusCode(StatusCodes.Status500InternalServerError),

@@ -69,10 +69,10 @@ public sealed partial class SmsProviderResolver : ISmsProviderResolver
         {
             _isAvailable = false;
             return new SmsProviderStatusDto(
-                Available: false,
+                IsAvailable: false,
                 ProviderName: providerName,
-                Balance: null,
-                Reason: "Aucun fournisseur n'est configure.");
+                BalanceDzd: null,
+                FailureReason: "Aucun fournisseur n'est configure.");
         }
 
         var reason = provider switch
@@ -87,10 +87,10 @@ public sealed partial class SmsProviderResolver : ISmsProviderResolver
         {
             LogUnavailable(providerName, reason);
             return new SmsProviderStatusDto(
-                Available: false,
+                IsAvailable: false,
                 ProviderName: providerName,
-                Balance: null,
-                Reason: reason);
+                BalanceDzd: null,
+                FailureReason: reason);
         }
 
         // Un solde indisponible ne dechoit pas un fournisseur : c'est une lecture facultative, jamais un
@@ -108,10 +108,10 @@ public sealed partial class SmsProviderResolver : ISmsProviderResolver
         }
 
         return new SmsProviderStatusDto(
-            Available: true,
+            IsAvailable: true,
             ProviderName: providerName,
-            Balance: balance,
-            Reason: null);
+            BalanceDzd: balance,
+            FailureReason: null);
     }
 
     /// <summary>Nom du fournisseur choisi, lu a la demande : a defaut de valeur stockee, le modem.</summary>

@@ -3,6 +3,6 @@ namespace SelvoMex.Domain.Contracts.Payments;
 public sealed record PatientReceivableDto(
     ReceivableSummaryDto Summary,
     IReadOnlyList<TreatmentPlanBalanceDto> PlanBalances,
-    PaymentScheduleDto Schedule,
+    PaymentScheduleDto? Schedule,
     IReadOnlyList<PaymentRowDto> Payments,
     InstallmentRowDto? ProposedInstallment);

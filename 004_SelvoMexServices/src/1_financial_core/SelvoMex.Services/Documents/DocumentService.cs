@@ -1,15 +1,7 @@
 using System.Text.Json;
-using SelvoMex.Data.Database;
-using SelvoMex.Data.Documents;
-using SelvoMex.Data.MedicalHistory;
-using SelvoMex.Data.Patients;
-using SelvoMex.Domain.Configuration;
 using SelvoMex.Domain.Contracts.Common;
 using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Settings;
-using SelvoMex.Domain.Database;
-using SelvoMex.Domain.Documents;
-using SelvoMex.Domain.Database.Reporting;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
 using SelvoMex.Services.Billing;
@@ -42,14 +34,14 @@ public sealed partial class DocumentService : IDocumentService
         }).OrderByDescending(l => Math.Abs(l.Difference)).ThenBy(l => l.ItemName, StringComparer.CurrentCulture).ToList();
 
         var document = new StockTakeReportDocumentDto(take.Id, take.TakeDate, take.Status, take.Notes, lineDtos, lineDtos.Count, lineDtos.Count(l => Math.Abs(l.Difference) > 0.000000001), lineDtos.Sum(l => l.DifferenceValueCts ?? 0), _clock.Today);
-        return Ok(new DocumentPayloadDto(DocumentType.SKSP_StockTake, language, null, isDuplicate, documentId, cabinet, null, null, null, null, null, null, null, null, null, document, null, null, null, null, null, null, false));
+        return Ok(new DocumentPayloadDto(DocumentType.StockTakeReport, language, null, isDuplicate, documentId, cabinet, null, null, null, null, null, null, null, null, null, document, null, null, null, null, null, null, false));
     }
 
     // -----------------------------------------------------------------
     // R-pacijent (FB121 / RD5)
     // -----------------------------------------------------------------
 
-    public async Task<PagedResult<PrintableDocumentRowDto>> ListPatientDocumentsAsync(int patientId, IReadOnlyCollection<DocumentType>? types, int page, int pageSize, CancellationToken cancellationToken = default)
+    public async Task<PagedResult<PrintableDocumentRowDto>> ListForPatientAsync(int patientId, IReadOnlyCollection<DocumentType>? types, int page, int pageSize, CancellationToken cancellationToken = default)
     {
         var query = _db.PrintableDocuments
             .AsNoTracking()

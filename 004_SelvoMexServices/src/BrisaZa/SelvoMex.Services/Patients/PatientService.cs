@@ -9,21 +9,6 @@ namespace SelvoMex.Services.Patients;
 
 public sealed partial class PatientService : IPatientService
 {
-    private sealed record PatientListRow
-    {
-        public int Id { get; init; }
-        public string? LastName { get; init; }
-        public string? FirstName { get; init; }
-        public Gender? Gender { get; init; }
-        public DateOnly? BirthDate { get; init; }
-        public bool IsBirthDateEstimated { get; init; }
-        public string? Phone { get; init; }
-        public string? Barcode { get; init; }
-        public decimal OutstandingBalance { get; init; }
-        public DateTime CreatedAtUtc { get; init; }
-        public bool HasCriticalHistory { get; init; }
-    }
-
     private sealed record PatientDetailRow(
         Patient Patient,
         string? WilayaNameFr,

@@ -36,37 +36,36 @@ public sealed partial class StockService : IStockService
             .ToListAsync(cancellationToken);
         return new StockItemDetailDto(ToRow(item, today, leadDays), movements);
     }
-    public async Task<StockOperationResult<StockTakeDto>> CancelStockTakeAsync(int stockTakeId, CancellationToken cancellationToken = default)
+    public async Task<StockOperationResult<StockTakeDto>> CancelStockTakeAsync(int stockTakeId, StockActionContext context, CancellationToken cancellationToken = default)
     {
-        var asCounts = await _db.StockTakes
+        ArgumentNullException.ThrowIfNull(context);
+        var asCounts = await _db.StockTakes.AsNoTracking()
             .Where(t => t.Id == stockTakeId)
-            .Select(t => new { t.Id, t.Date, t.Status, t.Notes })
+            .Select(t => new { t.Id, t.TakeDate, t.Status, t.Notes })
             .FirstOrDefaultAsync(cancellationToken);
         if (asCounts is null)
         {
-            throw new StockNotFoundException();
+            return NotFound<StockTakeDto>();
         }
-        if (asCounts.Status == StockTakeStatus.Closed)
+        if (asCounts.Status == StockTakeStatus.Validated)
         {
-            return StockOperationResult<StockTakeDto>.AlreadyClosed();
+            return Conflict<StockTakeDto>(StockErrorCodes.StockTakeClosed);
         }
         if (asCounts.Status == StockTakeStatus.Cancelled)
         {
-            var lines = await _db.StockTakeLines.AsNoTracking()
-                .Where(l => l.StockTakeId == stockTakeId)
-                .Select(l => new { l.Id, l.StockItemId, StockItemName = l.StockItem!.Name, l.ExpectedQuantity, l.CountedQuantity, l.Discrepancy })
-                .ToListAsync(cancellationToken);
-            return StockOperationResult<StockTakeDto>.Ok(new StockTakeDto(asCounts.Id, asCounts.Date, asCounts.Status, asCounts.Notes, lines));
+            return await LoadedTakeAsync(stockTakeId, cancellationToken);
         }
-        var lineCounts = await _db.StockTakeLines.AsNoTracking()
-            .Where(l => l.StockTakeId == stockTakeId)
-            .Select(l => new { l.Id, l.StockItemId, StockItemName = l.StockItem!.Name, l.ExpectedQuantity, l.CountedQuantity, l.Discrepancy })
-            .ToListAsync(cancellationToken);
         await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
         var take = await _db.StockTakes.FirstAsync(t => t.Id == stockTakeId, cancellationToken);
+        var lineCount = await _db.StockTakeLines.CountAsync(l => l.StockTakeId == stockTakeId, cancellationToken);
+        var before = SnapshotTake(take, lineCount);
         take.Status = StockTakeStatus.Cancelled;
+        take.UpdatedAtUtc = _clock.UtcNow;
+        take.UpdatedByUserId = context.UserId;
+        AddAudit("StockTake", take.Id, CancelAction, context, before, SnapshotTake(take, lineCount));
         await _db.SaveChangesAsync(cancellationToken);
         await transaction.CommitAsync(cancellationToken);
-        return StockOperationResult<StockTakeDto>.Ok(new StockTakeDto(take.Id, take.Date, take.Status, take.Notes, lineCounts));
+        LogStockTakeCancelled(take.Id);
+        return await LoadedTakeAsync(take.Id, cancellationToken);
     }
 }

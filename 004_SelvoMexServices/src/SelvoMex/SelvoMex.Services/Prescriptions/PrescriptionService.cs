@@ -2,7 +2,6 @@ using System.CodeDom.Compiler;
 using System.Text.Json;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Services.Abstractions;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 
@@ -98,7 +97,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
     private static readonly JsonSerializerOptions AuditJsonOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>Ligne d'ordonnance portant une alerte (RG-M04-016/017).</summary>
-    public sealed record AlertLine(int Index, int? MedicationId, string Label, string Inn, string? AllergyFamily);
+    public sealed record AlertLine(int Index, int? MedicationId, string Label, string? Inn, string? AllergyFamily);
 
     /// <summary>Antecedent du dossier retenu pour les alertes (RG-M04-016/017).</summary>
     public sealed record AlertHistory(int Id, MedicalHistoryType Type, string Label);

@@ -52,7 +52,7 @@ public sealed partial class DocumentService
             BillingService.QuoteStatement(totalCts),
             30);
 
-        return Ok(new DocumentPayloadDto(DocumentType.Quote, language, quote.Number, isDuplicate, documentId, cabinet, PrescriptionDocument: null, AppointmentTicket: null, MedicalCertificate: null, CareSheet: null, PaymentTicket: null, DebtorStatement: null, Quote: payload));
+        return Ok(new DocumentPayloadDto(DocumentType.Quote, language, quote.Number, isDuplicate, documentId, cabinet, Prescription: null, AppointmentTicket: null, Certificate: null, CareSheet: null, PaymentTicket: null, DebtorStatement: null, Quote: payload));
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ public sealed partial class DocumentService
             BillingService.InvoiceStatement(totalCts),
             invoice.Notes);
 
-        return Ok(new DocumentPayloadDto(DocumentType.Invoice, language, invoice.Number, isDuplicate, documentId, cabinet, PrescriptionDocument: null, AppointmentTicket: null, MedicalCertificate: null, CareSheet: null, PaymentTicket: null, DebtorStatement: null, Quote: null, Invoice: payload));
+        return Ok(new DocumentPayloadDto(DocumentType.Invoice, language, invoice.Number, isDuplicate, documentId, cabinet, Prescription: null, AppointmentTicket: null, Certificate: null, CareSheet: null, PaymentTicket: null, DebtorStatement: null, Quote: null, Invoice: payload));
     }
 
     /// <summary>
@@ -123,7 +123,7 @@ public sealed partial class DocumentService
             false,
             _clock.Today);
 
-        return Ok(new DocumentPayloadDto(DocumentType.WorkOrder, language, workOrder.Number, isDuplicate, documentId, cabinet, PrescriptionDocument: null, AppointmentTicket: null, MedicalCertificate: null, CareSheet: null, PaymentTicket: null, DebtorStatement: null, Quote: null, Invoice: null, WorkOrder: payload));
+        return Ok(new DocumentPayloadDto(DocumentType.WorkOrder, language, workOrder.Number, isDuplicate, documentId, cabinet, Prescription: null, AppointmentTicket: null, Certificate: null, CareSheet: null, PaymentTicket: null, DebtorStatement: null, Quote: null, Invoice: null, WorkOrder: payload));
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ public sealed partial class DocumentService
         var installmentIds = schedule.Installments.Select(i => i.Id).ToList();
         var paid = (await _db.Payments
             .AsNoTracking()
-            .Where(p => p.InstallmentId is not null && installmentIds.Contains(p.InstallmentId.Value))
+            .Where(p => p.InstallmentId != null && installmentIds.Contains(p.InstallmentId.Value))
             .Select(p => p.InstallmentId!.Value)
             .ToListAsync(cancellationToken)).ToHashSet();
 
@@ -205,7 +205,7 @@ public sealed partial class DocumentService
         DocumentType.Quote => nameof(Quote),
         DocumentType.Invoice => nameof(Invoice),
         DocumentType.WorkOrder => nameof(WorkOrder),
-        DocumentType.StockTake => nameof(StockTake),
+        DocumentType.StockTakeReport => nameof(StockTake),
         _ => type.ToString(), // Other types carry their enum name.
     };
 }

@@ -107,7 +107,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
     private Task<bool> IsPrintedAsync(int prescriptionId, CancellationToken cancellationToken)
     {
         return _db.PrintableDocuments.AnyAsync(
-            d => d.Type == PrintableDocumentType.Prescription && d.SourceEntityId == prescriptionId,
+            d => d.Type == DocumentType.Prescription && d.SourceEntityId == prescriptionId,
             cancellationToken);
     }
 
@@ -133,7 +133,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
                 PrescriptionId = prescriptionId,
                 MedicationId = line.MedicationId is > 0 ? line.MedicationId : null,
                 FreeText = Normalize(line.FreeText),
-                Dosage = line.Dosage.Trim(),
+                Dosage = line.Dosage?.Trim() ?? string.Empty,
                 DurationDays = line.DurationDays is > 0 ? line.DurationDays : null,
                 DisplayOrder = i + 1
             });
@@ -154,7 +154,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
             {
                 MedicationId = line.MedicationId is > 0 ? line.MedicationId : null,
                 FreeText = Normalize(line.FreeText),
-                Dosage = line.Dosage.Trim(),
+                Dosage = line.Dosage?.Trim() ?? string.Empty,
                 DurationDays = line.DurationDays is > 0 ? line.DurationDays : null,
                 DisplayOrder = i + 1
             });
@@ -208,7 +208,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
         var pattern = EscapeLikePattern(name);
 
         return await _db.PrescriptionTemplates
-            .Where(t => (excludedTemplateId is null || t.Id != excludedTemplateId)
+            .Where(t => (excludedTemplateId == null || t.Id != excludedTemplateId)
                 && EF.Functions.ILike(SelvoMexDbFunctions.Unaccent(t.Name), SelvoMexDbFunctions.Unaccent(pattern), "\\"))
             .OrderBy(t => t.Id)
             .FirstOrDefaultAsync(cancellationToken);
@@ -226,7 +226,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
         IReadOnlyList<PrescriptionAlertDto> warnings,
         CancellationToken cancellationToken)
     {
-        var prescription = await LoadPrescriptionAsync(prescriptionId, cancellationToken);
+        var prescription = await GetPrescriptionAsync(prescriptionId, cancellationToken);
 
         return prescription is null
             ? new PrescriptionOperationResult<PrescriptionSaveResultDto>(PrescriptionOperationStatus.NotFound)

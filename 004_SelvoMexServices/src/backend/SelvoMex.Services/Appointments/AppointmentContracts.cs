@@ -77,5 +77,7 @@ public enum AppointmentOperationStatus
     Invalid = 2,
     NotFound = 3,
     Forbidden = 4,
-    Conflict = 5
+    Conflict = 5,
+    Ok = Success,
+    Validation = Invalid
 }

@@ -32,5 +32,8 @@ public enum BillingOperationStatus
     Success = 1,
     Invalid = 2,
     NotFound = 3,
-    Conflict = 4
+    Conflict = 4,
+
+    /// <summary>Autre nom de <see cref="Invalid"/>.</summary>
+    Validation = Invalid
 }

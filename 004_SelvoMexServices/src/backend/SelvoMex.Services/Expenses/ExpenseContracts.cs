@@ -170,5 +170,8 @@ public enum ExpenseOperationStatus
     Invalid = 2,
     NotFound = 3,
     Forbidden = 4,
-    Conflict = 5
+    Conflict = 5,
+    Applied = Success,
+    Validation = Invalid,
+    ValidationError = Invalid
 }

@@ -231,6 +231,7 @@ public enum FiscalOperationStatus
 {
     Success = 1,
     Invalid = 2,
+    Validation = Invalid,
     Forbidden = 3,
     Conflict = 4,
     NotFound = 5

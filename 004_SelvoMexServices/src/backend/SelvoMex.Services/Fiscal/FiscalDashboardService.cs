@@ -66,22 +66,22 @@ public sealed class FiscalDashboardService : IFiscalDashboardService
         return new FiscalDashboardDto(
             Year: year,
             Regime: regime,
-            MonthsIncluded: closed.Count,
-            HasTrackedData: closed.Count > 0,
+            ClosedMonths: closed.Count,
+            HasProjection: closed.Count > 0,
             TurnoverCts: sums.TurnoverCts,
-            DeductibleChargesCts: sums.DeductibleCts,
-            NetProfitCts: sums.TurnoverCts - sums.DeductibleCts,
-            TaxEstimationCts: estimate is null
+            DeductibleCts: sums.DeductibleCts,
+            ProfitCts: sums.TurnoverCts - sums.DeductibleCts,
+            EstimatedTaxCts: estimate is null
                 ? 0L
                 : regime == TaxRegime.Ir ? estimate.IfuTaxCts : estimate.IrgTaxCts,
-            AnnualTurnoverCts: estimate?.TurnoverCts ?? 0L,
+            ProjectedTurnoverCts: estimate?.TurnoverCts ?? 0L,
             IfuThresholdCts: estimate?.IfuThresholdCts ?? 0L,
             IsOverIfuThreshold: estimate is { IsOverIfuThreshold: true } && regime == TaxRegime.Ir,
-            EstimationQualityReason: estimateResult.Status == FiscalOperationStatus.Success
+            MissingParameter: estimateResult.Status == FiscalOperationStatus.Success
                 ? null
                 : estimateResult.ErrorArgument,
             Deadlines: deadlines,
-            PendingDeclarationsCount: pendingDeclarations,
+            OverdueCount: pendingDeclarations,
             RecentDeclarations: [.. declarations.Take(RecentDeclarationCount)],
             closed.Count > 0 ? closed[^1] : (int?)null);
     }

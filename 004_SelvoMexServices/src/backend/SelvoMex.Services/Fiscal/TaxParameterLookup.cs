@@ -16,8 +16,8 @@ public readonly record struct TaxParameterValue(string Code, decimal Value, TaxP
         ? Value
         : throw new InvalidOperationException($"Le paramètre fiscal « {Code} » n'est pas un pourcentage (unité {Unit}).");
 
-    /// <summary>Montant en centimes (FR-008) ; lève si <see cref="Unit"/> n'est pas <see cref="TaxParameterUnit.AmountCts"/>.</summary>
-    public long AsAmountCts => Unit == TaxParameterUnit.AmountCts
+    /// <summary>Montant en centimes (FR-008) ; lève si <see cref="Unit"/> n'est pas <see cref="TaxParameterUnit.Amount"/>.</summary>
+    public long AsAmountCts => Unit == TaxParameterUnit.Amount
         ? (long)decimal.Round(Value * 100m, MidpointRounding.AwayFromZero)
         : throw new InvalidOperationException($"Le paramètre fiscal « {Code} » n'est pas un montant (unité {Unit}).");
 

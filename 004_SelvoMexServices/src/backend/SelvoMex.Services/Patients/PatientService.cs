@@ -1,12 +1,8 @@
 using System.Linq.Expressions;
 using System.Text.Json;
-using SelvoMex.Domain.Common;
 using SelvoMex.Domain.Contracts.Patients;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Services.Audit;
-using SelvoMex.Services.Care;
-using SelvoMex.Services.Clinic;
 using Microsoft.Extensions.Logging;
 
 namespace SelvoMex.Services.Patients;

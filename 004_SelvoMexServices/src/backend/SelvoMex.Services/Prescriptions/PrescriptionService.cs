@@ -2,19 +2,17 @@ using SelvoMex.Domain;
 using SelvoMex.Domain.Contracts.Common;
 using SelvoMex.Domain.Contracts.Prescriptions;
 using SelvoMex.Domain.Entities;
-using SelvoMex.Services.Exceptions;
-using SelvoMex.Services.Pdf;
 using Microsoft.EntityFrameworkCore;
 
 namespace SelvoMex.Services.Prescriptions;
 
 public sealed partial class PrescriptionService : IPrescriptionService
 {
-    public async Task<PagedResult<MedicationDto>> SearchMedicationsAsync(
+    public async Task<PagedResult<MedicationDto>> GetMedicationCatalogAsync(
         string? query,
+        bool includeInactive,
         int page,
         int pageSize,
-        bool includeInactive,
         CancellationToken cancellationToken)
     {
         var pageSizeClamped = pageSize <= 0 ? 50 : pageSize;
@@ -57,7 +55,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
         return new PagedResult<MedicationDto>(items, total);
     }
 
-    public async Task<IReadOnlyList<PrescriptionTemplateListItemDto>> ListTemplatesAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<PrescriptionTemplateListItemDto>> GetTemplatesAsync(CancellationToken cancellationToken)
     {
         return await _db.PrescriptionTemplates
             .AsNoTracking()
@@ -68,7 +66,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
             .ToListAsync(cancellationToken);
     }
 
-    private async Task<HashSet<string>> GetDoseRuleKeysAsync(CancellationToken cancellationToken)
+    private async Task<HashSet<string>> LoadDoseRuleKeysAsync(CancellationToken cancellationToken)
     {
         var pairs = await _db.DoseCalculatorRules
             .AsNoTracking()

@@ -50,7 +50,7 @@ public sealed partial class ReportService : IReportService
 
         if (!ReportCatalog.IsAllowed(code, context.Role))
         {
-            return new ReportOperationResult<ReportPayloadDto>(ReportOperationStatus.Forbidden, null, error: "ERR-M14-04");
+            return new ReportOperationResult<ReportPayloadDto>(ReportOperationStatus.Forbidden, null, ErrorCode: "ERR-M14-04");
         }
 
         var today = _clock.Today;
@@ -58,7 +58,7 @@ public sealed partial class ReportService : IReportService
         var periodError = ReportPeriod.Validate(from, to);
         if (periodError is not null)
         {
-            return new ReportOperationResult<ReportPayloadDto>(ReportOperationStatus.Invalid, null, error: periodError);
+            return new ReportOperationResult<ReportPayloadDto>(ReportOperationStatus.Invalid, null, ErrorCode: periodError);
         }
 
         var payload = code switch
@@ -91,7 +91,7 @@ public sealed partial class ReportService : IReportService
 
         if (!ReportCatalog.IsAllowed(code, context.Role))
         {
-            return new ReportOperationResult(ReportOperationStatus.Forbidden, error: "ERR-M14-04");
+            return new ReportOperationResult(ReportOperationStatus.Forbidden, ErrorCode: "ERR-M14-04");
         }
 
         var displayCode = ReportCatalog.ToDisplayCode(code);
@@ -118,7 +118,7 @@ public sealed partial class ReportService : IReportService
         definition.Filters.HasFlag(ReportFilterKind.Period)
             ? query.From is { } from && query.To is { } to
                 ? (from, to)
-                : ReportPeriod.Resolve(ReportPeriodPreset.ThisMonth, today)
+                : ReportPeriod.Resolve(ReportPeriodPreset.CurrentMonth, today)
             : (today, today);
 
     private async Task<ReportPayloadDto> LoadExpensesAsync(
@@ -140,8 +140,8 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.Expenses, from, to,
-            Expense: expense, Collected: null, Billed: null, Profit: null, Receivables: null,
-            NewPatients: null, ActMix: null, NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+            Expenses: expense, Collected: null, Billed: null, Profit: null, Receivables: null,
+            NewPatients: null, ActMix: null, NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
     }
 
     private async Task<ReportPayloadDto> LoadRevenueAsync(
@@ -161,10 +161,10 @@ public sealed partial class ReportService : IReportService
 
             return new ReportPayloadDto(
                 ReportCode.Revenue, from, to,
-                Expense: null, Collected: null,
+                Expenses: null, Collected: null,
                 Billed: new BilledReportDto(billedRows, billedRows.Sum(r => r.BilledCts), billedBreakdown),
                 Profit: null, Receivables: null,
-                NewPatients: null, ActMix: null, NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+                NewPatients: null, ActMix: null, NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
         }
 
         var rows = await ReportsLedger.LoadCollectedRowsAsync(_db, from, to, query.PaymentMethod, cancellationToken);
@@ -187,10 +187,10 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.Revenue, from, to,
-            Expense: null,
+            Expenses: null,
             Collected: new CollectedReportDto(rows, rows.Sum(r => r.AmountCts), breakdown, buckets),
             Billed: null, Profit: null, Receivables: null,
-            NewPatients: null, ActMix: null, NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+            NewPatients: null, ActMix: null, NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
     }
 
     private async Task<ReportPayloadDto> LoadProfitAsync(
@@ -208,9 +208,9 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.Profit, from, to,
-            Expense: null, Collected: null, Billed: null,
+            Expenses: null, Collected: null, Billed: null,
             Profit: new ProfitReportDto(buckets, buckets.Sum(b => b.RevenueCts), buckets.Sum(b => b.ExpenseCts)),
-            Receivables: null, NewPatients: null, ActMix: null, NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+            Receivables: null, NewPatients: null, ActMix: null, NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
     }
 
     private async Task<ReportPayloadDto> LoadReceivablesAsync(
@@ -237,9 +237,9 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.Receivables, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null,
+            Expenses: null, Collected: null, Billed: null, Profit: null,
             Receivables: new ReceivablesReportDto(rows, rows.Sum(r => r.BalanceCts), breakdown),
-            NewPatients: null, ActMix: null, NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+            NewPatients: null, ActMix: null, NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
     }
 
     private async Task<ReportPayloadDto> LoadNewPatientsAsync(
@@ -263,17 +263,17 @@ public sealed partial class ReportService : IReportService
                     bucket.From,
                     bucket.To,
                     Total: inBucket.Count,
-                    WomenAdults: inBucket.Count(p => p.Gender == Gender.Female && !IsChild(p, cutoff)),
-                    MenAdults: inBucket.Count(p => p.Gender == Gender.Male && !IsChild(p, cutoff)),
-                    Children: inBucket.Count(p => IsChild(p, cutoff)));
+                    FemaleCount: inBucket.Count(p => p.Gender == Gender.Female && !IsChild(p, cutoff)),
+                    MaleCount: inBucket.Count(p => p.Gender == Gender.Male && !IsChild(p, cutoff)),
+                    ChildCount: inBucket.Count(p => IsChild(p, cutoff)));
             })
             .ToList();
 
         return new ReportPayloadDto(
             ReportCode.NewPatients, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null, Receivables: null,
+            Expenses: null, Collected: null, Billed: null, Profit: null, Receivables: null,
             NewPatients: new NewPatientsReportDto(buckets, buckets.Sum(b => b.Total), previousTotal),
-            ActMix: null, NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+            ActMix: null, NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
     }
 
     private static bool IsChild(NewPatientRow row, DateOnly cutoff) =>
@@ -291,13 +291,13 @@ public sealed partial class ReportService : IReportService
         DateOnly from, DateOnly to, ReportQueryDto query, CancellationToken cancellationToken)
     {
         var rows = await ReportsLedger.LoadActMixAsync(_db, from, to, query.ActCategory, cancellationToken);
-        var (withGender, withAge, total) = await ReportsLedger.CountSeenDemographicsAsync(_db, from, to, cancellationToken);
+        var (men, women, children) = await ReportsLedger.CountSeenDemographicsAsync(_db, from, to, cancellationToken);
 
         return new ReportPayloadDto(
             ReportCode.ActMix, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null,
-            ActMix: new ActMixReportDto(rows, rows.Sum(r => r.Count), rows.Sum(r => r.BilledCts), SeenWithGender: withGender, SeenWithAge: withAge, SeenTotal: total),
-            NoShows: null, TopActs: null, LabActivity: null, StockUsage: null);
+            Expenses: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null,
+            ActMix: new ActMixReportDto(rows, rows.Sum(r => r.Count), rows.Sum(r => r.BilledCts), MaleCount: men, FemaleCount: women, ChildCount: children),
+            NoShow: null, TopActs: null, LabActivity: null, StockUsage: null);
     }
 
     private async Task<ReportPayloadDto> LoadNoShowAsync(
@@ -322,7 +322,7 @@ public sealed partial class ReportService : IReportService
                     bucket.To,
                     HonoredCount: Sum(practitioner, AppointmentStatus.Honored),
                     NoShowCount: Sum(practitioner, AppointmentStatus.NoShow),
-                    CanceledCount: Sum(practitioner, AppointmentStatus.Canceled)));
+                    CancelledCount: Sum(practitioner, AppointmentStatus.Cancelled)));
             }
         }
 
@@ -333,11 +333,11 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.NoShows, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null,
-            NoShows: new NoShowReportDto(
+            Expenses: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null,
+            NoShow: new NoShowReportDto(
                 rows,
-                HonoredTotal: rows.Sum(r => r.HonoredCount),
-                NoShowTotal: rows.Sum(r => r.NoShowCount),
+                HonoredCount: rows.Sum(r => r.HonoredCount),
+                NoShowCount: rows.Sum(r => r.NoShowCount),
                 previousOutcomes.Where(o => o.Status == AppointmentStatus.Honored).Sum(o => o.Count),
                 previousOutcomes.Where(o => o.Status == AppointmentStatus.NoShow).Sum(o => o.Count)),
             TopActs: null, LabActivity: null, StockUsage: null);
@@ -357,7 +357,7 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.TopActs, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null, NoShows: null,
+            Expenses: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null, NoShow: null,
             TopActs: new TopActsReportDto(rows, rows.Sum(r => r.BilledCts), totals.Sum(t => t.BilledCts), totals.Sum(t => t.Count)),
             LabActivity: null, StockUsage: null);
     }
@@ -379,7 +379,7 @@ public sealed partial class ReportService : IReportService
                 w.SentAt,
                 w.PromisedDate,
                 w.ReceivedAt,
-                LeadDays: w.SentAt is { } sent && w.ReceivedAt is { } received ? received.DayNumber - sent.DayNumber : null,
+                DelayDays: w.SentAt is { } sent && w.ReceivedAt is { } received ? received.DayNumber - sent.DayNumber : null,
                 DaysOverdue: WorkOrderRules.DaysOverdue(w.Status, w.PromisedDate, today),
                 CostCts: w.CostCts))
             .OrderByDescending(w => w.DaysOverdue)
@@ -403,7 +403,7 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.LabActivity, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null, NoShows: null,
+            Expenses: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null, NoShow: null,
             TopActs: null,
             LabActivity: new LabActivityReportDto(rows, byStatus, byLab, rows.Sum(w => w.CostCts)),
             StockUsage: null);
@@ -436,7 +436,7 @@ public sealed partial class ReportService : IReportService
 
         return new ReportPayloadDto(
             ReportCode.StockUsage, from, to,
-            Expense: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null, NoShows: null, TopActs: null, LabActivity: null,
+            Expenses: null, Collected: null, Billed: null, Profit: null, Receivables: null, NewPatients: null, ActMix: null, NoShow: null, TopActs: null, LabActivity: null,
             StockUsage: new StockUsageReportDto(rows, rows.Sum(r => r.OutValuationCts), rows.Count(r => r.IsBelowThreshold)));
     }
 

@@ -10,7 +10,7 @@ namespace SelvoMex.Services.Revenues;
 
 public sealed partial class RevenueService : IRevenueService
 {
-    public async Task<List<RevenueEntryDto>> GetEntriesAsync(
+    private async Task<List<RevenueEntryDto>> LoadRowsAsync(
         System.Linq.Expressions.Expression<Func<RevenueEntry, bool>> scope,
         CancellationToken cancellationToken = default)
     {

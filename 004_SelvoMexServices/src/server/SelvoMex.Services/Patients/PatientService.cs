@@ -1,15 +1,7 @@
-using SelvoMex.Domain.Contracts.Cashbox;
 using SelvoMex.Domain.Contracts.Patients;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
-using SelvoMex.Domain.Exceptions;
 using SelvoMex.Data;
-using SelvoMex.Services.FileStorage;
-using SelvoMex.Services.Public;
-using SelvoMex.Services.Offers;
-using SelvoMex.Services.Receivables;
-using SelvoMex.Services.Teeth;
-using SelvoMex.Services.WhatsApp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -120,10 +120,23 @@ public static class SystemEndpoints
     }
 
     private static async Task<IResult> PreviewFreshStartAsync(
+        HttpContext context,
         FreshStartService freshStart,
         CancellationToken cancellationToken)
     {
-        return Results.Ok(await freshStart.PreviewAsync(cancellationToken));
+        var session = context.GetSession();
+        if (session is null)
+        {
+            return ProblemResults.SessionExpired();
+        }
+
+        var result = await freshStart.PreviewAsync(
+            new SettingActionContext(session.UserId, session.Role, session.WorkstationId),
+            cancellationToken);
+
+        return result.Status == SettingOperationStatus.Success
+            ? Results.Ok(result.Value)
+            : SettingProblemResults.ToProblem(result);
     }
 
     private static async Task<IResult> ExecuteFreshStartAsync(
@@ -189,9 +202,9 @@ public static class SystemEndpoints
             Guid.NewGuid(),
             clock.UtcNow,
             session.WorkstationId,
+            WaitingQueueEntryId: 0,
             PatientId: 0,
-            DepartmentId: 0,
-            RoomId: 0);
+            TicketNumber: 0);
 
         await eventBroadcaster.BroadcastAsync(envelope, cancellationToken);
         return Results.Accepted();

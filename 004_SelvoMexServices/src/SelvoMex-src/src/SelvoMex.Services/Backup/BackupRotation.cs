@@ -81,19 +81,6 @@ public static class BackupRotation
         (ISOWeek.GetYear(value), ISOWeek.GetWeekOfYear(value));
 }
 
-/// <summary>What a single backup run did.</summary>
-public enum BackupRunOutcome
-{
-    /// <summary>A backup was created.</summary>
-    Created,
-
-    /// <summary>Another backup run was already in flight; this call returned immediately.</summary>
-    AlreadyRunning,
-
-    /// <summary>A backup already ran today; this call was a no-op.</summary>
-    SkippedAlreadyDoneToday,
-}
-
 public sealed record BackupRunResult(BackupRunOutcome Outcome, Domain.Entities.Backup? Backup)
 {
     /// <summary>No backup was created because another run was already in flight.</summary>

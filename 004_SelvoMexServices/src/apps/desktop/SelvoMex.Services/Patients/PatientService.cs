@@ -36,120 +36,8 @@ public sealed partial class PatientService(
     private const string UpdateAction = "Update";
     private const string DiscountAction = "Discount";
 
-    public async Task<PagedResult<PatientListItemDto>> SearchAsync(
-        string? query,
-        int page,
-        int pageSize,
-        CancellationToken cancellationToken = default
-    )
-    {
-        var normalizedPage = Math.Max(1, page);
-        var normalizedPageSize = int.Clamp(pageSize, 1, MaxPageSize);
-        var normalizedQuery = query?.Trim() ?? string.Empty;
-        var digitsQuery = NormalizePhoneSearch(normalizedQuery);
-
-        IQueryable<Patient> patients = db.Patients.AsNoTracking();
-
-        if (normalizedQuery.Length > 0)
-        {
-            patients = patients.Where(p =>
-                p.LastName.Contains(normalizedQuery)
-                || p.FirstName.Contains(normalizedQuery)
-                || p.Barcode.Contains(normalizedQuery)
-                || (
-                    digitsQuery.Length > 0
-                    && (CollapsePhoneDigits(p.Phone).Contains(digitsQuery) ||
-                        (p.Phone2 != null && CollapsePhoneDigits(p.Phone2).Contains(digitsQuery)))
-                )
-            );
-        }
-
-        var patientProjection = await patients
-            .OrderBy(p => p.LastName)
-            .ThenBy(p => p.FirstName)
-            .Skip((normalizedPage - 1) * normalizedPageSize)
-            .Take(normalizedPageSize)
-            .Select(p => new
-            {
-                p.Id,
-                p.Barcode,
-                p.LastName,
-                p.FirstName,
-                p.Gender,
-                p.BirthDate,
-                p.Phone,
-                p.LedgerBalanceMinorUnits,
-                WilayaName = p.Wilaya!.NameFr,
-                Practitioner = p.Practitioner == null ? null : p.Practitioner.DisplayName,
-                OpenAlertCount = p.Alerts.Count(a => !a.IsDismissed),
-                LastVisitDate = p.LastVisitDate,
-            })
-            .ToListAsync(cancellationToken);
-
-        var today = clock.Today;
-        var items = patientProjection
-            .Select(p => new PatientListItemDto(
-                p.Id, p.Barcode, p.LastName, p.FirstName, p.Gender,
-                AgeService.ComputeAgeYears(p.BirthDate, today), p.Phone,
-                p.LedgerBalanceMinorUnits, p.WilayaName, p.Practitioner,
-                p.OpenAlertCount, p.LastVisitDate
-            ))
-            .ToList();
-
-        return new PagedResult<PatientListItemDto>(items, normalizedPage, normalizedPageSize);
-    }
-
-    public async Task<PatientDetailDto?> GetAsync(
-        int patientId,
-        CancellationToken cancellationToken = default
-    )
-    {
-        var patient = await db.Patients
-            .AsNoTracking()
-            .Where(p => p.Id == patientId)
-            .Select(p => new PatientDetailDto(
-                p.Id,
-                p.Barcode,
-                p.LastName,
-                p.FirstName,
-                p.Phone,
-                p.Phone2,
-                p.Gender,
-                p.BirthDate,
-                p.WilayaId,
-                p.Wilaya!.NameFr,
-                p.Wilaya.Code,
-                p.PractitionerId,
-                p.Practitioner != null ? p.Practitioner.DisplayName : null,
-                p.BloodType,
-                p.NationalId,
-                p.Email,
-                p.Address,
-                p.Notes,
-                p.LedgerBalanceMinorUnits,
-                p.LastVisitDate,
-                p.Alerts.Select(a => new PatientAlertDto(
-                    a.Id,
-                    a.Level,
-                    a.Message,
-                    a.IsDismissed,
-                    a.DismissedAtUtc
-                )).ToList(),
-                p.MedicalHistories.Select(m => new MedicalHistoryDto(
-                    m.Id,
-                    m.PatientId,
-                    m.Type,
-                    m.Label,
-                    m.IsCritical,
-                    m.Notes,
-                    m.CreatedAtUtc
-                )).ToList(),
-                p.Antecedents.Select(a => a.Label).ToList()
-            ))
-            .FirstOrDefaultAsync(cancellationToken);
-
-        return patient;
-    }
+    private readonly SelvoMexDbContext _db = db;
+    private readonly IClock _clock = clock;
 
     public async Task<PatientOperationResult<PatientDetailDto>> CreateAsync(
         CreatePatientRequest request,
@@ -170,7 +58,7 @@ public sealed partial class PatientService(
             phone,
             request.BirthDate,
             request.AgeYears,
-            clock.Today
+            _clock.Today
         );
 
         if (identityError is not null)
@@ -185,10 +73,10 @@ public sealed partial class PatientService(
         if (!request.ConfirmDuplicate)
         {
             var duplicates = await FindDuplicatesAsync(
+                excludedPatientId: null,
+                phone,
                 lastName,
                 firstName,
-                phone,
-                excludePatientId: null,
                 cancellationToken
             );
 
@@ -208,9 +96,9 @@ public sealed partial class PatientService(
             request.AgeYears
         );
 
-        var now = clock.UtcNow;
+        var now = _clock.UtcNow;
 
-        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+        await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
 
         var barcode = await AllocateBarcodeAsync(cancellationToken);
 
@@ -231,8 +119,8 @@ public sealed partial class PatientService(
             CreatedByUserId = context.UserId,
         };
 
-        db.Patients.Add(patient);
-        await db.SaveChangesAsync(cancellationToken);
+        _db.Patients.Add(patient);
+        await _db.SaveChangesAsync(cancellationToken);
         await transaction.CommitAsync(cancellationToken);
         LogPatientCreated(patient.Id);
 
@@ -264,7 +152,7 @@ public sealed partial class PatientService(
             phone,
             request.BirthDate,
             request.AgeYears,
-            clock.Today
+            _clock.Today
         );
 
         if (identityError is not null)
@@ -276,7 +164,7 @@ public sealed partial class PatientService(
             );
         }
 
-        var patient = await db.Patients.FirstOrDefaultAsync(
+        var patient = await _db.Patients.FirstOrDefaultAsync(
             p => p.Id == patientId,
             cancellationToken
         );
@@ -307,10 +195,10 @@ public sealed partial class PatientService(
         patient.Email = Normalize(request.Email);
         patient.Address = Normalize(request.Address);
         patient.Notes = Normalize(request.Notes);
-        patient.UpdatedAtUtc = clock.UtcNow;
+        patient.UpdatedAtUtc = _clock.UtcNow;
         patient.UpdatedByUserId = context.UserId;
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
         LogPatientUpdated(patient.Id);
 
         var detail = await GetAsync(patient.Id, cancellationToken);
@@ -334,7 +222,7 @@ public sealed partial class PatientService(
             return new PatientOperationResult(PatientOperationStatus.Forbidden);
         }
 
-        var patient = await db.Patients.FirstOrDefaultAsync(
+        var patient = await _db.Patients.FirstOrDefaultAsync(
             p => p.Id == patientId,
             cancellationToken
         );
@@ -345,7 +233,7 @@ public sealed partial class PatientService(
         }
 
         patient.IsDeleted = true;
-        patient.DeletedAtUtc = clock.UtcNow;
+        patient.DeletedAtUtc = _clock.UtcNow;
         patient.DeletedByUserId = context.UserId;
 
         AddAuditLog(
@@ -357,7 +245,7 @@ public sealed partial class PatientService(
             newValue: null
         );
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
         LogPatientDeleted(patient.Id, context.UserId);
 
         return new PatientOperationResult(PatientOperationStatus.Success);
@@ -369,7 +257,7 @@ public sealed partial class PatientService(
     )
     {
         var consultations = await ProjectConsultations(
-            db.Consultations
+            _db.Consultations
                 .AsNoTracking()
                 .Where(c => c.PatientId == patientId)
                 .OrderByDescending(c => c.Date)
@@ -389,7 +277,7 @@ public sealed partial class PatientService(
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(context);
 
-        var patientExists = await db.Patients.AnyAsync(p => p.Id == patientId, cancellationToken);
+        var patientExists = await _db.Patients.AnyAsync(p => p.Id == patientId, cancellationToken);
 
         if (!patientExists)
         {
@@ -411,7 +299,7 @@ public sealed partial class PatientService(
         if (catalogPricesCts is null)
             return new PatientOperationResult<ConsultationDto>(PatientOperationStatus.NotFound);
 
-        var now = clock.UtcNow;
+        var now = _clock.UtcNow;
 
         var consultation = new Consultation
         {
@@ -426,20 +314,20 @@ public sealed partial class PatientService(
             CreatedByUserId = context.UserId,
         };
 
-        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+        await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
 
-        db.Consultations.Add(consultation);
-        AddPerformedActs(consultation, acts, catalogPricesCts, context, now);
-        await db.SaveChangesAsync(cancellationToken);
+        _db.Consultations.Add(consultation);
+        var addedActs = AddPerformedActs(consultation, acts, catalogPricesCts, context, now);
+        await _db.SaveChangesAsync(cancellationToken);
 
-        AuditPricingAdjustments(consultation.PerformedActs, acts, catalogPricesCts, context);
+        AuditPricingAdjustments(addedActs, acts, catalogPricesCts, context);
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
 
-        await ReceivableLedger.LockAsync(db, patientId, cancellationToken);
-        await ReceivableLedger.RecomputeAsync(db, clock, patientId, cancellationToken);
+        await ReceivableLedger.LockAsync(_db, patientId, cancellationToken);
+        await ReceivableLedger.RecomputeAsync(_db, _clock, patientId, cancellationToken);
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
 
         await transaction.CommitAsync(cancellationToken);
 
@@ -474,7 +362,7 @@ public sealed partial class PatientService(
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(context);
 
-        var consultation = await db.Consultations
+        var consultation = await _db.Consultations
             .Include(c => c.PerformedActs)
             .FirstOrDefaultAsync(c => c.Id == consultationId, cancellationToken);
 
@@ -499,7 +387,7 @@ public sealed partial class PatientService(
             return new PatientOperationResult<ConsultationDto>(PatientOperationStatus.NotFound);
 
         var before = ToSnapshot(consultation);
-        var now = clock.UtcNow;
+        var now = _clock.UtcNow;
 
         consultation.PractitionerId = request.PractitionerId;
         consultation.Date = request.Date;
@@ -509,7 +397,7 @@ public sealed partial class PatientService(
         consultation.UpdatedAtUtc = now;
         consultation.UpdatedByUserId = context.UserId;
 
-        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+        await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
 
         var addedActs = AddPerformedActs(consultation, acts, catalogPricesCts, context, now);
 
@@ -522,16 +410,16 @@ public sealed partial class PatientService(
             newValue: JsonSerializer.Serialize(ToSnapshot(consultation), AuditJsonOptions)
         );
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
 
         AuditPricingAdjustments(addedActs, acts, catalogPricesCts, context);
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
 
-        await ReceivableLedger.LockAsync(db, consultation.PatientId, cancellationToken);
-        await ReceivableLedger.RecomputeAsync(db, clock, consultation.PatientId, cancellationToken);
+        await ReceivableLedger.LockAsync(_db, consultation.PatientId, cancellationToken);
+        await ReceivableLedger.RecomputeAsync(_db, _clock, consultation.PatientId, cancellationToken);
 
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
 
         await transaction.CommitAsync(cancellationToken);
 
@@ -550,7 +438,7 @@ public sealed partial class PatientService(
         CancellationToken cancellationToken = default
     )
     {
-        var histories = await db.MedicalHistories
+        var histories = await _db.MedicalHistories
             .AsNoTracking()
             .Where(m => m.PatientId == patientId)
             .OrderBy(m => m.Label)
@@ -600,7 +488,7 @@ public sealed partial class PatientService(
             );
         }
 
-        var patientExists = await db.Patients.AnyAsync(p => p.Id == patientId, cancellationToken);
+        var patientExists = await _db.Patients.AnyAsync(p => p.Id == patientId, cancellationToken);
 
         if (!patientExists)
         {
@@ -616,12 +504,12 @@ public sealed partial class PatientService(
             Label = label,
             IsCritical = request.IsCritical ?? IsCriticalByDefault(request.Type),
             Notes = Normalize(request.Notes),
-            CreatedAtUtc = clock.UtcNow,
+            CreatedAtUtc = _clock.UtcNow,
             CreatedByUserId = context.UserId,
         };
 
-        db.MedicalHistories.Add(history);
-        await db.SaveChangesAsync(cancellationToken);
+        _db.MedicalHistories.Add(history);
+        await _db.SaveChangesAsync(cancellationToken);
         LogMedicalHistoryCreated(history.Id, patientId, history.IsCritical);
 
         return new PatientOperationResult<MedicalHistoryDto>(
@@ -646,7 +534,7 @@ public sealed partial class PatientService(
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        var history = await db.MedicalHistories.FirstOrDefaultAsync(
+        var history = await _db.MedicalHistories.FirstOrDefaultAsync(
             m => m.Id == medicalHistoryId,
             cancellationToken
         );
@@ -656,70 +544,10 @@ public sealed partial class PatientService(
             return new PatientOperationResult(PatientOperationStatus.NotFound);
         }
 
-        db.MedicalHistories.Remove(history);
-        await db.SaveChangesAsync(cancellationToken);
+        _db.MedicalHistories.Remove(history);
+        await _db.SaveChangesAsync(cancellationToken);
         LogMedicalHistoryDeleted(medicalHistoryId, history.PatientId);
 
         return new PatientOperationResult(PatientOperationStatus.Success);
-    }
-
-    public async Task<OdontogramDto?> GetOdontogramAsync(
-        int patientId,
-        CancellationToken cancellationToken = default
-    )
-    {
-        var patientExists = await db.Patients.AnyAsync(p => p.Id == patientId, cancellationToken);
-
-        if (!patientExists)
-        {
-            return null;
-        }
-
-        var records = await db.ToothRecords
-            .AsNoTracking()
-            .Where(t => t.PatientId == patientId)
-            .Select(t => new ToothRecordDto(
-                t.Id,
-                t.PatientId,
-                t.FdiNumber,
-                t.Status,
-                t.Material,
-                t.Notes,
-                t.RecordedAtUtc,
-                t.PractitionerId,
-                t.Practitioner != null ? t.Practitioner.DisplayName : null,
-                t.ConsultationId
-            ))
-            .ToListAsync(cancellationToken);
-
-        return new OdontogramDto(patientId, records);
-    }
-
-    public async Task<IReadOnlyList<ToothRecordDto>> GetToothHistoryAsync(
-        int patientId,
-        int fdiNumber,
-        CancellationToken cancellationToken = default
-    )
-    {
-        var records = await db.ToothRecords
-            .AsNoTracking()
-            .Where(t => t.PatientId == patientId && t.FdiNumber == fdiNumber)
-            .OrderByDescending(t => t.RecordedAtUtc)
-            .ThenByDescending(t => t.Id)
-            .Select(t => new ToothRecordDto(
-                t.Id,
-                t.PatientId,
-                t.FdiNumber,
-                t.Status,
-                t.Material,
-                t.Notes,
-                t.RecordedAtUtc,
-                t.PractitionerId,
-                t.Practitioner != null ? t.Practitioner.DisplayName : null,
-                t.ConsultationId
-            ))
-            .ToListAsync(cancellationToken);
-
-        return records;
     }
 }

@@ -39,62 +39,6 @@ public sealed partial class PrescriptionService : IPrescriptionService
         return await ToDtosAsync(rows, cancellationToken);
     }
 
-    public async Task<PagedResult<PrescriptionListItemDto>> ListRecentAsync(
-        int page, int pageSize, int? patientId, string? query, CancellationToken cancellationToken = default)
-    {
-        var q = _db.Prescriptions.AsNoTracking()
-            .Include(p => p.Patient)
-            .AsQueryable();
-
-        if (patientId is not null)
-            q = q.Where(p => p.PatientId == patientId);
-
-        if (!string.IsNullOrWhiteSpace(query))
-        {
-            // Word-prefix search across patient first/last name (French-correct
-            // unaccented + case-insensitive). Mirrors the patient list rule.
-            var pattern = BuildWordPrefixPattern(query);
-            q = ApplyWordPrefixFilter(q,
-                p => p.Patient.FirstName,
-                p => p.Patient.LastName,
-                pattern);
-        }
-
-        var total = await q.CountAsync(cancellationToken);
-
-        var rows = await q.OrderByDescending(p => p.IssuedAtUtc)
-            .ThenByDescending(p => p.Id)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .Select(p => new PrescriptionListRow
-            {
-                Id = p.Id,
-                PatientId = p.PatientId,
-                PatientFirstName = p.Patient.FirstName,
-                PatientLastName = p.Patient.LastName,
-                Kind = p.Kind,
-                IssuedAtUtc = p.IssuedAtUtc,
-                NonSubstitutable = p.NonSubstitutable,
-                PdfGeneratedAtUtc = p.PdfGeneratedAtUtc,
-                IsBookletIssued = p.IsBookletIssued,
-                LineCount = p.Lines.Count,
-            })
-            .ToListAsync(cancellationToken);
-
-        var items = rows.Select(r => new PrescriptionListItemDto(
-            r.Id,
-            r.PatientId,
-            $"{r.PatientFirstName} {r.PatientLastName}".Trim(),
-            r.Kind,
-            r.IssuedAtUtc,
-            r.LineCount,
-            r.NonSubstitutable,
-            r.PdfGeneratedAtUtc.HasValue,
-            r.IsBookletIssued)).ToList();
-
-        return new PagedResult<PrescriptionListItemDto>(items, total, page, pageSize);
-    }
-
     public async Task<PrescriptionTemplateDto?> GetTemplateAsync(int templateId, CancellationToken cancellationToken = default)
     {
         return await _db.PrescriptionTemplates.AsNoTracking()

@@ -1,10 +1,8 @@
 using SelvoMex.Data;
-using SelvoMex.Domain.Billing;
 using SelvoMex.Domain.Clinical;
 using SelvoMex.Domain.Contracts;
 using SelvoMex.Domain.Contracts.Patients;
 using SelvoMex.Domain.Entities;
-using SelvoMex.Domain.Validation;
 using Microsoft.EntityFrameworkCore;
 
 namespace SelvoMex.Services.Patients;
