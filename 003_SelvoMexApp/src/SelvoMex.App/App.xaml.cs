@@ -53,7 +53,6 @@ using SelvoMex.App.Views.Settings;
 using SelvoMex.App.Views.Shell;
 using SelvoMex.App.Views.Stock;
 using SelvoMex.App.Views.WaitingRoom;
-using SelvoMex.App.Views.WorkOrders;
 using SelvoMex.App.Services.Navigation;
 
 namespace SelvoMex.App;

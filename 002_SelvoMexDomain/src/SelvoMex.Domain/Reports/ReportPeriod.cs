@@ -66,4 +66,15 @@ public static class ReportPeriod
         var previousTo = from.AddDays(-1);
         return (previousTo.AddDays(from.DayNumber - to.DayNumber), previousTo);
     }
+
+    /// <summary>
+    /// Libellé d'une tranche d'après son premier jour : jj/MM par jour, MM/aaaa par mois,
+    /// T1/aaaa à T4/aaaa par trimestre.
+    /// </summary>
+    public static string FormatBucket(DateOnly from, ReportGranularity granularity) => granularity switch
+    {
+        ReportGranularity.Month => from.ToString("MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
+        ReportGranularity.Quarter => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"T{((from.Month - 1) / 3) + 1}/{from.Year}"),
+        _ => from.ToString("dd/MM", System.Globalization.CultureInfo.InvariantCulture)
+    };
 }

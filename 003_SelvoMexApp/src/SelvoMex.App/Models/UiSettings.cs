@@ -13,5 +13,5 @@ public sealed record UiSettings(
     bool IsCallAnnouncementEnabled = true,
     IReadOnlyDictionary<string, string>? PrinterByDocumentType = null)
 {
-    public static UiSettings Default => new(Language.Es, Theme.Dark);
+    public static UiSettings Default => new(Language.Fr, Theme.Dark);
 }

@@ -35,7 +35,7 @@ public sealed partial class LocalizationService
     }
 
     /// <summary>Langue actuellement appliquee a l'interface.</summary>
-    public Language CurrentLanguage { get; private set; } = Language.French;
+    public Language CurrentLanguage { get; private set; } = Language.Fr;
 
     /// <summary>Culture appliquee par ce service ; prevaut sur <see cref="CultureInfo.CurrentUICulture"/>
     /// dès lors qu'une langue a ete appliquee.</summary>
@@ -61,7 +61,7 @@ public sealed partial class LocalizationService
     public void ApplyFlowDirection(Window window)
     {
         ArgumentNullException.ThrowIfNull(window);
-        window.FlowDirection = CurrentLanguage == Language.Arabic ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        window.FlowDirection = CurrentLanguage == Language.Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
     }
 
     /// <summary>Libelle de l'interface correspondant a une cle de ressource.</summary>
@@ -116,7 +116,7 @@ public sealed partial class LocalizationService
     // WPFLocalizeExtension, afin que l'interface n'adopte jamais la culture du poste Windows.
     private void Apply(Language language, bool persist, bool notify)
     {
-        var culture = language == Language.Arabic ? CultureInfo.GetCultureInfo("ar-DZ") : CultureInfo.GetCultureInfo("fr-FR");
+        var culture = language == Language.Ar ? CultureInfo.GetCultureInfo("ar-DZ") : CultureInfo.GetCultureInfo("fr-FR");
         CultureInfo.DefaultThreadCurrentCulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
         Thread.CurrentThread.CurrentCulture = culture;

@@ -195,10 +195,10 @@ public sealed partial class PrintPreviewViewModel : ObservableObject, IRecipient
     public bool ShowsNumber => !_isLocalPayload && !IsUnnumberedState(_type);
 
     private static bool IsUnnumberedState(DocumentType type) =>
-        type is DocumentType.AccountStatement
-            or DocumentType.LaboratoryCost
-            or DocumentType.LaboratoryResult
-            or DocumentType.ConsultationResult;
+        type is DocumentType.StockPeriodReport
+            or DocumentType.Payslip
+            or DocumentType.G50Mirror
+            or DocumentType.LedgerBook;
 
     private async Task<bool> OpenAsync(DocumentType type, int sourceId, DocumentParametersDto? parameters, int? documentId, Language? language)
     {
@@ -213,7 +213,7 @@ public sealed partial class PrintPreviewViewModel : ObservableObject, IRecipient
         DocumentLanguage = language ?? _localization.CurrentLanguage;
         Copies = 1;
         ErrorKey = string.Empty;
-        DoesExportLockSource = type == DocumentType.DailyRecap;
+        DoesExportLockSource = type == DocumentType.LedgerBook;
         PrintsLaboratoryCost = false;
         HasCostOption = type == DocumentType.WorkOrder;
         IsOpen = true;
@@ -385,7 +385,7 @@ public sealed partial class PrintPreviewViewModel : ObservableObject, IRecipient
             if (documentId is { } printedId)
             {
                 await ArchiveIfNeededAsync(printedId, pdf);
-                await RecordOutputAsync(printedId, DocumentOutputKind.Printed);
+                await RecordOutputAsync(printedId, DocumentOutputKind.Print);
             }
             Close(true);
         }
@@ -429,7 +429,7 @@ public sealed partial class PrintPreviewViewModel : ObservableObject, IRecipient
             if (documentId is { } exportedId)
             {
                 await ArchiveIfNeededAsync(exportedId, pdf);
-                await RecordOutputAsync(exportedId, DocumentOutputKind.Exported);
+                await RecordOutputAsync(exportedId, DocumentOutputKind.Export);
             }
             ShowToast("Documents_Toast_Exported");
         }
@@ -496,7 +496,7 @@ public sealed partial class PrintPreviewViewModel : ObservableObject, IRecipient
 
     private async Task ArchiveIfNeededAsync(int documentId, byte[] pdf)
     {
-        if (_type != DocumentType.StockClosing)
+        if (_type != DocumentType.StockTakeReport)
         {
             return;
         }

@@ -18,9 +18,20 @@ public static class IrgBracketLookup
             .Where(b => b.StartDate <= on && (b.EndDate == null || b.EndDate >= on))
             .OrderBy(b => b.LowerBound)
             .ToListAsync(cancellationToken);
-        return [.. rows.Select(b => new IrgBracketBound(
-            FiscalAmounts.ToCts(b.LowerBound),
-            b.UpperBound is null ? null : FiscalAmounts.ToCts(b.UpperBound.Value),
-            b.Rate))];
+        // Une tranche publiée « de 240 001 DA » prend la suite de la précédente (240 000 DA) :
+        // les calculateurs taxent depuis la borne basse, le dinar d'écart ne doit pas s'y perdre.
+        var bounds = new List<IrgBracketBound>(rows.Count);
+        foreach (var b in rows)
+        {
+            var lower = FiscalAmounts.ToCts(b.LowerBound);
+            if (bounds.Count > 0 && bounds[^1].UpperBoundCts is { } top && lower - top == 100)
+            {
+                lower = top;
+            }
+
+            bounds.Add(new IrgBracketBound(lower, b.UpperBound is null ? null : FiscalAmounts.ToCts(b.UpperBound.Value), b.Rate));
+        }
+
+        return bounds;
     }
 }

@@ -57,6 +57,7 @@ public sealed partial class ReminderSweepService
         await CloseAppointmentRemindersAsync(today, cancellationToken);
         await WakeSnoozedAsync(_clock.LocalNow, cancellationToken);
         await SyncAppointmentRemindersAsync(today, cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken); // les rappels-RDV créés ici sont notifiés dans ce même passage
         var created = await NotifyDueRemindersAsync(today, now, cancellationToken);
         created += await NotifyLowStockAsync(now, cancellationToken);
         created += await NotifyOverdueInstallmentsAsync(today, now, cancellationToken);

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
 using SelvoMex.Data;
+using SelvoMex.Data.Seeding;
 using SelvoMex.Domain.Abstractions;
 using SelvoMex.Domain.Contracts.Settings;
 using SelvoMex.Domain.Entities;
@@ -167,6 +168,7 @@ public sealed class CatalogService(SelvoMexDbContext db, IClock clock) : ICatalo
                 Form = columns[2],
                 Strength = columns[3],
                 Packaging = columns[4].Length == 0 ? null : columns[4],
+                AllergyFamily = DbSeeder.ResolveAllergyFamily(columns[1]),
                 IsCustom = true,
             });
             added++;

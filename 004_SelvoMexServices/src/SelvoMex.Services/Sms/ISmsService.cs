@@ -14,6 +14,12 @@ public interface ISmsService
         SmsActionContext context,
         CancellationToken cancellationToken = default);
 
+    /// <summary>Met en file le rappel J-1 d'un rendez-vous, lie au rendez-vous, a sa date et son heure.</summary>
+    Task<SmsOperationResult<SmsMessageRowDto>> QueueAppointmentReminderAsync(
+        int appointmentId,
+        int patientId,
+        CancellationToken cancellationToken = default);
+
     Task<IReadOnlyList<SmsOperationResult<SmsMessageRowDto>>> QueueDebtRemindersAsync(
         IReadOnlyList<int> patientIds,
         SmsActionContext context,

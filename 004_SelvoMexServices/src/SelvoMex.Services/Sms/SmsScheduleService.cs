@@ -91,12 +91,7 @@ public sealed partial class SmsScheduleService
             {
                 continue;
             }
-            var result = await _sms.QueueAsync(new QueueSmsRequest(
-                c.PatientId,
-                string.Empty,
-                "APPT_REMINDER",
-                null,
-                null), SmsActionContext.System, cancellationToken);
+            var result = await _sms.QueueAppointmentReminderAsync(c.Id, c.PatientId, cancellationToken);
             if (result.Status == SmsOperationStatus.Success)
             {
                 queued++;

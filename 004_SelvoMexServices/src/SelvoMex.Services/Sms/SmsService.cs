@@ -39,6 +39,9 @@ namespace SelvoMex.Services.Sms
 
         private const string RetryAction = "Retry";
 
+        /// <summary>Type d'entite liee des rappels de rendez-vous.</summary>
+        private const string AppointmentEntityType = "Appointment";
+
         private readonly SelvoMexDbContext _db;
         private readonly IClock _clock;
         private readonly IEventBroadcaster _events;
@@ -185,6 +188,28 @@ namespace SelvoMex.Services.Sms
 
             LogQueued(message.Id, message.Status, context.UserId);
 
+            return new SmsOperationResult<SmsMessageRowDto>(
+                SmsOperationStatus.Success,
+                ToRow(message, prepared.PatientName, prepared.TemplateCode, prepared.TemplateName));
+        }
+
+        public async Task<SmsOperationResult<SmsMessageRowDto>> QueueAppointmentReminderAsync(
+            int appointmentId,
+            int patientId,
+            CancellationToken cancellationToken = default)
+        {
+            PreparedSms prepared = await PrepareAsync(
+                patientId, phoneNumber: null, AppointmentReminderCode, body: null, language: null,
+                AppointmentEntityType, appointmentId, cancellationToken);
+            if (prepared.Status != SmsOperationStatus.Success)
+            {
+                return new SmsOperationResult<SmsMessageRowDto>(
+                    prepared.Status, Value: null, prepared.ErrorCode, prepared.ErrorArgument);
+            }
+
+            SmsMessage message = Enqueue(prepared, SmsActionContext.System);
+            await _db.SaveChangesAsync(cancellationToken);
+            await BroadcastAsync(message, cancellationToken);
             return new SmsOperationResult<SmsMessageRowDto>(
                 SmsOperationStatus.Success,
                 ToRow(message, prepared.PatientName, prepared.TemplateCode, prepared.TemplateName));
@@ -514,7 +539,10 @@ namespace SelvoMex.Services.Sms
 
             (string ClinicName, string ClinicPhone) clinique = await ResolveClinicIdentityAsync(actualLanguage, cancellationToken);
 
-            DateTime now = _clock.LocalNow;
+            // Un rappel de rendez-vous donne la date et l'heure du rendez-vous ; les autres SMS, celles du jour.
+            DateTime now = linkedEntityType == AppointmentEntityType && linkedEntityId is { } appointmentId
+                ? await _db.Appointments.Where(a => a.Id == appointmentId).Select(a => a.StartAt).FirstAsync(cancellationToken)
+                : _clock.LocalNow;
             var exemple = new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["PatientName"] = patientName!,
@@ -626,8 +654,11 @@ namespace SelvoMex.Services.Sms
             ["ClinicPhone"] = "0500 00 00 00"
         };
 
-        private static bool CanWrite(SmsActionContext context) =>
-            context.IsSystem || context.Role is UserRole.Admin;
+        /// <summary>
+        /// Les droits d'ecriture M13 du role sont ceux de la matrice des permissions, verifies par le filtre de
+        /// l'endpoint (M13/Edit) : le service n'y ajoute pas de restriction par role.
+        /// </summary>
+        private static bool CanWrite(SmsActionContext context) => context.IsSystem || context.UserId > 0;
 
         private static SmsOperationResult<SmsMessageRowDto> Failed(SmsOperationStatus status) =>
             new(status);

@@ -50,7 +50,7 @@ public sealed partial class StockService : IStockService
         var leadDays = await GetExpiryLeadDaysAsync(cancellationToken);
         // Périmés ET « bientôt » sont sous surveillance ; la cloche M12 (FR20) vit côté Gateway.
         var flagged = await _db.StockItems.AsNoTracking()
-            .Where(i => i.ExpiryDate != null && i.ExpiryDate <= today.AddDays(leadDays))
+            .Where(i => i.IsActive && i.ExpiryDate != null && i.ExpiryDate <= today.AddDays(leadDays))
             .OrderBy(i => i.ExpiryDate).ToListAsync(cancellationToken);
         LogExpiryWatched(flagged.Count, leadDays);
         return flagged.Count;

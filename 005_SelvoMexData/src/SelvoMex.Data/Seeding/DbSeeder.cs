@@ -683,7 +683,7 @@ public sealed partial class DbSeeder
     /// Familles d'allergie d'une substance, séparées par <c>AllergyFamilySeparator</c> —
     /// une molécule peut cumuler plusieurs familles ; <c>null</c> si aucun mot-clé ne correspond.
     /// </summary>
-    private static string? ResolveAllergyFamily(string inn)
+    public static string? ResolveAllergyFamily(string inn)
     {
         var norm = NormalizeSubstance(inn);
         List<string>? families = null;

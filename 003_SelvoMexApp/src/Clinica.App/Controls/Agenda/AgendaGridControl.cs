@@ -295,8 +295,8 @@ public class AgendaGridControl : ItemsControl
         {
             Key.Up => AgendaNavigationDirection.Earlier,
             Key.Down => AgendaNavigationDirection.Later,
-            Key.Left => rtl ? AgendaNavigationDirection.ColumnRight : AgendaNavigationDirection.ColumnLeft,
-            Key.Right => rtl ? AgendaNavigationDirection.ColumnLeft : AgendaNavigationDirection.ColumnRight,
+            Key.Left => rtl ? AgendaNavigationDirection.NextColumn : AgendaNavigationDirection.PreviousColumn,
+            Key.Right => rtl ? AgendaNavigationDirection.PreviousColumn : AgendaNavigationDirection.NextColumn,
             _ => null,
         };
 

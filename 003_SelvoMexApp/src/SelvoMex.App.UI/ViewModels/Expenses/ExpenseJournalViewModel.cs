@@ -277,6 +277,28 @@ public sealed partial class ExpenseJournalViewModel : ViewModelBase, IRecipient<
         return chip is not null ? SelectCategoryAsync(chip) : Task.CompletedTask;
     }
 
+    /// <summary>Le raccourci sert tant que la catégorie de réclassement est connue et n'est pas déjà le filtre.</summary>
+    private bool CanFilterToReclassify() => _reclassifyCategoryId is not null && _selectedCategoryId != _reclassifyCategoryId;
+
+    /// <summary>Puce de la sous-navigation : filtre le journal sur sa catégorie (« Toutes » retire le filtre).</summary>
+    [RelayCommand]
+    private Task SelectCategoryAsync(ExpenseCategoryChip? chip)
+    {
+        if (chip is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        _selectedCategoryId = chip.Id;
+        IsCategoryFiltered = chip.Id is not null;
+        foreach (var item in Categories)
+        {
+            item.IsSelected = item.Id == _selectedCategoryId;
+        }
+        FilterToReclassifyCommand.NotifyCanExecuteChanged();
+        return LoadAsync();
+    }
+
     [RelayCommand(CanExecute = nameof(CanWrite))]
     private void NewExpense() => EditRequested?.Invoke(this, null);
 

@@ -11,7 +11,7 @@ namespace SelvoMex.App.Services.Api;
 public interface IStockApiClient
 {
     /// <summary>Liste filtrée des articles (solde calculé côté serveur) et ses indicateurs.</summary>
-    Task<StockListDto> GetListAsync(string? query = null, StockItemCategory? category = null, StockAlertFilter filter = StockAlertFilter.None, bool includeInactive = false, CancellationToken cancellationToken = default);
+    Task<StockListDto> GetListAsync(string? query = null, StockItemCategory? category = null, StockAlertFilter filter = StockAlertFilter.All, bool includeInactive = false, CancellationToken cancellationToken = default);
 
     /// <summary>Fiche d'un article (souche, deux soldes, coût moyen pondéré, derniers mouvements).</summary>
     Task<StockItemDetailDto> GetItemAsync(int stockItemId, CancellationToken cancellationToken = default);

@@ -5,29 +5,6 @@ using System.Text;
 
 using SelvoMex.Domain.Contracts.Security;
 
-public interface IUsersApiClient
-{
-    Task<IReadOnlyList<UserListItemDto>> ListUsersAsync(string? search = null, CancellationToken cancellationToken = default);
-
-    Task<UserListItemDto> CreateUserAsync(CreateUserRequest request, CancellationToken cancellationToken = default);
-
-    Task<UserListItemDto> UpdateUserAsync(int userId, UpdateUserRequest request, CancellationToken cancellationToken = default);
-
-    Task<PasswordResetDto> ResetPasswordAsync(int userId, CancellationToken cancellationToken = default);
-
-    Task<IReadOnlyList<PractitionerListItemDto>> ListPractitionersAsync(CancellationToken cancellationToken = default);
-
-    Task<PractitionerListItemDto> CreatePractitionerAsync(SavePractitionerRequest request, CancellationToken cancellationToken = default);
-
-    Task<PractitionerListItemDto> UpdatePractitionerAsync(int practitionerId, SavePractitionerRequest request, CancellationToken cancellationToken = default);
-
-    Task<AuditPageDto> SearchAuditAsync(AuditQuery query, CancellationToken cancellationToken = default);
-
-    Task<AuditEntryDetailDto?> GetAuditEntryAsync(int entryId, CancellationToken cancellationToken = default);
-
-    Task<AuditFiltersDto> GetAuditFiltersAsync(CancellationToken cancellationToken = default);
-}
-
 public sealed class UsersApiClient : IUsersApiClient
 {
     private const string UsersRoute = "/api/users";

@@ -7,34 +7,6 @@ using SelvoMex.Domain.Contracts.Patients;
 using SelvoMex.Domain.Contracts.WaitingQueue;
 using SelvoMex.Domain.Enums;
 
-/// <summary>Cliente HTTP de la sala de espera (<c>/api/waiting-queue</c>) del escritorio.</summary>
-public interface IWaitingQueueApiClient
-{
-    /// <summary>Trae la sala del día o, si no se indica fecha, la de hoy.</summary>
-    Task<WaitingQueueDayDto> GetDayAsync(DateOnly? entryDate = null, CancellationToken cancellationToken = default);
-
-    /// <summary>Añade un paciente a la sala, con o sin salida de un gabinete.</summary>
-    Task<WaitingQueueDayDto> AddAsync(AddWaitingQueueEntryRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>Llama a un paciente seleccionado: pasa a llamado y abre su turno médico.</summary>
-    Task<WaitingQueueDayDto> CallAsync(int entryId, CancellationToken cancellationToken = default);
-
-    /// <summary>Cambia el estado de la fila siguiendo la máquina de estados del backend.</summary>
-    Task<WaitingQueueDayDto> ChangeStatusAsync(int entryId, ChangeWaitingStatusRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>Activa, desactiva o retira la urgencia de la fila.</summary>
-    Task<WaitingQueueDayDto> ChangeEmergencyAsync(int entryId, ChangeWaitingEmergencyRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>Reordena los pacientes todavía sin llamar.</summary>
-    Task<WaitingQueueDayDto> ReorderAsync(ReorderWaitingQueueRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>Cierra definitivamente la sala del día.</summary>
-    Task<WaitingQueueDayDto> SettleAsync(SettleWaitingQueueRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>Reúne lo necesario para proponer el alta de un paciente en la sala.</summary>
-    Task<WaitingQueueAddContext> GetAddContextAsync(int patientId, CancellationToken cancellationToken = default);
-}
-
 /// <inheritdoc cref="IWaitingQueueApiClient"/>
 public sealed class WaitingQueueApiClient : IWaitingQueueApiClient
 {
@@ -109,11 +81,11 @@ public sealed class WaitingQueueApiClient : IWaitingQueueApiClient
             PatientFullName: detail is null ? string.Empty : ComposeFullName(detail),
             PatientPhone: detail?.Phone ?? string.Empty,
             PatientBarcode: detail?.Barcode ?? string.Empty,
-            PatientMissing: detail is null,
-            PendingInQueue: (await day).Entries.Any(entry => entry.PatientId == patientId),
-            OriginAppointmentId: todayAppointment?.Id,
-            OriginAppointmentAt: todayAppointment?.StartAt,
-            PractitionerName: todayAppointment?.PractitionerName);
+            IsPatientDeleted: detail is null,
+            HasActiveEntry: (await day).Entries.Any(entry => entry.PatientId == patientId),
+            AppointmentId: todayAppointment?.Id,
+            AppointmentStartAt: todayAppointment?.StartAt,
+            AppointmentPractitionerName: todayAppointment?.PractitionerName);
     }
 
     private static string ComposeFullName(PatientDetailDto patient) =>
@@ -129,7 +101,7 @@ public sealed class WaitingQueueApiClient : IWaitingQueueApiClient
     private static AppointmentListItemDto? FindTodayAppointment(IReadOnlyList<AppointmentListItemDto> appointments, int patientId) =>
         appointments
             .Where(appointment => appointment.PatientId == patientId)
-            .Where(appointment => appointment.Status is AppointmentStatus.Requested or AppointmentStatus.Confirmed or AppointmentStatus.Scheduled)
+            .Where(appointment => appointment.Status is AppointmentStatus.Confirmed or AppointmentStatus.Scheduled)
             .OrderBy(appointment => appointment.StartAt)
             .FirstOrDefault();
 

@@ -85,7 +85,7 @@ public partial class AppointmentDialogViewModel : ViewModelBase, IRecipient<Lang
     private IReadOnlyList<AppointmentConflictDto> _conflicts = Array.Empty<AppointmentConflictDto>();
     private IReadOnlyList<string> _warningKeys = Array.Empty<string>();
     private int? _editedAppointmentId;
-    private AppointmentStatus _editedStatus = AppointmentStatus.Pending;
+    private AppointmentStatus _editedStatus = AppointmentStatus.Planned;
     private bool _isApplyingAppointment;
     private byte[]? _logo;
 
@@ -104,7 +104,7 @@ public partial class AppointmentDialogViewModel : ViewModelBase, IRecipient<Lang
     [ObservableProperty] private AgendaTimeOption? selectedEndTime;
     [ObservableProperty] private string reason = string.Empty;
     [ObservableProperty] private bool reminderOptIn;
-    [ObservableProperty] private AppointmentStatus status = AppointmentStatus.Pending;
+    [ObservableProperty] private AppointmentStatus status = AppointmentStatus.Planned;
     [ObservableProperty] private string statusText = string.Empty;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanPrintTicket))][NotifyCanExecuteChangedFor(nameof(PrintTicketCommand))][NotifyCanExecuteChangedFor(nameof(PreviewTicketCommand))] private bool isCancelled;
     [ObservableProperty] private string cancelReasonText = string.Empty;
@@ -342,7 +342,7 @@ public partial class AppointmentDialogViewModel : ViewModelBase, IRecipient<Lang
             await EnsureLogoAsync();
             var document = _renderer.RenderPdf(emission.Payload, _logo);
             var completed = await _printer.PrintAsync(
-                document, _printer.GetPreferredPrinter(DocumentType.AppointmentTicket));
+                document, _printer.GetPreferredPrinter(DocumentType.AppointmentTicket), copies: 1);
             if (!completed)
             {
                 ErrorKey = PrintFailedKey;
@@ -702,7 +702,7 @@ public partial class AppointmentDialogViewModel : ViewModelBase, IRecipient<Lang
         _searchDebounceTimer.Stop();
         DismissToast();
         _editedAppointmentId = null;
-        _editedStatus = AppointmentStatus.Pending;
+        _editedStatus = AppointmentStatus.Planned;
         _warningKeys = Array.Empty<string>();
         _conflicts = Array.Empty<AppointmentConflictDto>();
 

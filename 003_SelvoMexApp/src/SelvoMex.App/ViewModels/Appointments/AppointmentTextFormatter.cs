@@ -1,5 +1,6 @@
 using System.Globalization;
 using SelvoMex.App.Services;
+using SelvoMex.Domain.Contracts.Appointments;
 using SelvoMex.Domain.Enums;
 
 namespace SelvoMex.App.ViewModels.Appointments;
@@ -28,4 +29,21 @@ internal static class AppointmentTextFormatter
         string.IsNullOrWhiteSpace(value) ? localization.GetString(NoValueKey) : value;
 
     internal static string FormatFullName(string lastName, string firstName) => $"{lastName} {firstName}".Trim();
+
+    /// <summary>Ligne de liste d'un rendez-vous, textes dans la langue de l'interface.</summary>
+    internal static AppointmentRow ToRow(LocalizationService localization, AppointmentListItemDto appointment) => new(
+        appointment.Id,
+        appointment.PatientId,
+        FormatDate(appointment.StartAt),
+        FormatTime(appointment.StartAt),
+        FormatTimeRange(localization, appointment.StartAt, appointment.EndAt),
+        appointment.PatientFullName,
+        FormatOptional(localization, appointment.PatientPhone),
+        appointment.PractitionerName,
+        FormatOptional(localization, appointment.Reason),
+        appointment.Status,
+        FormatStatus(localization, appointment.Status),
+        appointment.ReminderOptIn,
+        appointment.PractitionerColorHex,
+        appointment.TreatmentSessionId is not null);
 }

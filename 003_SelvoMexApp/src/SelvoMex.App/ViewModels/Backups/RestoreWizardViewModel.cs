@@ -157,7 +157,7 @@ public sealed partial class RestoreWizardViewModel : ViewModelBase
     /// base. Autorisation d'affichage seulement — la décision reste celle du serveur.
     /// </summary>
     public bool CanRestore =>
-        _session.CurrentUser is { Role: UserRole.Administrator };
+        _session.CurrentUser is { Role: UserRole.Admin };
 
     /// <summary>
     /// Ligne de synthèse de l'étape 3 — vide tant que rien n'est affirmatif.

@@ -174,7 +174,7 @@ public partial class DashboardViewModel : ViewModelBase,
     private DateOnly _displayedMonth;
 
     /// <summary>Whether the role sees the fiscal-deadlines card; the other roles see the day's reminders instead.</summary>
-    public bool ShowFiscalCard => _session.CurrentUser?.Role is UserRole.Assistant or UserRole.Secretary;
+    public bool ShowFiscalCard => _session.CurrentUser?.Role is UserRole.Secretary;
 
     public bool ShowRemindersCard => !ShowFiscalCard;
 
@@ -270,7 +270,7 @@ public partial class DashboardViewModel : ViewModelBase,
 
         int delta = (message.ChangeType, message.NewStatus) switch
         {
-            (AppointmentChangeType.Added, _) => 1,
+            (AppointmentChangeType.Created, _) => 1,
             (_, AppointmentStatus.Cancelled) => -1,
             _ => 0,
         };
@@ -472,7 +472,7 @@ public partial class DashboardViewModel : ViewModelBase,
         {
             IReadOnlyList<SelvoMex.Domain.Contracts.Reminders.ReminderRowDto> all = await _reminders.GetRemindersAsync();
             TodayReminders = new ObservableCollection<DashboardReminderRow>(all
-                .Where(r => r.State is SelvoMex.Domain.Contracts.Reminders.ReminderState.Normal or SelvoMex.Domain.Contracts.Reminders.ReminderState.Overdue)
+                .Where(r => r.State is SelvoMex.Domain.Contracts.Reminders.ReminderState.DueSoon or SelvoMex.Domain.Contracts.Reminders.ReminderState.Overdue)
                 .Take(MaxTodayReminders)
                 .Select(r => new DashboardReminderRow(
                     r.Title,
@@ -613,7 +613,7 @@ public partial class DashboardViewModel : ViewModelBase,
             {
                 <= DangerDaysThreshold => FiscalDeadlineSeverity.Danger,
                 <= WarningDaysThreshold => FiscalDeadlineSeverity.Warning,
-                _ => FiscalDeadlineSeverity.None,
+                _ => FiscalDeadlineSeverity.Neutral,
             };
             return new FiscalDeadlineRow(d.Label, d.DueDate.ToString("dd/MM/yyyy", culture), days, severity);
         })];
@@ -662,9 +662,9 @@ public partial class DashboardViewModel : ViewModelBase,
         {
             DateOnly date = gridStart.AddDays(i);
             cells.Add(new CalendarDayItem(
-                DayNumber: date.Day.ToString(CultureInfo.InvariantCulture),
+                Text: date.Day.ToString(CultureInfo.InvariantCulture),
                 IsToday: date == today,
-                IsInCurrentMonth: date.Month == _displayedMonth.Month,
+                IsCurrentMonth: date.Month == _displayedMonth.Month,
                 IsWeekend: date.DayOfWeek is DayOfWeek.Friday or DayOfWeek.Saturday));
         }
 
@@ -674,11 +674,11 @@ public partial class DashboardViewModel : ViewModelBase,
     /// <summary>Color of an act category's wedge/legend swatch.</summary>
     private static SKColor ColorForCategory(ActCategory category) => category switch
     {
-        ActCategory.Dc => DcColor,
-        ActCategory.Odf => OdfColor,
-        ActCategory.Paro => ParoColor,
-        ActCategory.Patho => PathoColor,
-        ActCategory.Prothese => ProsthesisColor,
+        ActCategory.DC => DcColor,
+        ActCategory.ODF => OdfColor,
+        ActCategory.PARO => ParoColor,
+        ActCategory.PATHO => PathoColor,
+        ActCategory.Prosthesis => ProsthesisColor,
         ActCategory.Implant => ImplantColor,
         _ => DcColor, // defensive — keeps the switch total.
     };

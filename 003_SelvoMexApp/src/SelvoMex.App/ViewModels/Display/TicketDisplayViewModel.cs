@@ -57,10 +57,10 @@ public sealed partial class TicketDisplayViewModel : ViewModelBase,
         _queue = queue;
         _localization = localization;
         _logger = logger;
-        messenger.Register<WaitingQueueChanged>(this, static (r, m) => r.Receive(m));
-        messenger.Register<PatientCall>(this, static (r, m) => r.Receive(m));
-        messenger.Register<RealtimeReconnectedMessage>(this, static (r, m) => r.Receive(m));
-        messenger.Register<LanguageChangedMessage>(this, static (r, m) => r.Receive(m));
+        messenger.Register<WaitingQueueChanged>(this);
+        messenger.Register<PatientCall>(this);
+        messenger.Register<RealtimeReconnectedMessage>(this);
+        messenger.Register<LanguageChangedMessage>(this);
         ApplyRemainingText();
     }
 

@@ -150,6 +150,9 @@ public sealed partial class DocumentEmissionViewModel : ViewModelBase, IRecipien
 
     private bool IsCoveredByPreview => PrintPreview.IsOpen;
 
+    /// <summary>L'apercu se demande hors chargement, saisie complete et sans erreur d'heures en cours.</summary>
+    private bool CanPreview() => !IsBusy && !IsCoveredByPreview && ErrorKey != InconsistentHoursKey && TryBuildRequest(out _, out _, out _);
+
     [RelayCommand]
     private void Cancel()
     {

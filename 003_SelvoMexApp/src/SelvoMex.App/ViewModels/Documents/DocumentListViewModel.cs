@@ -6,7 +6,6 @@ using SelvoMex.App.Services;
 using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Enums;
 using Microsoft.Extensions.Logging;
-using WpfMessageBoxProvider = SelvoMex.App.Services.MessageBoxProvider;
 
 namespace SelvoMex.App.ViewModels.Documents;
 
@@ -116,13 +115,13 @@ public sealed partial class DocumentFilterOption : ObservableObject
     {
         // "Others" covers every type that has no dedicated quick filter.
         var otherTypes = Enum.GetValues<DocumentType>()
-            .Where(type => type != DocumentType.Prescription && type != DocumentType.Consultation)
+            .Where(type => type is not (DocumentType.Prescription or DocumentType.PaymentTicket or DocumentType.AppointmentTicket))
             .ToArray();
         var options = new[]
         {
             new DocumentFilterOption("Documents_Filter_All", null!, isSelected: true),
             new DocumentFilterOption("Documents_Filter_Prescriptions", [DocumentType.Prescription]),
-            new DocumentFilterOption("Documents_Filter_Tickets", [DocumentType.Consultation]),
+            new DocumentFilterOption("Documents_Filter_Tickets", [DocumentType.PaymentTicket, DocumentType.AppointmentTicket]),
             new DocumentFilterOption("Documents_Filter_Others", otherTypes),
         };
 

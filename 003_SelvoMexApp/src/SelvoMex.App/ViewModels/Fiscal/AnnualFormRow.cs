@@ -1,3 +1,4 @@
+using SelvoMex.Domain.Contracts.Fiscal;
 using SelvoMex.Domain.Enums;
 
 namespace SelvoMex.App.ViewModels.Fiscal;
@@ -18,4 +19,29 @@ public sealed record AnnualFormRow(
     bool CanGenerate,
     bool IsGenerated,
     int? DeclarationId,
-    IReadOnlyList<AnnualLineRow> Lines);
+    IReadOnlyList<AnnualLineRow> Lines)
+{
+    /// <summary>
+    /// Construit la ligne d'une liasse : générable si elle est disponible et pas encore générée ;
+    /// l'état est celui de la déclaration existante, sinon la raison qui la bloque.
+    /// </summary>
+    public static AnnualFormRow From(AnnualDeclarationDto dto, Services.LocalizationService localization)
+    {
+        ArgumentNullException.ThrowIfNull(dto);
+        ArgumentNullException.ThrowIfNull(localization);
+        var statusText = dto.ExistingStatus is { } status
+            ? localization.GetEnumLabel($"DeclarationStatus_{status}")
+            : dto.Blocker is { } blocker
+                ? localization.GetEnumLabel($"AnnualBlocker_{blocker}")
+                : string.Empty;
+        return new AnnualFormRow(
+            dto.Type,
+            dto.LabelFr,
+            Domain.Clinical.MoneyFormat.FromCentimes(dto.TotalCts),
+            statusText,
+            dto.IsAvailable && dto.ExistingStatus is null,
+            dto.ExistingStatus is not null,
+            dto.ExistingDeclarationId,
+            [.. dto.Lines.Select(AnnualLineRow.From)]);
+    }
+}

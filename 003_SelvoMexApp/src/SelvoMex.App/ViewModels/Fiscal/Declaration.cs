@@ -34,8 +34,8 @@ public sealed record DeclarationRow(
             MoneyFormat.FromCentimes(dto.TotalCts),
             dto.FiledDate?.ToString("dd/MM/yyyy", culture) ?? string.Empty,
             dto.PaidDate?.ToString("dd/MM/yyyy", culture) ?? string.Empty,
-            dto.Status == DeclarationStatus.Generee,
-            dto.Status == DeclarationStatus.Deposee,
-            dto.Status == DeclarationStatus.Payee);
+            dto.Status == DeclarationStatus.Generated,
+            dto.Status == DeclarationStatus.Filed,
+            dto.Status == DeclarationStatus.Paid);
     }
 }

@@ -170,7 +170,7 @@ public sealed partial class FiscalAnnualViewModel : ViewModelBase, IRecipient<La
         get
         {
             var user = _session.CurrentUser;
-            return user is not null && user.Role == UserRole.Administrateur;
+            return user is not null && user.Role == UserRole.Admin;
         }
     }
 
@@ -323,7 +323,7 @@ public sealed partial class FiscalAnnualViewModel : ViewModelBase, IRecipient<La
             return;
         }
 
-        await PrintPreview.OpenForEmissionAsync(DocumentType.DeclarationAnnuelleCasnos, Year);
+        await PrintPreview.OpenForEmissionAsync(DocumentType.CasnosSheet, Year);
     }
 
     [RelayCommand]
@@ -334,7 +334,7 @@ public sealed partial class FiscalAnnualViewModel : ViewModelBase, IRecipient<La
             return;
         }
 
-        await PrintPreview.OpenForEmissionAsync(DocumentType.DeclarationAnnuelle, declarationId);
+        await PrintPreview.OpenForEmissionAsync(DocumentType.BncAnnualRecap, declarationId);
     }
 
     [RelayCommand]
@@ -370,7 +370,7 @@ public sealed partial class FiscalAnnualViewModel : ViewModelBase, IRecipient<La
     private void ApplyEstimate(FiscalEstimateDto estimate, bool simulated)
     {
         IsSimulated = simulated;
-        IsIfuRegime = estimate.Regime == TaxRegime.IFU;
+        IsIfuRegime = estimate.Regime == TaxRegime.Ifu;
 
         var applies = _localization.GetString("Fiscal_Parameters_InForce");
         IfuBadgeText = IsIfuRegime ? applies : string.Empty;
@@ -405,7 +405,26 @@ public sealed partial class FiscalAnnualViewModel : ViewModelBase, IRecipient<La
                 : _localization.GetString("Fiscal_Annual_NoProjection");
 
         ThresholdText = Amount(estimate.IfuThresholdCts);
-        IsOverThreshold = estimate.IsOverIfuThreshold && estimate.Regime == TaxRegime.IFU;
+        IsOverThreshold = estimate.IsOverIfuThreshold && estimate.Regime == TaxRegime.Ifu;
+    }
+
+    /// <summary>
+    /// Reporte la déclaration CASNOS de l'année : revenu déclaré (modifiable tant qu'elle n'est pas
+    /// générée), assiette retenue, taux, montants dû et payé ; le paiement se propose au montant dû.
+    /// </summary>
+    private void ApplyCasnos(CasnosDto casnos)
+    {
+        IsCasnosGenerated = casnos.IsGenerated;
+        IsCasnosPrefilled = casnos.IsPrefilled;
+        IsCasnosPaid = casnos.AmountPaidCts > 0;
+        DeclaredIncomeText = PaymentText.FormatAmount(casnos.DeclaredIncomeCts);
+        RetainedBaseText = Amount(casnos.RetainedBaseCts);
+        CasnosRateText = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{casnos.RatePercent:0.##} %");
+        CasnosDueText = Amount(casnos.AmountDueCts);
+        CasnosPaidText = Amount(casnos.AmountPaidCts);
+        CasnosPaymentText = PaymentText.FormatAmount(IsCasnosPaid ? casnos.AmountPaidCts : casnos.AmountDueCts);
+        CasnosPaymentDate = casnos.PaymentDate?.ToDateTime(TimeOnly.MinValue);
+        CasnosReference = casnos.Reference ?? string.Empty;
     }
 
     private string Amount(long centimes) =>

@@ -22,11 +22,11 @@ public sealed record FiscalDeadlineRow(string Label, string DueDateText, bool Is
         ArgumentNullException.ThrowIfNull(dto);
         ArgumentNullException.ThrowIfNull(localization);
 
-        var label = localization.CurrentLanguage == Language.Arabe ? dto.LabelAr : dto.LabelFr;
-        var isOverdue = dto.Status == FiscalEventStatus.EnRetard;
+        var label = localization.CurrentLanguage == Language.Ar ? dto.LabelAr : dto.LabelFr;
+        var isOverdue = dto.Status == FiscalEventStatus.Overdue;
 
         string delayText;
-        if (dto.Status == FiscalEventStatus.Realisee)
+        if (dto.Status == FiscalEventStatus.Done)
             delayText = localization.GetString("Fiscal_Calendar_StatusDone");
         else if (dto.DaysUntilDue < 0)
             delayText = localization.GetFormattedString("Fiscal_Calendar_StatusLate", -dto.DaysUntilDue);

@@ -125,7 +125,7 @@ public sealed partial class FiscalDashboardViewModel
             ? _localization.GetFormattedString("Fiscal_Annual_ClosedMonths", dashboard.ClosedMonths)
             : _localization.GetString("Fiscal_Annual_NoProjection");
 
-        ShowsThreshold = dashboard.Regime == Domain.Enums.TaxRegime.Benefice
+        ShowsThreshold = dashboard.Regime == Domain.Enums.TaxRegime.Ifu
                          && dashboard.IfuThresholdCts > 0;
         IsOverThreshold = dashboard.IsOverIfuThreshold;
         ThresholdRatio = ShowsThreshold

@@ -70,7 +70,7 @@ public sealed partial class FiscalDeclarationsViewModel : ViewModelBase, IRecipi
     /// Marquer une fiche comme déposée ou payée n'est pas une saisie : seul un
     /// administrateur peut le faire (P4).
     /// </summary>
-    public bool CanEdit => _session.CurrentUser?.Role == UserRole.Administrator;
+    public bool CanEdit => _session.CurrentUser?.Role == UserRole.Admin;
 
     public override Task OnNavigatedToAsync() => LoadAsync();
 
@@ -164,7 +164,7 @@ public sealed partial class FiscalDeclarationsViewModel : ViewModelBase, IRecipi
         }
 
         await PrintPreview.OpenForEmissionAsync(
-            DocumentType.FiscalDeclaration, row.Id);
+            DocumentType.G50Mirror, row.Id);
     }
 
     [RelayCommand]

@@ -128,7 +128,7 @@ public sealed partial class FiscalEventRow : ObservableObject
     /// titre arabe est absent.
     /// </summary>
     internal static string PickTitle(FiscalEventDto dto, LocalizationService localization) =>
-        localization.CurrentLanguage == Language.Arabic && !string.IsNullOrWhiteSpace(dto.TitleAr)
+        localization.CurrentLanguage == Language.Ar && !string.IsNullOrWhiteSpace(dto.TitleAr)
             ? dto.TitleAr!
             : dto.TitleFr;
 }

@@ -56,7 +56,7 @@ public sealed partial class FiscalParametersViewModel : ViewModelBase, IRecipien
     }
 
     /// <summary>Un utilisateur peut préparer une nouvelle version — réservé au gestionnaire, la barrière serveur le confirme.</summary>
-    public bool CanEdit => _session.CurrentUser?.Role == UserRole.Gestionnaire;
+    public bool CanEdit => _session.CurrentUser?.Role == UserRole.Admin;
 
     /// <inheritdoc/>
     public override Task OnNavigatedToAsync() => LoadAsync();
@@ -116,7 +116,7 @@ public sealed partial class FiscalParametersViewModel : ViewModelBase, IRecipien
             var request = new SaveTaxParameterRequest(
                 code,
                 value,
-                IsPercent ? TaxParameterUnit.Pourcent : TaxParameterUnit.Montant,
+                IsPercent ? TaxParameterUnit.Percent : TaxParameterUnit.Amount,
                 DateOnly.FromDateTime(start),
                 NewComment);
             await _fiscal.SaveTaxParameterAsync(request);

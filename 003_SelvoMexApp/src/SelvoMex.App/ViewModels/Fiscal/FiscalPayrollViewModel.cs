@@ -87,7 +87,7 @@ public sealed partial class FiscalPayrollViewModel : ViewModelBase, IRecipient<L
     public PrintPreviewViewModel PrintPreview { get; }
 
     /// <summary>Édition réservée au comptable ; gestionnaire en lecture seule.</summary>
-    public bool CanEdit => _session.CurrentUser?.Role == UserRole.Comptable;
+    public bool CanEdit => _session.CurrentUser?.Role == UserRole.Accountant;
 
     public override Task OnNavigatedToAsync() => LoadAsync();
 
@@ -190,7 +190,7 @@ public sealed partial class FiscalPayrollViewModel : ViewModelBase, IRecipient<L
             QuarterTitle = string.Create(
                 CultureInfo.InvariantCulture, $"{Year:0000}-Q{Quarter}");
 
-            var employeeDtos = await _fiscal.GetEmployeesAsync(includeArchived: true);
+            var employeeDtos = await _fiscal.GetEmployeesAsync(includeInactive: true);
             var employeeRows = new ObservableCollection<EmployeeRow>();
             foreach (var employee in employeeDtos.Select(EmployeeRow.From))
             {

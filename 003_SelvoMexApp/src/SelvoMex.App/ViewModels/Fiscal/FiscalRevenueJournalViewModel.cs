@@ -135,11 +135,11 @@ public sealed partial class FiscalRevenueJournalViewModel : ViewModelBase, IReci
     private async Task PrintLedgerAsync()
     {
         var parameters = new DocumentParametersDto(
-            FromTime: null,
-            ToTime: null,
-            ForDate: new DateOnly(Year, Month, 1),
-            ToDate: null);
-        await PrintPreview.OpenForEmissionAsync(DocumentType.RevenueMonthlyLedger, 0, parameters);
+            StartTime: null,
+            EndTime: null,
+            From: new DateOnly(Year, Month, 1),
+            To: null);
+        await PrintPreview.OpenForEmissionAsync(DocumentType.LedgerBook, 0, parameters);
     }
 
     #endregion

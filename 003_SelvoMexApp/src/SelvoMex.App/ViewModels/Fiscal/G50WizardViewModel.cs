@@ -86,7 +86,7 @@ public sealed partial class G50WizardViewModel(
     private string errorText = string.Empty;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanGenerate))]
-    private TaxRegime regime = TaxRegime.RealRegime;
+    private TaxRegime regime = TaxRegime.Real;
 
     private G50DraftDto? _draft;
 
@@ -99,7 +99,7 @@ public sealed partial class G50WizardViewModel(
     public bool IsSummaryStep => this.Step == SummaryStep;
 
     public bool CanGenerate => this.IsPeriodLocked && !this.IsAlreadyGenerated
-        && (this.Regime != TaxRegime.RealRegime || !this.HasNoPayslip);
+        && (this.Regime != TaxRegime.Real || !this.HasNoPayslip);
 
     public async Task OpenAsync(int year, int month)
     {
@@ -143,6 +143,27 @@ public sealed partial class G50WizardViewModel(
         {
             this.IsBusy = false;
         }
+    }
+
+    /// <summary>
+    /// Reporte le brouillon sur l'assistant : état de la période, bloc TVA (le chiffre d'affaires
+    /// compris), bloc salaires, récapitulatif de toutes les rubriques et total dû.
+    /// </summary>
+    private void Apply(G50DraftDto draft)
+    {
+        this.Regime = draft.Regime;
+        this.IsVatLiable = draft.IsVatLiable;
+        this.IsPeriodLocked = draft.IsPeriodLocked;
+        this.HasNoPayslip = draft.HasNoPayslip;
+        this.IsAlreadyGenerated = draft.ExistingStatus is DeclarationStatus.Generated
+            or DeclarationStatus.Filed or DeclarationStatus.Paid;
+        this.VatRows = [.. draft.Lines.Where(l => G50Rubrics.IsVatRubric(l.RubricCode)).Select(G50RubricRow.From)];
+        this.PayrollRows = [.. draft.Lines
+            .Where(l => l.RubricCode is G50Rubrics.GrossSalaries or G50Rubrics.IrgWithheld)
+            .Select(G50RubricRow.From)];
+        this.SummaryRows = [.. draft.Lines.Select(G50RubricRow.From)];
+        this.ErrorText = string.Empty;
+        this.RefreshTotal();
     }
 
     private void RefreshTotal()

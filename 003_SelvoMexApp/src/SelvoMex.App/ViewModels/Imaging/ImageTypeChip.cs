@@ -29,10 +29,10 @@ public sealed partial class ImageTypeChip : ObservableObject
         var chips = new[]
         {
             new ImageTypeChip(null) { IsSelected = true },
-            new ImageTypeChip(ImageType.Xray),
-            new ImageTypeChip(ImageType.Intraoral),
+            new ImageTypeChip(ImageType.Retroalveolar),
+            new ImageTypeChip(ImageType.Photo),
             new ImageTypeChip(ImageType.Panoramic),
-            new ImageTypeChip(ImageType.ClinicalPhoto),
+            new ImageTypeChip(ImageType.Other),
         };
 
         foreach (var chip in chips)

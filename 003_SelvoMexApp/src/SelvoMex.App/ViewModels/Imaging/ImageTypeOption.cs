@@ -29,10 +29,10 @@ public sealed partial class ImageTypeOption : ObservableObject
 
         var options = new[]
         {
-            new ImageTypeOption(ImageType.OpgComplete),
-            new ImageTypeOption(ImageType.OpgPartial),
-            new ImageTypeOption(ImageType.PaSe),
-            new ImageTypeOption(ImageType.PaRe)
+            new ImageTypeOption(ImageType.Panoramic),
+            new ImageTypeOption(ImageType.Retroalveolar),
+            new ImageTypeOption(ImageType.Photo),
+            new ImageTypeOption(ImageType.Other)
         };
 
         foreach (var option in options)

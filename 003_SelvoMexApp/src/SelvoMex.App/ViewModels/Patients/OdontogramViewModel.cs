@@ -356,7 +356,7 @@ public partial class OdontogramViewModel : ViewModelBase, IRecipient<LanguageCha
     {
         foreach (ToothViewModel tooth in Teeth)
         {
-            tooth.State = ToothState.Unknown;
+            tooth.State = ToothState.Healthy;
             tooth.LastActLabel = null;
             ApplyToothLabels(tooth);
         }
@@ -408,7 +408,7 @@ public partial class OdontogramViewModel : ViewModelBase, IRecipient<LanguageCha
             ToothRecordDto record = _toothHistory[i];
             ToothState fromState = i + 1 < _toothHistory.Count
                 ? _toothHistory[i + 1].State
-                : ToothState.Unknown;
+                : ToothState.Healthy;
             History.Add(new ToothHistoryItem(
                 _localization.GetFormattedString(HistoryTransitionKey, GetStateLabel(fromState), GetStateLabel(record.State)),
                 _localization.GetFormattedString(

@@ -337,7 +337,7 @@ public partial class PatientDetailViewModel : ViewModelBase,
     /// </summary>
     [RelayCommand]
     private void SendSms()
-        => _messenger.Send(new ComposeSmsMessage(PatientId, PhoneNumber: null));
+        => _messenger.Send(new ComposeSmsMessage(PatientId));
 
     [RelayCommand]
     private async Task LoadAsync()
@@ -638,7 +638,7 @@ public partial class PatientDetailViewModel : ViewModelBase,
     private void OnTicketReprintRequested(object? sender, int documentId)
     {
         _ = Documents.PrintPreview.OpenForReprintAsync(
-            documentId, DocumentType.NonDeviceReceipt);
+            documentId, DocumentType.PaymentTicket);
     }
 
     /// <summary>
@@ -841,7 +841,7 @@ public partial class PatientDetailViewModel : ViewModelBase,
         string actsText = string.Join(
             ", ",
             consultation.Acts.Select(a =>
-                _localization.CurrentLanguage == Language.ArabicFinance
+                _localization.CurrentLanguage == Language.Ar
                     ? a.DentalActLabelAr
                     : a.DentalActLabelFr));
 

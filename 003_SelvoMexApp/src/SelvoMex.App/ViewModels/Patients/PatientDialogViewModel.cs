@@ -323,7 +323,7 @@ public partial class PatientDialogViewModel : ViewModelBase,
 
             var patient = await _patients.UpdateAsync(original.Id, BuildUpdateRequest(original));
             LogPatientUpdated(patient.Id);
-            _messenger.Send(new PatientCreatedMessage(patient.Id, openFile: false));
+            _messenger.Send(new PatientCreatedMessage(patient.Id, OpenFile: false));
             Close();
         }
         catch (ApiException ex)

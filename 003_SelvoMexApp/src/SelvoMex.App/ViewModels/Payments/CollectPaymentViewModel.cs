@@ -167,7 +167,7 @@ public sealed partial class CollectPaymentViewModel : ViewModelBase, IRecipient<
 
         var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _completion = completion;
-        CanApplyDiscount = _session.CurrentUser?.Role is UserRole.Admin or UserRole.Cabinet;
+        CanApplyDiscount = _session.CurrentUser?.Role is UserRole.Admin or UserRole.Doctor;
         ApplyTitle();
         IsOpen = true;
 
@@ -494,12 +494,12 @@ public sealed partial class CollectPaymentViewModel : ViewModelBase, IRecipient<
         try
         {
             var emission = await _documents.EmitAsync(
-                new DocumentEmissionRequest(DocumentType.PaymentReceipt, paymentId, _localization.CurrentLanguage, null));
+                new DocumentEmissionRequest(DocumentType.PaymentTicket, paymentId, _localization.CurrentLanguage, null));
             await EnsureLogoAsync();
             var pdf = _renderer.RenderPdf(emission.Payload, _logo);
             var printed = await _printer.PrintAsync(
                 pdf,
-                _printer.GetPreferredPrinter(DocumentType.PaymentReceipt),
+                _printer.GetPreferredPrinter(DocumentType.PaymentTicket),
                 copies: 1);
             if (!printed)
             {

@@ -103,9 +103,9 @@ public sealed partial class DebtorsViewModel : ViewModelBase,
         CanSendSms = session.GetAccessLevel(SmsModule)
             == SelvoMex.Domain.Enums.AccessLevel.ReadWrite;
         ApplyFooter();
-        messenger.Register<DebtorsViewModel, LanguageChangedMessage>(this);
-        messenger.Register<DebtorsViewModel, PaymentRecorded>(this);
-        messenger.Register<DebtorsViewModel, RealtimeReconnectedMessage>(this);
+        messenger.Register<LanguageChangedMessage>(this);
+        messenger.Register<PaymentRecorded>(this);
+        messenger.Register<RealtimeReconnectedMessage>(this);
     }
 
     /// <summary>Dialogue d'encaissement effectue depuis la ligne (BR-068).</summary>
@@ -261,7 +261,7 @@ public sealed partial class DebtorsViewModel : ViewModelBase,
         }
 
         LogStatementRequested(target.PatientId);
-        await PrintPreview.OpenForEmissionAsync(DocumentType.DebtStatement, target.PatientId);
+        await PrintPreview.OpenForEmissionAsync(DocumentType.DebtorStatement, target.PatientId);
     }
 
     private bool CanPrintStatement() => SelectedDebtor is not null;
@@ -283,7 +283,7 @@ public sealed partial class DebtorsViewModel : ViewModelBase,
         try
         {
             await _sms.QueueAsync(new QueueSmsRequest(
-                target.PatientId, RecipientPhone: string.Empty, DebtReminderTemplate));
+                target.PatientId, PhoneNumber: string.Empty, DebtReminderTemplate, Body: string.Empty, Language: null));
             SmsResultText = _localization.GetString("Sms_Dialog_Queued");
             LogSmsQueued(target.PatientId);
         }

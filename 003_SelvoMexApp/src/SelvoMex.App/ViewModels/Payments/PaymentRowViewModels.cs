@@ -54,6 +54,26 @@ public sealed class InstallmentRow
 
 public sealed class PaymentHistoryRow
 {
+    /// <summary>Ligne de l'historique des encaissements d'un patient ; une contre-passation est négative.</summary>
+    public PaymentHistoryRow(PaymentRowDto payment, LocalizationService localization)
+    {
+        ArgumentNullException.ThrowIfNull(payment);
+        ArgumentNullException.ThrowIfNull(localization);
+        Id = payment.Id;
+        AmountCts = payment.AmountCts;
+        DocumentId = payment.DocumentId;
+        IsReversal = payment.ReversalOfPaymentId is not null;
+        IsReversed = payment.IsReversed;
+        IsNegative = payment.AmountCts < 0;
+        DateText = PaymentText.FormatLocalDate(localization, payment.PaidAt);
+        AmountText = PaymentText.FormatAmountDa(localization, payment.AmountCts);
+        MethodText = PaymentText.FormatMethod(localization, payment.Method);
+        TicketText = payment.DocumentId is null ? string.Empty : localization.GetString("Payments_History_Ticket");
+        StateText = IsReversal
+            ? localization.GetString("Payments_History_Reversal")
+            : IsReversed ? localization.GetString("Payments_History_Reversed") : string.Empty;
+    }
+
     public int Id { get; }
 
     public long AmountCts { get; }

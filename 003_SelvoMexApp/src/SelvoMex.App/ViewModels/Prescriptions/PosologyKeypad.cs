@@ -17,7 +17,7 @@ public partial class PosologyKeypadViewModel : ViewModelBase
 
     private readonly LocalizationService _localization;
     private readonly ILogger<PosologyKeypadViewModel> _logger;
-    private Language _documentLanguage = Language.French;
+    private Language _documentLanguage = Language.Fr;
 
     public PosologyKeypadViewModel(LocalizationService localization, ILogger<PosologyKeypadViewModel> logger)
     {
@@ -39,7 +39,7 @@ public partial class PosologyKeypadViewModel : ViewModelBase
 
     /// <summary>Sens du groupe de jetons : l'arabe se compose de droite a gauche.</summary>
     public FlowDirection TokenFlowDirection =>
-        _documentLanguage == Language.Arabic ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        _documentLanguage == Language.Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 
     /// <summary>Le texte compose est emis a l'insertion.</summary>
     public event EventHandler<string>? PosologyComposed;
@@ -125,9 +125,9 @@ public partial class PosologyKeypadViewModel : ViewModelBase
 
     private PosologyToken Token(string name)
     {
-        var suffix = _documentLanguage == Language.Arabic ? "Ar" : "Fr";
+        var suffix = _documentLanguage == Language.Ar ? "Ar" : "Fr";
         var text = _localization.GetString(TokenKeyPrefix + suffix + "_" + name);
-        var kind = name == "And" && _documentLanguage == Language.Arabic
+        var kind = name == "And" && _documentLanguage == Language.Ar
             ? PosologyTokenKind.Conjunction
             : PosologyTokenKind.Word;
         return new PosologyToken(text, kind);

@@ -10,5 +10,8 @@ public enum PosologyTokenKind
     Digit = 1,
 
     /// <summary>Prefix symbol (default «-», editable in settings) — left outside the suggested text when accepted.</summary>
-    Prefix = 2
+    Prefix = 2,
+
+    /// <summary>Conjonction arabe « و » : le mot suivant s'y accole sans espace.</summary>
+    Conjunction = 3
 }

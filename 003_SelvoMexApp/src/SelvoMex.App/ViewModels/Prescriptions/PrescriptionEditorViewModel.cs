@@ -110,7 +110,7 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
         BuildLanguageOptions();
         ApplyPrintTooltip();
         Lines.CollectionChanged += (_, _) => OnLinesChanged();
-        messenger.Register<LanguageChangedMessage>(this, (r, m) => r.Receive(m));
+        messenger.Register<LanguageChangedMessage>(this);
     }
 
     /// <summary>Lignes de l‚Äôordonnance, dans l‚Äôordre d‚Äôamont en aval (RG-045).</summary>
@@ -458,7 +458,7 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
         }
 
         bool opened = await PrintPreview.OpenForEmissionAsync(
-            DocumentType.ConventionOrdonnance, prescriptionId,
+            DocumentType.Prescription, prescriptionId,
             language: SelectedLanguage?.Language ?? _localization.CurrentLanguage);
         if (!opened && PrintPreview.IsPendingEmission)
         {
@@ -792,20 +792,20 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
         {
             return new PrescriptionAlertRow(key,
                 _localization.GetFormattedErrorMessage(AllergyKey, alert.MedicalHistoryLabel ?? string.Empty),
-                blocking: true, alert.LineIndex, _confirmedAllergies.Contains(Signature(alert)));
+                IsBlocking: true, alert.LineIndex, _confirmedAllergies.Contains(Signature(alert)));
         }
 
         string therapy = alert.TargetMedicationLabel
                       ?? (alert.TargetHistoryType is { } type
                           ? _localization.GetEnumLabel($"MedicalHistoryType_{type}")
                           : alert.MedicalHistoryLabel ?? string.Empty);
-        string message = (_localization.CurrentLanguage == Language.Arabic
+        string message = (_localization.CurrentLanguage == Language.Ar
                 ? alert.MessageAr ?? alert.MessageFr ?? string.Empty
                 : alert.MessageFr ?? alert.MessageAr ?? string.Empty)
             .TrimEnd(' ', '.');
         return new PrescriptionAlertRow(key,
             _localization.GetFormattedErrorMessage(InteractionKey, alert.MedicationLabel ?? string.Empty, therapy, message),
-            blocking: false, alert.LineIndex, false);
+            IsBlocking: false, alert.LineIndex, false);
     }
 
     private async Task LoadPrescriptionAsync(int prescriptionId)
@@ -991,6 +991,9 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
             PrescriptionTextFormatter.FormatQuantityForDisplay(weight))
         : string.Empty;
 
+    /// <summary>Vrai une fois l'ordonnance enregistrée : elle a un identifiant et peut être imprimée.</summary>
+    public bool IsSaved => _prescriptionId is not null;
+
     private void SetPrescriptionId(int? value)
     {
         if (_prescriptionId == value)
@@ -1028,8 +1031,8 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
         // Le choix de l‚Äô√©metteur est conserv√© sur un changement d‚Äôappli ‚Äî suit la langue √Ý la premi√®re visite (RG-M04-029).
         Language current = SelectedLanguage?.Language ?? _localization.CurrentLanguage;
         Languages.Clear();
-        Languages.Add(new PrescriptionLanguageOption(Language.French, _localization.GetString("Common_LanguageFrench")));
-        Languages.Add(new PrescriptionLanguageOption(Language.Arabic, _localization.GetString("Common_LanguageArabic")));
+        Languages.Add(new PrescriptionLanguageOption(Language.Fr, _localization.GetString("Common_LanguageFrench")));
+        Languages.Add(new PrescriptionLanguageOption(Language.Ar, _localization.GetString("Common_LanguageArabic")));
         SelectedLanguage = Languages.FirstOrDefault(option => option.Language == current) ?? Languages[0];
         BuildDosagePresets();
     }
@@ -1041,7 +1044,7 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
     /// </summary>
     private void BuildDosagePresets()
     {
-        string choice = SelectedLanguage?.Language == Language.Arabic ? "Ar" : "Fr";
+        string choice = SelectedLanguage?.Language == Language.Ar ? "Ar" : "Fr";
         DosagePresets.Clear();
         for (int rank = 1; rank <= DosagePresetCount; rank++)
         {

@@ -21,7 +21,7 @@ internal static class PrescriptionTextFormatter
     internal static string FormatQuantity(decimal value, CultureInfo culture) =>
         value.ToString(QuantityFormat, culture);
 
-    internal static string FormatQuantityForDisplay(decimal value) =>
+    internal static string FormatQuantityForDisplay(this decimal value) =>
         FormatQuantity(value, CultureInfo.CurrentCulture);
 
     internal static string FormatCount(int value) =>
@@ -32,7 +32,7 @@ internal static class PrescriptionTextFormatter
 
     internal static CultureInfo GetCulture(Language language) => language switch
     {
-        Language.Arabic => CultureInfo.GetCultureInfo("ar-DZ"),
+        Language.Ar => CultureInfo.GetCultureInfo("ar-DZ"),
         _ => CultureInfo.GetCultureInfo("fr-FR"),
     };
 

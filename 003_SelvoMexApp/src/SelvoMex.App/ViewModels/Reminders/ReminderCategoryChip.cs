@@ -41,7 +41,7 @@ public sealed partial class ReminderCategoryChip : ObservableObject
         [
             new ReminderCategoryChip(null) { IsSelected = true },
             new ReminderCategoryChip(ReminderCategory.Appointment),
-            new ReminderCategoryChip(ReminderCategory.Task)
+            new ReminderCategoryChip(ReminderCategory.Other)
         ];
 
         if (canSeeTax)
@@ -49,8 +49,8 @@ public sealed partial class ReminderCategoryChip : ObservableObject
             chips.Add(new ReminderCategoryChip(ReminderCategory.Tax));
         }
 
-        chips.Add(new ReminderCategoryChip(ReminderCategory.Expiry));
-        chips.Add(new ReminderCategoryChip(ReminderCategory.SubscriptionRenewal));
+        chips.Add(new ReminderCategoryChip(ReminderCategory.StockExpiry));
+        chips.Add(new ReminderCategoryChip(ReminderCategory.Insurance));
 
         foreach (var chip in chips)
         {

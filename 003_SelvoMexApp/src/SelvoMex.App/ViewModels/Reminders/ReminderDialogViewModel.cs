@@ -93,7 +93,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
         _reminders = reminders;
         _localization = localization;
         _logger = logger;
-        _canUseTax = session.CurrentUser?.Role is UserRole.Owner or UserRole.Accountant;
+        _canUseTax = session.CurrentUser?.Role is UserRole.Admin or UserRole.Accountant;
         Categories = new ObservableCollection<ReminderCategoryOption>(BuildCategories(localization, _canUseTax));
 
         messenger.Register<ReminderDialogViewModel, LanguageChangedMessage>(this, static (r, m) => r.Receive(m));
@@ -135,7 +135,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
             ReminderTitle = string.Empty;
             DueDate = DateTime.Today;
             LeadDays = DefaultLeadDays;
-            SelectedCategory = Categories.FirstOrDefault(c => c.Value == ReminderCategory.Custom);
+            SelectedCategory = Categories.FirstOrDefault(c => c.Value == ReminderCategory.Other);
         }
         else
         {
@@ -146,7 +146,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
             // par les autres modules M12, P3.3) — affichée en lecture seule,
             // repli sur « Autre ».
             SelectedCategory = Categories.FirstOrDefault(c => c.Value == row.Category)
-                ?? Categories.FirstOrDefault(c => c.Value == ReminderCategory.Custom);
+                ?? Categories.FirstOrDefault(c => c.Value == ReminderCategory.Other);
         }
 
         ApplyTitle();
@@ -182,7 +182,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
                 ? new SaveReminderRequest(null, null, null, LeadDays)
                 : new SaveReminderRequest(
                     ReminderTitle.Trim(),
-                    SelectedCategory?.Value ?? ReminderCategory.Custom,
+                    SelectedCategory?.Value ?? ReminderCategory.Other,
                     DateOnly.FromDateTime(DueDate!.Value),
                     LeadDays);
 
@@ -242,11 +242,11 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
         // Renommage : la sélection fonctionnelle survit — un rappel fiscal ou
         // agenda (catégorie hors palette) reste sur ce statut, affiché en
         // lecture seule (P3.3).
-        var chosen = SelectedCategory?.Value ?? _editing?.Category ?? ReminderCategory.Custom;
+        var chosen = SelectedCategory?.Value ?? _editing?.Category ?? ReminderCategory.Other;
         Categories = new ObservableCollection<ReminderCategoryOption>(
             BuildCategories(_localization, _canUseTax));
         SelectedCategory = Categories.FirstOrDefault(c => c.Value == chosen)
-            ?? Categories.FirstOrDefault(c => c.Value == ReminderCategory.Custom);
+            ?? Categories.FirstOrDefault(c => c.Value == ReminderCategory.Other);
         ApplyTitle();
         OnPropertyChanged(nameof(LeadDaysHint));
     }
@@ -261,21 +261,21 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
     {
         var options = new List<ReminderCategoryOption>
         {
-            new(ReminderCategory.Followup,
-                ReminderText.FormatCategory(localization, ReminderCategory.Followup)),
-            new(ReminderCategory.WorkspaceRule,
-                ReminderText.FormatCategory(localization, ReminderCategory.WorkspaceRule)),
+            new(ReminderCategory.Appointment,
+                ReminderText.FormatCategory(localization, ReminderCategory.Appointment)),
+            new(ReminderCategory.Administrative,
+                ReminderText.FormatCategory(localization, ReminderCategory.Administrative)),
         };
         if (canUseTax)
         {
-            options.Add(new ReminderCategoryOption(ReminderCategory.TaxObligation,
-                ReminderText.FormatCategory(localization, ReminderCategory.TaxObligation)));
+            options.Add(new ReminderCategoryOption(ReminderCategory.Tax,
+                ReminderText.FormatCategory(localization, ReminderCategory.Tax)));
         }
 
-        options.Add(new ReminderCategoryOption(ReminderCategory.AdvisorRhythm,
-            ReminderText.FormatCategory(localization, ReminderCategory.AdvisorRhythm)));
-        options.Add(new ReminderCategoryOption(ReminderCategory.Custom,
-            ReminderText.FormatCategory(localization, ReminderCategory.Custom)));
+        options.Add(new ReminderCategoryOption(ReminderCategory.Private,
+            ReminderText.FormatCategory(localization, ReminderCategory.Private)));
+        options.Add(new ReminderCategoryOption(ReminderCategory.Other,
+            ReminderText.FormatCategory(localization, ReminderCategory.Other)));
         return options;
     }
 

@@ -81,13 +81,7 @@ public sealed partial class ActMixReportViewModel : ReportViewModelBase
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate) => new(
         fromDate,
         toDate,
-        TrendGranularity: null,
-        DoctorId: null,
-        PayerId: null,
-        Tab: null,
-        PaymentMethod: null,
-        PayerKindId: null,
-        ActCategoryFilter: SelectedCategoryId is { } v ? (ActCategory)v : null);
+        ActCategory: SelectedCategoryId is { } v ? (ActCategory)v : null);
 
     protected override void Apply(ReportPayloadDto payload)
     {

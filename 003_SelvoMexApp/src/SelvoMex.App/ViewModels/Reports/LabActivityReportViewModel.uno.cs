@@ -168,7 +168,7 @@ public sealed partial class LabActivityReportViewModel : ReportViewModelBase
         // договорных фильтров нет.
         new(fromDate, toDate,
             LaboratoryId: SelectedLaboratoryId,
-            Status: (WorkOrderStatus?)SelectedStatusId);
+            WorkOrderStatus: (WorkOrderStatus?)SelectedStatusId);
 
     /// <inheritdoc />
     protected override void Apply(ReportPayloadDto payload)

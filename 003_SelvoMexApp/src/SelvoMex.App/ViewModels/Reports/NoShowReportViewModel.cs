@@ -65,7 +65,7 @@ public sealed partial class NoShowReportViewModel : ReportViewModelBase
         LocalizationService localization,
         IClock clock,
         IMessenger messenger)
-        : base(ReportCode.NoShow, reports, localization, clock, messenger)
+        : base(ReportCode.NoShows, reports, localization, clock, messenger)
     {
         ArgumentNullException.ThrowIfNull(patients);
         _patients = patients;
@@ -118,8 +118,8 @@ public sealed partial class NoShowReportViewModel : ReportViewModelBase
     /// <inheritdoc />
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate) => new()
     {
-        FromDate = fromDate,
-        ToDate = toDate,
+        From = fromDate,
+        To = toDate,
         Granularity = SelectedGranularity,
         PractitionerId = SelectedPractitionerId,
     };
@@ -210,10 +210,10 @@ public sealed partial class NoShowReportViewModel : ReportViewModelBase
             {
                 new(r.PractitionerName),
                 new(r.PeriodLabel),
-                new(r.HonoredText, AlignRight: true, Amount: r.Honored),
-                new(r.NoShowText, AlignRight: true, Amount: r.NoShow),
-                new(r.CancelledText, AlignRight: true),
-                new(r.RateText, AlignRight: true),
+                new(r.HonoredText, IsNumeric: true, Value: r.Honored),
+                new(r.NoShowText, IsNumeric: true, Value: r.NoShow),
+                new(r.CancelledText, IsNumeric: true),
+                new(r.RateText, IsNumeric: true),
             })
             .ToList();
 
@@ -221,10 +221,10 @@ public sealed partial class NoShowReportViewModel : ReportViewModelBase
         {
             new(Localization.GetString("Reports_Total")),
             new(string.Empty),
-            new(ReportRowFormat.Count(_honored), AlignRight: true, Amount: _honored),
-            new(ReportRowFormat.Count(_noShow), AlignRight: true, Amount: _noShow),
+            new(ReportRowFormat.Count(_honored), IsNumeric: true, Value: _honored),
+            new(ReportRowFormat.Count(_noShow), IsNumeric: true, Value: _noShow),
             new(string.Empty),
-            new(RateText, AlignRight: true),
+            new(RateText, IsNumeric: true),
         };
 
         return new ReportDocumentDto(

@@ -56,12 +56,12 @@ public sealed partial class ProfitReportViewModel : ReportViewModelBase
         LocalizationService localization,
         IClock clock,
         IMessenger messenger)
-        : base(ReportCode.Rpt03Profit, reports, localization, clock, messenger)
+        : base(ReportCode.Rpt03, reports, localization, clock, messenger)
     {
     }
 
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate) =>
-        new(FromDate: fromDate, ToDate: toDate, Granularity: SelectedGranularity);
+        new(From: fromDate, To: toDate, Granularity: SelectedGranularity);
 
     protected override void Apply(ReportPayloadDto payload)
     {
@@ -86,7 +86,7 @@ public sealed partial class ProfitReportViewModel : ReportViewModelBase
                 ReportText.Money(bucket.ExpenseCts), ReportText.MoneyValue(bucket.ExpenseCts),
                 ReportText.Money(profit), ReportText.MoneyValue(profit),
                 ReportText.Money(cumulative), ReportText.MoneyValue(cumulative),
-                Loss: profit < 0));
+                IsLoss: profit < 0));
         }
 
         Rows = new ObservableCollection<ProfitRow>(built);
@@ -138,40 +138,40 @@ public sealed partial class ProfitReportViewModel : ReportViewModelBase
         [
             .. Rows.Select(r => (IReadOnlyList<ReportCellDto>)
             [
-                new ReportCellDto(r.PeriodLabel, Numeric: false),
-                new ReportCellDto(r.RevenueText, Numeric: true, SortValue: r.RevenueValue),
-                new ReportCellDto(r.ExpenseText, Numeric: true, SortValue: r.ExpenseValue),
-                new ReportCellDto(r.ProfitText, Numeric: true, SortValue: r.ProfitValue),
-                new ReportCellDto(r.CumulativeText, Numeric: true, SortValue: r.CumulativeValue),
+                new ReportCellDto(r.PeriodLabel, IsNumeric: false),
+                new ReportCellDto(r.RevenueText, IsNumeric: true, Value: r.RevenueValue),
+                new ReportCellDto(r.ExpenseText, IsNumeric: true, Value: r.ExpenseValue),
+                new ReportCellDto(r.ProfitText, IsNumeric: true, Value: r.ProfitValue),
+                new ReportCellDto(r.CumulativeText, IsNumeric: true, Value: r.CumulativeValue),
             ]),
         ];
 
         long totalProfit = _revenueCts - _expenseCts;
         IReadOnlyList<ReportCellDto> total =
         [
-            new ReportCellDto(Localization.GetString("Reports_Total"), Numeric: false),
-            new ReportCellDto(ReportText.Money(_revenueCts), Numeric: true,
-                SortValue: ReportText.MoneyValue(_revenueCts)),
-            new ReportCellDto(ReportText.Money(_expenseCts), Numeric: true,
-                SortValue: ReportText.MoneyValue(_expenseCts)),
-            new ReportCellDto(ReportText.Money(totalProfit), Numeric: true,
-                SortValue: ReportText.MoneyValue(totalProfit)),
-            new ReportCellDto(string.Empty, Numeric: false),
+            new ReportCellDto(Localization.GetString("Reports_Total"), IsNumeric: false),
+            new ReportCellDto(ReportText.Money(_revenueCts), IsNumeric: true,
+                Value: ReportText.MoneyValue(_revenueCts)),
+            new ReportCellDto(ReportText.Money(_expenseCts), IsNumeric: true,
+                Value: ReportText.MoneyValue(_expenseCts)),
+            new ReportCellDto(ReportText.Money(totalProfit), IsNumeric: true,
+                Value: ReportText.MoneyValue(totalProfit)),
+            new ReportCellDto(string.Empty, IsNumeric: false),
         ];
 
         return new ReportDocumentDto(
-            DisplayCode: DisplayCode,
+            ReportCode: DisplayCode,
             Title: Title,
             PeriodLabel: PeriodLabel,
-            LoadedFrom: LoadedFrom,
-            LoadedTo: LoadedTo,
-            Info: new[] { Localization.GetFormattedString(
+            PeriodFrom: LoadedFrom,
+            PeriodTo: LoadedTo,
+            FilterLabels: new[] { Localization.GetFormattedString(
                 "Reports_Filter_Granularity",
                 Localization.GetString($"Reports_Granularity_{SelectedGranularity}")) },
-            Headers: headers,
+            ColumnHeaders: headers,
             Rows: table,
-            Total: total,
-            GeneratedAtUtc: Today,
+            TotalCells: total,
+            IssuedOn: Today,
             IsLandscape: ReportLayout.IsLandscapeFor(headers.Count));
     }
 }

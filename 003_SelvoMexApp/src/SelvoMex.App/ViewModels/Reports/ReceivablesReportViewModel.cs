@@ -98,17 +98,8 @@ public sealed partial class ReceivablesReportViewModel : ReportViewModelBase
         return new ReportQueryDto(
             From: fromDate,
             To: toDate,
-            GroupBy: null,
-            LocalityId: null,
-            DoctorUserId: null,
-            Tab: null,
-            PaymentMethod: null,
-            ActId: null,
-            Category: null,
-            Bucket: SelectedBucketId is { } bucket ? (DebtAgeBucket)bucket : null,
-            MinBalanceCts: minBalanceCts,
-            PatientId: null,
-            WorkOrderStatus: null);
+            AgeBucket: SelectedBucketId is { } bucket ? (DebtAgeBucket)bucket : null,
+            MinBalanceCts: minBalanceCts);
     }
 
     protected override void Apply(ReportPayloadDto payload)
@@ -225,9 +216,9 @@ public sealed partial class ReceivablesReportViewModel : ReportViewModelBase
         {
             new(r.FullName),
             new(r.Phone),
-            new(r.BalanceText, Numeric: true, NumericValue: r.BalanceValue),
+            new(r.BalanceText, IsNumeric: true, Value: r.BalanceValue),
             new(r.LastPaymentText),
-            new(r.AgeText, Numeric: true, NumericValue: r.AgeDays),
+            new(r.AgeText, IsNumeric: true, Value: r.AgeDays),
             new(r.BucketLabel),
         }).ToList();
 
@@ -235,7 +226,7 @@ public sealed partial class ReceivablesReportViewModel : ReportViewModelBase
         {
             new(Localization.GetString("Reports_Total")),
             new(string.Empty),
-            new(ReportText.Money(_totalCts), Numeric: true, NumericValue: Rows.Sum(r => r.BalanceValue)),
+            new(ReportText.Money(_totalCts), IsNumeric: true, Value: Rows.Sum(r => r.BalanceValue)),
             new(string.Empty),
             new(string.Empty),
             new(string.Empty),

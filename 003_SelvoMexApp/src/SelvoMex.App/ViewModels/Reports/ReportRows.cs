@@ -42,7 +42,7 @@ public sealed record ReceivableRow(
             row.AgeDays,
             // Корзину к записи подаёт отчёт; подпись берётся из словаря локализации.
             localization.GetString($"Payments_Debtors_Bucket_{row.Bucket}"),
-            row.Bucket == DebtAgeBucket.Oldest);
+            row.Bucket == DebtAgeBucket.Over90);
     }
 
     private static string FormatPhone(string? value) =>

@@ -55,7 +55,7 @@ namespace SelvoMex.App.ViewModels.Reports
         private ObservableCollection<ReportPresetOption> presets = new();
 
         [ObservableProperty]
-        private ReportPeriodPreset selectedPreset = ReportPeriodPreset.ThisMonth;
+        private ReportPeriodPreset selectedPreset = ReportPeriodPreset.CurrentMonth;
 
         [ObservableProperty]
         private ObservableCollection<ReportGranularityOption> granularities = new();
@@ -87,7 +87,7 @@ namespace SelvoMex.App.ViewModels.Reports
                 Enum.GetValues<ReportPeriodPreset>().Select(p => new ReportPresetOption(p, ReportText.Preset(localization, p))));
             Granularities = new ObservableCollection<ReportGranularityOption>(BuildGranularities(localization));
 
-            (DateOnly from, DateOnly to) = ReportPeriod.Resolve(ReportPeriodPreset.ThisMonth, clock.Today);
+            (DateOnly from, DateOnly to) = ReportPeriod.Resolve(ReportPeriodPreset.CurrentMonth, clock.Today);
             FromDate = from.ToDateTime(TimeOnly.MinValue);
             ToDate = to.ToDateTime(TimeOnly.MinValue);
 
@@ -224,8 +224,8 @@ namespace SelvoMex.App.ViewModels.Reports
 
         /// <summary>Construit la requête commune ; les rapports étendus surchargent et appellent <c>base</c>.</summary>
         protected virtual ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate) => new(
-            FromDate: fromDate,
-            ToDate: toDate,
+            From: fromDate,
+            To: toDate,
             Granularity: HasGranularity ? SelectedGranularity : null);
 
         /// <summary>Applique le résultat à la vue ; positionne <see cref="IsEmpty"/>.</summary>

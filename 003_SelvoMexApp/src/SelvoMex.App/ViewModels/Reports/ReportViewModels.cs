@@ -85,7 +85,7 @@ internal static class ReportText
     /// français tient lieu de repli.
     /// </summary>
     internal static string ReferenceLabel(string frenchLabel, string? arabicLabel, Language language)
-        => language == Language.AR && !string.IsNullOrWhiteSpace(arabicLabel)
+        => language == Language.Ar && !string.IsNullOrWhiteSpace(arabicLabel)
             ? arabicLabel
             : frenchLabel;
 

@@ -80,7 +80,7 @@ public sealed partial class ReportsPageViewModel : ViewModelBase
             [ReportCode.Profit] = profit,
             [ReportCode.NewPatients] = newPatients,
             [ReportCode.ActMix] = actMix,
-            [ReportCode.NoShow] = noShow,
+            [ReportCode.NoShows] = noShow,
             [ReportCode.TopActs] = topActs,
             [ReportCode.Receivables] = receivables,
             [ReportCode.LabActivity] = labActivity,

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelvoMex.App.Services;
 using SelvoMex.App.Services.Api;
-using SelvoMex.App.Services.Reporting;
 using SelvoMex.Domain.Abstractions;
 using SelvoMex.Domain.Contracts.Documents;
 using SelvoMex.Domain.Contracts.Patients;
@@ -38,7 +37,7 @@ public sealed partial class RevenueReportViewModel : ReportViewModelBase
         LocalizationService localization,
         IClock clock,
         CommunityToolkit.Mvvm.Messaging.IMessenger messenger)
-        : base(Domain.Reports.ReportCode.Rpt01_Revenue, reports, localization, clock, messenger)
+        : base(Domain.Reports.ReportCode.Rpt01, reports, localization, clock, messenger)
     {
         ArgumentNullException.ThrowIfNull(patients);
 
@@ -138,35 +137,15 @@ public sealed partial class RevenueReportViewModel : ReportViewModelBase
             return new ReportQueryDto(
                 fromDate,
                 toDate,
-                Granularity: null,
-                PeriodFrom: null,
-                PeriodTo: null,
                 Tab: ReportTab.Collected,
-                MethodId: SelectedMethodId is { } m ? (PaymentMethod)m : null,
-                PractitionerId: null,
-                Category: null,
-                DebtAge: null,
-                PatientId: null,
-                SenderDoctorId: null,
-                WorkOrderStatus: null,
-                SalespersonId: null);
+                PaymentMethod: SelectedMethodId is { } m ? (PaymentMethod)m : null);
         }
 
         return new ReportQueryDto(
             fromDate,
             toDate,
-            Granularity: null,
-            PeriodFrom: null,
-            PeriodTo: null,
             Tab: ReportTab.Billed,
-            MethodId: null,
-            PractitionerId: SelectedPractitionerId,
-            Category: null,
-            DebtAge: null,
-            PatientId: null,
-            SenderDoctorId: null,
-            WorkOrderStatus: null,
-            SalespersonId: null);
+            PractitionerId: SelectedPractitionerId);
     }
 
     /// <inheritdoc />
@@ -336,7 +315,7 @@ public sealed partial class RevenueReportViewModel : ReportViewModelBase
                 new(r.Label),
                 new(r.PatientName),
                 new(r.MethodLabel),
-                new(r.AmountText, IsNumeric: true, SortValue: r.AmountValue),
+                new(r.AmountText, IsNumeric: true, Value: r.AmountValue),
             }).ToList();
 
         return Document(headers, rows, CollectedRows.Sum(r => r.AmountValue), totalColumnIndex: 4);
@@ -357,8 +336,8 @@ public sealed partial class RevenueReportViewModel : ReportViewModelBase
                 new(r.PractitionerName),
                 new(r.CategoryLabel),
                 new(r.ActLabel),
-                new(r.CountText, IsNumeric: true, SortValue: r.Count),
-                new(r.BilledText, IsNumeric: true, SortValue: r.BilledValue),
+                new(r.CountText, IsNumeric: true, Value: r.Count),
+                new(r.BilledText, IsNumeric: true, Value: r.BilledValue),
             }).ToList();
 
         return Document(headers, rows, BilledRows.Sum(r => r.BilledValue), totalColumnIndex: 4);
@@ -377,7 +356,7 @@ public sealed partial class RevenueReportViewModel : ReportViewModelBase
             totals.Add(i == 0
                 ? new ReportCellDto(Localization.GetString("Reports_Total"))
                 : i == totalColumnIndex
-                    ? new ReportCellDto(ReportText.Money(_totalCts), IsNumeric: true, SortValue: total)
+                    ? new ReportCellDto(ReportText.Money(_totalCts), IsNumeric: true, Value: total)
                     : new ReportCellDto(string.Empty));
         }
 
@@ -394,7 +373,7 @@ public sealed partial class RevenueReportViewModel : ReportViewModelBase
             rows,
             totals,
             Today,
-            Landscape: ReportLayout.IsLandscapeFor(headers.Count));
+            IsLandscape: ReportLayout.IsLandscapeFor(headers.Count));
     }
 
     private IEnumerable<string> ActiveFilterLabels()

@@ -58,7 +58,7 @@ public sealed partial class StockUsageReportViewModel : ReportViewModelBase
         LocalizationService localization,
         IClock clock,
         IMessenger messenger)
-        : base(ReportCode.Rpt10_StockUsage, reports, localization, clock, messenger)
+        : base(ReportCode.Rpt10, reports, localization, clock, messenger)
     {
         ArgumentNullException.ThrowIfNull(stock);
         _stock = stock;
@@ -73,7 +73,7 @@ public sealed partial class StockUsageReportViewModel : ReportViewModelBase
 
         try
         {
-            var list = await _stock.GetListAsync(null, null, StockAlertFilter.Any, true).ConfigureAwait(true);
+            var list = await _stock.GetListAsync(null, null, StockAlertFilter.All, true).ConfigureAwait(true);
             _itemList = list.Rows;
             _itemsLoaded = true;
             BuildItemOptions();
@@ -106,19 +106,8 @@ public sealed partial class StockUsageReportViewModel : ReportViewModelBase
 
     /// <inheritdoc />
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate) => new(
-        FromDate: fromDate,
-        ToDate: toDate,
-        Granularity: null,
-        DoctorId: null,
-        ServiceTypeId: null,
-        Tab: null,
-        Method: null,
-        EmployeeId: null,
-        ActCategory: null,
-        DebtBucket: null,
-        PatientId: null,
-        RoomId: null,
-        WorkOrderStatus: null,
+        From: fromDate,
+        To: toDate,
         StockItemId: SelectedItemId);
 
     /// <inheritdoc />

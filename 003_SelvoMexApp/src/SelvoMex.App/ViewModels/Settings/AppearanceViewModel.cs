@@ -44,8 +44,8 @@ public sealed partial class AppearanceViewModel : ViewModelBase, IRecipient<Lang
     private void SetLanguage(string languageTag)
     {
         var requested = string.Equals(languageTag, "ar", StringComparison.OrdinalIgnoreCase)
-            ? Language.Arabic
-            : Language.French;
+            ? Language.Ar
+            : Language.Fr;
         _localization.SetLanguage(requested);
         Refresh();
     }
@@ -68,7 +68,7 @@ public sealed partial class AppearanceViewModel : ViewModelBase, IRecipient<Lang
         _applying = true;
         try
         {
-            IsArabic = _localization.CurrentLanguage == Language.Arabic;
+            IsArabic = _localization.CurrentLanguage == Language.Ar;
             IsDarkTheme = _theme.CurrentTheme == Theme.Dark;
         }
         finally { _applying = false; }

@@ -145,7 +145,7 @@ public sealed partial class DentalActDialogViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            var request = new SaveDentalActRequest(Code.Trim(), LabelFr.Trim(), LabelAr.Trim(), SelectedCategory?.Value ?? ActCategory.Interventions, priceCts, IsActive);
+            var request = new SaveDentalActRequest(Code.Trim(), LabelFr.Trim(), LabelAr.Trim(), SelectedCategory?.Value ?? ActCategory.OralSurgery, priceCts, IsActive);
             if (_actId is { } actId)
             {
                 await _settings.UpdateActAsync(actId, request);

@@ -46,7 +46,7 @@ public sealed class SmsPageViewModel : ViewModelBase
         await Journal.OnNavigatedToAsync();
         if (_composeRequests.Take() is { } request)
         {
-            await Dialog.OpenAsync(request.PatientId, request.PrefilledBody);
+            await Dialog.OpenAsync(request.PatientId, request.TemplateCode);
         }
     }
 

@@ -44,7 +44,7 @@ public sealed partial class StockMovementDialogViewModel
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAdjustment))]
-    private StockMovementType movementType = StockMovementType.Entry;
+    private StockMovementType movementType = StockMovementType.In;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ConfirmCommand))]
@@ -207,8 +207,8 @@ public sealed partial class StockMovementDialogViewModel
     {
         TitleText = _localization.GetString(MovementType switch
         {
-            StockMovementType.Entry => "Stock_Movement_TitleIn",
-            StockMovementType.Exit => "Stock_Movement_TitleOut",
+            StockMovementType.In => "Stock_Movement_TitleIn",
+            StockMovementType.Out => "Stock_Movement_TitleOut",
             _ => "Stock_Movement_TitleAdjust",
         });
     }

@@ -180,8 +180,8 @@ public sealed partial class StockReportViewModel : ViewModelBase, IRecipient<Lan
         var (fromDate, toDate) = ResolvePeriod();
         await PrintPreview.OpenForEmissionAsync(
             DocumentType.StockPeriodReport,
-            entityId: 0,
-            new DocumentParametersDto(FromDate: fromDate, ToDate: toDate));
+            sourceId: 0,
+            new DocumentParametersDto(From: fromDate, To: toDate));
     }
 
     private bool CanPrint() => _report is not null;

@@ -46,7 +46,7 @@ public sealed partial class StockTakeWizardViewModel : ViewModelBase,
         _localization = localization;
         _logger = logger;
         PrintPreview = printPreview;
-        messenger.Register<StockTakeWizardViewModel, LanguageChangedMessage>(this);
+        messenger.Register<LanguageChangedMessage>(this);
     }
 
     /// <summary>Déclenché quand l'inventaire se clôture (validé ou abandonné) — la page se ferme.</summary>
@@ -121,9 +121,9 @@ public sealed partial class StockTakeWizardViewModel : ViewModelBase,
     /// <summary>Un inventaire clos n'accepte plus ni saisie, ni correction.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsClosed))]
-    public partial StockTakeStatus TakeStatus { get; set; } = StockTakeStatus.Open;
+    public partial StockTakeStatus TakeStatus { get; set; } = StockTakeStatus.Draft;
 
-    public bool IsClosed => TakeStatus != StockTakeStatus.Open;
+    public bool IsClosed => TakeStatus != StockTakeStatus.Draft;
 
     [ObservableProperty]
     public partial string ClosedNoticeText { get; set; } = string.Empty;
@@ -146,7 +146,7 @@ public sealed partial class StockTakeWizardViewModel : ViewModelBase,
         Differences = new ObservableCollection<StockTakeLineRow>();
         HasOpenTake = false;
         HasNoDifference = false;
-        TakeStatus = StockTakeStatus.Open;
+        TakeStatus = StockTakeStatus.Draft;
         _lastValidatedDate = null;
         ApplyTexts();
         IsOpen = true;
@@ -308,7 +308,7 @@ public sealed partial class StockTakeWizardViewModel : ViewModelBase,
         if (_take is { } take)
         {
             await PrintPreview.OpenForEmissionAsync(
-                DocumentType.StockTakeSheet, take.Id);
+                DocumentType.StockTakeReport, take.Id);
         }
     }
 
@@ -398,7 +398,7 @@ public sealed partial class StockTakeWizardViewModel : ViewModelBase,
             StockTakeStatus.Cancelled => _localization.GetString("Stock_Take_Cancelled_Notice"),
             _ => string.Empty
         };
-        SituationText = take.Status == StockTakeStatus.Open
+        SituationText = take.Status == StockTakeStatus.Draft
             ? _localization.GetFormattedString("Stock_Take_Started",
                 StockText.FormatDate(take.TakeDate))
             : string.Empty;

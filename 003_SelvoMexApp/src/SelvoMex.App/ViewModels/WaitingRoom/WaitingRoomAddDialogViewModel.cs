@@ -444,7 +444,7 @@ public partial class WaitingRoomAddDialogViewModel : ViewModelBase,
     /// <summary>True si le patient figure déjà dans la file (entrée active).</summary>
     private bool HasActiveEntry(int patientId) => _lastSnapshot.Any(entry =>
         entry.PatientId == patientId &&
-        entry.WaitingStatus is WaitingStatus.Qualification or WaitingStatus.WaitingExam or WaitingStatus.InExam);
+        entry.WaitingStatus is WaitingStatus.Waiting or WaitingStatus.Called or WaitingStatus.InConsultation);
 
     private static WaitingRoomPatientSuggestion ToSuggestion(PatientListItemDto patient)
     {

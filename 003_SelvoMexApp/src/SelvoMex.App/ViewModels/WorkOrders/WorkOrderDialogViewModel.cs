@@ -52,7 +52,7 @@ public sealed partial class WorkOrderDialogViewModel
     private readonly DispatcherTimer _searchDebounceTimer;
     private int? _workOrderId;
     private WorkOrderDetailDto? _detail;
-    private WorkOrderStatus _status = WorkOrderStatus.New;
+    private WorkOrderStatus _status = WorkOrderStatus.Draft;
     private int? _treatmentSessionId;
     private WorkOrderStatus? _pendingTransition;
     private int? _placementPatientId;
@@ -669,7 +669,7 @@ public sealed partial class WorkOrderDialogViewModel
         NeedsSentAt = option.TargetStatus == WorkOrderStatus.Sent;
         NeedsPromisedDate = option.TargetStatus == WorkOrderStatus.Sent;
         IsRework = option.TargetStatus == WorkOrderStatus.Sent
-            && _status == WorkOrderStatus.Rework;
+            && _status == WorkOrderStatus.TryIn;
         NeedsCancelReason = option.TargetStatus == WorkOrderStatus.Cancelled;
         if (!NeedsSentAt && !NeedsCancelReason)
         {
@@ -1105,7 +1105,7 @@ public sealed partial class WorkOrderDialogViewModel
         _searchDebounceTimer.Stop();
         _detail = null;
         _workOrderId = null;
-        _status = WorkOrderStatus.New;
+        _status = WorkOrderStatus.Draft;
         _treatmentSessionId = null;
         _pendingTransition = null;
         SettlementText = string.Empty;
@@ -1347,10 +1347,10 @@ public sealed partial class WorkOrderDialogViewModel
     {
         return status switch
         {
-            WorkOrderStatus.New => 0,
+            WorkOrderStatus.Draft => 0,
             WorkOrderStatus.Sent => 1,
             WorkOrderStatus.Received => 2,
-            WorkOrderStatus.Rework => 3,
+            WorkOrderStatus.TryIn => 3,
             WorkOrderStatus.Placed => 4,
             _ => int.MaxValue,
         };

@@ -256,7 +256,7 @@ public sealed partial class WorkOrderListViewModel : ViewModelBase,
         string search = SearchText.Trim();
 
         WorkOrderListDto dto = await _workOrders.GetListAsync(
-            search: search.Length == 0 ? null : search,
+            query: search.Length == 0 ? null : search,
             status: _selectedStatus,
             overdueOnly: OverdueOnly);
 

@@ -131,7 +131,7 @@ public sealed partial class ImageImportViewModel : ViewModelBase, IRecipient<Lan
     [RelayCommand(CanExecute = nameof(CanAddFiles))]
     private void AddFiles() =>
         AddFiles(_filePicker.PickFiles(
-            _localization.GetString("Imaging_Import_PickerFilter"), "*.jpg", "*.jpeg", "*.png"));
+            _localization.GetString("Imaging_Import_PickerFilter"), ["*.jpg", "*.jpeg", "*.png"]));
 
     private bool CanAddFiles() => !IsImporting;
 

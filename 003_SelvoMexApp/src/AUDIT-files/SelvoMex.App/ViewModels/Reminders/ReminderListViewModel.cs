@@ -71,6 +71,9 @@ public sealed partial class ReminderListViewModel : ViewModelBase,
     [NotifyPropertyChangedFor(nameof(HasDueDateFilter))]
     public partial DateTime? DueDateFilter { get; set; }
 
+    /// <summary>Vrai quand une échéance filtre la liste (le bouton d'effacement s'affiche).</summary>
+    public bool HasDueDateFilter => DueDateFilter is not null;
+
     [ObservableProperty]
     public partial bool IncludeDone { get; set; }
 
@@ -331,7 +334,7 @@ public sealed partial class ReminderListViewModel : ViewModelBase,
     [RelayCommand]
     private async Task SelectCategoryAsync(ReminderCategoryChip? chip)
     {
-        if (chip is null || chip.IsAll)
+        if (chip is null || chip.Category is null)
         {
             _selectedCategory = null;
             IsCategoryFiltered = false;
@@ -344,7 +347,7 @@ public sealed partial class ReminderListViewModel : ViewModelBase,
 
         foreach (var c in CategoryFilters)
         {
-            c.IsActive = ReferenceEquals(c, chip);
+            c.IsSelected = ReferenceEquals(c, chip);
         }
 
         await LoadAsync();

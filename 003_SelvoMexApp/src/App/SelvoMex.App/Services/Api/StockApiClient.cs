@@ -26,7 +26,7 @@ public sealed class StockApiClient : IStockApiClient
     public Task<StockListDto> GetListAsync(
         string? query = null,
         StockItemCategory? category = null,
-        StockAlertFilter filter = StockAlertFilter.None,
+        StockAlertFilter filter = StockAlertFilter.All,
         bool includeInactive = false,
         CancellationToken cancellationToken = default)
     {
@@ -35,7 +35,7 @@ public sealed class StockApiClient : IStockApiClient
 
         Append("query", string.IsNullOrWhiteSpace(query) ? null : query.Trim());
         Append("category", category is { } value ? ((int)value).ToString(CultureInfo.InvariantCulture) : null);
-        Append("filter", filter == StockAlertFilter.None
+        Append("filter", filter == StockAlertFilter.All
             ? null
             : ((int)filter).ToString(CultureInfo.InvariantCulture));
         Append("includeInactive", includeInactive ? "true" : null);

@@ -160,7 +160,7 @@ public partial class LoginViewModel : ViewModelBase, IRecipient<LanguageChangedM
     private void SetLanguage(string? languageTag)
     {
         _localization.SetLanguage(string.Equals(languageTag, "ar", StringComparison.OrdinalIgnoreCase)
-            ? Language.Arabic : Language.French);
+            ? Language.Ar : Language.Fr);
     }
 
     [RelayCommand(CanExecute = nameof(CanSignIn))]

@@ -38,8 +38,8 @@ public sealed partial class NewPatientsReportViewModel : ReportViewModelBase
     }
 
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate) => new(
-        FromDate: fromDate,
-        ToDate: toDate,
+        From: fromDate,
+        To: toDate,
         Granularity: SelectedGranularity);
 
     protected override void Apply(ReportPayloadDto payload)
@@ -103,34 +103,34 @@ public sealed partial class NewPatientsReportViewModel : ReportViewModelBase
         var rows = Rows.Select(r => (IReadOnlyList<ReportCellDto>)new List<ReportCellDto>
         {
             new(r.PeriodLabel, IsNumeric: false),
-            new(r.TotalText, IsNumeric: true, Amount: r.Total),
+            new(r.TotalText, IsNumeric: true, Value: r.Total),
             new(r.MaleText, IsNumeric: true),
             new(r.FemaleText, IsNumeric: true),
             new(r.ChildText, IsNumeric: true),
-            new(r.CumulativeText, IsNumeric: true, Amount: r.Cumulative),
+            new(r.CumulativeText, IsNumeric: true, Value: r.Cumulative),
         }).ToList();
 
         var footerRow = (IReadOnlyList<ReportCellDto>)new List<ReportCellDto>
         {
             new(Localization.GetString("Reports_Total")),
-            new(ReportRowFormat.Count(_total), IsNumeric: true, Amount: _total),
+            new(ReportRowFormat.Count(_total), IsNumeric: true, Value: _total),
             new(string.Empty), new(string.Empty), new(string.Empty), new(string.Empty),
         };
 
         return new ReportDocumentDto(
-            DisplayCode: DisplayCode,
+            ReportCode: DisplayCode,
             Title: Title,
             PeriodLabel: PeriodLabel,
-            LoadedFrom: LoadedFrom,
-            LoadedTo: LoadedTo,
-            Filters: new[]
+            PeriodFrom: LoadedFrom,
+            PeriodTo: LoadedTo,
+            FilterLabels: new[]
             {
                 Localization.GetFormattedString("Reports_Filter_Granularity", Localization.GetString("Reports_Granularity_" + SelectedGranularity)),
             },
-            Headers: headers,
+            ColumnHeaders: headers,
             Rows: rows,
-            FooterRow: footerRow,
-            ComposedAt: Today,
-            Landscape: ReportLayout.IsLandscapeFor(headers.Count));
+            TotalCells: footerRow,
+            IssuedOn: Today,
+            IsLandscape: ReportLayout.IsLandscapeFor(headers.Count));
     }
 }

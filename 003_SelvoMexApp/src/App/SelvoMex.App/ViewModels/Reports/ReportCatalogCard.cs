@@ -37,8 +37,8 @@ public sealed record ReportCard(
     {
         return section switch
         {
-            ReportSection.Pharmacy => SymbolRegular.PillMultiple24,
-            ReportSection.Providers => SymbolRegular.Stethoscope24,
+            ReportSection.Logistics => SymbolRegular.PillMultiple24,
+            ReportSection.Activity => SymbolRegular.Stethoscope24,
             _ => SymbolRegular.ReceiptMoney24
         };
     }

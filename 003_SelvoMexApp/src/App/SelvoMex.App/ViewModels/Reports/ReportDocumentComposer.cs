@@ -11,18 +11,18 @@ namespace SelvoMex.App.ViewModels.Reports;
 internal static class ReportDocumentComposer
 {
     private static readonly CabinetIdentityDto PlaceholderCabinet = new(
-        Name: string.Empty,
-        Address: string.Empty,
-        Phone: null,
-        Fax: null,
-        Email: null,
-        Website: null,
-        AccountNumber: null,
-        BankName: null,
-        RelationNo: null,
-        SerialMark: null,
-        IsVatRegistered: false,
-        Fiscal: null);
+        NameFr: string.Empty,
+        NameAr: string.Empty,
+        PractitionerLineFr: string.Empty,
+        PractitionerLineAr: string.Empty,
+        AddressFr: string.Empty,
+        AddressAr: string.Empty,
+        Phone: string.Empty,
+        Phone2: string.Empty,
+        Email: string.Empty,
+        LogoPath: string.Empty,
+        IsComplete: false,
+        Fiscal: new CabinetFiscalIdentityDto(string.Empty, string.Empty, string.Empty));
 
     /// <summary>
     /// Wraps one finished dataset in a document payload. The cabinet block is a
@@ -38,28 +38,12 @@ internal static class ReportDocumentComposer
         ArgumentNullException.ThrowIfNull(report);
         ArgumentNullException.ThrowIfNull(localization);
         return new DocumentPayloadDto(
-            DocumentType: DocumentType.Report,
+            Type: DocumentType.Report,
             Language: localization.CurrentLanguage,
-            PaperMode: null,
-            BillMissingPatientData: false,
-            ShiftId: null,
+            Number: string.Empty,
+            IsDuplicate: false,
+            DocumentId: null,
             Cabinet: PlaceholderCabinet,
-            Prescription: null,
-            Appointment: null,
-            MedicalCertificate: null,
-            CareSheet: null,
-            PaymentTicket: null,
-            DebtorStatement: null,
-            Quote: null,
-            Invoice: null,
-            WorkOrder: null,
-            StockTake: null,
-            StockPeriod: null,
-            Report: report,
-            null,
-            null,
-            null,
-            null,
-            false);
+            Report: report);
     }
 }

@@ -28,7 +28,7 @@ public sealed partial class StockFilterChip : ObservableObject
         var chips = new[]
         {
             new StockFilterChip(StockAlertFilter.All) { IsSelected = true },
-            new StockFilterChip(StockAlertFilter.LowStock),
+            new StockFilterChip(StockAlertFilter.Low),
             new StockFilterChip(StockAlertFilter.OutOfStock),
             new StockFilterChip(StockAlertFilter.ExpiringSoon),
             new StockFilterChip(StockAlertFilter.Expired)
@@ -70,7 +70,7 @@ public sealed partial class StockCategoryOption : ObservableObject
         var options = new[]
         {
             new StockCategoryOption(null),
-            new StockCategoryOption(SelvoMex.Domain.Enums.StockItemCategory.Medication),
+            new StockCategoryOption(SelvoMex.Domain.Enums.StockItemCategory.Other),
             new StockCategoryOption(SelvoMex.Domain.Enums.StockItemCategory.Consumable),
             new StockCategoryOption(SelvoMex.Domain.Enums.StockItemCategory.Material)
         };

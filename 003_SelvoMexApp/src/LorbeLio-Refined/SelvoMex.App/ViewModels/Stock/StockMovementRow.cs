@@ -28,7 +28,7 @@ public sealed class StockMovementRow
         TypeText = StockText.FormatMovementType(localization, dto.Type);
         QuantityText = StockText.FormatSignedQuantity(signed);
         // Out rows and negative adjustments count as negative.
-        IsNegative = dto.Type == StockMovementType.Out || (dto.Type == StockMovementType.Adjust && dto.Quantity < 0);
+        IsNegative = dto.Type == StockMovementType.Out || (dto.Type == StockMovementType.Adjustment && dto.Quantity < 0);
         NotesText = StockText.OrDash(localization, dto.Notes);
         UserText = StockText.OrDash(localization, dto.UserName);
     }

@@ -80,10 +80,10 @@ public sealed partial class FiscalExportsViewModel
     public void Receive(LanguageChangedMessage message) => _ = LoadAsync();
 
     [RelayCommand]
-    private Task ExportWorkbookAsync() => ExportAsync(ExportFormat.FiscalWorkbook);
+    private Task ExportWorkbookAsync() => ExportAsync(ExportFormat.Excel);
 
     [RelayCommand]
-    private Task ExportArchiveAsync() => ExportAsync(ExportFormat.DocumentaryArchive);
+    private Task ExportArchiveAsync() => ExportAsync(ExportFormat.Zip);
 
     private async Task ExportAsync(ExportFormat format)
     {
@@ -95,7 +95,7 @@ public sealed partial class FiscalExportsViewModel
             ErrorText = _localization.GetErrorMessage("ERR_M15_14");
             return;
         }
-        bool archive = format == ExportFormat.DocumentaryArchive;
+        bool archive = format == ExportFormat.Zip;
         string suggestion = string.Create(CultureInfo.InvariantCulture,
             $"SelvoMex-{fromCalendar:yyyyMMdd}-{toCalendar:yyyyMMdd}");
         string? target = _filePicker.PickSaveFile(

@@ -22,7 +22,7 @@ public sealed partial class RemindersSettingsViewModel(
     [ObservableProperty] private string? errorText;
     [ObservableProperty] private string? successText;
 
-    public bool CanEdit => _session.CurrentUser?.Role == SelvoMex.Domain.Enums.UserRole.Administrator;
+    public bool CanEdit => _session.CurrentUser?.Role == SelvoMex.Domain.Enums.UserRole.Admin;
 
     public override Task OnNavigatedToAsync() => LoadAsync();
 

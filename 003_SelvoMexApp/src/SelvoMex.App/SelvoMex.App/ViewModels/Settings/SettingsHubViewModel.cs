@@ -89,7 +89,7 @@ public sealed partial class SettingsHubViewModel : ViewModelBase, IRecipient<Lan
     {
         // ECR-M90-05 : les panneaux Utilisateurs, Piste d'audit et Nouveau depart
         // sont l'administration du cabinet ; les autres sections restent a tous.
-        var isAdministrator = _session.CurrentUser?.Role == SelvoMex.Domain.Enums.UserRole.Administrator;
+        var isAdministrator = _session.CurrentUser?.Role == SelvoMex.Domain.Enums.UserRole.Admin;
         var rows = new List<SettingsSectionRow>
         {
             new(_localization.GetString("Settings_Section_Cabinet"), SymbolRegular.Building24, CabinetIdentity),

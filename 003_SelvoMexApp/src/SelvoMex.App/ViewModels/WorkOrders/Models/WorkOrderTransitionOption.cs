@@ -43,11 +43,11 @@ public sealed partial class WorkOrderTransitionOption : ObservableObject
     {
         return targetStatus switch
         {
-            WorkOrderStatus.Sent => currentStatus == WorkOrderStatus.InTry
+            WorkOrderStatus.Sent => currentStatus == WorkOrderStatus.TryIn
                 ? "WorkOrders_Transition_Rework"
                 : "WorkOrders_Transition_Send",
             WorkOrderStatus.Received => "WorkOrders_Transition_Receive",
-            WorkOrderStatus.InTry => "WorkOrders_Transition_TryIn",
+            WorkOrderStatus.TryIn => "WorkOrders_Transition_TryIn",
             WorkOrderStatus.Placed => "WorkOrders_Transition_Place",
             WorkOrderStatus.Cancelled => "WorkOrders_Transition_Cancel",
             _ => null,

@@ -36,11 +36,11 @@ public sealed partial class WorkOrderStatusChip : ObservableObject
         WorkOrderStatusChip[] chips =
         [
             new(status: null) { IsSelected = true },
+            new(WorkOrderStatus.Draft),
             new(WorkOrderStatus.Sent),
-            new(WorkOrderStatus.InFitting),
-            new(WorkOrderStatus.ReadyForFixation),
-            new(WorkOrderStatus.Cemented),
-            new(WorkOrderStatus.Delivered),
+            new(WorkOrderStatus.Received),
+            new(WorkOrderStatus.TryIn),
+            new(WorkOrderStatus.Placed),
             new(WorkOrderStatus.Cancelled),
         ];
 

@@ -74,7 +74,7 @@ public sealed partial class ExpenseSettingsViewModel : ViewModelBase, IRecipient
         _clock = clock;
         _logger = logger;
 
-        IsCategoryEditingAllowed = session.CurrentUser?.Role == UserRole.Administrateur;
+        IsCategoryEditingAllowed = session.CurrentUser?.Role == UserRole.Admin;
 
         messenger.Register<ExpenseSettingsViewModel, LanguageChangedMessage>(this,
             static (r, m) => r.Receive(m));

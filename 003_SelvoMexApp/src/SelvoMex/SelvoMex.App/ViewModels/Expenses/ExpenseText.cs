@@ -31,7 +31,7 @@ internal static class ExpenseText
         ArgumentNullException.ThrowIfNull(localization);
         ArgumentNullException.ThrowIfNull(category);
 
-        return localization.CurrentLanguage == Language.Arabic && !string.IsNullOrWhiteSpace(category.LabelAr)
+        return localization.CurrentLanguage == Language.Ar && !string.IsNullOrWhiteSpace(category.LabelAr)
             ? category.LabelAr
             : category.LabelFr;
     }

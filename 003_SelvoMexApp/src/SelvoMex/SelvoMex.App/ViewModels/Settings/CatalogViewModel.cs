@@ -130,7 +130,7 @@ public sealed partial class CatalogViewModel : ViewModelBase
     {
         NoticeText = null;
         await ActDialog
-            .OpenForCreateAsync(SelectedCategory ?? ActCategory.Soin)
+            .OpenForCreateAsync(SelectedCategory ?? ActCategory.Conservative)
             .ConfigureAwait(true);
     }
 
@@ -184,7 +184,7 @@ public sealed partial class CatalogViewModel : ViewModelBase
 
         var path = _filePicker.PickFile(
             _localization.GetString("Catalog_ImportFilter"),
-            "*.csv");
+            ["*.csv"]);
         if (string.IsNullOrWhiteSpace(path))
         {
             return;

@@ -67,7 +67,7 @@ public sealed partial class ExpenseReportViewModel : ReportViewModelBase
         LocalizationService localization,
         IClock clock,
         IMessenger messenger)
-        : base(ReportCode.ExpenseReport, reports, localization, clock, messenger)
+        : base(ReportCode.Expenses, reports, localization, clock, messenger)
     {
         ArgumentNullException.ThrowIfNull(expenses);
         _expenses = expenses;
@@ -77,9 +77,9 @@ public sealed partial class ExpenseReportViewModel : ReportViewModelBase
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate)
     {
         return new ReportQueryDto(
-            FromDate: fromDate,
-            ToDate: toDate,
-            ExpenseCategoryId: SelectedCategoryId,
+            From: fromDate,
+            To: toDate,
+            CategoryId: SelectedCategoryId,
             SupplierId: SelectedSupplierId);
     }
 

@@ -373,7 +373,8 @@ namespace SelvoMex.App.ViewModels.Prescriptions
                 var query = PrescriptionSearchText.Trim();
 
                 var result = await _prescriptions.SearchPrescriptionsAsync(
-                    searchText: query.Length == 0 ? null : query,
+                    patientId: null,
+                    query: query.Length == 0 ? null : query,
                     page: PrescriptionPage,
                     pageSize: PageSize);
 
@@ -432,7 +433,7 @@ namespace SelvoMex.App.ViewModels.Prescriptions
                 var query = MedicationSearchText.Trim();
 
                 var result = await _prescriptions.GetMedicationCatalogAsync(
-                    searchText: query.Length == 0 ? null : query,
+                    query: query.Length == 0 ? null : query,
                     includeInactive: IncludeInactiveMedications,
                     page: MedicationPage,
                     pageSize: PageSize);
@@ -481,7 +482,7 @@ namespace SelvoMex.App.ViewModels.Prescriptions
             item.PatientFullName,
             item.PractitionerName,
             PrescriptionTextFormatter.FormatDate(item.IssuedDate),
-            _localization.GetString(item.Language == Language.Arabic ? "Common_LanguageArabic" : "Common_LanguageFrench"),
+            _localization.GetString(item.Language == Language.Ar ? "Common_LanguageArabic" : "Common_LanguageFrench"),
             PrescriptionTextFormatter.FormatCount(item.LineCount),
             _localization.GetString(item.IsPrinted ? "Prescriptions_List_StatusPrinted" : "Prescriptions_List_StatusIssued"),
             item.IsPrinted);

@@ -3,7 +3,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelvoMex.App.Services.Api;
-using SelvoMex.Domain.Contracts.Catalog;
 using SelvoMex.Domain.Contracts.Prescriptions;
 using Microsoft.Extensions.Logging;
 

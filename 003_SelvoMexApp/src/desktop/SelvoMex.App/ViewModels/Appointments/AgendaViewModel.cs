@@ -212,26 +212,26 @@ public partial class AgendaViewModel : ViewModelBase,
 
     public bool CanConfirm
     {
-        get => SelectedBlock is { Status: AppointmentStatus.Planifie };
+        get => SelectedBlock is { Status: AppointmentStatus.Planned };
     }
 
     /// <summary>Honorer : absent, ou planifié/confirmé le jour même (API exigée, RG-M02-009).</summary>
     public bool CanHonor
     {
         get => SelectedBlock is { } block
-               && (block.Status == AppointmentStatus.Absent
-                   || (block.Status is AppointmentStatus.Planifie or AppointmentStatus.Confirme
+               && (block.Status == AppointmentStatus.NoShow
+                   || (block.Status is AppointmentStatus.Planned or AppointmentStatus.Confirmed
                        && DateOnly.FromDateTime(block.StartAt) == _clock.Today));
     }
 
     public bool CanMarkNoShow
     {
-        get => SelectedBlock is { Status: AppointmentStatus.Planifie or AppointmentStatus.Confirme };
+        get => SelectedBlock is { Status: AppointmentStatus.Planned or AppointmentStatus.Confirmed };
     }
 
     public bool CanCancel
     {
-        get => SelectedBlock is { Status: AppointmentStatus.Planifie or AppointmentStatus.Confirme };
+        get => SelectedBlock is { Status: AppointmentStatus.Planned or AppointmentStatus.Confirmed };
     }
 
     public override Task OnNavigatedToAsync() => ReloadAsync();
@@ -358,8 +358,8 @@ public partial class AgendaViewModel : ViewModelBase,
         // Saisie = overlay central, contextualis&#233; par le mode courant (US-16
         // #1/#9) : Semaine pr&#233;remplit le praticien de l'agenda semaine.
         int? practitionerId = IsWeekMode ? SelectedPractitioner?.Id : null;
-        await Dialog.OpenAsync(prefilledStartAt: _currentDate.ToDateTime(new TimeOnly(StartHour, 0)),
-            prefilledPractitionerId: practitionerId);
+        await Dialog.OpenAsync(startAt: _currentDate.ToDateTime(new TimeOnly(StartHour, 0)),
+            practitionerId: practitionerId);
     }
 
     [RelayCommand]
@@ -372,8 +372,8 @@ public partial class AgendaViewModel : ViewModelBase,
         }
 
         await Dialog.OpenAsync(
-            prefilledStartAt: column.Date.ToDateTime(TimeOnly.FromTimeSpan(slot.StartTime)),
-            prefilledPractitionerId: column.PractitionerId);
+            startAt: column.Date.ToDateTime(TimeOnly.FromTimeSpan(slot.StartTime)),
+            practitionerId: column.PractitionerId);
     }
 
     [RelayCommand]
@@ -443,13 +443,13 @@ public partial class AgendaViewModel : ViewModelBase,
     }
 
     [RelayCommand(CanExecute = nameof(CanConfirm))]
-    private Task ConfirmAsync() => ChangeStatusAsync(SelectedBlock, AppointmentStatus.Confirme);
+    private Task ConfirmAsync() => ChangeStatusAsync(SelectedBlock, AppointmentStatus.Confirmed);
 
     [RelayCommand(CanExecute = nameof(CanHonor))]
-    private Task HonorAsync() => ChangeStatusAsync(SelectedBlock, AppointmentStatus.Honore);
+    private Task HonorAsync() => ChangeStatusAsync(SelectedBlock, AppointmentStatus.Honored);
 
     [RelayCommand(CanExecute = nameof(CanMarkNoShow))]
-    private Task MarkNoShowAsync() => ChangeStatusAsync(SelectedBlock, AppointmentStatus.Absent);
+    private Task MarkNoShowAsync() => ChangeStatusAsync(SelectedBlock, AppointmentStatus.NoShow);
 
     [RelayCommand(CanExecute = nameof(CanCancel))]
     private void RequestCancel(AgendaBlockItem? block)
@@ -697,6 +697,32 @@ public partial class AgendaViewModel : ViewModelBase,
         CurrentTime = columnItems.Exists(column => column.Date == today) ? _clock.LocalNow.TimeOfDay : null;
     }
 
+    private AppointmentRow ToRow(AppointmentListItemDto appointment) => AppointmentTextFormatter.ToRow(_localization, appointment);
+
+    /// <summary>Bloc d'un rendez-vous, dans la colonne de son praticien et de son jour ; aucun hors des colonnes affichées.</summary>
+    private AgendaBlockItem? ToBlock(AppointmentListItemDto appointment, List<AgendaColumnItem> columns)
+    {
+        DateOnly day = DateOnly.FromDateTime(appointment.StartAt);
+        AgendaColumnItem? column = columns.FirstOrDefault(c => c.PractitionerId == appointment.PractitionerId && c.Date == day);
+        return column is null
+            ? null
+            : new AgendaBlockItem(
+                appointment.Id,
+                column.Key,
+                appointment.PatientId,
+                appointment.PractitionerId,
+                appointment.StartAt,
+                appointment.EndAt,
+                appointment.PatientFullName,
+                AppointmentTextFormatter.FormatOptional(_localization, appointment.Reason),
+                AppointmentTextFormatter.FormatTimeRange(_localization, appointment.StartAt, appointment.EndAt),
+                appointment.Status,
+                AppointmentTextFormatter.FormatStatus(_localization, appointment.Status),
+                appointment.PractitionerColorHex,
+                appointment.TreatmentSessionId is not null,
+                appointment.ReminderOptIn);
+    }
+
     private List<AgendaColumnItem> BuildDayColumns(AgendaDto agenda)
     {
         return agenda.Practitioners
@@ -737,8 +763,8 @@ public partial class AgendaViewModel : ViewModelBase,
         {
             bool isSelected = previousSelection.TryGetValue(status, out bool selected)
                 ? selected
-                : status != AppointmentStatus.Annule;
-            string label = status == AppointmentStatus.Annule
+                : status != AppointmentStatus.Cancelled;
+            string label = status == AppointmentStatus.Cancelled
                 ? _localization.GetString(ShowCancelledKey)
                 : AppointmentTextFormatter.FormatStatus(_localization, status);
             StatusFilters.Add(new AppointmentStatusFilter(status, label, isSelected));

@@ -209,6 +209,8 @@ public partial class AppointmentsListViewModel : ViewModelBase,
         CountText = _localization.GetFormattedString(CountKey, rows.Count.ToString("N0", CultureInfo.CurrentCulture));
     }
 
+    private AppointmentRow ToRow(AppointmentListItemDto appointment) => AppointmentTextFormatter.ToRow(_localization, appointment);
+
     private static bool Matches(AppointmentListItemDto appointment, string query) =>
         query.Length == 0
         || appointment.PatientFullName.Contains(query, StringComparison.CurrentCultureIgnoreCase)

@@ -207,10 +207,10 @@ public sealed partial class StockItemDialogViewModel
         !string.IsNullOrWhiteSpace(Name) && !string.IsNullOrWhiteSpace(Unit);
 
     [RelayCommand(CanExecute = nameof(IsSaved))]
-    private void MoveIn() => RequestMovement(StockMovementType.Input);
+    private void MoveIn() => RequestMovement(StockMovementType.In);
 
     [RelayCommand(CanExecute = nameof(IsSaved))]
-    private void MoveOut() => RequestMovement(StockMovementType.Output);
+    private void MoveOut() => RequestMovement(StockMovementType.Out);
 
     [RelayCommand(CanExecute = nameof(IsSaved))]
     private void Adjust() => RequestMovement(StockMovementType.Adjustment);

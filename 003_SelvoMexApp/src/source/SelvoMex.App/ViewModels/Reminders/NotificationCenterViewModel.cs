@@ -88,9 +88,9 @@ public sealed partial class NotificationCenterViewModel
 
         CategoryFilters = [.. ReminderCategoryChip.CreateDefaults(localization, CanSeeTax(session))];
 
-        messenger.Register<NotificationCenterViewModel, LanguageChangedMessage>(this);
-        messenger.Register<NotificationCenterViewModel, ReminderDue>(this);
-        messenger.Register<NotificationCenterViewModel, RealtimeReconnectedMessage>(this);
+        messenger.Register<LanguageChangedMessage>(this);
+        messenger.Register<ReminderDue>(this);
+        messenger.Register<RealtimeReconnectedMessage>(this);
     }
 
     /// <summary>« Notifications (N) » ou simplement « Notifications » (RG-M12-001).</summary>
@@ -273,7 +273,7 @@ public sealed partial class NotificationCenterViewModel
 
     private async Task LoadListAsync()
     {
-        var list = await _reminders.GetNotificationsAsync(includeAll: false);
+        var list = await _reminders.GetNotificationsAsync(unreadOnly: true);
         _allRows = [.. list.Items.Select(item => NotificationRow.From(_localization, item))];
         BadgeCount = list.BadgeCount;
 
@@ -331,7 +331,7 @@ public sealed partial class NotificationCenterViewModel
 
     // RG-M12-015
     private static bool CanSeeTax(ISessionService session) =>
-        session.CurrentUser?.Role is UserRole.Admin or UserRole.Assistante;
+        session.CurrentUser?.Role is UserRole.Admin or UserRole.Secretary;
 
     public void Receive(LanguageChangedMessage message)
     {

@@ -443,6 +443,7 @@ public sealed partial class DbSeeder
                 Status = status,
                 IsEmergency = isEmergency,
                 Rank = rank,
+                TicketNumber = rank,
                 CalledAt = ScaledMinutes(calledMinute),
                 StartedAt = ScaledMinutes(startedMinute),
                 DoneAt = ScaledMinutes(doneMinute),

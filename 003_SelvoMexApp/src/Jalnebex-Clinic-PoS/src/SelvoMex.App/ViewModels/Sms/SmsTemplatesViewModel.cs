@@ -57,7 +57,7 @@ public sealed partial class SmsTemplatesViewModel : ViewModelBase
         _sms = sms;
         _localization = localization;
         _logger = logger;
-        CanWrite = session.GetAccessLevel(SmsModule) == AccessLevel.W;
+        CanWrite = session.GetAccessLevel(SmsModule) == AccessLevel.Write;
     }
 
     public async Task OpenAsync()

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SelvoMex.App.Context;
-using SelvoMex.App.Services.Abstractions;
 using SelvoMex.App.ViewModels;
 using SelvoMex.Domain.Contracts.Security;
 using Serilog;
@@ -10,10 +8,10 @@ namespace SelvoMex.App.ViewModels.Security;
 
 public sealed record AuditRow(
     AuditEntryDto Source,
-    string        OccurredAtText,
-    string        UsernameText,
-    string        Action,
-    string        EntityType,
-    string        EntityId,
-    string        WorkstationText,
+    string        DisplayedOccurredAt,
+    string        DisplayedUsername,
+    string        DisplayedAction,
+    string        DisplayedEntityType,
+    string        DisplayedEntityId,
+    string        DisplayedWorkstation,
     bool          HasDetail);

@@ -165,7 +165,7 @@ public partial class WaitingRoomViewModel : ViewModelBase,
 
     public bool CanWrite => !IsReadOnly;
 
-    public bool IsChairWorkstation => _workstation.Role != WorkstationRole.Receptionist;
+    public bool IsChairWorkstation => _workstation.Role != WorkstationRole.Reception;
 
     protected override void OnErrorKeyUpdated()
     {
@@ -286,7 +286,7 @@ public partial class WaitingRoomViewModel : ViewModelBase,
             return;
         }
 
-        await ChangeStatusAsync(target, WaitingStatus.InProgress, "WaitingRoom_Toast_Started");
+        await ChangeStatusAsync(target, WaitingStatus.InConsultation, "WaitingRoom_Toast_Started");
         if (ErrorKey is null)
         {
             _navigation.ShowPatientForConsultation(target.PatientId, target.Id);
@@ -332,7 +332,7 @@ public partial class WaitingRoomViewModel : ViewModelBase,
 
         _entryPendingRemoval = null;
         IsRemoveDialogOpen = false;
-        await ChangeStatusAsync(target, WaitingStatus.Cancelled, "WaitingRoom_Toast_Removed");
+        await ChangeStatusAsync(target, WaitingStatus.Removed, "WaitingRoom_Toast_Removed");
     }
 
     [RelayCommand(CanExecute = nameof(CanToggleEmergency))]
@@ -413,7 +413,7 @@ public partial class WaitingRoomViewModel : ViewModelBase,
     {
         IsSettleDialogOpen = false;
         var targets = Entries
-            .Select(row => new SettleWaitingQueueTargetDto(row.Id, WaitingStatus.Cancelled))
+            .Select(row => new SettleWaitingQueueTargetDto(row.Id, WaitingStatus.Removed))
             .ToList();
         await ExecuteAsync(
             () => _waitingQueue.SettleAsync(new SettleWaitingQueueRequest(targets), CancellationToken.None),
@@ -448,7 +448,7 @@ public partial class WaitingRoomViewModel : ViewModelBase,
     private bool CanFinish(WaitingQueueRow? row)
     {
         var target = Resolve(row);
-        return target is { Status: WaitingStatus.InProgress } && CanWrite;
+        return target is { Status: WaitingStatus.InConsultation } && CanWrite;
     }
 
     private bool CanRemove(WaitingQueueRow? row)

@@ -115,7 +115,7 @@ public sealed partial class ImageViewerViewModel : ViewModelBase, IRecipient<Lan
 
         TypeOptions = new ObservableCollection<ImageTypeOption>(ImageTypeOption.CreateDefaults(localization));
 
-        messenger.Register<LanguageChangedMessage>(this, static (recipient, message) => recipient.Receive(message));
+        messenger.Register<LanguageChangedMessage>(this);
     }
 
     public ImageCanvasViewModel Canvas { get; }
@@ -179,7 +179,7 @@ public sealed partial class ImageViewerViewModel : ViewModelBase, IRecipient<Lan
     [RelayCommand]
     private Task NavigateByArrowAsync(bool isLeftKey)
     {
-        var goesBack = _localization.CurrentLanguage == LanguageEnum.Arabic ? !isLeftKey : isLeftKey;
+        var goesBack = _localization.CurrentLanguage == LanguageEnum.Ar ? !isLeftKey : isLeftKey;
         return goesBack ? (HasPrevious ? ShowAtAsync(Index - 1) : Task.CompletedTask)
                         : (HasNext ? ShowAtAsync(Index + 1) : Task.CompletedTask);
     }
@@ -253,7 +253,7 @@ public sealed partial class ImageViewerViewModel : ViewModelBase, IRecipient<Lan
 
             IsDeleteConfirmationOpen = false;
             _strip.RemoveAll(row => row.Id == image.Id);
-            Completed?.Invoke(this, new ImagingCompletedEventArgs(DeletedImageId: image.Id));
+            Completed?.Invoke(this, new ImagingCompletedEventArgs(removedImageId: image.Id));
 
             if (_strip.Count == 0)
             {
@@ -293,7 +293,7 @@ public sealed partial class ImageViewerViewModel : ViewModelBase, IRecipient<Lan
             await _images.RestoreAsync(image.Id);
             LogRestored(image.Id);
 
-            Completed?.Invoke(this, new ImagingCompletedEventArgs(DeletedImageId: image.Id));
+            Completed?.Invoke(this, new ImagingCompletedEventArgs(removedImageId: image.Id));
             CancelLoad();
             Canvas.Clear();
             IsOpen = false;
