@@ -117,6 +117,23 @@ public sealed partial class ApiClient : IDisposable
     }
 
     /// <summary>
+    /// Émet un POST multipart d'un unique champ fichier, sans valeur de retour attendue (le serveur répond 204).
+    /// </summary>
+    public async Task PostFileAsync(
+        string route, byte[] content, string fieldName, string fileName, string contentType,
+        CancellationToken cancellationToken = default)
+    {
+        using var request = CreateRequest(HttpMethod.Post, route);
+        using var form = new MultipartFormDataContent();
+        using var body = new ByteArrayContent(content);
+        body.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+        form.Add(body, fieldName, fileName);
+        request.Content = form;
+        using var response = await SendAsync(request, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+    }
+
+    /// <summary>
     /// Émet un POST de <paramref name="body" />, désérialisé ensuite comme
     /// <typeparamref name="TResponse" />.
     /// </summary>

@@ -61,7 +61,7 @@ public sealed class DocumentsApiClient : IDocumentsApiClient
     /// {BaseRoute}/{id}/file.</summary>
     public Task SaveArchiveAsync(int documentId, byte[] pdf, CancellationToken cancellationToken = default)
     {
-        return _api.PostFileAsync<object>(
+        return _api.PostFileAsync(
             BaseRoute + "/" + documentId.ToString(CultureInfo.InvariantCulture) + "/file",
             pdf, FileFieldName, documentId.ToString(CultureInfo.InvariantCulture) + ".pdf",
             "application/pdf", cancellationToken);
