@@ -1,3 +1,4 @@
+using SelvoMex.Services.Payments;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using SelvoMex.Data;
@@ -35,7 +36,7 @@ public static class DeclarationWriter
             Type = type,
             PeriodKey = periodKey,
             FiscalProfileId = fiscalProfileId,
-            TotalAmount = FiscalAmounts.FromCts(totalCts),
+            TotalAmount = ReceivableLedger.FromCts(totalCts),
             PayloadJson = JsonSerializer.Serialize(payload, JsonOptions),
             Status = DeclarationStatus.Generated,
         };
@@ -47,9 +48,9 @@ public static class DeclarationWriter
             DeclarationId = declaration.Id,
             RubricCode = l.RubricCode,
             LabelFr = l.LabelFr,
-            Base = FiscalAmounts.FromCts(l.BaseCts),
+            Base = ReceivableLedger.FromCts(l.BaseCts),
             Rate = l.RatePercent,
-            Amount = FiscalAmounts.FromCts(l.AmountCts),
+            Amount = ReceivableLedger.FromCts(l.AmountCts),
         }));
 
         var row = ToRow(declaration, false);
@@ -61,5 +62,5 @@ public static class DeclarationWriter
 
     /// <summary>Ligne du registre des déclarations.</summary>
     public static DeclarationRowDto ToRow(Declaration d, bool hasPdf) => new(
-        d.Id, d.Type, d.PeriodKey, d.Status, FiscalAmounts.ToCts(d.TotalAmount), d.FiledDate, d.PaidDate, hasPdf);
+        d.Id, d.Type, d.PeriodKey, d.Status, ReceivableLedger.ToCts(d.TotalAmount), d.FiledDate, d.PaidDate, hasPdf);
 }

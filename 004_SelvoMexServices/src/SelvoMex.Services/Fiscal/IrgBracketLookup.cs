@@ -1,3 +1,4 @@
+using SelvoMex.Services.Payments;
 using Microsoft.EntityFrameworkCore;
 using SelvoMex.Data;
 using SelvoMex.Domain.Fiscal;
@@ -23,13 +24,13 @@ public static class IrgBracketLookup
         var bounds = new List<IrgBracketBound>(rows.Count);
         foreach (var b in rows)
         {
-            var lower = FiscalAmounts.ToCts(b.LowerBound);
+            var lower = ReceivableLedger.ToCts(b.LowerBound);
             if (bounds.Count > 0 && bounds[^1].UpperBoundCts is { } top && lower - top == 100)
             {
                 lower = top;
             }
 
-            bounds.Add(new IrgBracketBound(lower, b.UpperBound is null ? null : FiscalAmounts.ToCts(b.UpperBound.Value), b.Rate));
+            bounds.Add(new IrgBracketBound(lower, b.UpperBound is null ? null : ReceivableLedger.ToCts(b.UpperBound.Value), b.Rate));
         }
 
         return bounds;
