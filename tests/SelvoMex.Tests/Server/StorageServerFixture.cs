@@ -50,12 +50,7 @@ public sealed class StorageServerFixture : IDisposable
 internal static class Replies
 {
     /// <summary>The body of a successful answer.</summary>
-    public static async Task<T> Read<T>(Task<HttpResponseMessage> call)
-    {
-        var response = await call;
-        Assert.True(response.IsSuccessStatusCode, await Said(response));
-        return (await response.Content.ReadFromJsonAsync<T>())!;
-    }
+    public static Task<T> Read<T>(Task<HttpResponseMessage> call) => call.OkAsync<T>();
 
     /// <summary>"status body", for checking refusals.</summary>
     public static async Task<string> Said(Task<HttpResponseMessage> call) => await Said(await call);

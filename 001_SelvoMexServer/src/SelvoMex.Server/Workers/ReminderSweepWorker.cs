@@ -48,9 +48,7 @@ public sealed partial class ReminderSweepWorker : BackgroundService
     /// </summary>
     public static TimeSpan GetDelayUntilNextRun(DateTime localNow, TimeOnly scheduledTime, TimeSpan floorInterval)
     {
-        var today = localNow.Date.Add(scheduledTime.ToTimeSpan());
-        var next = today > localNow ? today : today.AddDays(1);
-        var untilDawn = next - localNow;
+        var untilDawn = NoShowWorker.GetDelayUntilNextRun(localNow, scheduledTime);
         return untilDawn < floorInterval ? untilDawn : floorInterval;
     }
 

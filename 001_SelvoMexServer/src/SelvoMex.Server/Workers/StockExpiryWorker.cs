@@ -37,17 +37,6 @@ public sealed partial class StockExpiryWorker : BackgroundService
         _logger = logger;
     }
 
-    /// <summary>
-    /// Temps d'attente jusqu'au prochain passage quotidien a <paramref name="scheduledTime"/> ;
-    /// celui du lendemain si l'heure du jour est deja passee. Strictement positif.
-    /// </summary>
-    public static TimeSpan GetDelayUntilNextRun(DateTime localNow, TimeOnly scheduledTime)
-    {
-        var today = localNow.Date.Add(scheduledTime.ToTimeSpan());
-        var next = today > localNow ? today : today.AddDays(1);
-        return next - localNow;
-    }
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var delay = StartupCatchUpDelay;
@@ -71,7 +60,7 @@ public sealed partial class StockExpiryWorker : BackgroundService
                 LogSweepFailed(exception);
             }
 
-            delay = GetDelayUntilNextRun(_clock.LocalNow, ScheduledTime);
+            delay = NoShowWorker.GetDelayUntilNextRun(_clock.LocalNow, ScheduledTime);
             LogNextRunScheduled((int)delay.TotalMinutes);
         }
     }
