@@ -153,6 +153,12 @@ public class Program
             builder.Services.AddScoped<IUserPreferenceService, UserPreferenceService>();
             builder.Services.AddScoped<ICatalogService, CatalogService>();
 
+            // §3.6 mode consultation : le contrôle de licence n'est désactivé que si la
+            // variable d'environnement vaut 1 ET que Licensing:Enforce vaut false.
+            var licensingDisabled = string.Equals(
+                Environment.GetEnvironmentVariable("SELVOMEX_LICENSING_DISABLED"), "1", StringComparison.Ordinal);
+            var licenseEnforced = builder.Configuration.GetValue("Licensing:Enforce", defaultValue: true);
+
             // §5.3 — licence hors ligne, clé publique en configuration.
             var licensingOptions = new LicensingOptions
             {
@@ -163,6 +169,7 @@ public class Program
                 ActivationUrl = builder.Configuration["Licensing:ActivationUrl"],
                 ActivationTimeoutSeconds =
                     builder.Configuration.GetValue("Licensing:ActivationTimeoutSeconds", 15),
+                DevelopmentBypass = licensingDisabled && !licenseEnforced,
             };
             builder.Services.AddSingleton(licensingOptions);
             if (!OperatingSystem.IsWindows() && !OperatingSystem.IsLinux())
@@ -293,11 +300,6 @@ public class Program
             // §7.2 — enveloppe d'enregistrement du jeton de session, hors routage.
             app.UseMiddleware<SessionTokenMiddleware>();
 
-            // §3.6 mode consultation : le contrôle de licence n'est désactivé que si la
-            // variable d'environnement vaut 1 ET que Licensing:Enforce vaut false.
-            var licensingDisabled = string.Equals(
-                Environment.GetEnvironmentVariable("SELVOMEX_LICENSING_DISABLED"), "1", StringComparison.Ordinal);
-            var licenseEnforced = builder.Configuration.GetValue("Licensing:Enforce", defaultValue: true);
             if (licensingDisabled && !licenseEnforced)
             {
                 Log.Warning(

@@ -36,7 +36,6 @@ public sealed class DocumentsTests(StorageServerFixture server) : IClassFixture<
     public async Task Preview_returns_each_kinds_payload_marked_trial()
     {
         var admin = await server.SignInAsync();
-        var doctor = await server.SignInAsync("demo.benali", SelvoMex.Data.Seeding.DbSeeder.DemoPassword);
         var consultation = await SeededConsultationAsync();
         var seeded = await DbAsync(async db => new
         {
@@ -91,8 +90,7 @@ public sealed class DocumentsTests(StorageServerFixture server) : IClassFixture<
         var failures = new List<string>();
         foreach (var (type, source, body, parameters) in kinds)
         {
-            var fiscal = type is DocumentType.G50Mirror or DocumentType.LedgerBook or DocumentType.Payslip or DocumentType.CasnosSheet;
-            var said = await Said(Preview(fiscal ? doctor : admin, type, source, parameters));
+            var said = await Said(Preview(admin, type, source, parameters));
             var payload = said.StartsWith("200 ") ? JsonDocument.Parse(said[4..]).RootElement : default;
             if (payload.ValueKind != JsonValueKind.Object || payload.GetProperty("type").GetInt32() != (int)type
                 || payload.GetProperty(body).ValueKind != JsonValueKind.Object || !payload.GetProperty("isTrial").GetBoolean())
@@ -156,15 +154,25 @@ public sealed class DocumentsTests(StorageServerFixture server) : IClassFixture<
     }
 
     [Fact]
-    public async Task Unknown_kinds_and_sources_are_refused_and_fiscal_kinds_need_a_doctor()
+    public async Task Unknown_kinds_and_sources_are_refused_and_fiscal_kinds_need_the_admin()
     {
         var admin = await server.SignInAsync();
+        var secretary = await server.SignInAsync("demo.secretaire", SelvoMex.Data.Seeding.DbSeeder.DemoPassword);
         var consultation = (await SeededConsultationAsync()).Id;
         Task<string> Refused(DocumentType type, int source, DocumentParametersDto? parameters = null) => Said(Preview(admin, type, source, parameters));
 
         Assert.StartsWith("404", await Refused(DocumentType.FeeSheet, consultation));
         Assert.StartsWith("404", await Refused(DocumentType.CareSheet, 999999));
-        Assert.Matches("^403 .*ERR-M16-07", await Refused(DocumentType.LedgerBook, 0, new(From: new DateOnly(2026, 1, 1))));
+        Assert.Matches("^403 .*ERR-M16-07", await Said(Preview(secretary, DocumentType.LedgerBook, 0, new(From: new DateOnly(2026, 1, 1)))));
+        var annual = await DbAsync(async db =>
+        {
+            var g13 = new Declaration { Type = DeclarationType.G13, PeriodKey = "2025", FiscalProfileId = await db.FiscalProfiles.MinAsync(f => f.Id), Status = DeclarationStatus.Generated };
+            db.Add(g13);
+            await db.SaveChangesAsync();
+            return g13.Id;
+        });
+        Assert.Equal("G13", (await Emit(admin, DocumentType.BncAnnualRecap, annual)).Payload.G50Mirror!.FormTitle);
+        Assert.Matches("^403 .*ERR-M16-07", await Said(secretary.PostAsJsonAsync("/api/documents/emit", new DocumentEmissionRequest(DocumentType.BncAnnualRecap, annual, Language.Fr, null))));
         Assert.Matches("^400 .*ERR-M05-02", await Refused(DocumentType.StockPeriodReport, 0));
         Assert.Matches("^400 .*ERR-M05-03", await Refused(DocumentType.MedicalCertificate, consultation, new(new TimeOnly(10, 0), new TimeOnly(9, 0))));
         var patientWithoutCare = await server.NewPatientAsync(admin, "Document");

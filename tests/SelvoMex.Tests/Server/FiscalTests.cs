@@ -119,6 +119,27 @@ public sealed class FiscalTests(ClosedMonthServer closed) : IClassFixture<Closed
     }
 
     [Fact]
+    public async Task Referential_version_dated_before_the_seeded_one_ends_the_day_before_it()
+    {
+        var (start, end) = (new DateOnly(2025, 1, 1), new DateOnly(2025, 12, 31));
+        // 700 000 DA profit under the seeded 2026 scale: 114 600 DA of IRG, before and after the 2025 versions.
+        var estimate = new SimulateEstimateRequest(2026, 70_000_000, 0);
+        Assert.Equal(11_460_000L, (await client.PostOk<FiscalEstimateDto>("/api/fiscal/estimate/simulate", estimate)).IrgTaxCts);
+        await client.PostOk<int>("/api/fiscal/referential/irg-annual", new SaveIrgScaleRequest(start, [new(0, null, 10)]));
+        // No salary scale is seeded: two far-off ones, the earlier saved last, leave today's payroll as it was.
+        await client.PostOk<int>("/api/fiscal/referential/irg-salary", new ImportIrgSalaryScaleRequest(new(2100, 1, 1), "0;;0"));
+        await client.PostOk<int>("/api/fiscal/referential/irg-salary", new ImportIrgSalaryScaleRequest(new(2099, 1, 1), "0;;0"));
+        var parameter = await client.PostOk<TaxParameterRowDto>("/api/fiscal/referential/parameters",
+            new SaveTaxParameterRequest("IFU_TAUX", 10m, TaxParameterUnit.Percent, start, null));
+
+        Assert.Equal(11_460_000L, (await client.PostOk<FiscalEstimateDto>("/api/fiscal/estimate/simulate", estimate)).IrgTaxCts);
+        var referential = await client.GetOk<TaxReferentialDto>("/api/fiscal/referential?includeClosed=true");
+        Assert.Equal(end, parameter.EndDate);
+        Assert.Equal([end], referential.AnnualBrackets.Where(b => b.StartDate == start).Select(b => b.EndDate));
+        Assert.Equal([new DateOnly(2099, 12, 31)], referential.SalarySteps.Where(s => s.StartDate.Year == 2099).Select(s => s.EndDate));
+    }
+
+    [Fact]
     public async Task Payslip_is_computed_with_the_seeded_scale_validated_once_and_recapped()
     {
         var (year, month) = (Today.Year, Today.Month);

@@ -164,9 +164,9 @@ public sealed class PatientTests(ServerFixture server) : IClassFixture<ServerFix
     }
 
     [Fact]
-    public async Task Treatment_sessions_are_numbered_and_release_their_items_when_removed()
+    public async Task Treatment_sessions_are_numbered_done_with_their_items_and_release_them_when_removed()
     {
-        var (c, p, _, act) = await ArrangeAsync("0540 44 55 88");
+        var (c, p, pr, act) = await ArrangeAsync("0540 44 55 88");
         var plan = await c.Call<TreatmentPlanDto>("POST", $"/api/patients/{p}/treatment-plans", new CreateTreatmentPlanRequest("Séances"));
         var url = $"/api/treatment-plans/{plan.Id}";
         await c.Call<TreatmentPlanDto>("POST", $"{url}/sessions", new CreateTreatmentSessionRequest());
@@ -175,7 +175,10 @@ public sealed class PatientTests(ServerFixture server) : IClassFixture<ServerFix
         var session = plan.Sessions[1].Id;
         await c.Call<TreatmentPlanDto>("PUT", $"{url}/sessions/{session}", new CreateTreatmentSessionRequest(Label: "Pose"));
         plan = await c.Call<TreatmentPlanDto>("POST", $"{url}/items", new CreateTreatmentPlanItemRequest(act.Id, TreatmentSessionId: session));
-        Assert.Equal(("Pose", 1), (plan.Sessions[1].Label, plan.Sessions[1].ItemCount));
+        Assert.Equal(("Pose", 1, false), (plan.Sessions[1].Label, plan.Sessions[1].ItemCount, plan.Sessions[1].IsDone));
+        var visit = await c.Call<ConsultationDto>("POST", $"/api/patients/{p}/consultations", new CreateConsultationRequest(Today, pr, Acts: [new(act.Id)]));
+        plan = await c.Call<TreatmentPlanDto>("PUT", $"{url}/items/{plan.Items[0].Id}", new CreateTreatmentPlanItemRequest(act.Id, TreatmentSessionId: session, PerformedActId: visit.Acts[0].Id));
+        Assert.Equal((false, true), (plan.Sessions[0].IsDone, plan.Sessions[1].IsDone));
 
         Assert.StartsWith("204", await c.Send("DELETE", $"{url}/sessions/{session}"));
         plan = (await c.Call<List<TreatmentPlanDto>>("GET", $"/api/patients/{p}/treatment-plans"))[0];

@@ -64,7 +64,7 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
         DocumentPreviewRequest request, CancellationToken cancellationToken, DocumentActionContext? context = null)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (IsFiscalType(request.Type) && context?.Role != UserRole.Doctor)
+        if (IsFiscalType(request.Type) && context?.Role != UserRole.Admin)
             return new DocumentOperationResult<DocumentPayloadDto>(DocumentOperationStatus.Forbidden, null, null, null);
 
         return await BuildAsync(request.Type, request.SourceId, request.Language, request.Parameters,
@@ -76,7 +76,7 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
     {
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(context);
-        if (IsFiscalType(request.Type) && context.Role != UserRole.Doctor)
+        if (IsFiscalType(request.Type) && context.Role != UserRole.Admin)
             return new DocumentOperationResult<DocumentEmissionResultDto>(DocumentOperationStatus.Forbidden, null, null, null);
 
         var preview = await BuildAsync(request.Type, request.SourceId, request.Language, request.Parameters,
@@ -222,6 +222,7 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
             case DocumentType.LedgerBook:
                 return await BuildLedgerBook(parameters, language, isDuplicate, documentId, cabinet, cancellationToken);
             case DocumentType.G50Mirror:
+            case DocumentType.BncAnnualRecap:
                 return await BuildG50MirrorAsync(sourceId, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.Payslip:
                 return await BuildPayslipAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
@@ -233,7 +234,8 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
     }
 
     private static bool IsFiscalType(DocumentType type) =>
-        type is DocumentType.G50Mirror or DocumentType.LedgerBook or DocumentType.Payslip or DocumentType.CasnosSheet;
+        type is DocumentType.G50Mirror or DocumentType.LedgerBook or DocumentType.Payslip or DocumentType.CasnosSheet
+            or DocumentType.BncAnnualRecap;
 
     private async Task<DocumentOperationResult<DocumentPayloadDto>> BuildPrescriptionAsync(int prescriptionId,
         Language language, string number, int? documentId, bool isDuplicate, CabinetIdentityDto cabinet,

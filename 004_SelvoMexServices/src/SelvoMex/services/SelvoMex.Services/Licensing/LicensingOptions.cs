@@ -32,5 +32,11 @@ public sealed class LicensingOptions
 
     public int ActivationTimeoutSeconds { get; init; } = 15;
 
+    /// <summary>
+    /// Licence check turned off for development: SELVOMEX_LICENSING_DISABLED=1 and
+    /// Licensing:Enforce=false together; the status then reads DevelopmentBypass.
+    /// </summary>
+    public bool DevelopmentBypass { get; init; }
+
     public string LicenseFilePath => Path.Combine(StorageDirectory, LicenseFileName);
 }
