@@ -300,7 +300,7 @@ public class Program
             // §7.2 — enveloppe d'enregistrement du jeton de session, hors routage.
             app.UseMiddleware<SessionTokenMiddleware>();
 
-            if (licensingDisabled && !licenseEnforced)
+            if (licensingOptions.DevelopmentBypass)
             {
                 Log.Warning(
                     "CONTROLE DE LICENCE DESACTIVE — {Variable}=1 ET Licensing:Enforce=false. "
