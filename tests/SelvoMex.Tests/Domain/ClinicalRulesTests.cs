@@ -42,12 +42,14 @@ public class ClinicalRulesTests
     }
 
     // mg/dose = weight x mg/kg/day / doses, capped at max/doses, min rounded up and max down to 10 mg,
-    // then to 0.5 mL (min up, max down); a crossed band collapses onto the lower bound; interval only when 24 % doses == 0.
+    // then to 0.5 mL (min up, max down); a crossed band collapses onto the lower bound, or onto the largest volume
+    // within the computed maximum when that bound passes it; interval only when 24 % doses == 0.
     [Theory]
     [InlineData(15, 50, 100, 3, null, 50, 250, 500, 5, 10, 8)]
     [InlineData(13.7, 50, 100, 3, null, 50, 250, 450, 5, 9, 8)]     // 228.3 -> 230 mg -> 4.6 -> 5 mL ; 456.7 -> 450 mg -> 9 mL
     [InlineData(12, 60, 60, 4, null, 24, 180, 180, 7.5, 7.5, 6)]
-    [InlineData(11, 60, 60, 4, null, 24, 180, 180, 7.5, 7.5, 6)]     // 165 -> 170/160 mg -> 7.5 / 6.5 mL -> crossed -> 7.5
+    [InlineData(11, 60, 60, 4, null, 24, 156, 156, 6.5, 6.5, 6)]     // 165 -> 170/160 mg -> 7.5 / 6.5 mL -> crossed, 180 mg > 165 -> 6.5
+    [InlineData(40, 50, 100, 3, 1000.0, 50, 325, 325, 6.5, 6.5, 8)]   // ceiling 333.3 mg -> 340/330 mg -> 7 / 6.5 mL -> 6.5, not 350 mg
     [InlineData(40, 50, 100, 2, 2000.0, 50, 1000, 1000, 20, 20, 12)]   // capped at 1000 mg per dose
     [InlineData(10, 50, 50, 5, null, 50, 100, 100, 2, 2, null)]      // 24 h not divisible by 5
     [InlineData(10, 20, 20, 1, null, 40, 200, 200, 5, 5, 24)]

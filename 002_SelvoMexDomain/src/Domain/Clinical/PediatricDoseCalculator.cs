@@ -30,7 +30,8 @@ public sealed record PediatricDoseRange(
 ///
 /// Rounding is deliberately asymmetric: the lower bound is rounded up and the upper bound
 /// down, so the band stays inside the computed range. When the two cross, the band
-/// collapses onto the lower bound.
+/// collapses onto the lower bound, or onto the largest measurable volume within the
+/// computed maximum when the rounded lower bound passes it.
 /// </summary>
 public static class PediatricDoseCalculator
 {
@@ -186,6 +187,15 @@ public static class PediatricDoseCalculator
 
         if (maximumMl < minimumMl)
         {
+            if (minimumMl * concentrationMgPerMl > cappedMaximum)
+            {
+                var withinMaximumMl = FloorToStep(cappedMaximum / concentrationMgPerMl, VolumeStepMl);
+                if (withinMaximumMl > 0m)
+                {
+                    minimumMl = withinMaximumMl;
+                }
+            }
+
             maximumMl = minimumMl;
         }
 
