@@ -94,6 +94,7 @@ public sealed partial class ImageImportViewModel : ViewModelBase, IRecipient<Lan
         Notes = string.Empty;
         SelectedType = TypeOptions.FirstOrDefault();
         SelectedConsultation = null;
+        Consultations = new ObservableCollection<ImagingConsultationOptionDto>();
         ErrorMessage = null;
         IsImporting = false;
         IsOpen = true;
