@@ -46,13 +46,21 @@ public partial class BackupsSettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task OpenRestoreAsync() => await RestoreWizard.OpenAsync();
 
-    public override Task OnNavigatedToAsync() => RefreshHistoryAsync();
+    public override Task OnNavigatedToAsync()
+    {
+        SetError(null);
+        return RefreshHistoryAsync();
+    }
 
     protected override void OnErrorKeyUpdated()
         => ErrorText = ErrorKey is null ? null : _localization.GetErrorMessage(ErrorKey);
 
     [RelayCommand]
-    private async Task LoadAsync() => await RefreshHistoryAsync();
+    private async Task LoadAsync()
+    {
+        SetError(null);
+        await RefreshHistoryAsync();
+    }
 
     /// <summary>Sauvegarde immediate demandee par l'utilisateur (FR24) -> Information.</summary>
     [RelayCommand(CanExecute = nameof(CanBackupNow))]
