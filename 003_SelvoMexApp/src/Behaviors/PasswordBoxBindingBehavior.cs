@@ -83,5 +83,21 @@ public static class PasswordBoxBindingBehavior
         passwordBox.PasswordChanged -= OnPasswordChanged;
         passwordBox.Unloaded -= OnPasswordBoxUnloaded;
         passwordBox.SetValue(IsMonitoringProperty, false);
+        passwordBox.Loaded -= OnPasswordBoxLoaded;
+        passwordBox.Loaded += OnPasswordBoxLoaded;
+    }
+
+    private static void OnPasswordBoxLoaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not PasswordBox passwordBox)
+            return;
+
+        passwordBox.Loaded -= OnPasswordBoxLoaded;
+        if ((bool)passwordBox.GetValue(IsMonitoringProperty))
+            return;
+
+        passwordBox.PasswordChanged += OnPasswordChanged;
+        passwordBox.Unloaded += OnPasswordBoxUnloaded;
+        passwordBox.SetValue(IsMonitoringProperty, true);
     }
 }
