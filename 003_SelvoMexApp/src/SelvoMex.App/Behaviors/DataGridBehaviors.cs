@@ -129,7 +129,7 @@ public static class DataGridBehaviors
         }
     }
 
-    // Raises the column's minimum width to its measured content width, capped at half the grid
+    // Sets the column's minimum width to its measured content width, capped at half the grid
     // width so one long field cannot claim the whole grid.
     private static void RaiseFloorToContent(DataGrid grid, DataGridColumn column)
     {
@@ -150,7 +150,7 @@ public static class DataGridBehaviors
 
         var cap = grid.ActualWidth / 2d;
         var floor = Math.Min(content, cap);
-        if (floor > column.MinWidth + WidthChangeThreshold)
+        if (Math.Abs(floor - column.MinWidth) > WidthChangeThreshold)
             column.MinWidth = floor;
     }
 
