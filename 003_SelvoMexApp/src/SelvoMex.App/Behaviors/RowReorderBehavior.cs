@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -28,7 +29,7 @@ public static class RowReorderBehavior
     /// <summary>Distance from the viewport's top or bottom edge that triggers auto-scroll.</summary>
     private const double AutoScrollEdge = 28;
 
-    /// <summary>Distance travelled per auto-scroll tick, in device-independent pixels.</summary>
+    /// <summary>Distance travelled per auto-scroll tick, in device-independent pixels; item-based scrolling moves one item instead.</summary>
     private const double AutoScrollStep = 16;
 
     /// <summary>Cadence of the auto-scroll tick while the pointer sits inside the scroll edge.</summary>
@@ -478,10 +479,11 @@ public static class RowReorderBehavior
             }
 
             var height = Grid.ActualHeight;
+            var step = _scroll.CanContentScroll ? 1 : AutoScrollStep;
             var delta = _lastPoint.Y < AutoScrollEdge
-                ? -AutoScrollStep
+                ? -step
                 : _lastPoint.Y > height - AutoScrollEdge
-                    ? AutoScrollStep
+                    ? step
                     : 0;
 
             if (delta != 0)
@@ -549,7 +551,10 @@ public static class RowReorderBehavior
         private DataGridRow? FindEdgeRow(double y)
         {
             var generator = Grid.ItemContainerGenerator;
-            if (y < Grid.ColumnHeaderHeight)
+            var headerHeight = double.IsNaN(Grid.ColumnHeaderHeight)
+                ? FindDescendant<DataGridColumnHeadersPresenter>(Grid)?.ActualHeight ?? 0
+                : Grid.ColumnHeaderHeight;
+            if (y < headerHeight)
             {
                 for (var i = 0; i < Grid.Items.Count; i++)
                 {
