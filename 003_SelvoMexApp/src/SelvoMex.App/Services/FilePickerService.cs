@@ -13,7 +13,7 @@ public sealed class FilePickerService : IFilePickerService
 
         var dialog = new OpenFileDialog
         {
-            Filter = filterLabel + FilterPartSeparator + string.Join(MaskSeparator, extensions),
+            Filter = filterLabel + FilterPartSeparator + string.Join(MaskSeparator, extensions.Select(e => "*." + e.TrimStart('*', '.'))),
             Multiselect = false,
             CheckFileExists = true,
         };
@@ -26,7 +26,7 @@ public sealed class FilePickerService : IFilePickerService
 
         var dialog = new OpenFileDialog
         {
-            Filter = filterLabel + FilterPartSeparator + string.Join(MaskSeparator, extensions),
+            Filter = filterLabel + FilterPartSeparator + string.Join(MaskSeparator, extensions.Select(e => "*." + e.TrimStart('*', '.'))),
             Multiselect = true,
             CheckFileExists = true,
         };
@@ -39,7 +39,7 @@ public sealed class FilePickerService : IFilePickerService
 
         var dialog = new SaveFileDialog
         {
-            Filter = filterLabel + FilterPartSeparator + extension,
+            Filter = filterLabel + FilterPartSeparator + "*." + extension.TrimStart('*', '.'),
             FileName = suggestedFileName,
             AddExtension = true,
             DefaultExt = extension.TrimStart('*', '.'),
