@@ -745,6 +745,7 @@ public partial class AppointmentDialogViewModel : ViewModelBase, IRecipient<Lang
             CloseSuggestions();
 
         _searchDebounceTimer.Stop();
+        if (SelectedPatient is not null) return;
         _searchDebounceTimer.Start();
     }
 
