@@ -171,6 +171,7 @@ public partial class DashboardViewModel : ViewModelBase,
     private DashboardDto? _data;
     private long _outstandingReceivablesCts;
     private int _todayAppointmentCount;
+    private int _waitingCount;
     private DateOnly _displayedMonth;
 
     /// <summary>Whether the role sees the fiscal-deadlines card; the other roles see the day's reminders instead.</summary>
@@ -232,7 +233,20 @@ public partial class DashboardViewModel : ViewModelBase,
     {
         UpdateClock();
         BuildCalendar();
-        if (_data is not null) ApplyData(_data);
+        if (_data is not null)
+        {
+            // Keep the live-folded counts; only their formatting follows the new language.
+            long receivables = _outstandingReceivablesCts;
+            int appointments = _todayAppointmentCount;
+            int waiting = _waitingCount;
+            ApplyData(_data);
+            _outstandingReceivablesCts = receivables;
+            _todayAppointmentCount = appointments;
+            _waitingCount = waiting;
+            TodayAppointmentCountText = _todayAppointmentCount.ToString("N0", CultureInfo.CurrentCulture);
+            WaitingCountText = _waitingCount.ToString("N0", CultureInfo.CurrentCulture);
+            RefreshOutstandingText();
+        }
         OnPropertyChanged(nameof(ErrorMessage));
     }
 
@@ -243,9 +257,8 @@ public partial class DashboardViewModel : ViewModelBase,
     /// <param name="message">Waiting-queue change announced by the appointments hub.</param>
     public void Receive(WaitingQueueChanged message)
     {
-        WaitingCountText = WaitingQueueRules
-            .CountWaiting(message.Entries)
-            .ToString("N0", CultureInfo.CurrentCulture);
+        _waitingCount = WaitingQueueRules.CountWaiting(message.Entries);
+        WaitingCountText = _waitingCount.ToString("N0", CultureInfo.CurrentCulture);
     }
 
     /// <summary>
@@ -512,7 +525,8 @@ public partial class DashboardViewModel : ViewModelBase,
     {
         var culture = CultureInfo.CurrentCulture;
         PatientCountText = data.PatientCount.ToString("N0", culture);
-        WaitingCountText = data.WaitingCount.ToString("N0", culture);
+        _waitingCount = data.WaitingCount;
+        WaitingCountText = _waitingCount.ToString("N0", culture);
         _todayAppointmentCount = data.TodayAppointmentCount;
         _outstandingReceivablesCts = data.OutstandingReceivablesCts;
         TodayAppointmentCountText = _todayAppointmentCount.ToString("N0", culture);
