@@ -124,8 +124,9 @@ public sealed partial class G50WizardViewModel(
             this._draft = draft;
             this.Apply(draft);
         }
-        catch (ApiException ex) when (ex.ErrorCode == "ERR_M15_08")
+        catch (ApiException ex)
         {
+            this._draft = null;
             this.IsPeriodLocked = false;
             this.IsAlreadyGenerated = false;
             this.VatRows = [];
@@ -133,11 +134,10 @@ public sealed partial class G50WizardViewModel(
             this.SummaryRows = [];
             this.TotalText = string.Empty;
             this.ErrorText = localization.Describe(ex);
-        }
-        catch (ApiException ex)
-        {
-            this.ErrorText = localization.Describe(ex);
-            this.LogLoadFailed(this.Year, this.Month, ex.ErrorCode);
+            if (ex.ErrorCode != "ERR_M15_08")
+            {
+                this.LogLoadFailed(this.Year, this.Month, ex.ErrorCode);
+            }
         }
         finally
         {
