@@ -228,6 +228,11 @@ public sealed partial class PatientImagingViewModel
             IsDeleteConfirmationOpen = false;
             _pendingDeletion = null;
             ForgetSelection(tile.Id);
+            if (Tiles.Count == 1 && Page > 1 && !(ShowDeleted && IsAdmin))
+            {
+                Page--;
+            }
+
             await LoadPageAsync();
         }
         catch (ApiException ex)
