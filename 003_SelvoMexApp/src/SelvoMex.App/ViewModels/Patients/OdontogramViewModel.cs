@@ -165,9 +165,15 @@ public partial class OdontogramViewModel : ViewModelBase, IRecipient<LanguageCha
             IsBusy = true;
             ErrorKey = null;
 
+            int requestedPatientId = PatientId;
             OdontogramDto odontogram = await _patients
-                .GetOdontogramAsync(PatientId)
+                .GetOdontogramAsync(requestedPatientId)
                 .ConfigureAwait(true);
+            if (requestedPatientId != PatientId)
+            {
+                return;
+            }
+
             _toothStates = odontogram.Teeth;
             _isLoaded = true;
             ApplyToothStates();
@@ -285,9 +291,15 @@ public partial class OdontogramViewModel : ViewModelBase, IRecipient<LanguageCha
     {
         try
         {
+            int requestedPatientId = PatientId;
             IReadOnlyList<ToothRecordDto> history = await _patients
-                .GetToothHistoryAsync(PatientId, fdiNumber)
+                .GetToothHistoryAsync(requestedPatientId, fdiNumber)
                 .ConfigureAwait(true);
+            if (requestedPatientId != PatientId || SelectedTooth?.FdiNumber != fdiNumber)
+            {
+                return;
+            }
+
             _toothHistory = history;
             ApplyHistory();
         }
