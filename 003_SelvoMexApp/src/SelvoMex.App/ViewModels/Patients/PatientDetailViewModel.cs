@@ -558,7 +558,9 @@ public partial class PatientDetailViewModel : ViewModelBase,
         // Rechargement systématique (refresh pur, MVVM_01 §9.3) : produit
         // aussi bien après un succès qu'après un échec — le dossier affiché
         // reste cohérent avec l'état serveur.
+        string? failureKey = ErrorKey;
         await LoadPatientAsync();
+        ErrorKey ??= failureKey;
     }
 
     [RelayCommand]
@@ -619,7 +621,9 @@ public partial class PatientDetailViewModel : ViewModelBase,
         // Rechargement systématique (refresh pur, MVVM_01 §9.3) : produit
         // aussi bien après un succès qu'après un échec — le dossier affiché
         // reste cohérent avec l'état serveur.
+        string? failureKey = ErrorKey;
         await LoadPatientAsync();
+        ErrorKey ??= failureKey;
     }
 
     /// <summary>
