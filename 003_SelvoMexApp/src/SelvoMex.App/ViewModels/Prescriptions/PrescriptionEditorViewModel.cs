@@ -692,7 +692,9 @@ public partial class PrescriptionEditorViewModel : ViewModelBase, IRecipient<Lan
         }
 
         HasAlertRows = Alerts.Count > 0;
-        HasPendingAllergy = SelectUnconfirmed(alerts.Blocking).Count > 0;
+        List<PrescriptionAlertDto> unconfirmed = SelectUnconfirmed(alerts.Blocking);
+        _pendingAllergySignatures = unconfirmed.Select(Signature).ToList();
+        HasPendingAllergy = unconfirmed.Count > 0;
         if (alerts.Blocking.Count == 0)
         {
             _confirmedAllergies.Clear();
