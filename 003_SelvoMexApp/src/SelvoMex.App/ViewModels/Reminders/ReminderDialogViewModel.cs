@@ -176,13 +176,22 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
         ErrorText = null;
         try
         {
+            // Catégorie hors palette laissée sur le repli « Autre » : la
+            // catégorie d'origine du rappel est conservée.
+            var category = SelectedCategory?.Value ?? ReminderCategory.Other;
+            if (_editing is { } original && category == ReminderCategory.Other
+                && Categories.All(c => c.Value != original.Category))
+            {
+                category = original.Category;
+            }
+
             // Pour un rappel lié, le contrat PATCH ne porte plus que
             // leadDays — title/category/dueDate sont tous omis.
             var request = IsLinked
                 ? new SaveReminderRequest(null, null, null, LeadDays)
                 : new SaveReminderRequest(
                     ReminderTitle.Trim(),
-                    SelectedCategory?.Value ?? ReminderCategory.Other,
+                    category,
                     DateOnly.FromDateTime(DueDate!.Value),
                     LeadDays);
 
