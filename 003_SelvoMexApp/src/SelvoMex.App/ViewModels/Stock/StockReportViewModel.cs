@@ -46,6 +46,7 @@ public sealed partial class StockReportViewModel : ViewModelBase, IRecipient<Lan
 
     private StockPeriodReportDto? _report;
     private ApiException? _refusal;
+    private int _loadVersion;
 
     [ObservableProperty]
     private bool isOpen;
@@ -216,24 +217,39 @@ public sealed partial class StockReportViewModel : ViewModelBase, IRecipient<Lan
     private async Task LoadAsync()
     {
         var (fromDate, toDate) = ResolvePeriod();
+        var version = ++_loadVersion;
         IsBusy = true;
         ErrorMessage = null;
         _refusal = null;
         try
         {
             var report = await _stock.GetPeriodReportAsync(fromDate, toDate);
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             Apply(report);
             LogReportLoaded(fromDate, toDate);
         }
         catch (ApiException ex)
         {
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             _refusal = ex;
             ErrorMessage = StockText.ResolveError(_localization, ex);
             LogApiCallFailed(ex.StatusCode, ex.ErrorCode);
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+            {
+                IsBusy = false;
+            }
+
             PrintCommand.NotifyCanExecuteChanged();
         }
     }
