@@ -70,6 +70,7 @@ public sealed partial class StockTakeWizardViewModel : ViewModelBase,
     [NotifyCanExecuteChangedFor(nameof(NextCommand))]
     [NotifyCanExecuteChangedFor(nameof(PreviousCommand))]
     [NotifyCanExecuteChangedFor(nameof(ValidateCommand))]
+    [NotifyCanExecuteChangedFor(nameof(AbandonCommand))]
     [NotifyCanExecuteChangedFor(nameof(PrintCommand))]
     public partial int Step { get; set; } = PreparationStep;
 
