@@ -111,6 +111,8 @@ public sealed partial class ExpenseSettingsViewModel : ViewModelBase, IRecipient
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(EditCategoryCommand))]
     [NotifyCanExecuteChangedFor(nameof(ToggleCategoryActiveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(MoveCategoryUpCommand))]
+    [NotifyCanExecuteChangedFor(nameof(MoveCategoryDownCommand))]
     public partial ExpenseCategoryRow? SelectedCategory { get; set; }
 
     public bool IsCategoryEditingAllowed { get; }
