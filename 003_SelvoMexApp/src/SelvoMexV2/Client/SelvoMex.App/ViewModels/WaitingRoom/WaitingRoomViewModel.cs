@@ -618,9 +618,13 @@ public partial class WaitingRoomViewModel : ViewModelBase,
         {
             IsBusy = true;
             ErrorKey = null;
+            var requested = _currentDate;
             var date = _currentDate == _clock.Today ? (DateOnly?)null : _currentDate;
             var day = await _waitingQueue.GetDayAsync(date, CancellationToken.None);
-            ApplyDay(day);
+            if (_currentDate == requested)
+            {
+                ApplyDay(day);
+            }
             IsOffline = false;
             _isLoaded = true;
         }
