@@ -112,6 +112,12 @@ public sealed partial class PatientReceivableViewModel : ViewModelBase,
         _patientId = patientId;
         _receivable = null;
         ClearRows();
+        TotalBilledText = string.Empty;
+        TotalPaidText = string.Empty;
+        OutstandingText = string.Empty;
+        Status = ReceivableStatus.Settled;
+        StatusText = string.Empty;
+        HasOutstandingBalance = false;
     }
 
     protected override void OnErrorKeyUpdated() =>
@@ -160,6 +166,7 @@ public sealed partial class PatientReceivableViewModel : ViewModelBase,
             return;
         }
 
+        var patientId = _patientId;
         var period = (Periods.FirstOrDefault(option => option.IsSelected) ?? Periods[0]).Resolve(_clock.Today);
         var from = period.From;
         var to = period.To;
@@ -169,8 +176,16 @@ public sealed partial class PatientReceivableViewModel : ViewModelBase,
             _isLoadInFlight = true;
             IsBusy = true;
             SetError(null);
-            _receivable = await _payments.GetPatientReceivableAsync(_patientId, from, to);
-            ApplyReceivable(_receivable);
+            var receivable = await _payments.GetPatientReceivableAsync(patientId, from, to);
+            if (patientId == _patientId)
+            {
+                _receivable = receivable;
+                ApplyReceivable(receivable);
+            }
+            else
+            {
+                _isLoadQueued = true;
+            }
         }
         catch (ApiException exception)
         {
@@ -255,6 +270,7 @@ public sealed partial class PatientReceivableViewModel : ViewModelBase,
         {
             SetErrorFrom(exception);
             LogApiCallFailed(exception.StatusCode, exception.ErrorCode);
+            return;
         }
         finally
         {
@@ -338,6 +354,7 @@ public sealed partial class PatientReceivableViewModel : ViewModelBase,
         {
             SetErrorFrom(exception);
             LogApiCallFailed(exception.StatusCode, exception.ErrorCode);
+            return;
         }
         finally
         {
