@@ -36,6 +36,10 @@ public sealed partial class ImageCanvasViewModel : ObservableObject
     // detail) sans recharger depuis le serveur.
     private byte[]? _content;
 
+    // Incremente a chaque chargement/echange/effacement : un chargement plus
+    // ancien termine en retard n'ecrit plus rien.
+    private int _loadGeneration;
+
     // Reecrit a chaque chargement/echange/effacement.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasImage))]
@@ -108,20 +112,36 @@ public sealed partial class ImageCanvasViewModel : ObservableObject
         Source = null;
         _content = null;
         _isDetailDecoded = false;
+        var generation = ++_loadGeneration;
 
+        byte[]? downloaded;
         try
         {
-            _content = await _images.GetOriginalAsync(row.Id, deleted, cancellationToken);
+            downloaded = await _images.GetOriginalAsync(row.Id, deleted, cancellationToken);
         }
         catch (ApiException ex)
         {
-            ErrorMessage = ImagingText.ResolveError(_localization, ex);
+            if (generation == _loadGeneration)
+            {
+                ErrorMessage = ImagingText.ResolveError(_localization, ex);
+            }
+
             return false;
         }
         finally
         {
-            IsLoading = false;
+            if (generation == _loadGeneration)
+            {
+                IsLoading = false;
+            }
         }
+
+        if (generation != _loadGeneration)
+        {
+            return false;
+        }
+
+        _content = downloaded;
 
         if (_content is null)
         {
@@ -135,6 +155,11 @@ public sealed partial class ImageCanvasViewModel : ObservableObject
         var decoded = await Task.Run(
             () => ImageDecoder.TryDecode(content, DisplayDecodeWidth),
             cancellationToken);
+
+        if (generation != _loadGeneration)
+        {
+            return false;
+        }
 
         if (natural is null || decoded is null)
         {
@@ -208,6 +233,7 @@ public sealed partial class ImageCanvasViewModel : ObservableObject
         Viewport = Viewport.SynchronizedWith(source);
         OnPropertyChanged(nameof(ContentMatrix));
         OnPropertyChanged(nameof(ZoomText));
+        _ = EnsureDetailAsync();
     }
 
     /// <summary>
@@ -273,6 +299,10 @@ public sealed partial class ImageCanvasViewModel : ObservableObject
         var content = _content;
         var error = ErrorMessage;
         var detailDone = _isDetailDecoded;
+        _loadGeneration++;
+        other._loadGeneration++;
+        IsLoading = false;
+        other.IsLoading = false;
 
         Image = other.Image;
         LabelText = other.LabelText;
@@ -298,6 +328,8 @@ public sealed partial class ImageCanvasViewModel : ObservableObject
 
     public void Clear()
     {
+        _loadGeneration++;
+        IsLoading = false;
         Source = null;
         Image = null;
         _content = null;
