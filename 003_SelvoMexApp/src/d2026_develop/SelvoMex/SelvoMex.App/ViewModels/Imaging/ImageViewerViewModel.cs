@@ -340,12 +340,18 @@ public sealed partial class ImageViewerViewModel : ViewModelBase, IRecipient<Lan
 
         try
         {
-            await _images.UpdateAsync(image.Id, new UpdatePatientImageRequest(
+            var updated = await _images.UpdateAsync(image.Id, new UpdatePatientImageRequest(
                 type.Type,
                 CapturedDate,
                 ParsedTooth(),
                 SelectedConsultation?.Id,
                 string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim()));
+
+            var position = _strip.FindIndex(row => row.Id == image.Id);
+            if (position >= 0)
+            {
+                _strip[position] = updated;
+            }
 
             _isMetadataDirty = false;
             ErrorMessage = null;
