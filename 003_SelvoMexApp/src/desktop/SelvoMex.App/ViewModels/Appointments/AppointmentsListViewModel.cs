@@ -34,6 +34,7 @@ public partial class AppointmentsListViewModel : ViewModelBase,
     private IReadOnlyList<AppointmentListItemDto> _loaded = Array.Empty<AppointmentListItemDto>();
     private IReadOnlyList<PractitionerOption> _practitionerSource = Array.Empty<PractitionerOption>();
     private bool _isLoaded;
+    private int _reloadVersion;
 
     public AppointmentsListViewModel(
         IAppointmentsApiClient appointments,
@@ -172,24 +173,35 @@ public partial class AppointmentsListViewModel : ViewModelBase,
         {
             (from, to) = (to, from);
         }
+        var version = ++_reloadVersion;
         try
         {
             IsBusy = true;
             ErrorKey = null;
             var data = await _appointments.GetAppointmentsAsync(from, to, SelectedPractitioner?.Id,
                 SelectedStatus?.Value);
+            if (version != _reloadVersion)
+            {
+                return;
+            }
             _loaded = data;
             _isLoaded = true;
             ApplyRows();
         }
         catch (ApiException ex)
         {
-            ErrorKey = ex.ErrorCode;
+            if (version == _reloadVersion)
+            {
+                ErrorKey = ex.ErrorCode;
+            }
             LogApiCallFailed(ex.StatusCode, ex.ErrorCode);
         }
         finally
         {
-            IsBusy = false;
+            if (version == _reloadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
