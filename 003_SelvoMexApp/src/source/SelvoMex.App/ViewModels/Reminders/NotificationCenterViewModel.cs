@@ -273,7 +273,7 @@ public sealed partial class NotificationCenterViewModel
 
     private async Task LoadListAsync()
     {
-        var list = await _reminders.GetNotificationsAsync(unreadOnly: true);
+        var list = await _reminders.GetNotificationsAsync(unreadOnly: false);
         _allRows = [.. list.Items.Select(item => NotificationRow.From(_localization, item))];
         BadgeCount = list.BadgeCount;
 
