@@ -208,16 +208,18 @@ public sealed partial class BackupService : IBackupService
 
             string archiveName = ArchiveFilePrefix + _clock.LocalNow.ToString(ArchiveTimestampFormat, System.Globalization.CultureInfo.InvariantCulture) + ArchiveExtension;
             string archivePath = Path.Combine(_options.LocalDirectory, archiveName);
+            string encryptedFile = Path.Combine(workDirectory, archiveName);
 
             await using (FileStream plainStream = File.OpenRead(zipFile))
             {
-                await using FileStream encryptedStream = File.Create(archivePath);
+                await using FileStream encryptedStream = File.Create(encryptedFile);
                 await BackupArchiveCrypto.EncryptAsync(
                     plainStream, encryptedStream, _options.Passphrase, cancellationToken);
             }
 
             // RG-M17-015 : controle d'integrite en relisant l'archive produite.
-            await VerifyArchiveAsync(archivePath, manifest, workDirectory, cancellationToken);
+            await VerifyArchiveAsync(encryptedFile, manifest, workDirectory, cancellationToken);
+            File.Move(encryptedFile, archivePath, overwrite: true);
 
             long archiveLength = new FileInfo(archivePath).Length;
             backup.LocalPath = archivePath;
