@@ -233,7 +233,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
                 cancellationToken);
         }
 
-        PublishDoseAuditForRequest(PreparationActionNames.Update, null);
+        PublishDoseAuditForRequest(PreparationActionNames.Update, SnapshotFrom(existing));
 
         if (!priorSnapshot.Equals(SnapshotFrom(existing)))
             PublishSnapshot(existing, PreparationActionNames.Update);
