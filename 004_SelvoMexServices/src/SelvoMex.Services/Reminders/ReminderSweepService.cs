@@ -297,7 +297,7 @@ public sealed partial class ReminderSweepService
         if (lateIds.Count > 0)
         {
             await _db.FiscalEvents.Where(e => lateIds.Contains(e.Id))
-                .ExecuteUpdateAsync(u => u.SetProperty(e => e.Status, FiscalEventStatus.Acknowledged), cancellationToken);
+                .ExecuteUpdateAsync(u => u.SetProperty(e => e.Status, FiscalEventStatus.Overdue), cancellationToken);
         }
 
         var due = pending.Where(e => ReminderRules.IsDue(e.DueDate, e.LeadDays, today)).ToList();
