@@ -25,13 +25,13 @@ public sealed partial class PatientService
         return await _db.Patients.AsNoTracking()
             .Where(p =>
                 (excludedPatientId == null || p.Id != excludedPatientId)
-                && (p.Phone == phone
+                && ((phone != null && p.Phone == phone)
                     || (EF.Functions.ILike(SelvoMexDbFunctions.Unaccent(p.LastName), SelvoMexDbFunctions.Unaccent(lastNamePattern))
                         && EF.Functions.ILike(SelvoMexDbFunctions.Unaccent(p.FirstName), SelvoMexDbFunctions.Unaccent(firstNamePattern)))))
             .OrderBy(p => p.LastName).ThenBy(p => p.FirstName).ThenBy(p => p.Id)
             .Take(5)
             .Select(p => new DuplicateWarningDto(
-                p.Id, p.LastName, p.FirstName, p.Phone, p.Barcode, p.Phone == phone,
+                p.Id, p.LastName, p.FirstName, p.Phone, p.Barcode, phone != null && p.Phone == phone,
                 EF.Functions.ILike(SelvoMexDbFunctions.Unaccent(p.LastName), SelvoMexDbFunctions.Unaccent(lastNamePattern))
                     && EF.Functions.ILike(SelvoMexDbFunctions.Unaccent(p.FirstName), SelvoMexDbFunctions.Unaccent(firstNamePattern))))
             .ToListAsync(cancellationToken);
