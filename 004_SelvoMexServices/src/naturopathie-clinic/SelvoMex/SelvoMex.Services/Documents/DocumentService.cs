@@ -605,7 +605,7 @@ public sealed partial class DocumentService : IDocumentService
             _ when type.ToString().StartsWith("Custom", StringComparison.Ordinal) =>
                 _custom.BuildAsync(
                     SelvoMex.Domain.Enums.DocumentCatalogue.TypeFromActionCode(type),
-                    documentId!.Value, cancellationToken),
+                    documentId ?? sourceId, cancellationToken),
             _ => Task.FromResult(
                 new DocumentOperationResult<DocumentPayloadDto>(
                     DocumentOperationStatus.NotFound, null, null, null))
