@@ -25,6 +25,9 @@ public sealed class AuthTests(ServerFixture server) : IClassFixture<ServerFixtur
         var client = await server.SignInAsync();
         var users = await client.GetFromJsonAsync<JsonElement>("/api/users");
         Assert.Contains(users.EnumerateArray(), u => u.GetProperty("username").GetString() == "admin");
+        // The built-in admin ships with a known password: its first sign-in must change it.
+        Assert.True(users.EnumerateArray().Single(u => u.GetProperty("username").GetString() == "admin")
+            .GetProperty("forcePasswordChange").GetBoolean());
     }
 
     [Fact]

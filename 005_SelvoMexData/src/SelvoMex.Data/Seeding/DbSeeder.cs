@@ -544,7 +544,7 @@ public sealed partial class DbSeeder
                 Practitioner = practitioner,
                 PreferredLanguage = Language.Fr,
                 PreferredTheme = Theme.Light,
-                ForcePasswordChange = false,
+                ForcePasswordChange = true,
                 CreatedAtUtc = now,
             });
         }
