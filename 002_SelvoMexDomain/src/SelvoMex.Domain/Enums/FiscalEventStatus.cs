@@ -16,11 +16,5 @@ public enum FiscalEventStatus
     Open = Upcoming,
 
     /// <summary>Done (other name of <see cref="Done"/>).</summary>
-    Validated = Done,
-
-    /// <summary>Not yet due (other name of <see cref="Upcoming"/>).</summary>
-    Unacknowledged = Upcoming,
-
-    /// <summary>Past due and not done (other name of <see cref="Overdue"/>).</summary>
-    Acknowledged = Overdue
+    Validated = Done
 }

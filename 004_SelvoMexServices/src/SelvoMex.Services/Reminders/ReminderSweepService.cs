@@ -290,7 +290,7 @@ public sealed partial class ReminderSweepService
         }
 
         var lateIds = pending
-            .Where(e => e.DueDate < today && e.Status == FiscalEventStatus.Unacknowledged)
+            .Where(e => e.DueDate < today && e.Status == FiscalEventStatus.Upcoming)
             .Select(e => e.Id)
             .ToList();
 
