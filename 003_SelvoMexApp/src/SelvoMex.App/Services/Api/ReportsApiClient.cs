@@ -1,99 +1,82 @@
-using System.Net;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using SelvoMex.Domain.Contracts.Common;
-using SelvoMex.Domain.Contracts.Documents;
+using System.Globalization;
+using System.Text;
 using SelvoMex.Domain.Contracts.Reports;
+using SelvoMex.Domain.Reports;
 
 namespace SelvoMex.App.Services.Api;
 
-/// <summary>
-/// The reports API, backed by <c>/api/v1/reports</c>.
-/// </summary>
-public sealed class ReportsApiClient(HttpClient http) : IReportsApiClient
+public sealed class ReportsApiClient : IReportsApiClient
 {
-    private readonly HttpClient _http = http ?? throw new ArgumentNullException(nameof(http));
+    private const string BaseRoute = "/api/reports";
+    private const string RouteDateFormat = "yyyy-MM-dd";
 
-    /// <inheritdoc />
-    public async Task<ReportPayloadDto> GetRevenueAsync(ReportQueryDto query, CancellationToken cancellationToken)
+    private readonly ApiClient _api;
+
+    public ReportsApiClient(ApiClient api)
+    {
+        _api = api;
+    }
+
+    public Task<ReportPayloadDto> GetReportAsync(ReportCode code, ReportQueryDto query, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(query);
 
-        using HttpResponseMessage response = await _http
-            .GetAsync($"api/v1/reports/revenue?{ToQueryString(query)}", cancellationToken)
-            .ConfigureAwait(false);
+        var route = new StringBuilder(BaseRoute).Append('/').Append(ReportCatalog.ToDisplayCode(code));
+        var separator = '?';
 
-        await ApiException.ThrowIfUnsuccessfulAsync(response, cancellationToken).ConfigureAwait(false);
+        if (query.From is { } from)
+            Append(route, ref separator, "from", from.ToString(RouteDateFormat, CultureInfo.InvariantCulture));
 
-        return await Read<ReportPayloadDto>(response, cancellationToken).ConfigureAwait(false);
+        if (query.To is { } to)
+            Append(route, ref separator, "to", to.ToString(RouteDateFormat, CultureInfo.InvariantCulture));
+
+        if (query.Granularity is { } granularity)
+            Append(route, ref separator, "granularity", granularity.ToString());
+
+        if (query.CategoryId is { } categoryId)
+            Append(route, ref separator, "categoryId", categoryId.ToString(CultureInfo.InvariantCulture));
+
+        if (query.SupplierId is { } supplierId)
+            Append(route, ref separator, "supplierId", supplierId.ToString(CultureInfo.InvariantCulture));
+
+        if (query.Tab is { } tab)
+            Append(route, ref separator, "tab", tab.ToString());
+
+        if (query.PaymentMethod is { } payment)
+            Append(route, ref separator, "paymentMethod", payment.ToString());
+
+        if (query.PractitionerId is { } practitionerId)
+            Append(route, ref separator, "practitionerId", practitionerId.ToString(CultureInfo.InvariantCulture));
+
+        if (query.ActCategory is { } act)
+            Append(route, ref separator, "actCategory", act.ToString());
+
+        if (query.AgeBucket is { } bucket)
+            Append(route, ref separator, "ageBucket", bucket.ToString());
+
+        if (query.MinBalanceCts is { } min)
+            Append(route, ref separator, "minBalanceCts", min.ToString(CultureInfo.InvariantCulture));
+
+        if (query.LaboratoryId is { } lab)
+            Append(route, ref separator, "laboratoryId", lab.ToString(CultureInfo.InvariantCulture));
+
+        if (query.WorkOrderStatus is { } worder)
+            Append(route, ref separator, "workOrderStatus", worder.ToString());
+
+        if (query.StockItemId is { } stock)
+            Append(route, ref separator, "stockItemId", stock.ToString(CultureInfo.InvariantCulture));
+
+        return _api.GetAsync<ReportPayloadDto>(route.ToString(), cancellationToken);
     }
 
-    /// <inheritdoc />
-    public async Task<byte[]> ExportPdfAsync(ReportDocumentDto document, CancellationToken cancellationToken)
+    public Task RecordExportAsync(ReportCode code, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(document);
-
-        using HttpResponseMessage response = await _http
-            .PostAsJsonAsync("api/v1/reports/pdf", document, cancellationToken)
-            .ConfigureAwait(false);
-
-        await ApiException.ThrowIfUnsuccessfulAsync(response, cancellationToken).ConfigureAwait(false);
-
-        return await response.Content
-            .ReadAsByteArrayAsync(cancellationToken)
-            .ConfigureAwait(false);
+        return _api.PostAsync(BaseRoute + "/" + ReportCatalog.ToDisplayCode(code) + "/export", cancellationToken);
     }
 
-    // ------------------------------------------------------------------
-    //  Helpers
-    // ------------------------------------------------------------------
-
-    private static string ToQueryString(ReportQueryDto query)
+    private static void Append(StringBuilder route, ref char separator, string name, string value)
     {
-        List<string> parts =
-        [
-            $"from={query.From:yyyy-MM-dd}",
-            $"to={query.To:yyyy-MM-dd}",
-            $"granularity={query.Granularity}",
-        ];
-
-        AddIfSet(parts, "periodFrom", query.PeriodFrom?.ToString("yyyy-MM-dd"));
-        AddIfSet(parts, "periodTo", query.PeriodTo?.ToString("yyyy-MM-dd"));
-        parts.Add($"tab={query.Tab}");
-        AddIfSet(parts, "methodId", query.MethodId);
-        AddIfSet(parts, "practitionerId", query.PractitionerId);
-        AddIfSet(parts, "category", query.Category?.ToString());
-        AddIfSet(parts, "debtAge", query.DebtAge?.ToString());
-        AddIfSet(parts, "patientId", query.PatientId);
-        AddIfSet(parts, "senderDoctorId", query.SenderDoctorId);
-        AddIfSet(parts, "workOrderStatus", query.WorkOrderStatus?.ToString());
-        AddIfSet(parts, "salespersonId", query.SalespersonId);
-
-        return string.Join('&', parts);
-    }
-
-    private static void AddIfSet(List<string> parts, string key, object? value)
-    {
-        if (value is not null)
-        {
-            parts.Add($"{key}={value}");
-        }
-    }
-
-    private static async Task<T> Read<T>(HttpResponseMessage response, CancellationToken cancellationToken)
-    {
-        try
-        {
-            return await response.Content
-                .ReadFromJsonAsync<T>(ApiJson.Options, cancellationToken)
-                .ConfigureAwait(false)
-                ?? throw new ApiException((HttpStatusCode)response.StatusCode);
-        }
-        catch (NotSupportedException ex)
-        {
-            throw new ApiException((HttpStatusCode)response.StatusCode, innerException: ex);
-        }
+        route.Append(separator).Append(name).Append('=').Append(value);
+        separator = '&';
     }
 }
