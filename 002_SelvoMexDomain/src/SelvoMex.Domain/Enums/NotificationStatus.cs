@@ -13,8 +13,5 @@ public enum NotificationStatus
     Snoozed = 3,
 
     /// <summary>Dismissed.</summary>
-    Dismissed = 4,
-
-    /// <summary>Not read yet (other name of <see cref="Unread"/>).</summary>
-    Active = Unread
+    Dismissed = 4
 }

@@ -13,11 +13,5 @@ public enum TaxRegime
     Real = SimplifiedReal,
 
     /// <summary>Micro-enterprise regime.</summary>
-    MicroEntreprise = 3,
-
-    /// <summary>IFU regime (other name of <see cref="Ifu"/>).</summary>
-    Ir = Ifu,
-
-    /// <summary>Declarative IFU regime (other name of <see cref="Ifu"/>).</summary>
-    Declaratif = Ifu
+    MicroEntreprise = 3
 }

@@ -43,7 +43,7 @@ public sealed class FiscalDashboardService : IFiscalDashboardService
         var regime = await FiscalProfileLookup.EffectiveAt(_db, new DateOnly(year, 12, 31))
             .AsNoTracking()
             .Select(p => (TaxRegime?)p.Regime)
-            .FirstOrDefaultAsync(cancellationToken) ?? TaxRegime.Ir;
+            .FirstOrDefaultAsync(cancellationToken) ?? TaxRegime.Ifu;
 
         var closed = await FiscalYearTotals.ClosedMonthsAsync(_db, year, cancellationToken);
         var sums = await FiscalYearTotals.LoadAsync(_db, year, closed, cancellationToken);
@@ -73,10 +73,10 @@ public sealed class FiscalDashboardService : IFiscalDashboardService
             ProfitCts: sums.TurnoverCts - sums.DeductibleCts,
             EstimatedTaxCts: estimate is null
                 ? 0L
-                : regime == TaxRegime.Ir ? estimate.IfuTaxCts : estimate.IrgTaxCts,
+                : regime == TaxRegime.Ifu ? estimate.IfuTaxCts : estimate.IrgTaxCts,
             ProjectedTurnoverCts: estimate?.TurnoverCts ?? 0L,
             IfuThresholdCts: estimate?.IfuThresholdCts ?? 0L,
-            IsOverIfuThreshold: estimate is { IsOverIfuThreshold: true } && regime == TaxRegime.Ir,
+            IsOverIfuThreshold: estimate is { IsOverIfuThreshold: true } && regime == TaxRegime.Ifu,
             MissingParameter: estimateResult.Status == FiscalOperationStatus.Success
                 ? null
                 : estimateResult.ErrorArgument,

@@ -330,7 +330,7 @@ public sealed partial class ReminderSweepService
 
         var estimate = await _estimates.GetEstimateAsync(today.Year, cancellationToken);
         if (estimate.Status != FiscalOperationStatus.Success || estimate.Value is not { } dto ||
-            dto.Regime != TaxRegime.Declaratif || dto.HasProjection == false || dto.IsOverIfuThreshold == false)
+            dto.Regime != TaxRegime.Ifu || dto.HasProjection == false || dto.IsOverIfuThreshold == false)
         {
             return 0;
         }

@@ -59,7 +59,7 @@ namespace SelvoMex.Services.Reminders
         // A dismissed reminder stops counting until its snooze window elapses.
         public static bool CountsInBadge(NotificationStatus status, DateTime? snoozedUntil, DateTime now) => status switch
         {
-            NotificationStatus.Active => true,
+            NotificationStatus.Unread => true,
             NotificationStatus.Dismissed => snoozedUntil is null || snoozedUntil <= now,
             _ => false,
         };
