@@ -14,10 +14,10 @@ public static class CasnosCalculator
         long maxBaseCts,
         decimal ratePercent)
     {
-        var bornedBase = Math.Clamp(declaredIncomeCts, minBaseCts, maxBaseCts);
+        var clampedBase = Math.Clamp(declaredIncomeCts, minBaseCts, maxBaseCts);
         var contribution = (long)Math.Round(
-            bornedBase * ratePercent / 100m,
+            clampedBase * ratePercent / 100m,
             MidpointRounding.AwayFromZero);
-        return (bornedBase, contribution);
+        return (clampedBase, contribution);
     }
 }

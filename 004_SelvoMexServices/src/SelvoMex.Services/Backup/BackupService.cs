@@ -123,11 +123,11 @@ public sealed partial class BackupService : IBackupService
         int limit,
         CancellationToken cancellationToken = default)
     {
-        int bornedLimit = Math.Clamp(limit, 1, MaxHistoryLimit);
+        int clampedLimit = Math.Clamp(limit, 1, MaxHistoryLimit);
         List<BackupDto> backups = await _db.Backups
             .OrderByDescending(b => b.StartedAtUtc)
             .ThenByDescending(b => b.Id)
-            .Take(bornedLimit)
+            .Take(clampedLimit)
             // Projection : aucune entite suivie par le contexte.
             .Select(b => new BackupDto(
                 b.Id,

@@ -506,13 +506,13 @@ public sealed partial class DocumentService : IDocumentService
     }
 
     public async Task<DocumentOperationResult<DocumentPayloadDto>> BuildG50MirrorAsync(
-        int year11,
+        int year,
         int quarter,
         Language language = Language.Fr,
         CancellationToken cancellationToken = default)
     {
         G50MirrorDocumentDto dto = await _accounting.G50MirrorAsync(
-            year11, quarter, language, cancellationToken);
+            year, quarter, language, cancellationToken);
         // EVERY G50 field is genuinely derivable from G1–G9 (security-review D6) — there is
         // nothing to "omit honestly" as the story draft assumed, so the document always ships
         // the full 15-section shape as Ready. The "Not printable" branch never fires for G50.
@@ -523,7 +523,7 @@ public sealed partial class DocumentService : IDocumentService
     }
 
     public async Task<DocumentOperationResult<DocumentPayloadDto>> BuildCasnosSheetAsync(
-        int year11,
+        int year,
         int quarter,
         bool intermediate = true,
         string? employerName = null,
@@ -533,9 +533,9 @@ public sealed partial class DocumentService : IDocumentService
     {
         // The CNAS employer solde (IDOM 049) is the chiro's one real liability — computed from
         // the mirror print's own salary base + the file's CAHB direct amounts, no hand input.
-        long dues = await _employerDues.ComputeCtsAsync(year11, quarter, cancellationToken);
+        long dues = await _employerDues.ComputeCtsAsync(year, quarter, cancellationToken);
         CasnosSheetDocumentDto dto = await _accounting.CasnosSheetAsync(
-            year11, quarter, intermediate, employerName, cabinet, dues, language, cancellationToken);
+            year, quarter, intermediate, employerName, cabinet, dues, language, cancellationToken);
         // Every Algerian CASNOS state is printable: «travailleur indépendant / l'été» covers a
         // zero-worker quarter (no CAHB = not insured yet) exactly like a fully insured one, and
         // the employer solde IS real once the dues are filed (38877 cts is no tolerance case).
@@ -592,10 +592,10 @@ public sealed partial class DocumentService : IDocumentService
             // Story 16.2 — the accounting reports: the quarter/CNAS terms ride the request's
             // parameters bag.
             DocumentType.G50Mirror => BuildG50MirrorAsync(
-                parameters?.Year11 ?? 0, parameters?.Quarter ?? 0,
+                parameters?.Year ?? 0, parameters?.Quarter ?? 0,
                 language, cancellationToken),
             DocumentType.CasnosSheet => BuildCasnosSheetAsync(
-                parameters?.Year11 ?? 0, parameters?.Quarter ?? 0,
+                parameters?.Year ?? 0, parameters?.Quarter ?? 0,
                 parameters?.Intermediate ?? true,
                 parameters?.EmployerName,
                 parameters?.Cabinet,

@@ -23,14 +23,14 @@ public sealed partial class DocumentService : IDocumentService
         CabinetIdentityDto cabinet,
         CancellationToken cancellationToken)
     {
-        if (parameters?.From is not { } caissDate)
+        if (parameters?.From is not { } monthDate)
         {
             return new DocumentOperationResult<DocumentPayloadDto>(
                 DocumentOperationStatus.Invalid, null, "ERR-M05-02");
         }
 
-        var year = caissDate.Year;
-        var month = caissDate.Month;
+        var year = monthDate.Year;
+        var month = monthDate.Month;
 
         var from = new DateOnly(year, month, 1);
         var to = from.AddMonths(1).AddDays(-1);

@@ -16,7 +16,7 @@ namespace SelvoMex.Services.Documents;
 public sealed partial class DocumentService : IDocumentService
 {
     // ---- sksp §25 SKSP_StockTake ----
-    private async Task<DocumentOperationResult<DocumentPayloadDto>> GenerateSkspStockTakeReportAsync(int stockTakeId, Language language, bool isDuplicate, int? documentId, CabinetIdentityDto cabinet, CancellationToken cancellationToken)
+    private async Task<DocumentOperationResult<DocumentPayloadDto>> BuildStockTakeReportAsync(int stockTakeId, Language language, bool isDuplicate, int? documentId, CabinetIdentityDto cabinet, CancellationToken cancellationToken)
     {
         var take = await _db.StockTakes.AsNoTracking().Where(t => t.Id == stockTakeId).Select(t => new { t.Id, t.TakeDate, t.Status, t.Notes }).FirstOrDefaultAsync(cancellationToken);
         if (take is null) return new DocumentOperationResult<DocumentPayloadDto>(DocumentOperationStatus.NotFound, null, null, null);

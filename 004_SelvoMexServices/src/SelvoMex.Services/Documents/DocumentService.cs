@@ -216,7 +216,7 @@ public sealed partial class DocumentService(SelvoMexDbContext db, ISettingServic
             case DocumentType.WorkOrder:
                 return await BuildWorkOrderAsync(sourceId, language, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.StockTakeReport:
-                return await GenerateSkspStockTakeReportAsync(sourceId, language, isDuplicate, documentId, cabinet, cancellationToken);
+                return await BuildStockTakeReportAsync(sourceId, language, isDuplicate, documentId, cabinet, cancellationToken);
             case DocumentType.StockPeriodReport:
                 return await BuildStockPeriodReportAsync(language, parameters, documentId, isDuplicate, cabinet, cancellationToken);
             case DocumentType.LedgerBook:

@@ -394,16 +394,16 @@ public sealed partial class ApiClient : IDisposable
             // L'API renvoie la clé du code d'erreur brute (ERR_TRN_01). Sur le fil les codes utilisent des tirets
             // comme séparateurs, un convention RFC 7807 qui interdit `_`. On les repasse donc en tirets bas ici,
             // à l'unique endroit où la forme voie logique est requise : le fichier Resources.resx et ses libellés.
-            string? raw2 =
+            string? wireErrorCode =
                 root.TryGetProperty("errorCode", out var code) && code.ValueKind == JsonValueKind.String
                     ? code.GetString()
                     : root.TryGetProperty("title", out var title) && title.ValueKind == JsonValueKind.String
                         ? title.GetString()
                         : null;
 
-            if (!string.IsNullOrEmpty(raw2))
+            if (!string.IsNullOrEmpty(wireErrorCode))
             {
-                errorKey = raw2.Replace('-', '_');
+                errorKey = wireErrorCode.Replace('-', '_');
             }
 
             if (root.TryGetProperty("retryAfterSeconds", out var retry)

@@ -219,11 +219,11 @@ public sealed partial class LabActivityReportViewModel : ReportViewModelBase
         IsEmpty = Rows.Count == 0;
 
         // График — стоимость по лабораториям, столбцы; копейки -> ₽.
-        var thousands = new List<double>();
-        thousands.AddRange(ByLaboratory.Select(l => l.AmountCts / 100.0));
+        var costDinars = new List<double>();
+        costDinars.AddRange(ByLaboratory.Select(l => l.AmountCts / 100.0));
         Series = new[]
         {
-            ReportCharts.Columns(thousands, Localization.GetString("Reports_Rpt09_ColCost"), ReportCharts.ColorAt(2)),
+            ReportCharts.Columns(costDinars, Localization.GetString("Reports_Rpt09_ColCost"), ReportCharts.ColorAt(2)),
         };
         var laboratories = new List<string>();
         laboratories.AddRange(ByLaboratory.Select(l => l.Label));

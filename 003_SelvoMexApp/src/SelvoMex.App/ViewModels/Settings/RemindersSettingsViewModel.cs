@@ -34,8 +34,8 @@ public sealed partial class RemindersSettingsViewModel(
         SuccessText = null;
         try
         {
-            var settings1 = await settings.GetReminderSettingsAsync().ConfigureAwait(true);
-            LeadDaysText = settings1.DefaultLeadDays.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var reminderSettings = await settings.GetReminderSettingsAsync().ConfigureAwait(true);
+            LeadDaysText = reminderSettings.DefaultLeadDays.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         catch (ApiException exception)
         {
@@ -64,10 +64,10 @@ public sealed partial class RemindersSettingsViewModel(
         IsBusy = true;
         try
         {
-            var settings1 = await settings.SaveReminderSettingsAsync(new SelvoMex.Domain.Contracts.Settings.SaveReminderSettingsRequest(leadDays)).ConfigureAwait(true);
-            LeadDaysText = settings1.DefaultLeadDays.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var reminderSettings = await settings.SaveReminderSettingsAsync(new SelvoMex.Domain.Contracts.Settings.SaveReminderSettingsRequest(leadDays)).ConfigureAwait(true);
+            LeadDaysText = reminderSettings.DefaultLeadDays.ToString(System.Globalization.CultureInfo.InvariantCulture);
             SuccessText = localization.GetString("Reminders_Saved");
-            LogSaved(settings1.DefaultLeadDays);
+            LogSaved(reminderSettings.DefaultLeadDays);
         }
         catch (ApiException exception)
         {
