@@ -92,7 +92,7 @@ public class Program
 
             builder.Services.AddSingleton<IClock, SystemClock>();
             builder.Services.AddSingleton<IPasswordHasher>(_ => new PasswordHasher(
-                builder.Configuration.GetValue("Security:Pbkdf2Iterations", 600_000)));
+                builder.Configuration.GetValue("Security:Pbkdf2Iterations", PasswordHasher.DefaultIterations)));
             builder.Services.AddSingleton<ISessionStore>(sp => new SessionStore(
                 sp.GetRequiredService<IClock>(),
                 TimeSpan.FromMinutes(builder.Configuration.GetValue("Security:SessionSlidingMinutes", 10))));

@@ -273,7 +273,7 @@ public sealed partial class ReminderSweepService
         return await EnsureDirectNotificationsAsync(
             [$"Aucune sauvegarde réussie depuis {maxDays} jour(s)"],
             ReminderCategory.TacheManuelle,
-            now, isPersistent: true, restrictedToRoles: 1.ToString(System.Globalization.CultureInfo.InvariantCulture), cancellationToken);
+            now, isPersistent: true, restrictedToRoles: ((int)UserRole.Admin).ToString(System.Globalization.CultureInfo.InvariantCulture), cancellationToken);
     }
 
     /// <summary>Marque en retard les échéances fiscales non réalisées dont la date est passée, puis notifie celles entrées dans leur fenêtre de rappel : notification persistante si la date est dépassée, simple si elle est à venir.</summary>
@@ -337,7 +337,7 @@ public sealed partial class ReminderSweepService
 
         return await EnsureDirectNotificationsAsync(
             [title], ReminderCategory.EcheanceAVenir, now, isPersistent: true,
-            restrictedToRoles: 1.ToString(System.Globalization.CultureInfo.InvariantCulture), cancellationToken);
+            restrictedToRoles: ((int)UserRole.Admin).ToString(System.Globalization.CultureInfo.InvariantCulture), cancellationToken);
     }
 
     /// <summary>Supprime définitivement les notifications Dismissed de plus de 90 jours — seul moment où l'on efface de la DB.</summary>

@@ -628,7 +628,7 @@ public partial class ConsultationDialogViewModel : ViewModelBase,
                 act.Id,
                 act.Code,
                 _localization.CurrentLanguage == Language.Ar ? act.LabelAr : act.LabelFr,
-                act.PriceCts / 100m))
+                act.PriceCts / CentimesPerDinar))
             .ToList();
     }
 

@@ -31,13 +31,7 @@ public sealed partial class SequencesViewModel(
         try
         {
             var mapped = (await settings.GetSequencesAsync().ConfigureAwait(true)).Select(ToRow);
-            var sequences1 = new ObservableCollection<SequenceRow>();
-            foreach (var row in mapped)
-            {
-                sequences1.Add(row);
-            }
-
-            Sequences = sequences1;
+            Sequences = new ObservableCollection<SequenceRow>(mapped);
             OnPropertyChanged(nameof(HasNoSequences));
         }
         catch (ApiException exception)

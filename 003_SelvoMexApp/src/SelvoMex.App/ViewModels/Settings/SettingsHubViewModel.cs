@@ -112,13 +112,7 @@ public sealed partial class SettingsHubViewModel : ViewModelBase, IRecipient<Lan
                 _localization.GetString("Settings_Section_FreshStart"), SymbolRegular.Eraser24, FreshStart));
         }
 
-        var sections1 = new ObservableCollection<SettingsSectionRow>();
-        foreach (var row in rows)
-        {
-            sections1.Add(row);
-        }
-
-        Sections = sections1;
+        Sections = new ObservableCollection<SettingsSectionRow>(rows);
         SelectedSection = rows[0];
     }
 
