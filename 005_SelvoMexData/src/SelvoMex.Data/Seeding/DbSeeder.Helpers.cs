@@ -18,11 +18,11 @@ public sealed partial class DbSeeder
     /// </summary>
     internal static void UpgradeSupersededSmsTemplate(SmsTemplate present, string bodyFr, string bodyAr)
     {
-        var original = Array.Find(SupersededSmsTemplateRows, r => r.Item1 == present.Code);
-        if (original.Item1 is null)
+        var original = Array.Find(SupersededSmsTemplateRows, r => r.Code == present.Code);
+        if (original.Code is null)
             return;
-        if (!string.Equals(present.BodyFr, original.Item2, StringComparison.Ordinal)
-            || !string.Equals(present.BodyAr, original.Item3, StringComparison.Ordinal))
+        if (!string.Equals(present.BodyFr, original.BodyFr, StringComparison.Ordinal)
+            || !string.Equals(present.BodyAr, original.BodyAr, StringComparison.Ordinal))
             return;
         present.BodyFr = bodyFr;
         present.BodyAr = bodyAr;
@@ -120,20 +120,20 @@ public sealed partial class DbSeeder
 
         foreach (var row in DoseCalculatorRuleRows)
         {
-            if (existingKeys.Contains(DoseCalculatorRuleKey(row.Item1, row.Item2, row.Item3)))
+            if (existingKeys.Contains(DoseCalculatorRuleKey(row.Inn, row.Route, row.ConcentrationLabel)))
                 continue;
             _db.DoseCalculatorRules.Add(new DoseCalculatorRule
             {
-                Inn = row.Item1,
-                Route = row.Item2,
-                ConcentrationLabel = row.Item3,
-                ConcentrationMgPerMl = row.Item4,
-                MinWeightKg = row.Item5,
-                MaxWeightKg = row.Item6,
-                MgPerKgPerDayMin = row.Item7,
-                MgPerKgPerDayMax = row.Item8,
-                DosesPerDay = row.Item9,
-                MaxMgPerDay = row.Item10,
+                Inn = row.Inn,
+                Route = row.Route,
+                ConcentrationLabel = row.ConcentrationLabel,
+                ConcentrationMgPerMl = row.ConcentrationMgPerMl,
+                MinWeightKg = row.MinWeightKg,
+                MaxWeightKg = row.MaxWeightKg,
+                MgPerKgPerDayMin = row.MgPerKgPerDayMin,
+                MgPerKgPerDayMax = row.MgPerKgPerDayMax,
+                DosesPerDay = row.DosesPerDay,
+                MaxMgPerDay = row.MaxMgPerDay,
                 Notes = "Posologie de référence pédiatrique — donnée modifiable, responsabilité du prescripteur (RG-M04-011)"
             });
         }

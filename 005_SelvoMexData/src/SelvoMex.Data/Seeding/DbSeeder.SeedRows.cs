@@ -408,7 +408,7 @@ public sealed partial class DbSeeder
             ("Cabinet.Email", "contact@cabinet-dentaire.example"),
         ];
 
-        DemoSettingKeys = [.. DemoCabinetRows.Select(row => row.Item1)];
+        DemoSettingKeys = [.. DemoCabinetRows.Select(row => row.Key)];
 
         SmsTemplateRows =
         [
@@ -604,7 +604,7 @@ public sealed partial class DbSeeder
             ("povidone iodée", "iode (produits iodés)"),
         ];
 
-        NormalizedAllergyFamilyRows = Array.ConvertAll(AllergyFamilyRows, row => (NormalizeSubstance(row.Item1), row.Item2));
+        NormalizedAllergyFamilyRows = Array.ConvertAll(AllergyFamilyRows, row => (NormalizeSubstance(row.Keyword), row.Family));
 
         DemoPatientRows =
         [
@@ -767,7 +767,7 @@ public sealed partial class DbSeeder
         ];
 
         DemoBilledPatientIndexes = DemoPerformedActRows
-            .Select(row => DemoConsultationRows[row.Item1].Item1)
+            .Select(row => DemoConsultationRows[row.ConsultationIndex].PatientIndex)
             .Distinct()
             .Order()
             .ToArray();
