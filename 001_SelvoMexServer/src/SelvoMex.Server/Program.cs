@@ -198,7 +198,7 @@ public class Program
             // setting metier propage (DEC-08).
             builder.Services.AddScoped<FreshStartService>();
 
-            // §6.8 — sécurité personnelle Phase 1 : comptes persistés, audit append-only, session.
+            // §6.8 — sécurité personnelle : comptes persistés, audit append-only, session.
             builder.Services.AddScoped<IUserService, UserService>();
             builder.Services.AddScoped<IAuditQueryService, AuditQueryService>();
             builder.Services.AddScoped<IFiscalProfileService, FiscalProfileService>();

@@ -95,7 +95,7 @@ public partial class App : Application
         // 4) TECH-9 : directionnalité selon la culture.
         SelvoMex.App.Behaviors.FlowDirectionBehavior.RegisterForPages();
 
-        // 5) US-030 / matrix-tech-01 (TECH-2) : thème et langue enregistrés.
+        // 5) matrix-tech-01 (TECH-2) : thème et langue enregistrés.
         var theme = _host.Services.GetRequiredService<ThemeService>();
         var localization = _host.Services.GetRequiredService<LocalizationService>();
         theme.Initialize();
@@ -220,19 +220,19 @@ public partial class App : Application
         services.AddTransient<OdontogramViewModel>();
         services.AddTransient<TreatmentPlanViewModel>();
 
-        // US-061 : Agenda
+        // Agenda
         services.AddSingleton<IAppointmentsApiClient, AppointmentsApiClient>();
         services.AddTransient<AppointmentDialogViewModel>();
         services.AddTransient<AppointmentsListViewModel>();
         services.AddTransient<AgendaViewModel>();
 
-        // US-063 : File d'attente
+        // File d'attente
         services.AddSingleton<IWaitingQueueApiClient, WaitingQueueApiClient>();
         services.AddSingleton<WaitingRoomAddDialogViewModel>();
         services.AddTransient<WaitingRoomViewModel>();
 
 
-        // US-064 : Ordonnances
+        // Ordonnances
         services.AddSingleton<IPrescriptionsApiClient, PrescriptionsApiClient>();
         services.AddSingleton<IPrescriptionNavigationService, PrescriptionNavigationService>();
         services.AddTransient<PrintPreviewViewModel>();
@@ -242,16 +242,16 @@ public partial class App : Application
         
         services.AddSingleton<IPaymentsApiClient, PaymentsApiClient>();
         
-        // US-074 : Recettes
+        // Recettes
         services.AddSingleton<IRevenuesApiClient, RevenuesApiClient>();
         
-        // US-075 : Dépenses
+        // Dépenses
         services.AddSingleton<IExpensesApiClient, ExpensesApiClient>();
         
-        // US-072 : Bons de travail
+        // Bons de travail
         services.AddSingleton<IWorkOrdersApiClient, WorkOrdersApiClient>();
 
-        // US-071 : Stock
+        // Stock
         services.AddSingleton<IStockApiClient, StockApiClient>();
         
         services.AddSingleton<IImagesApiClient, ImagesApiClient>();
@@ -262,25 +262,25 @@ public partial class App : Application
         services.AddSingleton<ReportRequestStore>();
         services.AddSingleton<NewPatientRequestStore>();
         
-        // US-074 : Recettes
+        // Recettes
         services.AddTransient<RevenuesPageViewModel>();
         services.AddTransient<RevenueJournalViewModel>();
         services.AddTransient<CashClosureWizardViewModel>();
         services.AddTransient<ManualEntryDialogViewModel>();
 
-        // US-075 : Dépenses
+        // Dépenses
         services.AddTransient<ExpensesPageViewModel>();
         services.AddTransient<ExpenseJournalViewModel>();
         services.AddTransient<ExpenseDialogViewModel>();
         services.AddTransient<ExpenseSettingsViewModel>();
 
-        // US-072 : Bons de travail
+        // Bons de travail
         services.AddTransient<WorkOrdersPageViewModel>();
         services.AddTransient<WorkOrderListViewModel>();
         services.AddTransient<WorkOrderDialogViewModel>();
         services.AddTransient<LaboratorySettingsViewModel>();
 
-        // US-071 : Stock
+        // Stock
         services.AddTransient<StockPageViewModel>();
         services.AddTransient<StockListViewModel>();
         services.AddTransient<StockItemDialogViewModel>();
@@ -292,7 +292,7 @@ public partial class App : Application
         services.AddTransient<CollectPaymentViewModel>();
         services.AddTransient<PatientReceivableViewModel>();
 
-        // US-080 : Imagerie & odontogramme
+        // Imagerie & odontogramme
         services.AddTransient<ImageCanvasViewModel>();
         services.AddTransient<PatientImagingViewModel>();
         services.AddTransient<ImageImportViewModel>();
@@ -304,18 +304,18 @@ public partial class App : Application
         
         services.AddSingleton<NotificationCenterViewModel>();
 
-        // US-096 : Rappels & messages
+        // Rappels & messages
         services.AddTransient<RemindersPageViewModel>();
         services.AddTransient<ReminderListViewModel>();
         services.AddTransient<ReminderDialogViewModel>();
         
-        // US-090 : Robot SMS & rappels (modèles, file, journal)
+        // Robot SMS & rappels (modèles, file, journal)
         services.AddTransient<SmsPageViewModel>();
         services.AddTransient<SmsJournalViewModel>();
         services.AddTransient<SmsDialogViewModel>();
         services.AddTransient<SmsTemplatesViewModel>();
 
-        // US-120 : Bilans & statistiques visuelles
+        // Bilans & statistiques visuelles
         services.AddTransient<ReportsPageViewModel>();
         services.AddTransient<ReportsHubViewModel>();
         services.AddTransient<RevenueReportViewModel>();
@@ -339,9 +339,9 @@ public partial class App : Application
         services.AddTransient<PrescriptionsViewModel>();
         services.AddTransient<Views.Prescriptions.PrescriptionEditorView>();
 
-        // US-111 : Jingle et sonnerie d'appel.
+        // Jingle et sonnerie d'appel.
         services.AddSingleton<Services.Audio.ICallChimeService, Services.Audio.CallChimeService>();
-        // US-112 : Annonces vocales des appels entrants.
+        // Annonces vocales des appels entrants.
         services.AddSingleton<Services.Audio.ICallAnnouncerService, Services.Audio.CallAnnouncerService>();
         services.AddSingleton<SelvoMex.App.ViewModels.Shell.CallBannerViewModel>();
 
@@ -355,13 +355,13 @@ public partial class App : Application
         services.AddSingleton<IWorkOrderNavigationService, WorkOrderNavigationService>();
         services.AddSingleton<IReminderNavigationService, ReminderNavigationService>();
 
-        // Temps réel SignalR (US-043/044) — pousse les événements métier vers l'UI.
+        // Temps réel SignalR — pousse les événements métier vers l'UI.
         services.AddHostedService<SignalRClientService>();
 
-        // US-033 / FS-02 : coupure des sessions inactives côté client.
+        // FS-02 : coupure des sessions inactives côté client.
         services.AddHostedService<InactivityService>();
         
-        // US-110 : Synchronisation des préférences (thème/langue) sur l'API (FS-15)
+        // Synchronisation des préférences (thème/langue) sur l'API (FS-15)
         services.AddHostedService<UserPreferenceSync>();
         
         // Login ViewModels
@@ -375,7 +375,7 @@ public partial class App : Application
         services.AddTransient<ShellViewModel>();
         services.AddTransient<ShellWindow>();
 
-        // US-110 : Affichage client pour écran externe secondaire
+        // Affichage client pour écran externe secondaire
         services.AddTransient<TicketDisplayViewModel>();
         services.AddTransient<TicketDisplayWindow>();
 

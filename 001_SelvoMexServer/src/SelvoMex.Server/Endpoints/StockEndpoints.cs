@@ -17,7 +17,7 @@ public static class StockEndpoints
     {
         ArgumentNullException.ThrowIfNull(app);
 
-        // --- US16.1 : catalogue ---
+        // --- catalogue ---
         app.MapGet(ItemsRoute, GetListAsync).RequirePermission(StockModule, AccessLevel.Read);
         app.MapGet("/api/stock/items/{stockItemId:int}", GetItemAsync).RequirePermission(StockModule, AccessLevel.Read);
         app.MapPost(ItemsRoute, CreateItemAsync).RequirePermission(StockModule, AccessLevel.Write);
@@ -25,7 +25,7 @@ public static class StockEndpoints
         app.MapPost("/api/stock/items/{stockItemId:int}/active", SetItemActiveAsync).RequirePermission(StockModule, AccessLevel.Write);
         app.MapPost("/api/stock/items/{stockItemId:int}/movements", CreateMovementAsync).RequirePermission(StockModule, AccessLevel.Write);
 
-        // --- US16.2 : inventaires ---
+        // --- inventaires ---
         app.MapGet("/api/stock/takes/current", GetCurrentStockTakeAsync).RequirePermission(StockModule, AccessLevel.Read);
         app.MapGet("/api/stock/takes/last", GetLastValidatedStockTakeAsync).RequirePermission(StockModule, AccessLevel.Read);
         app.MapGet("/api/stock/takes/{stockTakeId:int}", GetStockTakeAsync).RequirePermission(StockModule, AccessLevel.Read);
@@ -34,11 +34,11 @@ public static class StockEndpoints
         app.MapPost("/api/stock/takes/{stockTakeId:int}/validation", ValidateStockTakeAsync).RequirePermission(StockModule, AccessLevel.Write);
         app.MapPost("/api/stock/takes/{stockTakeId:int}/cancellation", CancelStockTakeAsync).RequirePermission(StockModule, AccessLevel.Write);
 
-        // --- US16.3 : rapport de période ---
+        // --- rapport de période ---
         app.MapGet(ReportRoute, GetPeriodReportAsync).RequirePermission(StockModule, AccessLevel.Read);
     }
 
-    // -------- US16.1 handlers --------
+    // -------- catalogue : handlers --------
 
     private static async Task<IResult> GetListAsync(string? query, StockItemCategory? category, StockAlertFilter? filter, bool? includeInactive, IStockService stock, CancellationToken cancellationToken)
         => Results.Ok(await stock.GetListAsync(query, category, filter.GetValueOrDefault(), includeInactive ?? false, cancellationToken));
@@ -74,7 +74,7 @@ public static class StockEndpoints
         return ToResult(await stock.CreateMovementAsync(stockItemId, request, actor, cancellationToken));
     }
 
-    // -------- US16.2 handlers --------
+    // -------- inventaires : handlers --------
 
     private static async Task<IResult> GetCurrentStockTakeAsync(IStockService stock, CancellationToken cancellationToken)
         => ToResult(await stock.GetCurrentStockTakeAsync(cancellationToken));
@@ -113,7 +113,7 @@ public static class StockEndpoints
         return ToResult(await stock.CancelStockTakeAsync(stockTakeId, actor, cancellationToken));
     }
 
-    // -------- US16.3 handler --------
+    // -------- rapport de période : handler --------
 
     private static async Task<IResult> GetPeriodReportAsync(DateOnly fromDate, DateOnly toDate, IStockService stock, CancellationToken cancellationToken)
         => ToResult(await stock.GetPeriodReportAsync(fromDate, toDate, cancellationToken));

@@ -56,7 +56,7 @@ public interface IDocumentService
     /// <summary>
     /// Records one effective or attempted output (PRINTED / PDF_GENERATED / ARCHIVED) with
     /// its AUDIT_TRAIL row; an actually used PDF flips the native DOCUMENT.IS_PDF_GENERATED
-    /// recommendation without changing the header row state (Phase C rule C1). The
+    /// recommendation without changing the header row state. The
     /// transaction boundary belongs to the caller.
     /// </summary>
     Task<DocumentOperationResult> RecordOutputAsync(

@@ -190,8 +190,8 @@ public sealed partial class DocumentService : IDocumentService
         CancellationToken cancellationToken = default)
     {
         // The freshly-created appointment's own timezone — falls back to CLINIC_TIMEZONE only
-        // when an empty-site edge puts Site.Timezone out of the IANA list (Story 2.4 carries
-        // FR-011/BR-012).
+        // when an empty-site edge puts Site.Timezone out of the IANA list
+        // (FR-011/BR-012).
         string timeZone = await _db.Appointments
             .AsNoTracking()
             .Where(x => x.Id == appointmentId)
@@ -209,8 +209,8 @@ public sealed partial class DocumentService : IDocumentService
         // Query the freshly-created appointment and print EXACTLY the canonical appointment
         // shape (UI_UX_SPEC §5.15): folder number, start/end time, patient + doctor display
         // names. Consultation type is intentionally NOT shown — that is the NEXT consultation's
-        // planned type, not this ticket's (Story 2.4 rejects a doctor + consultation-type
-        // payload and carries the appointment-only canonical shape).
+        // planned type, not this ticket's (a doctor + consultation-type
+        // payload is rejected; the canonical shape is appointment-only).
         AppointmentTicketQuery? query = await _db.Appointments
             .AsNoTracking()
             .Where(x => x.Id == appointmentId)
@@ -232,7 +232,7 @@ public sealed partial class DocumentService : IDocumentService
         // Language choice IS consumed by this ticket. The chosen language travels into the
         // mapper as-is so the LETTERHEAD/RODO footer follow the operator's pick — not the
         // clinic/doctor default DB column (UI_UX_SPEC §5.15). When the caller does not pass an
-        // explicit language the FR default applies, preserving the FR Story 2.4 acceptance
+        // explicit language the FR default applies, preserving the FR acceptance
         // contract.
         Language printLanguage = language;
         AppointmentTicketDocumentDto dto = DocumentPayloadMapper.AppointmentTicketFromQuery(
@@ -472,7 +472,7 @@ public sealed partial class DocumentService : IDocumentService
                 DocumentType.StockPeriodReport, dto.Language, StockPeriodReport: dto));
     }
 
-    // ─── Reports (Story 8.1 — see 15-UI-UX-SPEC.md §8) ──────────────────────────
+    // ─── Reports (see 15-UI-UX-SPEC.md §8) ──────────────────────────────────────
 
     public async Task<DocumentOperationResult<DocumentPayloadDto>> BuildReportAsync(
         ReportQueryDto query,
@@ -486,7 +486,7 @@ public sealed partial class DocumentService : IDocumentService
             : Ok(new DocumentPayloadDto(DocumentType.Report, language, Report: dto));
     }
 
-    // ─── Accounting print (Story 16.2 — see 16-UI-UX-SPEC-ACTUALIZED.md §B, R-16-D) ──
+    // ─── Accounting print (see 16-UI-UX-SPEC-ACTUALIZED.md §B, R-16-D) ───────────────
 
     public async Task<DocumentOperationResult<DocumentPayloadDto>> BuildLedgerBookAsync(
         LedgerBookQueryDto query,
@@ -589,7 +589,7 @@ public sealed partial class DocumentService : IDocumentService
             // DocumentPreviewRequest shape.
             DocumentType.Payslip => BuildPayslipAsync(
                 sourceId, language, isDuplicate, documentId, cabinet, cancellationToken),
-            // Story 16.2 — the accounting reports: the quarter/CNAS terms ride the request's
+            // The accounting reports: the quarter/CNAS terms ride the request's
             // parameters bag.
             DocumentType.G50Mirror => BuildG50MirrorAsync(
                 parameters?.Year ?? 0, parameters?.Quarter ?? 0,
@@ -612,7 +612,7 @@ public sealed partial class DocumentService : IDocumentService
         };
     }
 
-    /// <summary>True for the two operator-print ledgers (Story 16.2 — journal + grand livre;
+    /// <summary>True for the two operator-print ledgers (journal + grand livre;
     /// 16-UI-UX-SPEC-ACTUALIZED §B). Neither is fiscal; the Préview PDF button serves both and
     /// the row's Cycles cell turns non-fiscal so the declaration is not attributed to them
     /// (the ledger covers a calendar period, not a fiscal quarter).</summary>

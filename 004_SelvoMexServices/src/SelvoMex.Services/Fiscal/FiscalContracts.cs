@@ -27,7 +27,7 @@ public interface IDeclarationService
     /// <summary>Marks a DRAFT G50 as paid (FR: 10.4 #2) with at least one of the three confirmation fields.</summary>
     Task<FiscalOperationResult<DeclarationRowDto>> MarkPaidAsync(int declarationId, MarkDeclarationRequest request, FiscalActionContext context, CancellationToken cancellationToken = default);
 
-    // §10.3 draft drafts — M15 increment 2 (ADR-074).
+    // §10.3 draft drafts — M15 (ADR-074).
 
     /// <summary>Annual drafts (FR: 10.3 #1) for the calendar year: CA declarations, IS (if subject), synthesis.</summary>
     Task<FiscalOperationResult<AnnualDeclarationSetDto>> ComputeAnnualDraftsAsync(int year, CancellationToken cancellationToken = default);

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 namespace SelvoMex.Services.Stock;
 
 /// <summary>
-/// Gestion des stocks (PRD-M10, US-062..069) (<c>≤ 300</c> LOC).
+/// Gestion des stocks (PRD-M10) (<c>≤ 300</c> LOC).
 /// <para>Implémente RG-M10-001..017. Article et mouvement <b>dans la même transaction</b>
 /// (la quantité = somme signée des mouvements — <see cref="StockRules.Apply"/>). Les montants
 /// (coût unitaire, valeur du stock, arbitrage marge/recette vs. dépense) sont des <b>centimes entiers</b>

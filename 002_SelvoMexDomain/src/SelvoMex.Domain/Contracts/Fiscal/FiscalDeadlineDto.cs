@@ -6,7 +6,7 @@ namespace SelvoMex.Domain.Contracts.Fiscal;
 /// <summary>
 /// Une échéance fiscale projetée pour l'écran <c>/obligations</c> .
 /// Statut <see cref="FiscalEventStatus"/> calculé côté backend à l'instant
-/// de la requête (pas dernier CRON) cf. Backlog §8.1.
+/// de la requête (pas dernier CRON).
 /// </summary>
 public sealed record FiscalDeadlineDto(
     int Id,

@@ -3,7 +3,7 @@ using SelvoMex.Domain.Abstractions;
 namespace SelvoMex.Domain.Contracts.Fiscal;
 
 /// <summary>
-/// Why the fiscal year cannot be closed right now (US02 C2). One reason can be missing
+/// Why the fiscal year cannot be closed right now. One reason can be missing
 /// while others hold.
 /// </summary>
 public enum AnnualBlocker
@@ -11,7 +11,7 @@ public enum AnnualBlocker
     /// <summary>The practice carries no forecast amount (R-M10-103).</summary>
     ForecastMissing = 3,
 
-    /// <summary>The year carries no annual tax figure to declare (US02 §B14).</summary>
+    /// <summary>The year carries no annual tax figure to declare.</summary>
     NothingToDeclare = 2,
 
     /// <summary>The year is already closed (R-M10-108).</summary>

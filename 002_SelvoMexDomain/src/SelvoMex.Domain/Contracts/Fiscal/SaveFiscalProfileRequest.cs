@@ -4,10 +4,10 @@ using SelvoMex.Domain.Enums;
 namespace SelvoMex.Domain.Contracts.Fiscal;
 
 /// <summary>
-/// Cf. Backlog §3.2 étape 3 : <c>POST api/v1/fiscal_profiles</c>.
+/// <c>POST api/v1/fiscal_profiles</c>.
 /// Crée (ou met à jour, en l'absence d'EF applicative) la version fiscale
 /// active du cabinet. <see cref="EffectiveFrom"/> est horodatée par le
-/// service à l'instant UTC du serveur cf. Backlog §7.4.
+/// service à l'instant UTC du serveur.
 /// </summary>
 public sealed record SaveFiscalProfileRequest(
     string BusinessName,

@@ -4,7 +4,7 @@ namespace SelvoMex.Domain.Contracts.Patients;
 
 /// <summary>
 /// Un dent du chart odontologique avec son état résolu depuis les actes réalisés.
-/// Sprint 24 — FR-038.
+/// FR-038.
 /// </summary>
 /// <param name="FdiNumber">Numéro FDI du dent (11–48).</param>
 /// <param name="State">État résolu depuis les actes. Healthy = aucun acte enregistré.</param>
@@ -44,7 +44,7 @@ public sealed record TreatmentPlanDto(
     string? ConsentByUserName,
     IReadOnlyList<TreatmentPlanItemDto> Items,
     /// <summary>
-    /// Sessions TreatmentSession du patient. Sprint 26 — FR-044.
+    /// Sessions TreatmentSession du patient. FR-044.
     /// Chaque session regroupe les lignes du plan faites au même RDV (ChartPerformedActService).
     /// </summary>
     IReadOnlyList<TreatmentSessionDto> Sessions);

@@ -1,7 +1,7 @@
 namespace SelvoMex.Domain.Contracts.Payments;
 
 /// <summary>
-/// Age of a debt, read by checking them from the most aged down (US07 §15 R3). A debt belongs
+/// Age of a debt, read by checking them from the most aged down. A debt belongs
 /// to the most aged band it reaches — 45 days is 31–60, not merely "over 30".
 /// </summary>
 public enum DebtAgeBucket

@@ -9,8 +9,8 @@ public sealed record PaymentRowDto(
     bool IsReversed,
     int? DocumentId);
 
-/// <summary>Phase 4.1 — one outstanding patient in the accounts-receivable report.</summary>
-/// <param name="Phone">Phase 5.6 — normalised 11-digit IR mobile string (e.g. "09121234567") or
+/// <summary>One outstanding patient in the accounts-receivable report.</summary>
+/// <param name="Phone">Normalised 11-digit IR mobile string (e.g. "09121234567") or
 /// empty string when the patient has no recognised mobile number.</param>
 public sealed record DebtorRowDto(
     int PatientId,
@@ -26,7 +26,7 @@ public sealed record DebtorListDto(
     System.Collections.Generic.IReadOnlyList<DebtorRowDto> Items,
     long TotalOutstandingCts);
 
-/// <summary>Phase 4.2 — one instalment row inside a <see cref="PaymentScheduleDto"/>.</summary>
+/// <summary>One instalment row inside a <see cref="PaymentScheduleDto"/>.</summary>
 public sealed record InstallmentRowDto(
     int Id,
     DateOnly DueDate,
@@ -34,12 +34,12 @@ public sealed record InstallmentRowDto(
     InstallmentState State);
 
 /// <summary>
-/// Phase 4.2 — minimal read DTO for a patient's payment schedule, including its installment rows.
+/// Minimal read DTO for a patient's payment schedule, including its installment rows.
 /// </summary>
 public sealed record PaymentScheduleDto(
     int Id,
     string Notes,
     System.Collections.Generic.IReadOnlyList<InstallmentRowDto> Installments);
 
-/// <summary>Phase 4.2 — one draft installment row passed to schedule-create/replace commands.</summary>
+/// <summary>One draft installment row passed to schedule-create/replace commands.</summary>
 public sealed record InstallmentDraftDto(DateOnly DueDate, long AmountCts);

@@ -2,7 +2,7 @@ namespace SelvoMex.Domain.Contracts.Reminders;
 
 /// <summary>
 /// Live state of a reminder, computed at each read rather than persisted (R-M09-020).
-/// US13: these are the lines the morning screen shows, "Imminente" / "À venir" / "En retard".
+/// These are the lines the morning screen shows, "Imminente" / "À venir" / "En retard".
 /// </summary>
 public enum ReminderState
 {
@@ -20,7 +20,7 @@ public enum ReminderState
 }
 
 /// <summary>
-/// How long a snooze hides a reminder (US13, CA5). Offering named durations rather than a
+/// How long a snooze hides a reminder. Offering named durations rather than a
 /// free text box is what keeps the values meaningful when the UI is read months later.
 /// </summary>
 public enum SnoozeDuration

@@ -5,7 +5,7 @@ using SelvoMex.Domain.Reports;
 namespace SelvoMex.Domain.Contracts.Reports;
 
 // ════════════════════════════════════════════════════════════
-// Lot 9.D + 8.D — DTO pour le module Reports
+// DTO pour le module Reports
 //
 //  STRATEGIE :
 //   - Query : filtres partages par les onglets (chaque rapport
@@ -25,13 +25,13 @@ public sealed record ReportQueryDto(
     int?      CategoryId         = null,
     int?      SupplierId         = null,
     ReportTab? Tab               = null,
-    // ── Lot 9.D V1.1 — nouveaux filtres ──
+    // ── V1.1 — nouveaux filtres ──
     PaymentMethod? PaymentMethod = null,    // mode paiement (encaissement)
     int?      PractitionerId     = null,    // intervenant pour le rapport CA
     ActCategory? ActCategory     = null,    // nature d'acte pour le rapport CA
     DebtAgeBucket? AgeBucket     = null,    // tranche anciennete pour l'impaye
     long?     MinBalanceCts      = null,    // montant minimum d'impaye
-    // ── Lot 9.E V1.1 — nouveaux filtres ──
+    // ── V1.1 — nouveaux filtres ──
     int?      LaboratoryId       = null,    // fournisseur labo
     WorkOrderStatus? WorkOrderStatus = null,// statut des actes
     int?      StockItemId        = null     // article de stock

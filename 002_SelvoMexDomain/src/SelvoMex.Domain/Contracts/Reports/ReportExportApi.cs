@@ -2,7 +2,7 @@ namespace SelvoMex.Domain.Contracts.Reports;
 
 /// <summary>
 /// Which tab of the figure report the export reproduces: what was collected, or what was
-/// billed (US11, CA2). The export must carry the tab the office has open rather than always
+/// billed. The export must carry the tab the office has open rather than always
 /// defaulting to the collected figures, because the two answer different questions and a
 /// document that quietly changes the subject would mislead before anyone read its name.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace SelvoMex.Domain.Contracts.Revenues;
 
 /// <summary>
-/// What closing a fiscal year found wrong with its collected revenue (US02 §B16, R-M06-062).
+/// What closing a fiscal year found wrong with its collected revenue (R-M06-062).
 /// A closed year must be auditable with certainty: a payment the accounting ledger never saw
 /// with the right amount is money taken that was never declared, and closing past it would
 /// seal that in.

@@ -1,7 +1,7 @@
 namespace SelvoMex.Domain.Contracts.Stock;
 
 /// <summary>
-/// Which slice of alerted items a list read returns (US09/11 §8.1.8, §15.3).
+/// Which slice of alerted items a list read returns.
 /// </summary>
 public enum StockAlertFilter
 {

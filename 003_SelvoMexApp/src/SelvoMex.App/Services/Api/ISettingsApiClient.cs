@@ -18,7 +18,7 @@ public interface ISettingsApiClient
     /// <summary>Upload le logo (PNG 512×512 généré poste-side).</summary>
     Task<CabinetLogoDto> UploadCabinetLogoAsync(byte[] content, string fileName, CancellationToken cancellationToken = default);
 
-    /// <summary>Liste des compteurs (lecture pour l'affichage prochain numéro, Phase 13 §15.4).</summary>
+    /// <summary>Liste des compteurs (lecture pour l'affichage prochain numéro).</summary>
     Task<IReadOnlyList<SequenceDto>> GetSequencesAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Charge les préférences des rappels (réservé Admin).</summary>
@@ -33,22 +33,22 @@ public interface ISettingsApiClient
     /// <summary>Sauvegarde les préférences propres au compte courant.</summary>
     Task<UserPreferencesDto> SavePreferencesAsync(SaveUserPreferencesRequest request, CancellationToken cancellationToken = default);
 
-    /// <summary>Liste les actes du catalogue (Phase 12).</summary>
+    /// <summary>Liste les actes du catalogue.</summary>
     Task<IReadOnlyList<DentalActListItemDto>> ListActsAsync(string? search = null, ActCategory? category = null, CancellationToken cancellationToken = default);
 
-    /// <summary>Suggère un code 3 lettres pour une catégorie (Phase 12 §13.4).</summary>
+    /// <summary>Suggère un code 3 lettres pour une catégorie.</summary>
     Task<string> SuggestActCodeAsync(ActCategory category, CancellationToken cancellationToken = default);
 
-    /// <summary>Crée un acte (Phase 12).</summary>
+    /// <summary>Crée un acte.</summary>
     Task<DentalActListItemDto> CreateActAsync(SaveDentalActRequest request, CancellationToken cancellationToken = default);
 
-    /// <summary>Met à jour un acte (Phase 12).</summary>
+    /// <summary>Met à jour un acte.</summary>
     Task<DentalActListItemDto> UpdateActAsync(int actId, SaveDentalActRequest request, CancellationToken cancellationToken = default);
 
-    /// <summary>Supprime / désactive un acte (Phase 12).</summary>
+    /// <summary>Supprime / désactive un acte.</summary>
     Task DeleteActAsync(int actId, CancellationToken cancellationToken = default);
 
-    /// <summary>Import CSV des médicaments (Phase 13 §20.5 — Option A LAN-ready).</summary>
+    /// <summary>Import CSV des médicaments (Option A LAN-ready).</summary>
     Task<MedicationImportResultDto> ImportMedicationsAsync(byte[] content, string fileName, CancellationToken cancellationToken = default);
 
     /// <summary>Remet le logo du cabinet à zéro (réservé Admin). Le cabinet retombe sur l'image neutre.</summary>

@@ -5,7 +5,7 @@ namespace SelvoMex.App.Services.Api;
 
 /// <summary>
 /// Client des endpoints du menu Messages (SMS). La file est une projection de lecture ; la mise
-/// en file construit le corps depuis les données DB (jamais le texte du poste) — cf. §18 de la phase 20.
+/// en file construit le corps depuis les données DB (jamais le texte du poste).
 /// </summary>
 public interface ISmsApiClient
 {

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 namespace SelvoMex.App.Services.Realtime;
 
 /// <summary>
-/// Connexion temps réel au hub <c>/hubs/events</c> du serveur (US-043/044). Le hub n'admet qu'une
+/// Connexion temps réel au hub <c>/hubs/events</c> du serveur. Le hub n'admet qu'une
 /// session ouverte : la connexion suit donc la session (ouverte à la connexion, refaite quand le
 /// jeton change, fermée à la déconnexion) et se retente tant que le serveur ne répond pas.
 /// Chaque événement reçu, nommé d'après son type, est publié sur le messager, sur le fil de l'UI ;

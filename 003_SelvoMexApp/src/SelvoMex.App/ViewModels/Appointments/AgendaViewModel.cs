@@ -20,7 +20,7 @@ using Microsoft.Extensions.Logging;
 namespace SelvoMex.App.ViewModels.Appointments;
 
 /// <summary>
-/// Vue Rendez-vous (S06, user stories M02-US-08/14/16) : deux modes exclusifs sur le
+/// Vue Rendez-vous (S06) : deux modes exclusifs sur le
 /// meme support partage — une agenda visuelle (jour ou semaine) et la liste
 /// filtrable. Le nombre de praticiens est tire du contrat agenda lui-meme (RG-M02-013).
 /// </summary>
@@ -28,8 +28,8 @@ namespace SelvoMex.App.ViewModels.Appointments;
 /// Le calendrier est un support d'information et de navigation entre dates ; les
 /// rendez-vous se saisissent depuis l'agenda et se g&#233;rent depuis l'agenda ou la
 /// liste qui renvoie vers ce m&#234;me mode agenda. Une case agenda par
-/// praticien/jour (US-08 #4), par segment horaire du param&#233;trage (US-16
-/// #4/#5) : la grille est visuelle (repères de jour/semaine, segments aux dimensions
+/// praticien/jour, par segment horaire du param&#233;trage :
+/// la grille est visuelle (repères de jour/semaine, segments aux dimensions
 /// réelles) mais ses cases restent des cellules de tableau et les actions passent
 /// par les commandes REST.
 ///
@@ -42,7 +42,7 @@ public partial class AgendaViewModel : ViewModelBase,
     IRecipient<LanguageChangedMessage>,
     IRecipient<Domain.Events.AppointmentChanged>
 {
-    /// <summary>Jours par semaine (grille calendaire, US-08 #4).</summary>
+    /// <summary>Jours par semaine (grille calendaire).</summary>
     internal const int DaysPerWeek = 7;
 
     /// <summary>Lignes de calendrier visibles : 6 semaines, 42 cases.</summary>
@@ -99,19 +99,19 @@ public partial class AgendaViewModel : ViewModelBase,
         ApplyTexts();
         messenger.Register<AgendaViewModel, LanguageChangedMessage>(this, (r, m) => r.Receive(m));
 
-        // Mises a jour en temps reel (US-16, RG-M02-012) : recharge de l'agenda
+        // Mises a jour en temps reel (RG-M02-012) : recharge de l'agenda
         // affiche.
         messenger.Register<AgendaViewModel, Domain.Events.AppointmentChanged>(this, (r, m) => r.Receive(m));
     }
 
-    /// <summary>&#201;cran de saisie/&#233;dition, h&#244;te de l'overlay (US-16 #11).</summary>
+    /// <summary>&#201;cran de saisie/&#233;dition, h&#244;te de l'overlay.</summary>
     public AppointmentDialogViewModel Dialog { get; }
 
     public ObservableCollection<AppointmentStatusFilter> StatusFilters { get; } = new();
 
     public ObservableCollection<PractitionerOption> Practitioners { get; } = new();
 
-    /// <summary>En-t&#234;tes des 7 jours de la grille (US-08 #4), dimanche d'abord.</summary>
+    /// <summary>En-t&#234;tes des 7 jours de la grille, dimanche d'abord.</summary>
     public ObservableCollection<string> CalendarDayHeaders { get; } = new();
 
     [ObservableProperty]
@@ -355,8 +355,8 @@ public partial class AgendaViewModel : ViewModelBase,
     [RelayCommand]
     private async Task NewAppointmentAsync()
     {
-        // Saisie = overlay central, contextualis&#233; par le mode courant (US-16
-        // #1/#9) : Semaine pr&#233;remplit le praticien de l'agenda semaine.
+        // Saisie = overlay central, contextualis&#233; par le mode courant :
+        // Semaine pr&#233;remplit le praticien de l'agenda semaine.
         int? practitionerId = IsWeekMode ? SelectedPractitioner?.Id : null;
         await Dialog.OpenAsync(startAt: _currentDate.ToDateTime(new TimeOnly(StartHour, 0)),
             practitionerId: practitionerId);
@@ -416,8 +416,8 @@ public partial class AgendaViewModel : ViewModelBase,
         }
 
         // L'agenda et la liste sont les deux points d'&#233;dition des
-        // rendez-vous (US-08 #7, US-14 #6) : la saisie/&#233;dition est un
-        // overlay central (US-16 #11), l'agenda visible derri&#232;re.
+        // rendez-vous : la saisie/&#233;dition est un
+        // overlay central, l'agenda visible derri&#232;re.
         await Dialog.OpenForEditAsync(target.Id);
     }
 
@@ -521,7 +521,7 @@ public partial class AgendaViewModel : ViewModelBase,
     private void OnDialogPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // L'écran se ferme après chemin abouti : l'agenda (ou sa liste) se
-        // recharge pour montrer le rendez-vous enregistré (US-08 #7, US-14 #6).
+        // recharge pour montrer le rendez-vous enregistré.
         if (e.PropertyName == nameof(AppointmentDialogViewModel.IsOpen) && !Dialog.IsOpen && _isLoaded)
         {
             RefreshCommand.Execute(null);
@@ -626,7 +626,7 @@ public partial class AgendaViewModel : ViewModelBase,
         }
     }
 
-    /// <summary>Fen&#234;tre affich&#233;e : un jour, ou semaine dimanche-samedi (US-08 #4).</summary>
+    /// <summary>Fen&#234;tre affich&#233;e : un jour, ou semaine dimanche-samedi.</summary>
     private (DateOnly From, DateOnly To) CurrentRange()
     {
         if (!IsWeekMode)
@@ -678,7 +678,7 @@ public partial class AgendaViewModel : ViewModelBase,
         SelectedBlock = Blocks.FirstOrDefault(block => block.Id == selectedId);
         IsEmpty = blocks.Count == 0;
 
-        // La petite liste du jour (US-16 #11) : les rendez-vous visibles du jour
+        // La petite liste du jour : les rendez-vous visibles du jour
         // courant, Annule inclus si le filtre le montre, par ordre chronologique.
         List<AppointmentRow> dayRows = agenda.Appointments
             .Where(appointment => visibleStatuses.Contains(appointment.Status))

@@ -408,7 +408,7 @@ public sealed partial class ExpenseSettingsViewModel : ViewModelBase, IRecipient
     }
 
     /// <summary>
-    /// « Monter » — déplace la catégorie d'une ligne dans les listes déroulantes (LOT-M08.1-01).
+    /// « Monter » — déplace la catégorie d'une ligne dans les listes déroulantes.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanMoveCategory))]
     private Task MoveCategoryUpAsync(ExpenseCategoryRow? row) => MoveCategoryAsync(row, moveUp: true);

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 namespace SelvoMex.App.ViewModels.Fiscal;
 
 /// <summary>
-/// Déclarations fiscales du cabinet (US-055) : une G50 par mois, de la création
+/// Déclarations fiscales du cabinet : une G50 par mois, de la création
 /// par l'assistant à l'impression, en passant par le dépôt et le paiement.
 /// </summary>
 public sealed partial class FiscalDeclarationsViewModel : ViewModelBase, IRecipient<LanguageChangedMessage>
@@ -27,7 +27,7 @@ public sealed partial class FiscalDeclarationsViewModel : ViewModelBase, IRecipi
     private readonly ILogger<FiscalDeclarationsViewModel> _logger;
     private IReadOnlyList<DeclarationRowDto> _rows = [];
 
-    /// <param name="wizard">Assistant de génération des G50 (US-054) : la liste
+    /// <param name="wizard">Assistant de génération des G50 : la liste
     /// est rechargée à chaque génération.</param>
     /// <param name="printPreview">Prévisualisation d'une déclaration avant
     /// impression.</param>
@@ -204,7 +204,7 @@ public sealed partial class FiscalDeclarationsViewModel : ViewModelBase, IRecipi
             nextPeriod.ToString("MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture));
     }
 
-    // ── US-055 : journaux structurés, sans identifiant de site ─────────────────
+    // ── journaux structurés, sans identifiant de site ─────────────────
 
     [LoggerMessage(EventId = 6553, Level = LogLevel.Warning,
         Message = "Chargement des déclarations {Year} refusé ({ErrorCode})")]

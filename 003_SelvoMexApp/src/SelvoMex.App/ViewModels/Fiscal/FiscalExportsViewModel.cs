@@ -19,7 +19,7 @@ using Microsoft.Extensions.Logging;
 
 namespace SelvoMex.App.ViewModels.Fiscal;
 
-/// <summary>Export comptable (P15.12, F-26, US-15.23).</summary>
+/// <summary>Export comptable.</summary>
 public sealed partial class FiscalExportsViewModel
     : ViewModelBase, IRecipient<LanguageChangedMessage>
 {

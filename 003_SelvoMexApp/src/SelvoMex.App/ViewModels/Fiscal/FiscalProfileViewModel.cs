@@ -18,11 +18,11 @@ using Microsoft.Extensions.Logging;
 namespace SelvoMex.App.ViewModels.Fiscal;
 
 /// <summary>
-/// Écran des paramètres fiscaux (#391 — audit V1 §G). Le super administrateur tient la
+/// Écran des paramètres fiscaux (audit V1 §G). Le super administrateur tient la
 /// liste horodatée des versions du profil (identité, régime, TVA, CNAS) : chaque
 /// enregistrement d'un profil différent de l'actif en ajoute une, jamais n'en remplace —
-/// la facturation, l'export fiscal et le bilan retiennent la version en vigueur à leur date
-/// (#392). Ce ViewModel ne recalcule rien côté client (ADR-0006) : il lit la liste renvoyée
+/// la facturation, l'export fiscal et le bilan retiennent la version en vigueur à leur date.
+/// Ce ViewModel ne recalcule rien côté client (ADR-0006) : il lit la liste renvoyée
 /// par l'API et n'envoie jamais celle-ci dans une requête. Les libellés des listes de choix
 /// sont des clés traduites, pas des chaînes en Domain (règle i18n).
 /// </summary>
@@ -65,7 +65,7 @@ public sealed partial class FiscalProfileViewModel
         new(TaxRegime.SimplifiedReal, "Fiscal_Regime_SimplifiedReal"),
     ];
 
-    /// <summary>Périodicité déclarative CNAS (#389).</summary>
+    /// <summary>Périodicité déclarative CNAS.</summary>
     public IReadOnlyList<FiscalChoice<CnasPeriodicity>> CnasPeriodicities { get; } =
     [
         new(CnasPeriodicity.Monthly, "Fiscal_Cnas_Monthly"),
@@ -81,7 +81,7 @@ public sealed partial class FiscalProfileViewModel
     /// <summary>La case TVA n'a de sens qu'au régime résultat (réel) — ADR-0040.</summary>
     public bool CanEditVat => CanEdit && SelectedRegime?.Value == TaxRegime.SimplifiedReal;
 
-    /// <summary>Vrai si le régime sélectionné diffère de l'actif — avis de prise d'effet (#391.6 CA14).</summary>
+    /// <summary>Vrai si le régime sélectionné diffère de l'actif — avis de prise d'effet.</summary>
     public bool HasPendingRegimeChange => RegimeChangeNoticeText.Length > 0;
 
     /// <summary>Affiche ou masque la liste de l'historique.</summary>
@@ -95,12 +95,12 @@ public sealed partial class FiscalProfileViewModel
     [ObservableProperty] private string taxArticle = string.Empty;
     [ObservableProperty] private string taxOffice = string.Empty;
 
-    // --- saisie horodatée (CA9) ---
+    // --- saisie horodatée ---
 
     [ObservableProperty]
     private DateOnly effectiveFrom;
 
-    // --- régime et TVA (CA10, CA11) ---
+    // --- régime et TVA ---
 
     [ObservableProperty]
     private FiscalChoice<TaxRegime>? selectedRegime;
@@ -111,12 +111,12 @@ public sealed partial class FiscalProfileViewModel
     [ObservableProperty]
     private bool isVatLiable;
 
-    // --- indicateurs déclaratifs (#389) ---
+    // --- indicateurs déclaratifs ---
 
     [ObservableProperty]
     private string employeeCountText = "0";
 
-    // --- historique (CA12) ---
+    // --- historique ---
 
     /// <summary>Versions affichées, la version en vigueur portant l'IsActive.</summary>
     [ObservableProperty] private ObservableCollection<FiscalProfileVersionRow> versions = new();
@@ -175,8 +175,8 @@ public sealed partial class FiscalProfileViewModel
     }
 
     /// <summary>
-    /// Commande Enregistrer (CA9). Le profil sélectionné en lecture seule n'est pas
-    /// modifiable (CA13). La version renvoyée alimente l'écran — aucun recalcul.
+    /// Commande Enregistrer. Le profil sélectionné en lecture seule n'est pas
+    /// modifiable. La version renvoyée alimente l'écran — aucun recalcul.
     /// </summary>
     [RelayCommand]
     private async Task SaveAsync()
@@ -215,7 +215,7 @@ public sealed partial class FiscalProfileViewModel
     }
 
     /// <summary>
-    /// « Copier pour un ajout » (CA12) : reporte l'identité d'une version dans le
+    /// « Copier pour un ajout » : reporte l'identité d'une version dans le
     /// formulaire, à la date du jour, sans rien envoyer — chaque version reste son propre
     /// enregistrement horodaté.
     /// </summary>

@@ -1,6 +1,6 @@
 namespace SelvoMex.App.ViewModels.Patients;
 
-/// <summary>Child/adult/mixed dentition mode (Phase 2 model note: «adulte / enfant / mixte»). A display concern: the chart component switches its DT catalog, this does not restrict tooth saving.</summary>
+/// <summary>Child/adult/mixed dentition mode (model note: «adulte / enfant / mixte»). A display concern: the chart component switches its DT catalog, this does not restrict tooth saving.</summary>
 public enum DentitionMode
 {
     /// <summary>Permanent dentition (FDI 11–48).</summary>

@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging;
 namespace SelvoMex.App.ViewModels.Reminders;
 
 /// <summary>
-/// Dialogue inline de création et de modification d'un rappel (M12, P3.2) —
+/// Dialogue inline de création et de modification d'un rappel (M12) —
 /// ouvert dans « Tous les rappels », la chronologie des notifications reste
 /// visible derrière. Titre, catégorie, date d'échéance et l'avance facultative
 /// des notifications, champ par champ avec un <c>ERR_M12_nn</c> sous chaque
@@ -113,7 +113,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
         "Reminders_Dialog_LeadDaysHint", ReminderText.FormatCount(LeadDays));
 
     /// <summary>
-    /// Rappel de l'agenda médical (P3.3) — <c>title</c>/<c>category</c>/
+    /// Rappel de l'agenda médical — <c>title</c>/<c>category</c>/
     /// <c>dueDate</c> lui sont interdits côté serveur, le dialogue n'expose que
     /// la date d'échéance effective et l'avance facultative des notifications,
     /// sans catégorie ni titre modifiables.
@@ -143,7 +143,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
             DueDate = row.DueDate.ToDateTime(TimeOnly.MinValue);
             LeadDays = row.LeadDays;
             // Catégorie hors palette (TaxObligation / AgendaAppointment, créés
-            // par les autres modules M12, P3.3) — affichée en lecture seule,
+            // par les autres modules M12) — affichée en lecture seule,
             // repli sur « Autre ».
             SelectedCategory = Categories.FirstOrDefault(c => c.Value == row.Category)
                 ?? Categories.FirstOrDefault(c => c.Value == ReminderCategory.Other);
@@ -250,7 +250,7 @@ public sealed partial class ReminderDialogViewModel : ViewModelBase, IRecipient<
     {
         // Renommage : la sélection fonctionnelle survit — un rappel fiscal ou
         // agenda (catégorie hors palette) reste sur ce statut, affiché en
-        // lecture seule (P3.3).
+        // lecture seule.
         var chosen = SelectedCategory?.Value ?? _editing?.Category ?? ReminderCategory.Other;
         Categories = new ObservableCollection<ReminderCategoryOption>(
             BuildCategories(_localization, _canUseTax));

@@ -21,7 +21,7 @@ public sealed class ClosureAnomalyRow
     /// <summary>Identifiant du paiement — passé à la réparation (§ CDC M06 7.12).</summary>
     public int PaymentId { get; }
 
-    /// <summary>Seuls les paiements orphelins sont réparables côté backend (analyse swagger S35.B04).</summary>
+    /// <summary>Seuls les paiements orphelins sont réparables côté backend (analyse swagger).</summary>
     public bool IsRepairable { get; }
 
     /// <summary>Libellé localisé de la nature de l'anomalie.</summary>

@@ -39,7 +39,7 @@ public sealed partial class ManualEntryDialogViewModel : ViewModelBase, IRecipie
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
     private string amount = string.Empty;
 
-    /// <summary>La saisie manuelle reste ouverte même hors journée ouvrée (§ JOURS_RDV — âgée ou à la carte purs · CDC M07 + audit S36.B8) : aucune garde timing.</summary>
+    /// <summary>La saisie manuelle reste ouverte même hors journée ouvrée (§ JOURS_RDV — âgée ou à la carte purs · CDC M07) : aucune garde timing.</summary>
     public ManualEntryDialogViewModel(
         IRevenuesApiClient revenues,
         IPatientsApiClient patients,
@@ -60,7 +60,7 @@ public sealed partial class ManualEntryDialogViewModel : ViewModelBase, IRecipie
         messenger.Register<LanguageChangedMessage>(this);
     }
 
-    /// <summary>Relabellise les moyens de paiement dans la nouvelle langue (pattern § INFOS_SESSION_FACTURE · S58.B01).</summary>
+    /// <summary>Relabellise les moyens de paiement dans la nouvelle langue (pattern § INFOS_SESSION_FACTURE).</summary>
     public void Receive(LanguageChangedMessage message)
     {
         foreach (var method in Methods)

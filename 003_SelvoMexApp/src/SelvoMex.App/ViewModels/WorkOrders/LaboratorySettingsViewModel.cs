@@ -15,7 +15,7 @@ using SelvoMex.Domain.Contracts.WorkOrders;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
-/// Modale de référentiel des laboratoires (Step 7, atome P-02) — ouverte depuis
+/// Modale de référentiel des laboratoires — ouverte depuis
 /// Paramètres. Liste les laboratoires (y compris inactifs, marqués visuellement),
 /// ajoute, modifie et (des)active — suppression logique uniquement (D-130). Pas
 /// de suppression dure (AR-2) : un laboratoire utilisé par des ordres ne peut que
@@ -115,7 +115,7 @@ public sealed partial class LaboratorySettingsViewModel :
     /// <summary>Se produit quand l'utilisateur ferme la modale.</summary>
     public event EventHandler? Completed;
 
-    /// <summary>Vrai quand le laboratoire coché a des ordres ouverts (P-02).</summary>
+    /// <summary>Vrai quand le laboratoire coché a des ordres ouverts.</summary>
     public bool HasOpenOrdersHint => OpenOrdersHintText.Length > 0;
 
     /// <summary>Réinitialise l'écran et charge le référentiel.</summary>
@@ -232,7 +232,7 @@ public sealed partial class LaboratorySettingsViewModel :
     }
 
     /// <summary>
-    /// (Dé)active le laboratoire coché (P-02) : un refus serveur est localisé
+    /// (Dé)active le laboratoire coché : un refus serveur est localisé
     /// par <see cref="WorkOrderText.ResolveError"/> puis retenu par
     /// <see cref="ApplyApiError"/> — la liste n'est alors pas rechargée.
     /// </summary>
@@ -262,8 +262,8 @@ public sealed partial class LaboratorySettingsViewModel :
         => (row ?? SelectedLaboratory) is not null;
 
     /// <summary>
-    /// Recharge la liste depuis le référentiel, y compris les inactifs (D-130,
-    /// P-02 — désactiver est réversible, contrairement à la suppression
+    /// Recharge la liste depuis le référentiel, y compris les inactifs (D-130 —
+    /// désactiver est réversible, contrairement à la suppression
     /// refusée) ; le laboratoire déjà coché est retrouvé s'il est encore là.
     /// </summary>
     private async Task LoadLaboratoriesAsync()
