@@ -81,7 +81,7 @@ internal static class AppointmentTicketDocument
 
                 column.Item().PaddingTop(6, Unit.Millimetre).AlignCenter().Text(
                     DocumentStrings.Format("Doc_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             });
     }
 }

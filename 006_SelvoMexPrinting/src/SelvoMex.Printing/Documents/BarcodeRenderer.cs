@@ -38,7 +38,7 @@ public static class BarcodeRenderer
 
             column.Item().PaddingTop(1, Unit.Millimetre).Width(40, Unit.Millimetre).AlignCenter()
                 .DefaultTextStyle(DocumentTheme.LatinParagraph)
-                .Text(symbol.Value).FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                .Text(symbol.Value).FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
         });
     }
 }

@@ -53,10 +53,10 @@ internal static class BillingDocument
             {
                 column.Item().PaddingTop(3, Unit.Millimetre).Text(
                     DocumentStrings.Format(DocumentStrings.Keys.DocQuoteValidity, language, model.ValidityDays.ToString(culture)))
-                    .FontSize(8)
+                    .FontSize(DocumentTheme.CaptionSize)
                     .FontColor(DocumentTheme.TextSecondary);
                 column.Item().PaddingTop(6, Unit.Millimetre).Text(DocumentStrings.Get(DocumentStrings.Keys.DocQuoteConsent, language))
-                    .FontSize(8)
+                    .FontSize(DocumentTheme.CaptionSize)
                     .SemiBold();
             });
     }
@@ -94,7 +94,7 @@ internal static class BillingDocument
                 if (!string.IsNullOrWhiteSpace(model.Notes))
                 {
                     column.Item().PaddingTop(3, Unit.Millimetre).Text(DocumentTheme.FreeText(model.Notes, language))
-                        .FontSize(8)
+                        .FontSize(DocumentTheme.CaptionSize)
                         .FontColor(DocumentTheme.TextSecondary);
                 }
             });
@@ -135,13 +135,13 @@ internal static class BillingDocument
             column =>
             {
                 column.Spacing(3, Unit.Millimetre);
-                column.Item().AlignCenter().Text(title).FontSize(14).Bold();
+                column.Item().AlignCenter().Text(title).FontSize(DocumentTheme.TitleSize).Bold();
                 column.Item().PaddingTop(3, Unit.Millimetre).Row(row =>
                 {
                     row.RelativeItem().Column(recipient =>
                     {
                         recipient.Item().Text(DocumentStrings.Get(DocumentStrings.Keys.DocBillingRecipient, language))
-                            .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                            .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                         recipient.Item().Text(patient.FullName).FontSize(10).SemiBold();
                     });
                     row.ConstantItem(55, Unit.Millimetre).Column(cartouche);
@@ -190,13 +190,13 @@ internal static class BillingDocument
                 column.Item().PaddingTop(2, Unit.Millimetre)
                     .Text(DocumentTheme.Ltr(totalInWords))
                     .FontFamily("Inter")
-                    .FontSize(8);
+                    .FontSize(DocumentTheme.CaptionSize);
 
                 column.Item().Column(afterTotal);
 
                 column.Item().PaddingTop(6, Unit.Millimetre).AlignRight().Height(StampHeightMm, Unit.Millimetre)
                     .Text(DocumentStrings.Get(DocumentStrings.Keys.DocBillingStamp, language))
-                    .FontSize(8)
+                    .FontSize(DocumentTheme.CaptionSize)
                     .FontColor(DocumentTheme.TextSecondary);
             },
             showAdvisoryFooter: false);
@@ -206,10 +206,10 @@ internal static class BillingDocument
         => column.Item().Text(text =>
         {
             text.Span(DocumentStrings.Get(labelKey, language) + " : ")
-                .FontSize(8)
+                .FontSize(DocumentTheme.CaptionSize)
                 .FontColor(DocumentTheme.TextSecondary);
 
-            var span = text.Span(latin ? DocumentTheme.Ltr(value) : value).FontSize(8).SemiBold();
+            var span = text.Span(latin ? DocumentTheme.Ltr(value) : value).FontSize(DocumentTheme.CaptionSize).SemiBold();
 
             if (latin)
             {
@@ -229,7 +229,7 @@ internal static class BillingDocument
         var text = DocumentStrings.Get(key, language);
 
         IContainer placed = alignEnd ? cell.AlignRight() : cell;
-        placed.Text(text).FontSize(8).SemiBold().FontColor(DocumentTheme.TextSecondary);
+        placed.Text(text).FontSize(DocumentTheme.CaptionSize).SemiBold().FontColor(DocumentTheme.TextSecondary);
     }
 
     internal static IContainer BodyCell(TableDescriptor table)

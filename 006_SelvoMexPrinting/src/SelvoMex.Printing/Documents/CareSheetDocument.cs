@@ -47,10 +47,10 @@ internal static class CareSheetDocument
             {
                 column.Spacing(3, Unit.Millimetre);
                 column.Item().AlignCenter().Text(DocumentStrings.Get(DocumentStrings.Keys.DocCareSheetTitle, language))
-                    .FontSize(14).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
                 DocumentScaffold.ComposePatientLine(column, model.Patient, language);
                 column.Item().Text(PeriodLine(model, language, culture))
-                    .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
                 column.Item().PaddingTop(3, Unit.Millimetre).Table(
                     table =>
@@ -97,7 +97,7 @@ internal static class CareSheetDocument
                                 DocumentStrings.Keys.DocCareSheetTotalActs,
                                 language,
                                 actCount.ToString(culture)))
-                            .FontSize(8)
+                            .FontSize(DocumentTheme.CaptionSize)
                             .SemiBold();
                     });
 
@@ -106,7 +106,7 @@ internal static class CareSheetDocument
                         DocumentStrings.Keys.DocIssuedOn,
                         language,
                         model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8)
+                    .FontSize(DocumentTheme.CaptionSize)
                     .FontColor(DocumentTheme.TextSecondary);
             },
             showAdvisoryFooter: false);
@@ -117,7 +117,7 @@ internal static class CareSheetDocument
             .Background(DocumentTheme.SurfaceAlt)
             .Padding(1.5f, Unit.Millimetre)
             .Text(DocumentStrings.Get(key, language))
-            .FontSize(8)
+            .FontSize(DocumentTheme.CaptionSize)
             .SemiBold()
             .FontColor(DocumentTheme.TextSecondary);
 

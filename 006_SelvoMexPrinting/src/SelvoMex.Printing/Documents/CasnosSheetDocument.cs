@@ -30,7 +30,7 @@ internal static class CasnosSheetDocument
             {
                 column.Spacing(3f, Unit.Millimetre);
                 column.Item().AlignCenter()
-                    .Text(DocumentStrings.Get("Doc_Casnos_Title", language)).FontSize(14).Bold();
+                    .Text(DocumentStrings.Get("Doc_Casnos_Title", language)).FontSize(DocumentTheme.TitleSize).Bold();
                 column.Item().AlignCenter()
                     .Text(DocumentStrings.Format("Doc_Casnos_Year", language, DocumentTheme.Ltr(model.Year.ToString("0000", System.Globalization.CultureInfo.InvariantCulture))))
                     .FontSize(10).FontColor(DocumentTheme.TextSecondary);
@@ -40,7 +40,7 @@ internal static class CasnosSheetDocument
 
                 column.Item().PaddingTop(8f, Unit.Millimetre).AlignRight()
                     .Text(DocumentStrings.Format("Doc_Casnos_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             },
             true);
     }
@@ -72,11 +72,11 @@ internal static class CasnosSheetDocument
         column.Item().PaddingTop(5f, Unit.Millimetre).Text(
             DocumentStrings.Format("Doc_Casnos_PaidOn", language,
                 paymentDate.ToString("dd'/'MM'/'yyyy", culture),
-                DocumentTheme.Ltr(MoneyFormat.FromCentimes(model.AmountPaidCts)))).FontSize(8);
+                DocumentTheme.Ltr(MoneyFormat.FromCentimes(model.AmountPaidCts)))).FontSize(DocumentTheme.CaptionSize);
 
         if (!string.IsNullOrWhiteSpace(model.Reference))
         {
-            column.Item().Text(DocumentStrings.Format("Doc_Casnos_Reference", language, model.Reference)).FontSize(8);
+            column.Item().Text(DocumentStrings.Format("Doc_Casnos_Reference", language, model.Reference)).FontSize(DocumentTheme.CaptionSize);
         }
     }
 
@@ -84,7 +84,7 @@ internal static class CasnosSheetDocument
     {
         Cell(table).Text(label).FontSize(emphasis ? 10 : 9);
         var valueText = Cell(table).AlignRight().Text(DocumentTheme.Ltr(value));
-        _ = (emphasis ? valueText.FontSize(10).Bold() : valueText.FontSize(9));
+        _ = (emphasis ? valueText.FontSize(10).Bold() : valueText.FontSize(DocumentTheme.BodySize));
     }
 
     private static IContainer Cell(TableDescriptor table) =>

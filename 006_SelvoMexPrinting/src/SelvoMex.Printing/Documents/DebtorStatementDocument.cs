@@ -30,11 +30,11 @@ internal static class DebtorStatementDocument
             {
                 column.Spacing(3f, Unit.Millimetre);
                 column.Item().AlignCenter()
-                    .Text(DocumentStrings.Get("Doc_DebtorStatement_Title", language)).FontSize(14).Bold();
+                    .Text(DocumentStrings.Get("Doc_DebtorStatement_Title", language)).FontSize(DocumentTheme.TitleSize).Bold();
                 DocumentScaffold.ComposePatientLine(column, model.Patient, language);
                 column.Item().Text(text =>
                 {
-                    text.DefaultTextStyle(style => style.FontSize(8).FontColor(DocumentTheme.TextSecondary));
+                    text.DefaultTextStyle(style => style.FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary));
                     text.Span(DocumentStrings.Format("Doc_DebtorStatement_AsOf", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)));
                 });
                 column.Item().PaddingTop(3f, Unit.Millimetre).Table(table =>
@@ -63,7 +63,7 @@ internal static class DebtorStatementDocument
 
                 column.Item().PaddingTop(4f, Unit.Millimetre).Text(text =>
                 {
-                    text.DefaultTextStyle(style => style.FontSize(8).FontColor(DocumentTheme.TextSecondary));
+                    text.DefaultTextStyle(style => style.FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary));
                     text.Span(model.LastPaymentAt is { } last
                         ? DocumentStrings.Format("Doc_DebtorStatement_LastPayment", language, last.ToString("dd'/'MM'/'yyyy", culture))
                         : DocumentStrings.Get("Doc_DebtorStatement_NoPayment", language));
@@ -104,7 +104,7 @@ internal static class DebtorStatementDocument
         {
             var cell = row.Cell().Background(DocumentTheme.SurfaceAlt).Padding(1.5f, Unit.Millimetre);
             (alignEnd ? cell.AlignRight() : cell)
-                .Text(DocumentStrings.Get(key, language)).FontSize(8).SemiBold().FontColor(DocumentTheme.TextSecondary);
+                .Text(DocumentStrings.Get(key, language)).FontSize(DocumentTheme.CaptionSize).SemiBold().FontColor(DocumentTheme.TextSecondary);
         }
 
         string Amount(long centimes) =>

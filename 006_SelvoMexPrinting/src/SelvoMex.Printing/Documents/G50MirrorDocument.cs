@@ -25,7 +25,7 @@ internal static class G50MirrorDocument
                 column.Item().AlignCenter().Text(string.IsNullOrWhiteSpace(model.FormTitle)
                         ? DocumentStrings.Get("Doc_G50_Title", FormLanguage)
                         : DocumentStrings.Format("Doc_Form_Title", FormLanguage, model.FormTitle))
-                    .FontSize(14f).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
 
                 column.Item().AlignCenter().Text(
                         DocumentStrings.Format("Doc_G50_Period", FormLanguage, model.PeriodKey))
@@ -33,7 +33,7 @@ internal static class G50MirrorDocument
 
                 column.Item().AlignCenter().Text(
                         DocumentStrings.Format("Doc_G50_Status", FormLanguage, model.Status))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
                 ComposeTable(column, model, culture);
 
@@ -47,7 +47,7 @@ internal static class G50MirrorDocument
                 column.Item().PaddingTop(8f, Unit.Millimetre).AlignRight()
                     .Text(DocumentStrings.Format("Doc_G50_IssuedOn", FormLanguage,
                             model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             }, true);
     }
 
@@ -75,7 +75,7 @@ internal static class G50MirrorDocument
 
             foreach (var line in model.Lines)
             {
-                BodyCell(table).Text(line.RubricCode).FontSize(8f);
+                BodyCell(table).Text(line.RubricCode).FontSize(DocumentTheme.CaptionSize);
                 BodyCell(table).Text(line.Label);
                 BodyCell(table).AlignRight().Text(line.BaseCts == 0 ? string.Empty : DocumentTheme.Ltr(MoneyFormat.FromCentimes(line.BaseCts)));
                 BodyCell(table).AlignRight().Text(line.RatePercent is { } rate ? DocumentTheme.Ltr(string.Create(culture, $"{rate:0.#} %")) : string.Empty);
@@ -90,20 +90,20 @@ internal static class G50MirrorDocument
         {
             column.Item().PaddingTop(3f, Unit.Millimetre).Text(
                     DocumentStrings.Format("Doc_G50_FiledOn", FormLanguage, filed.ToString("dd'/'MM'/'yyyy", culture)))
-                .FontSize(8f);
+                .FontSize(DocumentTheme.CaptionSize);
         }
         if (model.PaidOn is { } paid)
         {
             column.Item().Text(
                     DocumentStrings.Format("Doc_G50_PaidOn", FormLanguage, paid.ToString("dd'/'MM'/'yyyy", culture)))
-                .FontSize(8f);
+                .FontSize(DocumentTheme.CaptionSize);
         }
     }
 
     private static IContainer HeaderCell(TableCellDescriptor header) => header.Cell()
         .BorderBottom(1f).BorderColor(DocumentTheme.Border)
         .Padding(1.5f, Unit.Millimetre)
-        .DefaultTextStyle(style => style.SemiBold().FontSize(8f));
+        .DefaultTextStyle(style => style.SemiBold().FontSize(DocumentTheme.CaptionSize));
 
     private static IContainer BodyCell(TableDescriptor table) => table.Cell()
         .BorderBottom(0.5f).BorderColor(DocumentTheme.Border)

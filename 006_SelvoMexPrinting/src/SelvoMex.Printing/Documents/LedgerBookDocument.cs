@@ -32,13 +32,13 @@ internal static class LedgerBookDocument
                 // Pleine largeur, sans bordure : les règles des tableaux de section
                 // suffisent à encadrer — une enveloppe se superposerait.
                 column.Spacing(3);
-                column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_Ledger_Title", language)).FontSize(14).Bold();
+                column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_Ledger_Title", language)).FontSize(DocumentTheme.TitleSize).Bold();
                 column.Item().AlignCenter().Text(new DateOnly(model.Year, model.Month, 1).ToString("MMMM yyyy", culture))
                     .FontSize(10).FontColor(DocumentTheme.TextSecondary);
                 if (!model.IsLocked)
                 {
                     column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_Fiscal_Provisional", language))
-                        .FontSize(8).Bold().FontColor(DocumentTheme.Danger);
+                        .FontSize(DocumentTheme.CaptionSize).Bold().FontColor(DocumentTheme.Danger);
                 }
 
                 void SectionTable(string titleKey, IReadOnlyList<LedgerLineDto> lines, long totalCts, string detailHeaderKey)
@@ -46,7 +46,7 @@ internal static class LedgerBookDocument
                     column.Item().PaddingTop(5).Text(DocumentStrings.Get(titleKey, language)).FontSize(10).SemiBold();
                     if (lines.Count == 0)
                     {
-                        column.Item().Text(DocumentStrings.Get("Doc_Ledger_Empty", language)).FontSize(8)
+                        column.Item().Text(DocumentStrings.Get("Doc_Ledger_Empty", language)).FontSize(DocumentTheme.CaptionSize)
                             .FontColor(DocumentTheme.TextSecondary);
                         return;
                     }
@@ -64,7 +64,7 @@ internal static class LedgerBookDocument
 
                         static IContainer HeaderCell(TableCellDescriptor header) =>
                             header.Cell().BorderBottom(1).BorderColor(DocumentTheme.Border).Padding(1.5f)
-                                .DefaultTextStyle(style => style.SemiBold().FontSize(8));
+                                .DefaultTextStyle(style => style.SemiBold().FontSize(DocumentTheme.CaptionSize));
 
                         table.Header(headerRow =>
                         {
@@ -87,9 +87,9 @@ internal static class LedgerBookDocument
                             table.Cell().ColumnSpan(4).BorderBottom(0.5f).BorderColor(DocumentTheme.Border).Padding(1.5f)
                                 .AlignRight().Text(DocumentStrings.Format(
                                         "Doc_Ledger_DailyTotal", language, DocumentTheme.Ltr(day.ToString("dd'/'MM'/'yyyy", culture))))
-                                .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                                .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                             table.Cell().BorderBottom(0.5f).BorderColor(DocumentTheme.Border).Padding(1.5f)
-                                .AlignRight().Text(Amount(totalCts)).FontSize(8).SemiBold();
+                                .AlignRight().Text(Amount(totalCts)).FontSize(DocumentTheme.CaptionSize).SemiBold();
                         }
 
                         var currentDay = default(DateOnly);
@@ -136,7 +136,7 @@ internal static class LedgerBookDocument
 
                 column.Item().PaddingTop(8).AlignRight().Text(DocumentStrings.Format(
                         "Doc_Ledger_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             }, showAdvisoryFooter: true);
     }
 

@@ -27,17 +27,17 @@ internal static class MedicalCertificateDocument
             {
                 column.Spacing(3);
                 column.Item().PaddingTop(6).AlignCenter().Text(DocumentStrings.Get("Doc_Certificate_Title", language))
-                    .FontSize(14).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
 
                 if (payload.Number is { Length: > 0 } number)
                 {
                     column.Item().AlignCenter().DefaultTextStyle(DocumentTheme.LatinParagraph)
-                        .Text(number).FontSize(9).FontColor(DocumentTheme.TextSecondary);
+                        .Text(number).FontSize(DocumentTheme.BodySize).FontColor(DocumentTheme.TextSecondary);
                 }
                 else
                 {
                     column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_NumberPending", language))
-                        .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                 }
 
                 column.Item().PaddingTop(8)
@@ -54,12 +54,12 @@ internal static class MedicalCertificateDocument
                 {
                     footer.RelativeItem().Text(DocumentStrings.Format(
                             "Doc_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                        .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     footer.RelativeItem().AlignRight().Column(signature =>
                     {
-                        signature.Item().Text(model.PractitionerName).FontSize(9).SemiBold();
+                        signature.Item().Text(model.PractitionerName).FontSize(DocumentTheme.BodySize).SemiBold();
                         signature.Item().PaddingTop(1).Text(DocumentStrings.Get("Doc_Signature", language))
-                            .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                            .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     });
                 });
             }, showAdvisoryFooter: false);

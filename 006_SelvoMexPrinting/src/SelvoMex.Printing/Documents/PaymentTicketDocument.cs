@@ -80,7 +80,7 @@ internal static class PaymentTicketDocument
                 {
                     column.Item().PaddingTop(3f, Unit.Millimetre).AlignCenter()
                         .Text(DocumentStrings.Get("Doc_PaymentTicket_ReversalNotice", language))
-                        .FontSize(8f).SemiBold();
+                        .FontSize(DocumentTheme.CaptionSize).SemiBold();
                 }
 
                 column.Item().PaddingTop(6f, Unit.Millimetre).AlignCenter()
@@ -89,7 +89,7 @@ internal static class PaymentTicketDocument
                 column.Item().PaddingTop(6f, Unit.Millimetre).AlignCenter().Text(
                         DocumentStrings.Format("Doc_IssuedOn", language,
                             model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             });
 
         return;

@@ -35,7 +35,7 @@ internal static class PayslipDocument
                 column.Spacing(2f, Unit.Millimetre);
 
                 column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_Payslip_Title", language))
-                    .FontSize(14f).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
                 column.Item().AlignCenter().Text(
                         new DateOnly(model.Year, model.Month, 1).ToString("MMMM yyyy", culture))
                     .FontSize(10f).FontColor(DocumentTheme.TextSecondary);
@@ -59,12 +59,12 @@ internal static class PayslipDocument
                 column.Item().PaddingTop(2f, Unit.Millimetre)
                     .Text(DocumentStrings.Format("Doc_Payslip_EmployerShare", language,
                         DocumentTheme.Ltr(MoneyFormat.FromCentimes(model.CnasEmployerCts))))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
                 column.Item().PaddingTop(4f, Unit.Millimetre).AlignRight().Text(
                         DocumentStrings.Format("Doc_Payslip_IssuedOn", language,
                             model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             }, true);
     }
 
@@ -82,13 +82,13 @@ internal static class PayslipDocument
             .Text(DocumentTheme.FreeText(model.EmployeeName, language)).FontSize(10f).SemiBold();
 
         column.Item().Text(DocumentTheme.FreeText(model.Position, language))
-            .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+            .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
         if (!string.IsNullOrWhiteSpace(model.SocialSecurityNumber))
         {
             column.Item().Text(DocumentStrings.Format("Doc_Payslip_Cnas", language,
                     DocumentTheme.Ltr(model.SocialSecurityNumber)))
-                .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
         }
     }
 
@@ -149,5 +149,5 @@ internal static class PayslipDocument
         table.Cell()
             .BorderBottom(0.5f).BorderColor(DocumentTheme.Border)
             .PaddingVertical(1f, Unit.Millimetre)
-            .DefaultTextStyle(style => style.FontSize(9f));
+            .DefaultTextStyle(style => style.FontSize(DocumentTheme.BodySize));
 }

@@ -35,7 +35,7 @@ internal static class PrescriptionDocument
 
                 column.Item().PaddingTop(4f, Unit.Millimetre).AlignCenter().Text(
                         DocumentStrings.Get("Doc_Prescription_Title", language))
-                    .FontSize(14f).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
 
                 column.Item().PaddingTop(4f, Unit.Millimetre).Column(lines =>
                 {
@@ -51,13 +51,13 @@ internal static class PrescriptionDocument
                             entry.Item().Text(DocumentTheme.FreeText(line.Label, language))
                                 .FontSize(10f).SemiBold();
                             entry.Item().Text(DocumentTheme.FreeText(line.Dosage, language))
-                                .FontSize(9f);
+                                .FontSize(DocumentTheme.BodySize);
                             if (line.DurationDays is { } days)
                             {
                                 entry.Item()
                                     .Text(DocumentStrings.Format("Doc_Prescription_Duration", language,
                                         days.ToString(culture)))
-                                    .FontSize(9f).FontColor(DocumentTheme.TextSecondary);
+                                    .FontSize(DocumentTheme.BodySize).FontColor(DocumentTheme.TextSecondary);
                             }
                         });
                     }
@@ -67,7 +67,7 @@ internal static class PrescriptionDocument
                 {
                     column.Item().PaddingTop(4f, Unit.Millimetre)
                         .Text(DocumentTheme.FreeText(model.Notes, language))
-                        .FontSize(9f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.BodySize).FontColor(DocumentTheme.TextSecondary);
                 }
 
                 column.Item().PaddingTop(6f, Unit.Millimetre).Row(footer =>
@@ -89,15 +89,15 @@ internal static class PrescriptionDocument
                                 ? DocumentTheme.LatinParagraph
                                 : DocumentTheme.Body(language))
                             .Text(NumberLine(payload, language))
-                            .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                            .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     });
 
                     footer.RelativeItem().AlignRight().Column(signature =>
                     {
-                        signature.Item().Text(model.PractitionerLine).FontSize(9f).SemiBold();
+                        signature.Item().Text(model.PractitionerLine).FontSize(DocumentTheme.BodySize).SemiBold();
                         signature.Item().PaddingTop(1f, Unit.Millimetre)
                             .Text(DocumentStrings.Get("Doc_Signature", language))
-                            .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                            .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     });
                 });
             });

@@ -48,7 +48,7 @@ public static class PrintHeaderRenderer
                 if (fiscalLine is not null)
                 {
                     column.Item().PaddingTop(2f, Unit.Millimetre)
-                        .AlignCenter().Text(fiscalLine).FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                        .AlignCenter().Text(fiscalLine).FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                 }
             }
 
@@ -103,7 +103,7 @@ public static class PrintHeaderRenderer
         if (!string.IsNullOrWhiteSpace(block.Contact))
         {
             Align(column.Item()).DefaultTextStyle(DocumentTheme.LatinParagraph)
-                .Text(block.Contact).FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                .Text(block.Contact).FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
         }
     }
 
@@ -120,7 +120,7 @@ public static class PrintHeaderRenderer
         container.Height(18f, Unit.Millimetre).AlignMiddle().AlignCenter()
             .Text(model.Monogram)
             .FontFamily("Inter")
-            .FontSize(14f)
+            .FontSize(DocumentTheme.TitleSize)
             .Bold()
             .FontColor(DocumentTheme.Navy);
     }

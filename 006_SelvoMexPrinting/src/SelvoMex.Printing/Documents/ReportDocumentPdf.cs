@@ -47,14 +47,14 @@ internal static class ReportDocumentPdf
             {
                 column.Spacing(3f, Unit.Millimetre);
 
-                column.Item().AlignCenter().Text(model.Title).FontSize(14f).Bold();
+                column.Item().AlignCenter().Text(model.Title).FontSize(DocumentTheme.TitleSize).Bold();
                 column.Item().AlignCenter().Text(DocumentTheme.Ltr(model.ReportCode))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
                 if (!string.IsNullOrWhiteSpace(model.PeriodLabel))
                 {
                     column.Item().AlignCenter().Text(DocumentTheme.FreeText(model.PeriodLabel, language))
-                        .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                 }
 
                 if (model.FilterLabels.Count > 0)
@@ -63,14 +63,14 @@ internal static class ReportDocumentPdf
                     column.Item().PaddingTop(1f, Unit.Millimetre).AlignCenter()
                         .Text(DocumentTheme.FreeText(
                             DocumentStrings.Format("Doc_Report_Filters", language, filters), language))
-                        .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                 }
 
                 if (model.Rows.Count == 0)
                 {
                     column.Item().PaddingTop(12f, Unit.Millimetre).AlignCenter()
                         .Text(DocumentStrings.Get("Doc_Report_Empty", language))
-                        .FontSize(9f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.BodySize).FontColor(DocumentTheme.TextSecondary);
                 }
                 else
                 {
@@ -84,7 +84,7 @@ internal static class ReportDocumentPdf
                 column.Item().PaddingTop(8f, Unit.Millimetre).AlignRight()
                     .Text(DocumentStrings.Format(
                         "Doc_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             });
 
         void Table(TableDescriptor table)
@@ -118,7 +118,7 @@ internal static class ReportDocumentPdf
         {
             var cell = ApplyAlignment(row.Cell().Background(DocumentTheme.SurfaceAlt).Padding(1.5f, Unit.Millimetre));
             cell.Text(DocumentTheme.FreeText(label, language))
-                .SemiBold().FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                .SemiBold().FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
             IContainer ApplyAlignment(IContainer item) => alignEnd ? item.AlignRight() : item;
         }
@@ -145,7 +145,7 @@ internal static class ReportDocumentPdf
                 var cell = index < model.TotalCells.Count ? model.TotalCells[index] : Blank;
                 var body = totals.Cell().Background(DocumentTheme.SurfaceAlt).Padding(1.5f, Unit.Millimetre);
                 body = cell.IsNumeric ? (IContainer)body.AlignRight() : body;
-                body.Text(CellText(cell, language)).Bold().FontSize(9f);
+                body.Text(CellText(cell, language)).Bold().FontSize(DocumentTheme.BodySize);
             }
         });
     }

@@ -34,12 +34,12 @@ internal static class StockPeriodReportDocument
                 column.Spacing(3f, Unit.Millimetre);
 
                 column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_StockPeriod_Title", language))
-                    .FontSize(14f).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
                 column.Item().AlignCenter().Text(DocumentStrings.Format(
                         "Doc_StockPeriod_Period", language,
                         model.From.ToString("dd'/'MM'/'yyyy", culture),
                         model.To.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
 
                 column.Item().PaddingTop(4f, Unit.Millimetre).Table(table =>
                 {
@@ -62,7 +62,7 @@ internal static class StockPeriodReportDocument
                 column.Item().PaddingTop(8f, Unit.Millimetre).AlignRight()
                     .Text(DocumentStrings.Format("Doc_IssuedOn", language,
                         model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
             });
 
         IContainer BodyCell(TableDescriptor table) =>

@@ -39,17 +39,17 @@ internal static class StockTakeReportDocument
 
                 column.Item().AlignCenter().Text(DocumentStrings.Format(
                         "Doc_StockTake_Title", language, model.TakeDate.ToString("dd'/'MM'/'yyyy", culture)))
-                    .FontSize(14f).Bold();
+                    .FontSize(DocumentTheme.TitleSize).Bold();
                 if (model.Status != StockTakeStatus.Validated)
                 {
                     column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_StockTake_Draft", language))
-                        .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                 }
 
                 if (!string.IsNullOrEmpty(model.Notes))
                 {
                     column.Item().Text(DocumentTheme.FreeText(model.Notes, language))
-                        .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                 }
 
                 column.Item().PaddingTop(3f, Unit.Millimetre).Table(table =>
@@ -87,7 +87,7 @@ internal static class StockTakeReportDocument
                     table.Cell().ColumnSpan(4).PaddingTop(2f, Unit.Millimetre).AlignRight().Text(DocumentStrings.Format(
                             "Doc_StockTake_Summary", language,
                             model.CountedLineCount.ToString(culture), model.DifferenceCount.ToString(culture)))
-                        .FontSize(8f).SemiBold();
+                        .FontSize(DocumentTheme.CaptionSize).SemiBold();
                     table.Cell().ColumnSpan(2).PaddingTop(2f, Unit.Millimetre).AlignRight()
                         .Text(Money(model.TotalDifferenceValueCts)).FontSize(10f).Bold();
                 });
@@ -96,12 +96,12 @@ internal static class StockTakeReportDocument
                 {
                     row.RelativeItem().Text(DocumentStrings.Format(
                             "Doc_IssuedOn", language, model.IssuedOn.ToString("dd'/'MM'/'yyyy", culture)))
-                        .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     row.RelativeItem().AlignRight().Column(signature =>
                     {
                         signature.Item().Height(SignatureHeightMm, Unit.Millimetre);
                         signature.Item().Text(DocumentStrings.Get("Doc_StockTake_Signature", language))
-                            .FontSize(8f).FontColor(DocumentTheme.TextSecondary);
+                            .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     });
                 });
             });
@@ -111,7 +111,7 @@ internal static class StockTakeReportDocument
             IContainer cell = row.Cell().Background(DocumentTheme.SurfaceAlt)
                 .Padding(1.5f, Unit.Millimetre);
             var text = (alignEnd ? cell.AlignRight() : cell)
-                .Text(DocumentStrings.Get(key, language)).FontSize(8f).SemiBold().FontColor(DocumentTheme.TextSecondary);
+                .Text(DocumentStrings.Get(key, language)).FontSize(DocumentTheme.CaptionSize).SemiBold().FontColor(DocumentTheme.TextSecondary);
         }
 
         IContainer BodyCell(TableDescriptor table) =>

@@ -37,7 +37,7 @@ internal static class WorkOrderDocument
             {
                 column.Spacing(2, Unit.Millimetre);
                 column.Item().AlignCenter().Text(DocumentStrings.Get("Doc_WorkOrder_Title", language))
-                    .Bold().FontSize(14);
+                    .Bold().FontSize(DocumentTheme.TitleSize);
                 column.Item().AlignCenter()
                     .DefaultTextStyle(DocumentTheme.LatinParagraph)
                     .Text(model.Number)
@@ -52,7 +52,7 @@ internal static class WorkOrderDocument
                         .Column(recipient =>
                         {
                             recipient.Item().Text(DocumentStrings.Get("Doc_WorkOrder_Recipient", language))
-                                .FontSize(8)
+                                .FontSize(DocumentTheme.CaptionSize)
                                 .FontColor(DocumentTheme.TextSecondary);
                             recipient.Item().Text(DocumentTheme.FreeText(model.LaboratoryName, language))
                                 .SemiBold().FontSize(10);
@@ -68,7 +68,7 @@ internal static class WorkOrderDocument
                             if (!string.IsNullOrWhiteSpace(model.LaboratoryAddress))
                             {
                                 recipient.Item().Text(DocumentTheme.FreeText(model.LaboratoryAddress, language))
-                                    .FontSize(8)
+                                    .FontSize(DocumentTheme.CaptionSize)
                                     .FontColor(DocumentTheme.TextSecondary);
                             }
                         });
@@ -87,8 +87,8 @@ internal static class WorkOrderDocument
                             dates.Item().Text(text =>
                             {
                                 text.Span(DocumentStrings.Get("Doc_WorkOrder_PromisedDate", language) + " : ")
-                                    .FontSize(8).FontColor(DocumentTheme.TextSecondary);
-                                text.Span(Date(model.PromisedDate)).FontSize(8)
+                                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
+                                text.Span(Date(model.PromisedDate)).FontSize(DocumentTheme.CaptionSize)
                                     .FontFamily("Inter")
                                     .Bold();
                             });
@@ -129,23 +129,23 @@ internal static class WorkOrderDocument
                 if (!string.IsNullOrWhiteSpace(model.Notes))
                 {
                     column.Item().PaddingTop(3, Unit.Millimetre).Text(DocumentStrings.Get("Doc_WorkOrder_Notes", language))
-                        .FontSize(8).FontColor(DocumentTheme.TextSecondary);
-                    column.Item().Text(DocumentTheme.FreeText(model.Notes, language)).FontSize(9).LineHeight(1.4f);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
+                    column.Item().Text(DocumentTheme.FreeText(model.Notes, language)).FontSize(DocumentTheme.BodySize).LineHeight(1.4f);
                 }
 
                 column.Item().PaddingTop(8, Unit.Millimetre).Row(footer =>
                 {
                     footer.RelativeItem().Text(DocumentStrings.Format("Doc_IssuedOn", language, Date(model.IssuedOn)))
-                        .FontSize(8).FontColor(DocumentTheme.TextSecondary);
+                        .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
                     footer.RelativeItem().AlignRight().Column(signature =>
                     {
                         var practitioner = PractitionerLine();
                         if (!string.IsNullOrEmpty(practitioner))
                         {
-                            signature.Item().Text(DocumentTheme.FreeText(practitioner, language)).SemiBold().FontSize(9);
+                            signature.Item().Text(DocumentTheme.FreeText(practitioner, language)).SemiBold().FontSize(DocumentTheme.BodySize);
                         }
                         signature.Item().PaddingTop(1, Unit.Millimetre).Height(SignatureHeightMm, Unit.Millimetre)
-                            .Text(DocumentStrings.Get("Doc_Signature", language)).FontSize(8)
+                            .Text(DocumentStrings.Get("Doc_Signature", language)).FontSize(DocumentTheme.CaptionSize)
                             .FontColor(DocumentTheme.TextSecondary);
                     });
                 });
@@ -164,8 +164,8 @@ internal static class WorkOrderDocument
             target.Item().Text(text =>
             {
                 text.Span(DocumentStrings.Get(labelKey, language) + " : ")
-                    .FontSize(8).FontColor(DocumentTheme.TextSecondary);
-                var fragment = text.Span(value).SemiBold().FontSize(9);
+                    .FontSize(DocumentTheme.CaptionSize).FontColor(DocumentTheme.TextSecondary);
+                var fragment = text.Span(value).SemiBold().FontSize(DocumentTheme.BodySize);
                 if (latin)
                 {
                     fragment.FontFamily("Inter");
