@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using SelvoMex.Domain.Entities;
+using SelvoMex.Domain.Clinical;
 
 namespace SelvoMex.Data;
 
@@ -125,7 +126,7 @@ public partial class SelvoMexDbContext(DbContextOptions<SelvoMexDbContext> optio
 
         // Montants en dinars côté C#, en centimes entiers (bigint) en base : les sommes SQL se lisent en centimes.
         var centimes = new ValueConverter<decimal, long>(
-            v => (long)Math.Round(v * 100m, MidpointRounding.AwayFromZero), v => v / 100m);
+            v => (long)Math.Round(v * MoneyFormat.CentimesPerDinar, MidpointRounding.AwayFromZero), v => v / 100m);
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {
             entityType.SetTableName(entityType.ClrType.Name);

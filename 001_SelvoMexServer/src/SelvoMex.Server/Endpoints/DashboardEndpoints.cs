@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using SelvoMex.Server.Security;
+using SelvoMex.Domain.Clinical;
 
 namespace SelvoMex.Server.Endpoints;
 
@@ -80,7 +81,7 @@ public static class DashboardEndpoints
             .ToListAsync(cancellationToken);
 
         long collectionPendingCents = (long)decimal.Round(
-            outstandingBalances.Sum() * 100m,
+            outstandingBalances.Sum() * MoneyFormat.CentimesPerDinar,
             0,
             MidpointRounding.AwayFromZero);
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using SelvoMex.Domain.Clinical;
 
 namespace SelvoMex.Domain.Fiscal;
 
@@ -96,7 +97,7 @@ public static class IrgScaleCsv
             || dinars < 0)
             return false;
 
-        centimes = (long)Math.Round(dinars * 100m, MidpointRounding.AwayFromZero);
+        centimes = (long)Math.Round(dinars * MoneyFormat.CentimesPerDinar, MidpointRounding.AwayFromZero);
         return true;
     }
 }

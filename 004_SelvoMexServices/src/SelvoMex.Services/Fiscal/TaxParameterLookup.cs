@@ -2,6 +2,7 @@ using System.Text;
 using SelvoMex.Data;
 using SelvoMex.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
+using SelvoMex.Domain.Clinical;
 
 namespace SelvoMex.Services.Fiscal;
 
@@ -18,7 +19,7 @@ public readonly record struct TaxParameterValue(string Code, decimal Value, TaxP
 
     /// <summary>Montant en centimes (FR-008) ; lève si <see cref="Unit"/> n'est pas <see cref="TaxParameterUnit.Amount"/>.</summary>
     public long AsAmountCts => Unit == TaxParameterUnit.Amount
-        ? (long)decimal.Round(Value * 100m, MidpointRounding.AwayFromZero)
+        ? (long)decimal.Round(Value * MoneyFormat.CentimesPerDinar, MidpointRounding.AwayFromZero)
         : throw new InvalidOperationException($"Le paramètre fiscal « {Code} » n'est pas un montant (unité {Unit}).");
 
     /// <summary>Entier métier (code choix, ex. <c>settlement.amo_recipient</c> → type de bénéficiaire AMO, décision 16) ; lève si <see cref="Unit"/> n'est pas <see cref="TaxParameterUnit.Count"/>.</summary>

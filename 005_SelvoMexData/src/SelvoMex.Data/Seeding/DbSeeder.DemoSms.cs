@@ -3,6 +3,7 @@ using SelvoMex.Domain.Abstractions;
 using SelvoMex.Domain.Entities;
 using SelvoMex.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
+using SelvoMex.Domain.Clinical;
 
 namespace SelvoMex.Data.Seeding;
 
@@ -50,7 +51,7 @@ public sealed partial class DbSeeder
 
     private static string AmountSnapshot(decimal amountDa)
     {
-        var cents = (long)Math.Round(amountDa * 100m, MidpointRounding.AwayFromZero);
+        var cents = (long)Math.Round(amountDa * MoneyFormat.CentimesPerDinar, MidpointRounding.AwayFromZero);
         return string.Create(CultureInfo.InvariantCulture, $"{{\"amountCts\":{cents}}}");
     }
 }

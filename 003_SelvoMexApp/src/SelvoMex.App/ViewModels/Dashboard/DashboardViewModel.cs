@@ -390,7 +390,7 @@ public partial class DashboardViewModel : ViewModelBase,
 
     /// <summary>A payment's amount in centimes.</summary>
     private static long ReceivableCts(decimal amountDa)
-        => (long)Math.Round(amountDa * 100m, MidpointRounding.AwayFromZero);
+        => (long)Math.Round(amountDa * MoneyFormat.CentimesPerDinar, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// Asks the shell to replace this frame with the module behind a tile — the dashboard

@@ -160,7 +160,7 @@ internal static class PaymentText
     /// <returns>The amount in whole centimes.</returns>
     internal static long ToCentimes(decimal dinars)
         => (long)Math.Round(
-            dinars * 100M,
+            dinars * MoneyFormat.CentimesPerDinar,
             MidpointRounding.AwayFromZero);
 
     /// <summary>

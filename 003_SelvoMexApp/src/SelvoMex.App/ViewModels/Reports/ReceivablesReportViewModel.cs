@@ -12,6 +12,7 @@ using SelvoMex.Domain.Reports;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using Microsoft.Extensions.Logging;
+using SelvoMex.Domain.Clinical;
 
 namespace SelvoMex.App.ViewModels.Reports;
 
@@ -92,7 +93,7 @@ public sealed partial class ReceivablesReportViewModel : ReportViewModelBase
     protected override ReportQueryDto BuildQuery(DateOnly? fromDate, DateOnly? toDate)
     {
         var minBalanceCts = MinBalanceDa is { } da
-            ? (long?)(long)(da * 100m)
+            ? (long?)(long)(da * MoneyFormat.CentimesPerDinar)
             : null;
 
         return new ReportQueryDto(
@@ -252,7 +253,7 @@ public sealed partial class ReceivablesReportViewModel : ReportViewModelBase
         {
             yield return Localization.GetFormattedString(
                 "Reports_Filter_MinBalance",
-                ReportText.Money((long)(minDa * 100m)));
+                ReportText.Money((long)(minDa * MoneyFormat.CentimesPerDinar)));
         }
     }
 
