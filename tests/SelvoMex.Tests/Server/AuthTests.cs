@@ -28,6 +28,15 @@ public sealed class AuthTests(ServerFixture server) : IClassFixture<ServerFixtur
         // The built-in admin ships with a known password: its first sign-in must change it.
         Assert.True(users.EnumerateArray().Single(u => u.GetProperty("username").GetString() == "admin")
             .GetProperty("forcePasswordChange").GetBoolean());
+
+        // A second sign-in on the same workstation replaces the session open there.
+        var workstation = Guid.NewGuid();
+        async Task<string> SignInOnWorkstation() => (await (await server.CreateClient().PostAsJsonAsync("/api/auth/login",
+            new LoginRequest("admin", "admin1234", workstation))).Content.ReadFromJsonAsync<LoginResultDto>())!.Token;
+        var earlier = server.CreateClient();
+        earlier.DefaultRequestHeaders.Authorization = new("Bearer", await SignInOnWorkstation());
+        await SignInOnWorkstation();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await earlier.GetAsync("/api/users")).StatusCode);
     }
 
     [Fact]

@@ -32,6 +32,13 @@ public sealed class SessionStore : ISessionStore
         ArgumentException.ThrowIfNullOrEmpty(username);
 
         PurgeExpired();
+        foreach (var pair in _sessions)
+        {
+            if (pair.Value.Ticket.WorkstationId == workstationId)
+            {
+                _sessions.TryRemove(pair.Key, out _);
+            }
+        }
 
         var token = GenerateToken();
         var ticket = new SessionTicket(token, userId, username, role, workstationId, workstationRole);
