@@ -142,11 +142,13 @@ public sealed class PatientTests(ServerFixture server) : IClassFixture<ServerFix
         var url = $"/api/treatment-plans/{plan.Id}";
         plan = await c.Call<TreatmentPlanDto>("POST", $"{url}/items", new CreateTreatmentPlanItemRequest(act.Id, 16));
         Assert.Equal("Revu", (await c.Call<TreatmentPlanDto>("PUT", url, new UpdateTreatmentPlanRequest("Revu"))).Label);
+        Assert.Contains("ERR-M01-12", await c.Send("PUT", url, new UpdateTreatmentPlanRequest("Revu", TreatmentPlanStatus.Accepted)));
         var accepted = await c.Call<TreatmentPlanDto>("POST", $"{url}/accept", new AcceptTreatmentPlanRequest(DateTime.UtcNow));
         Assert.Equal(TreatmentPlanStatus.Accepted, accepted.Status);
         Assert.NotNull(accepted.ConsentByUserName);
         Assert.Contains("ERR-M01-12", await c.Send("POST", $"{url}/accept", new AcceptTreatmentPlanRequest(null)));
         Assert.Contains("ERR-M01-12", await c.Send("DELETE", url));
+        Assert.Contains("ERR-M01-12", await c.Send("PUT", url, new UpdateTreatmentPlanRequest("Revu", TreatmentPlanStatus.Draft)));
 
         // Its act is performed in a consultation: the plan suggests its completion, then is closed.
         var visit = await c.Call<ConsultationDto>("POST", $"/api/patients/{p}/consultations", new CreateConsultationRequest(Today, pr, Acts: [new(act.Id, 16)]));
