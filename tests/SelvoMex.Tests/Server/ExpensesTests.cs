@@ -91,7 +91,11 @@ public sealed class ExpensesTests(ServerFixture server) : IClassFixture<ServerFi
         var pending = (await client.GetOk<List<PendingRecurrenceDto>>("/api/expenses/recurrences/pending")).Single(p => p.TemplateId == template.Id);
         Assert.Equal((firstOfMonth, 350_000L), (pending.DueDate, pending.AmountTtcCts));
 
-        var confirmed = await client.PostOk<SaveExpenseResultDto>("/api/expenses/recurrences/confirm", new ConfirmRecurrenceRequest(pending.ReminderId, 362_000));
+        // Confirmed twice at once (a double submit): one expense, that both answers return.
+        var both = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ =>
+            client.PostOk<SaveExpenseResultDto>("/api/expenses/recurrences/confirm", new ConfirmRecurrenceRequest(pending.ReminderId, 362_000))));
+        var confirmed = both[0];
+        Assert.Equal(confirmed.Detail.Row.Id, both[1].Detail.Row.Id);
         Assert.Equal((firstOfMonth, 362_000L, "Abonnement internet"), (confirmed.Detail.Row.EntryDate, confirmed.Detail.Row.AmountTtcCts, confirmed.Detail.Row.Label));
         Assert.DoesNotContain(await client.GetOk<List<PendingRecurrenceDto>>("/api/expenses/recurrences/pending"), p => p.TemplateId == template.Id);
         Assert.Equal($"{Today:yyyy-MM}", (await client.GetOk<List<RecurringExpenseDto>>("/api/expenses/recurrences")).Single(r => r.Id == template.Id).LastGeneratedPeriod);
