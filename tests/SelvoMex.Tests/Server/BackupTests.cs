@@ -28,6 +28,9 @@ public sealed class BackupServer : IDisposable
 
     public string ExternalDirectory => Path.Combine(Server.Storage, "External");
 
+    /// <summary>Set with a trailing separator, as a configured folder may be written.</summary>
+    public string StorageDirectory => Path.Combine(Server.Storage, "Storage") + Path.DirectorySeparatorChar;
+
     public BackupServer() => Host = Server.WithWebHostBuilder(builder =>
     {
         builder.UseSetting("Backup:ExternalPath", ExternalDirectory);
@@ -38,7 +41,7 @@ public sealed class BackupServer : IDisposable
             {
                 ConnectionString = options.ConnectionString, Passphrase = options.Passphrase, PgToolsBin = options.PgToolsBin,
                 ExternalPath = options.ExternalPath, ScheduledTime = options.ScheduledTime,
-                LocalDirectory = LocalDirectory, StorageDirectory = Path.Combine(Server.Storage, "Storage"),
+                LocalDirectory = LocalDirectory, StorageDirectory = StorageDirectory,
             }));
         });
     });
@@ -85,8 +88,12 @@ public sealed class BackupTests(BackupServer backups) : IClassFixture<BackupServ
     {
         var client = await backups.SignInAsync();
         var laboratoryId = (await client.PostAsJsonAsync("/api/laboratories", new SaveLaboratoryRequest("Labo Avant", null, null, null)).OkAsync<LaboratoryDto>()).Id;
+        var storedFile = Path.Combine(backups.StorageDirectory, "note.txt");
+        Directory.CreateDirectory(backups.StorageDirectory);
+        await File.WriteAllTextAsync(storedFile, "avant");
         var backup = await BackUpAsync(client);
         await client.PutAsJsonAsync($"/api/laboratories/{laboratoryId}", new SaveLaboratoryRequest("Labo Après", null, null, null)).OkAsync<LaboratoryDto>();
+        await File.WriteAllTextAsync(storedFile, "après");
 
         var validation = await client.PostAsJsonAsync("/api/restore/validate", new ValidateRestoreRequest(backup.LocalPath, null)).OkAsync<RestoreValidationDto>();
         Assert.True(validation.IsValid, validation.ErrorCode);
@@ -101,6 +108,7 @@ public sealed class BackupTests(BackupServer backups) : IClassFixture<BackupServ
 
         var laboratories = await client.GetFromJsonAsync<LaboratoryDto[]>("/api/laboratories");
         Assert.Equal("Labo Avant", laboratories!.Single(l => l.Id == laboratoryId).Name);
+        Assert.Equal("avant", await File.ReadAllTextAsync(storedFile));
     }
 
     [Fact]
