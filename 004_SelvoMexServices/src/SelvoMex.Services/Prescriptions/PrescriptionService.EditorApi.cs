@@ -100,7 +100,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
         if (linePrepError is not null)
             return new PrescriptionSaveResult.Failed(linePrepError);
 
-        var alerts = await AlertsForPreparedAsync(preparedLines!, cancellationToken);
+        var alerts = await AlertsForPreparedAsync(preparedLines!, request.PatientId, cancellationToken);
         if (alerts.HasBlockingAlerts)
             return new PrescriptionSaveResult.BlockedByAlerts(alerts.Lines.Select(static l => MapAlert(l)).ToList());
 
@@ -175,7 +175,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
         if (linePrepError is not null)
             return new PrescriptionSaveResult.Failed(linePrepError);
 
-        var alerts = await AlertsForPreparedAsync(preparedLines!, cancellationToken);
+        var alerts = await AlertsForPreparedAsync(preparedLines!, existing.PatientId, cancellationToken);
         if (alerts.HasBlockingAlerts)
             return new PrescriptionSaveResult.BlockedByAlerts(alerts.Lines.Select(static l => MapAlert(l)).ToList());
 
@@ -458,7 +458,8 @@ public sealed partial class PrescriptionService : IPrescriptionService
 
     private async Task<AlertLineSet> AlertsForLinesAsync(
         IReadOnlyList<PrescriptionLineRequest>? lines,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        int? patientId = null)
     {
         if (lines is null or [])
             return new AlertLineSet([]);
@@ -491,9 +492,9 @@ public sealed partial class PrescriptionService : IPrescriptionService
         var medications = await _repository.GetMedicationMatchRowsAsync(ids, cancellationToken);
         var medById = medications.ToDictionary(static m => m.Id);
         var entries = await _repository.GetMedicalHistoryAllergyEntriesAsync(
-            lines.FirstOrDefault()?.ConsultationId is { } cons
+            patientId ?? (lines.FirstOrDefault()?.ConsultationId is { } cons
                 ? (await _consultationRepository.GetByIdAsync(cons, cancellationToken))?.PatientId
-                : null,
+                : null),
             cancellationToken);
 
         var alerts = new List<AlertLine>();
@@ -535,6 +536,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
 
     private async Task<AlertLineSet> AlertsForPreparedAsync(
         IReadOnlyList<PreparedPrescriptionLine> prepared,
+        int patientId,
         CancellationToken cancellationToken)
     {
         var lines = prepared.Select(p => new PrescriptionLineRequest(
@@ -544,7 +546,7 @@ public sealed partial class PrescriptionService : IPrescriptionService
             p.DurationDays,
             p.DisplayOrder)).ToList();
 
-        return await AlertsForLinesAsync(lines, cancellationToken);
+        return await AlertsForLinesAsync(lines, cancellationToken, patientId);
     }
 
     private static AllergyOverrideSnapshot MapAlert(AlertLine line)
