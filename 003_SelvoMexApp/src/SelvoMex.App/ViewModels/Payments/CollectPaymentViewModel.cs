@@ -253,8 +253,8 @@ public sealed partial class CollectPaymentViewModel : ViewModelBase, IRecipient<
             ? await TryPrintTicketAsync(result.PaymentIds[0])
             : null;
 
-        ShowToast(result.OutstandingBalanceCts, printFailureKey);
         Close(true);
+        ShowToast(result.OutstandingBalanceCts, printFailureKey);
     }
 
     [RelayCommand]
